@@ -1,0 +1,98 @@
+using System.Data;
+using System.Runtime.CompilerServices;
+using Dapper;
+using FiscalApp.Lib.Repositories.BasicRepo;
+using FiscalApp.Lib.Repositories.FinanceRepo;
+using FiscalApp.Lib.Repositories.NonDbRepo;
+using FiscalApp.Lib.Repositories.TransactionRep;
+using FiscalApp.Models;
+using FiscalApp.Models.NonDBModels;
+using FiscalApp.Models.BasicModels;
+using FiscalApp.Models.EnumModels;
+using FiscalApp.Models.FinanceModels;
+using FiscalApp.Models.FinanceModels.D365Models;
+using FiscalApp.Models.FinanceModels.JournalModel;
+using FiscalApp.Models.HelperModels;
+using FiscalApp.Models.PosModels;
+using FiscalApp.Models.TransModels.SalesModels;
+
+namespace FiscalApp.Lib.Repositories.PosRepo
+{
+    /// <summary>
+    /// The stock side of a sale with menu kits: the stock movement
+    /// requests behind the priced lines, and the recipe ingredients
+    /// behind each menu-kit line.
+    /// </summary>
+    public partial class PosSaleRepository
+    {
+        #region Lines
+
+        /// <summary>
+        /// One request per priced line that is not a menu kit, plus one
+        /// per recipe ingredient of each menu-kit header line, kept in a
+        /// second list. A bend-kit line's pack is read from its own unit.
+        /// Ingredient qty scales by the header line's total qty x the
+        /// recipe row's qty, at the recipe row's own unit pack — the unit
+        /// it was configured under, which need not be the header line's.
+        /// </summary>
+        private async Task<(List<StockMovementRequest> Headers, List<StockMovementRequest> Recipes)> BuildKitCogsRequestsAsync(
+            List<PricedLine> lines,
+            Dictionary<int, ItemFacts> items,
+            int warehouseId,
+            DateTime date,
+            string refType,
+            int refId,
+            Func<PricedLine, int> refDtlIdOf,
+            IDbConnection cn, IDbTransaction? transaction = null)
+        {
+            var requests = new List<StockMovementRequest>();
+            var CookRequests = new List<StockMovementRequest>();
+            foreach (var pl in lines.Where(l => l.Line.LineKind != PosLineKind.MenuKit && l.Line.ItemId != null))
+            {
+                var facts = items[pl.Line.ItemId!.Value];
+                var pack = pl.Pack;
+                if (pl.Line.LineKind == PosLineKind.BendKit)
+                {
+                    pack = await cn.ExecuteScalarAsync<decimal?>(
+                        "SELECT `Pack` FROM `TblItemUnit` WHERE `ItemId` = @ItemId AND `UnitId` = @UnitId;",
+                        new { facts.ItemId, pl.UnitId },
+                        transaction) ?? 1m;
+                }
+                requests.Add(KitCogsRequest(
+                    facts.ItemId, pl.UnitId, pack, pl.TotalQty,
+                    refDtlIdOf(pl), facts.TrackingMethod,
+                    warehouseId, date, refType, refId));
+            }
+
+            var tMenuKit = lines.Where(l => l.Line.LineKind == PosLineKind.MenuKit).ToList();
+            if (tMenuKit.Any())
+            {
+                var rows = (await cn.QueryAsync<(int PortionId, int ItemId, int UnitId, decimal Qty, decimal Pack, int TrackingMethod)>("""
+                SELECT r.`PortionId`, r.`IngredientItemId`, r.`UnitId`, r.`Qty`, COALESCE(iu.`Pack`, 1) AS Pack, i.`TrackingMethod`
+                FROM `TblMenuItemRecipe` r
+                INNER JOIN `TblItem` i ON i.`ItemId` = r.`IngredientItemId`
+                LEFT JOIN `TblItemUnit` iu ON iu.`ItemId` = r.`IngredientItemId` AND iu.`UnitId` = r.`UnitId`
+                WHERE r.`PortionId` IN @Ids;
+                """, new { Ids = tMenuKit.Select(l => l.Line.ItemId!.Value).Distinct().ToArray() }, transaction))
+                    .ToList();
+
+                foreach (var pl in tMenuKit)
+                {
+                    // 'replaced' holds the ingredients swapped out on this
+                    // kit line; their recipe rows are left out.
+                    var replaced = pl.Children.Where(c => c.Line.IsReplaced == true).Select(c => c.Line.ItemId!.Value).ToHashSet();
+                    foreach (var r in rows.Where(r => r.PortionId == pl.Line.ItemId && !replaced.Contains(r.ItemId)))
+                    {
+                        CookRequests.Add(KitCogsRequest(
+                            r.ItemId, r.UnitId, r.Pack, r.Qty * pl.TotalQty,
+                            refDtlIdOf(pl), (InventoryTrackingMethod)r.TrackingMethod,
+                            warehouseId, date, refType, refId));
+                    }
+                }
+            }
+
+            return (requests, CookRequests);
+        }
+        #endregion
+    }
+}

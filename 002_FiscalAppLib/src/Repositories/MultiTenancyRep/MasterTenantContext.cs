@@ -1,0 +1,46 @@
+using Dapper;
+using FiscalApp.Models.CompanyModels;
+using FiscalApp.Models.OtherModels;
+using FiscalApp.Lib.MySqlLib;
+
+namespace FiscalApp.Lib.Repositories.MultiTenancyRep
+{
+    // Master tenant context — holds for the main DB  
+    public class MasterTenantContext : ITenantContext
+    {
+        // ACTIVE DATA MULTY TENANCY
+        private string _connectionString;
+
+        public string ConnectionString
+        {
+            get { return _connectionString; }
+            set { _connectionString = DbConnectionSecurity.Secure(value); }
+        }
+
+
+
+        public int? CompanyId { get; set; }
+
+        public int? AuthenticatedUserId { get; set; }
+
+        public bool PosEnabled { get; set; }
+
+        public bool FixedAssetsEnabled { get; set; }
+
+        public bool PayrollEnabled { get; set; }
+
+        public int MaxBranchLimit { get; set; }
+
+        public int MaxUserLimit { get; set; }
+
+        public int MaxVanLimit { get; set; } = -1;
+
+        public int MaxEmployeeLimit { get; set; } = -1;
+
+
+        public MasterTenantContext(string masterConnectionString)
+        {
+            this.ConnectionString = masterConnectionString;
+        }
+    }
+}
