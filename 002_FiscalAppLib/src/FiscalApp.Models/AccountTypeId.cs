@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum AccountTypeId
+    {
+        Bank = 1,
+        Cash,
+    }
+}

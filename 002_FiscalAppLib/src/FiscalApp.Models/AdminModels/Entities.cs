@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.AdminModels
+{
+    public class Entities
+    {
+
+    }
+}

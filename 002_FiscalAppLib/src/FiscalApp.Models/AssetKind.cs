@@ -1,0 +1,11 @@
+namespace FiscalApp.Models
+{
+    public enum AssetKind
+    {
+        Asset = 1,
+        FixedAsset,
+        Prepaid,
+        PrepaidExpense,
+        RouAsset,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public enum AssetAdjustmentStatus
+    {
+        Posted = 1,
+        Undone,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public enum AssetAdjustmentType
+    {
+        AddValue = 1,
+        CostCorrection,
+    }
+}

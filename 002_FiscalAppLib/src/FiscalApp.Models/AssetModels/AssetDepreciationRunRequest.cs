@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public class AssetDepreciationRunRequest
+    {
+        public string? Note { get; set; }
+        public int RunMonth { get; set; }
+        public int UserId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public enum AssetDepreciationRunStatus
+    {
+        Posted = 1,
+        Undone,
+    }
+}

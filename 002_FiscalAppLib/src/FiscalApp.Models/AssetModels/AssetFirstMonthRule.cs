@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public enum AssetFirstMonthRule
+    {
+        CountFromStart = 1,
+        FirstOfMonthAfterService,
+        LumpInYearEnd,
+        Prorated,
+    }
+}

@@ -1,0 +1,11 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public enum AssetSourceType
+    {
+        Bill = 1,
+        FromAccountLine,
+        FromPurchaseBill,
+        Manual,
+        PrepaidExpense,
+    }
+}

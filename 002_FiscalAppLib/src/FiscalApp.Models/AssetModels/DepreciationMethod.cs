@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public enum DepreciationMethod
+    {
+        StraightLine = 1,
+    }
+}

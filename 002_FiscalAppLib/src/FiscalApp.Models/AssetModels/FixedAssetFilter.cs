@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.AssetModels
+{
+    public class FixedAssetFilter
+    {
+        public int? BranchId { get; set; }
+        public int? CategoryId { get; set; }
+        public int? CustodianId { get; set; }
+        public int Kind { get; set; }
+        public string? Search { get; set; }
+        public int Status { get; set; }
+    }
+}

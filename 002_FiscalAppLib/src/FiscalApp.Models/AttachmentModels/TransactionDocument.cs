@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.AttachmentModels
+{
+    public class TransactionDocument
+    {
+
+    }
+}

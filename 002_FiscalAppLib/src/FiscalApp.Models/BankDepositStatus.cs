@@ -1,0 +1,10 @@
+namespace FiscalApp.Models
+{
+    public enum BankDepositStatus
+    {
+        Cancelled = 1,
+        Draft,
+        Posted,
+        Recorded,
+    }
+}

@@ -1,0 +1,14 @@
+namespace FiscalApp.Models
+{
+    public enum BillStatus
+    {
+        Approved = 1,
+        Canceled,
+        Cancelled,
+        Confirmed,
+        Draft,
+        Open,
+        Reversed,
+        Void,
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models
+{
+    public enum BuildAssemblyStatus
+    {
+        Assembled = 1,
+        Cancelled,
+        Complete,
+        Draft,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum CashReasonType
+    {
+        Refund = 1,
+    }
+}

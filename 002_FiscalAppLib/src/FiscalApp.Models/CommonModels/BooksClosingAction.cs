@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.CommonModels
+{
+    public enum BooksClosingAction
+    {
+        CloseUnlock = 1,
+        SetDate,
+        Unlock,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.CommonModels
+{
+    public class CloseBooksUnlockRequest
+    {
+        public string Reason { get; set; }
+        public int UserId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.CommonModels
+{
+    public class Country
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.CommonModels
+{
+    public class DocumentAuditInfo
+    {
+        public string? CreatedByName { get; set; }
+        public DateTime? ModifiedAt { get; set; }
+        public string? ModifiedByName { get; set; }
+    }
+}

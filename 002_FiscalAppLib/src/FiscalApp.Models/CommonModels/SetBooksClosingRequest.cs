@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.CommonModels
+{
+    public class SetBooksClosingRequest
+    {
+        public string ClosedUpTo { get; set; }
+        public string Reason { get; set; }
+        public int UserId { get; set; }
+    }
+}

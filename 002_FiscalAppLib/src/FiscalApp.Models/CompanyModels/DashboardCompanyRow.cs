@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.CompanyModels
+{
+    public class DashboardCompanyRow
+    {
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.CompanyModels
+{
+    public class TemplateCopyRequest
+    {
+        public bool IsEmail { get; set; }
+        public string Items { get; set; }
+        public int SourceCompanyId { get; set; }
+    }
+}

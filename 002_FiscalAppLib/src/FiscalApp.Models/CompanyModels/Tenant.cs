@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.CompanyModels
+{
+    public static class Tenant
+    {
+        public static string ConnectionString { get; set; }
+    }
+}

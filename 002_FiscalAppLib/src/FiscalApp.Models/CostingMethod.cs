@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum CostingMethod
+    {
+        Fifo = 1,
+        MovingAverage,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.CounterModels
+{
+    public class CounterInvoiceRow
+    {
+
+    }
+}

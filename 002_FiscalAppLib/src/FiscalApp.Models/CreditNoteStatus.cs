@@ -1,0 +1,14 @@
+namespace FiscalApp.Models
+{
+    public enum CreditNoteStatus
+    {
+        Approved = 1,
+        Draft,
+        Final,
+        FullyRefunded,
+        PartiallyApplied,
+        PartiallyRefunded,
+        Posted,
+        Void,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum CustomerCreditRefundStatus
+    {
+        Cancelled = 1,
+        Completed,
+        Posted,
+    }
+}

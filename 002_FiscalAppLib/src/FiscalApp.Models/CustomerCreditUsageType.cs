@@ -1,0 +1,10 @@
+namespace FiscalApp.Models
+{
+    public enum CustomerCreditUsageType
+    {
+        CustomerCreditRefund = 1,
+        CustomerPayment,
+        InvoiceAdjustment,
+        Refund,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.CustomerModels
+{
+    public class ColumnMapping
+    {
+        public string ExcelColumnName { get; set; }
+        public string FieldKey { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using FiscalApp.Models;
+
+namespace FiscalApp.Models.CustomerModels
+{
+    public class CustomerOpeningBalanceMaster
+    {
+        public decimal Amount { get; set; }
+        public int BranchId { get; set; }
+        public int CurrencyId { get; set; }
+        public int CustomerId { get; set; }
+        public decimal ExchangeRate { get; set; }
+        public string FullVchNo { get; set; }
+        public int Id { get; set; }
+        public string? Note { get; set; }
+        public PaymentStatus PaymentStatus { get; set; }
+        public int Status { get; set; }
+        public int UserIdAdd { get; set; }
+        public int? UserIdModify { get; set; }
+        public DateTime VchDateTime { get; set; }
+        public int VchNo { get; set; }
+        public int VchTypeId { get; set; }
+    }
+}

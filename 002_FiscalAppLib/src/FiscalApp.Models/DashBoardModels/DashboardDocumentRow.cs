@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.DashBoardModels
+{
+    public class DashboardDocumentRow
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models
+{
+    public enum DispatchStatus
+    {
+        Dispatched = 1,
+        OverDispatched,
+        PartiallyDispatched,
+        Pending,
+    }
+}

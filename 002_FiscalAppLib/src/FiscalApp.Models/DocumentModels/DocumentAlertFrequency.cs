@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.DocumentModels
+{
+    public enum DocumentAlertFrequency
+    {
+        Daily = 1,
+        Weekly,
+    }
+}

@@ -1,0 +1,11 @@
+namespace FiscalApp.Models.DocumentModels
+{
+    public class DocumentExpiryFilter
+    {
+        public int? BranchId { get; set; }
+        public int? DocumentTypeId { get; set; }
+        public int OwnerType { get; set; }
+        public string Search { get; set; }
+        public int WithinDays { get; set; }
+    }
+}

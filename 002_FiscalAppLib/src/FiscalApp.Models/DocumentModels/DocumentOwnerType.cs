@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.DocumentModels
+{
+    public enum DocumentOwnerType
+    {
+        Company = 1,
+        Employee,
+        FixedAsset,
+        Other,
+    }
+}

@@ -1,0 +1,21 @@
+namespace FiscalApp.Models.DocumentModels
+{
+    public class DocumentRecord
+    {
+        public int AlertDays { get; set; }
+        public string AttachmentRefType { get; set; }
+        public int? BranchId { get; set; }
+        public string? DocumentNo { get; set; }
+        public int DocumentTypeId { get; set; }
+        public int? EmployeeId { get; set; }
+        public DateTime? ExpiryDate { get; set; }
+        public int? FixedAssetId { get; set; }
+        public int Id { get; set; }
+        public DateTime? IssueDate { get; set; }
+        public string? IssuedBy { get; set; }
+        public string? Notes { get; set; }
+        public string? OwnerName { get; set; }
+        public DocumentOwnerType OwnerType { get; set; }
+        public DocumentRecordStatus Status { get; set; }
+    }
+}

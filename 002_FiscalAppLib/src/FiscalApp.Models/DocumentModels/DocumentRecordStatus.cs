@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.DocumentModels
+{
+    public enum DocumentRecordStatus
+    {
+        Active = 1,
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models
+{
+    public enum DocumentStatus
+    {
+        Cancelled = 1,
+        Final,
+        Initiated,
+        Void,
+    }
+}

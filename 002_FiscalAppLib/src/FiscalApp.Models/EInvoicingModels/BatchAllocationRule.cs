@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.EInvoicingModels
+{
+    public enum BatchAllocationRule
+    {
+        Fefo = 1,
+        Fifo,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.EInvoicingModels
+{
+    public enum EInvoiceLinkStatus
+    {
+        Approved = 1,
+        Retired,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.EInvoicingModels
+{
+    public class EInvoiceUsageRow
+    {
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.EInvoicingModels
+{
+    public enum ZatcaEnvironment
+    {
+        Production = 1,
+        Simulation,
+    }
+}

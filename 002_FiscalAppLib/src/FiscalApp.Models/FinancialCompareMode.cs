@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum FinancialCompareMode
+    {
+        PreviousPeriod = 1,
+        PreviousYear,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum FundTransferStatus
+    {
+        Active = 1,
+        Cancelled,
+        Posted,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.HrModels
+{
+    public enum HrContractType
+    {
+        OpenEnded = 1,
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.HrModels
+{
+    public class HrListItem
+    {
+        public int Id { get; set; }
+        public bool IsActive { get; set; }
+        public string Name { get; set; }
+        public string? RegionalName { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.HrModels
+{
+    public enum PayCalcType
+    {
+        EnteredInPayroll = 1,
+        Fixed,
+        Percent,
+        PercentOfBasic,
+    }
+}

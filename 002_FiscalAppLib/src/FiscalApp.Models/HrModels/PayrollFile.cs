@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.HrModels
+{
+    public class PayrollFile
+    {
+        public string ContentBase64 { get; set; }
+        public string FileName { get; set; }
+        public string Warnings { get; set; }
+    }
+}

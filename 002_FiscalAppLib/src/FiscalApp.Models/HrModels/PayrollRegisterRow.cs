@@ -1,0 +1,23 @@
+namespace FiscalApp.Models.HrModels
+{
+    public class PayrollRegisterRow
+    {
+        public string BranchName { get; set; }
+        public decimal Deductions { get; set; }
+        public decimal Earnings { get; set; }
+        public string EmployeeCode { get; set; }
+        public decimal EmployeeContribution { get; set; }
+        public string EmployeeName { get; set; }
+        public decimal EmployerContribution { get; set; }
+        public string FullVchNo { get; set; }
+        public string IdNumber { get; set; }
+        public string InsurableWage { get; set; }
+        public decimal Net { get; set; }
+        public decimal Paid { get; set; }
+        public decimal PaidDays { get; set; }
+        public string PeriodName { get; set; }
+        public string SocialInsuranceNo { get; set; }
+        public int SocialInsuranceScheme { get; set; }
+        public decimal UnpaidDays { get; set; }
+    }
+}

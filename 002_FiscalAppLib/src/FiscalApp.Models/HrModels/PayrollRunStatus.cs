@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.HrModels
+{
+    public enum PayrollRunStatus
+    {
+        Approved = 1,
+        Cancelled,
+        Draft,
+        Posted,
+    }
+}

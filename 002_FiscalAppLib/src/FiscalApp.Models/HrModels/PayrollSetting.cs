@@ -1,0 +1,23 @@
+namespace FiscalApp.Models.HrModels
+{
+    public class PayrollSetting
+    {
+        public bool AbsenceFromAttendance { get; set; }
+        public int AccIdSalariesPayable { get; set; }
+        public int AccIdSocialInsuranceExpense { get; set; }
+        public int AccIdSocialInsurancePayable { get; set; }
+        public int BreakMinutes { get; set; }
+        public int DayBasis { get; set; }
+        public string? EmployerBankRoutingCode { get; set; }
+        public string? EmployerMolId { get; set; }
+        public string? GosiEstablishmentNo { get; set; }
+        public int LateGraceMinutes { get; set; }
+        public bool OvertimeFromAttendance { get; set; }
+        public decimal OvertimeRate { get; set; }
+        public decimal OvertimeRateRestDay { get; set; }
+        public string Weekend { get; set; }
+        public string WeekendDays { get; set; }
+        public TimeSpan? WorkEnd { get; set; }
+        public TimeSpan? WorkStart { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.HrModels
+{
+    public enum SocialInsuranceScheme
+    {
+        Gpssa = 1,
+        GpssaManager,
+        None,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public enum BOMLineSourceType
+    {
+        BOM = 1,
+        Item,
+    }
+}

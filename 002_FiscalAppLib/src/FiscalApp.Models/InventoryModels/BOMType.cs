@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public enum BOMType
+    {
+        Packing = 1,
+        Production,
+    }
+}

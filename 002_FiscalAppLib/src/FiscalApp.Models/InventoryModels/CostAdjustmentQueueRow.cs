@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public class CostAdjustmentQueueRow
+    {
+        public DateTime FromDate { get; set; }
+        public int ItemId { get; set; }
+        public DateTime QueuedAt { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public enum InventoryAdjustmentReason
+    {
+        TakingStock = 1,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public enum InventoryAdjustmentStatus
+    {
+        Cancelled = 1,
+        Draft,
+        Posted,
+    }
+}

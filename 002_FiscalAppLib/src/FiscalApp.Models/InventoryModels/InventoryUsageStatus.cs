@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public enum InventoryUsageStatus
+    {
+        Cancelled = 1,
+        Draft,
+        Posted,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public class PackingQueueRow
+    {
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public enum PackingRecordStatus
+    {
+        Cancelled = 1,
+        Finalized,
+    }
+}

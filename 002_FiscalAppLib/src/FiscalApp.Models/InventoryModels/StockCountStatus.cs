@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.InventoryModels
+{
+    public enum StockCountStatus
+    {
+        Counting = 1,
+        Posted,
+    }
+}

@@ -1,0 +1,20 @@
+using FiscalApp.Models;
+using FiscalApp.Models.NonDBModels;
+
+namespace FiscalApp.Models.InventoryModels
+{
+    public class StockTransferDetail
+    {
+        public decimal Amount { get; set; }
+        public List<BatchAllocation> BatchAllocations { get; set; }
+        public decimal CostPerUnit { get; set; }
+        public int Id { get; set; }
+        public int? ItemId { get; set; }
+        public string ItemName { get; set; }
+        public int LineNo { get; set; }
+        public decimal Qty { get; set; }
+        public InventoryTrackingMethod TrackingMethod { get; set; }
+        public int TransferId { get; set; }
+        public int UnitId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum ItemTrackingMethod
+    {
+        Batch = 1,
+        Normal,
+    }
+}

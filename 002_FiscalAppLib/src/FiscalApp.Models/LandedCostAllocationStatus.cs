@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum LandedCostAllocationStatus
+    {
+        Cancelled = 1,
+        Open,
+    }
+}

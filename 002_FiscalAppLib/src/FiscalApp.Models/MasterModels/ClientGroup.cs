@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public class ClientGroup
+    {
+        public int Id { get; set; }
+        public string? Name { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public class ClientGroupMember
+    {
+
+    }
+}

@@ -1,0 +1,11 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public class Currency
+    {
+        public string? Code { get; set; }
+        public int DecimalPlaces { get; set; }
+        public int Id { get; set; }
+        public string? Name { get; set; }
+        public string Symbol { get; set; }
+    }
+}

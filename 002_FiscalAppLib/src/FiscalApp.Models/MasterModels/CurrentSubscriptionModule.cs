@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public static class CurrentSubscriptionModule
+    {
+        public static bool FixedAssetsEnabled { get; set; }
+    }
+}

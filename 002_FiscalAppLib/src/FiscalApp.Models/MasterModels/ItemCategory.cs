@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public class ItemCategory
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public enum ItemTypes
+    {
+        Assembly = 1,
+        Combo,
+        Inventory,
+        MenuItem,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public class PagedResult
+    {
+        public List<Client> Items { get; set; }
+        public int TotalCount { get; set; }
+    }
+}

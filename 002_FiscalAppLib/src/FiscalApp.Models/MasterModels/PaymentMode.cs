@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public class PaymentMode
+    {
+        public bool Active { get; set; }
+        public int DefAccId { get; set; }
+        public int Id { get; set; }
+        public string ModeName { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace FiscalApp.Models.MasterModels
+{
+    public class TaxTemplate
+    {
+        public List<TaxTemplate> Children { get; set; }
+        public int Id { get; set; }
+        public bool IsGroup { get; set; }
+        public string? Name { get; set; }
+        public decimal Rate { get; set; }
+        public string? UaeTaxCategory { get; set; }
+        public string? ZatcaExemptionCode { get; set; }
+        public string? ZatcaExemptionReason { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.MobileModels
+{
+    public class MobileBranch
+    {
+
+    }
+}

@@ -1,0 +1,11 @@
+using FiscalApp.Models.CompanyModels;
+
+namespace FiscalApp.Models.MobileModels
+{
+    public class MobileSignInResult
+    {
+        public int DeviceId { get; set; }
+        public string DeviceToken { get; set; }
+        public TenantLoginData Login { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum ModifierOptionType
+    {
+        Item = 1,
+        Note,
+    }
+}

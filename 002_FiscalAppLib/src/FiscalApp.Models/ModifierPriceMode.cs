@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum ModifierPriceMode
+    {
+        Flat = 1,
+    }
+}

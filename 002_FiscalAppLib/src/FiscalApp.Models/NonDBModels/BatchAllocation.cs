@@ -1,0 +1,13 @@
+using FiscalApp.Models;
+
+namespace FiscalApp.Models.NonDBModels
+{
+    public class BatchAllocation
+    {
+        public string BatchNumber { get; set; }
+        public DateTime? ExpiryDate { get; set; }
+        public string? ManBatchNumber { get; set; }
+        public decimal Qty { get; set; }
+        public StockStatus StockStatus { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.NonDBModels
+{
+    public class DispatchRequest
+    {
+        public string Lines { get; set; }
+        public string? Note { get; set; }
+        public int RefTrId { get; set; }
+        public string RefType { get; set; }
+        public int UserId { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.NonDBModels
+{
+    public class PendingBillRow
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.NonDBModels
+{
+    public enum PurchaseBillStatus
+    {
+        Confirmed = 1,
+    }
+}

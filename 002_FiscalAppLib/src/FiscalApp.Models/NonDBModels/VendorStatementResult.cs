@@ -1,0 +1,13 @@
+namespace FiscalApp.Models.NonDBModels
+{
+    public class VendorStatementResult
+    {
+        public AgingBucket Aging { get; set; }
+        public decimal AvailableCredit { get; set; }
+        public List<StatementOpenItem> OpenItems { get; set; }
+        public DateTime StatementDate { get; set; }
+        public int TotalOutstanding { get; set; }
+        public string VendorCode { get; set; }
+        public string VendorName { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.NonDBModels
+{
+    public class WarehouseOnHandRow
+    {
+        public int WarehouseId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum OperationStatus
+    {
+        NormalOperation = 1,
+    }
+}

@@ -1,0 +1,11 @@
+namespace FiscalApp.Models
+{
+    public enum PDCPaymentStatus
+    {
+        Bounced = 1,
+        Cancelled,
+        Cleared,
+        Issued,
+        Pending,
+    }
+}

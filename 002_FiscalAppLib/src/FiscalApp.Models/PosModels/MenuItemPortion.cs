@@ -1,0 +1,20 @@
+using FiscalApp.Models.MasterModels;
+
+namespace FiscalApp.Models.PosModels
+{
+    public class MenuItemPortion
+    {
+        public string? BarCode { get; set; }
+        public int Id { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsDefault { get; set; }
+        public int ItemId { get; set; }
+        public List<PortionModifierGroup> ModifierGroups { get; set; }
+        public string Name { get; set; }
+        public int Price { get; set; }
+        public List<MenuItemRecipeLine> Recipe { get; set; }
+        public decimal RecipeCost { get; set; }
+        public string? RegionalName { get; set; }
+        public int SortOrder { get; set; }
+    }
+}

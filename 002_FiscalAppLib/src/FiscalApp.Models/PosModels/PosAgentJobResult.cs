@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosAgentJobResult
+    {
+        public string? Error { get; set; }
+        public int JobId { get; set; }
+        public bool Success { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosBillCheck
+    {
+        public int CheckNo { get; set; }
+        public string Lines { get; set; }
+        public decimal RoundOffAmount { get; set; }
+        public decimal TaxAmount { get; set; }
+        public decimal TaxableAmount { get; set; }
+        public decimal TotalAmount { get; set; }
+    }
+}

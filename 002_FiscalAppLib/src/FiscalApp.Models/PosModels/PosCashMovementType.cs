@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosCashMovementType
+    {
+        In = 1,
+        PayIn,
+    }
+}

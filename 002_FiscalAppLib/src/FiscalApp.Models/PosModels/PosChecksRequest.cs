@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosChecksRequest
+    {
+        public string Lines { get; set; }
+        public int OrderId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosDeliveryStatus
+    {
+        Delivered = 1,
+        New,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosDeviceKind
+    {
+        Counter = 1,
+        PrintAgent,
+    }
+}

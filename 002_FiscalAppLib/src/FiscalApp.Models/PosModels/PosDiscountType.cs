@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosDiscountType
+    {
+        Amount = 1,
+        Percent,
+        Percentage,
+    }
+}

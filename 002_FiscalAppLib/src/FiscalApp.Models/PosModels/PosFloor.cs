@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosFloor
+    {
+        public List<PosFloorArea> Areas { get; set; }
+    }
+}

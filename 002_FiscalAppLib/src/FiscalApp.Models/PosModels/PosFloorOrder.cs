@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosFloorOrder
+    {
+        public int TableId { get; set; }
+    }
+}

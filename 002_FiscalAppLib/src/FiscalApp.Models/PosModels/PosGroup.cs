@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosGroup
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string? RegionalName { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosImage
+    {
+        public int ContentType { get; set; }
+        public string ImageData { get; set; }
+    }
+}

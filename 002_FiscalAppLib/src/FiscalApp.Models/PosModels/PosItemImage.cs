@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosItemImage
+    {
+
+    }
+}

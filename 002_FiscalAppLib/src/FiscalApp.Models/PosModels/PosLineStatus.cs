@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosLineStatus
+    {
+        Voided = 1,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosMergeRequest
+    {
+        public int OrderId { get; set; }
+        public int TargetOrderId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosOpenShiftRequest
+    {
+        public decimal OpeningFloat { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosOrderStatus
+    {
+        Abandoned = 1,
+        Merged,
+        Open,
+        Served,
+        Settled,
+        Voided,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosOrderType
+    {
+        Delivery = 1,
+        QuickService,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosPrintSource
+    {
+        Closeout = 1,
+    }
+}

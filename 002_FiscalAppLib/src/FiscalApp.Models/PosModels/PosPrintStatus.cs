@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosPrintStatus
+    {
+        public bool AgentOnline { get; set; }
+        public bool HasReceiptPrinter { get; set; }
+        public string Printers { get; set; }
+    }
+}

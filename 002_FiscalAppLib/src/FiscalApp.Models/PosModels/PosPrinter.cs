@@ -1,0 +1,18 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosPrinter
+    {
+        public string Address { get; set; }
+        public int BranchId { get; set; }
+        public bool CanOpenDrawer { get; set; }
+        public PosPrinterConnection ConnectionType { get; set; }
+        public bool HasError { get; set; }
+        public int Id { get; set; }
+        public bool IsActive { get; set; }
+        public string? LastError { get; set; }
+        public string Name { get; set; }
+        public DateTime OldestPendingAt { get; set; }
+        public int PaperWidthMm { get; set; }
+        public string PendingJobs { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosPrinterConnection
+    {
+        Network = 1,
+        WindowsQueue,
+    }
+}

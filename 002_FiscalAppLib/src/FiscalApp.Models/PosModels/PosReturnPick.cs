@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosReturnPick
+    {
+        public int DetailId { get; set; }
+        public int Qty { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosReturnRequest
+    {
+        public string? ApproverPin { get; set; }
+        public int? ApproverUserId { get; set; }
+        public int InvoiceId { get; set; }
+        public string Lines { get; set; }
+        public string? Note { get; set; }
+        public bool PreviewOnly { get; set; }
+        public int ReasonId { get; set; }
+        public List<PosPaymentInput> Refunds { get; set; }
+    }
+}

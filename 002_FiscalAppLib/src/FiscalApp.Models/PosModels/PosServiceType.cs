@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosServiceType
+    {
+        DineIn = 1,
+        TakeAway,
+    }
+}

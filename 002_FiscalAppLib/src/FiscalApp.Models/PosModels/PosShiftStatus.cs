@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.PosModels
+{
+    public enum PosShiftStatus
+    {
+        Closed = 1,
+        Open,
+    }
+}

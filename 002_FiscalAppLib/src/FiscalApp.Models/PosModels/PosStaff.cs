@@ -1,0 +1,16 @@
+namespace FiscalApp.Models.PosModels
+{
+    public class PosStaff
+    {
+        public List<int> BranchIds { get; set; }
+        public string Email { get; set; }
+        public bool HasAllBranchAccess { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsPosOnly { get; set; }
+        public string? Name { get; set; }
+        public string? Pin { get; set; }
+        public int RoleId { get; set; }
+        public List<int> TerminalIds { get; set; }
+        public int UserId { get; set; }
+    }
+}

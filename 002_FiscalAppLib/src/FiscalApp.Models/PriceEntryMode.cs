@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum PriceEntryMode
+    {
+        Manual = 1,
+        PercentageDifference,
+    }
+}

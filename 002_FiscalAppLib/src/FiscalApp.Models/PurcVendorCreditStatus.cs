@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum PurcVendorCreditStatus
+    {
+        Fulfilled = 1,
+        Posted,
+        Settled,
+    }
+}

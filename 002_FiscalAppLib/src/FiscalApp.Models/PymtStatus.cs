@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum PymtStatus
+    {
+        Cancelled = 1,
+    }
+}

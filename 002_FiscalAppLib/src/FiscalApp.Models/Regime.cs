@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum Regime
+    {
+        Phase2 = 1,
+    }
+}

@@ -1,0 +1,13 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class AnalysisBreakdown
+    {
+        public AnalysisPeriodInfo? ComparePeriod { get; set; }
+        public AnalysisFigures CompareTotal { get; set; }
+        public AnalysisDimension? Dimension { get; set; }
+        public AnalysisPeriodInfo Period { get; set; }
+        public string Rows { get; set; }
+        public AnalysisFigures Total { get; set; }
+        public bool Truncated { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public enum AnalysisCompareMode
+    {
+        None = 1,
+        PreviousPeriod,
+        SameMonthLastYear,
+        SamePeriodBefore,
+    }
+}

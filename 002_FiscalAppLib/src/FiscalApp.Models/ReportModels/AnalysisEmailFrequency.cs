@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public enum AnalysisEmailFrequency
+    {
+        Daily = 1,
+        Monthly,
+        Weekly,
+    }
+}

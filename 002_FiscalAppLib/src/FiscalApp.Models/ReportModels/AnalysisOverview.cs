@@ -1,0 +1,15 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class AnalysisOverview
+    {
+        public List<AnalysisReasonRow> CancelReasons { get; set; }
+        public decimal Collections { get; set; }
+        public AnalysisFigures Compare { get; set; }
+        public decimal? CompareCollections { get; set; }
+        public AnalysisPeriodInfo? ComparePeriod { get; set; }
+        public AnalysisFigures Current { get; set; }
+        public AnalysisPeriodInfo Period { get; set; }
+        public string Trend { get; set; }
+        public AnalysisDimension TrendGrain { get; set; }
+    }
+}

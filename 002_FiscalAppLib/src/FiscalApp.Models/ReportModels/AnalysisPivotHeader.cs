@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class AnalysisPivotHeader
+    {
+        public string Key { get; set; }
+        public string Name { get; set; }
+    }
+}

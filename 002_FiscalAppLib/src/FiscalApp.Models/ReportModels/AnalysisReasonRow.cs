@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class AnalysisReasonRow
+    {
+        public decimal Count { get; set; }
+        public string? Reason { get; set; }
+        public decimal Value { get; set; }
+    }
+}

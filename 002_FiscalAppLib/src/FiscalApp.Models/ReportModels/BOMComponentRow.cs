@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class BOMComponentRow
+    {
+
+    }
+}

@@ -1,0 +1,19 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class BatchExpiryRow
+    {
+        public string? BaseUnitCode { get; set; }
+        public string? BatchNumber { get; set; }
+        public DateTime? BestBeforeDate { get; set; }
+        public int DaysToExpiry { get; set; }
+        public DateTime? ExpiryDate { get; set; }
+        public string ExpiryStatus { get; set; }
+        public string? ItemCode { get; set; }
+        public int ItemId { get; set; }
+        public string? ItemName { get; set; }
+        public string? ManBatchNumber { get; set; }
+        public decimal OnHandQty { get; set; }
+        public decimal StockValue { get; set; }
+        public string? WarehouseName { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public enum CollectionDimension
+    {
+        Branch = 1,
+        Customer,
+        PaymentMethod,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public enum GroupReportSide
+    {
+        Payable = 1,
+    }
+}

@@ -1,0 +1,14 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class MonitorSummary
+    {
+        public int ActiveUsers { get; set; }
+        public string DocumentsCancelled { get; set; }
+        public string DocumentsCreated { get; set; }
+        public int InvoiceCount { get; set; }
+        public int OnlineUsers { get; set; }
+        public decimal PaidAmount { get; set; }
+        public decimal ReceivedAmount { get; set; }
+        public decimal SalesAmount { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public enum OpeningBalanceKind
+    {
+        PayablesOpening = 1,
+    }
+}

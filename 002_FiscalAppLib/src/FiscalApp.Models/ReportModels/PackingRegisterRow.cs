@@ -1,0 +1,18 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class PackingRegisterRow
+    {
+        public string BaseUnitCode { get; set; }
+        public string ItemCode { get; set; }
+        public int ItemId { get; set; }
+        public string ItemName { get; set; }
+        public decimal PackagingCost { get; set; }
+        public decimal PackagingUnitCost { get; set; }
+        public decimal PackedQty { get; set; }
+        public decimal PackedUnitCost { get; set; }
+        public decimal PackedValue { get; set; }
+        public decimal ProductionUnitCost { get; set; }
+        public int StaffId { get; set; }
+        public string StaffName { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class ProfitFigures
+    {
+        public decimal CostOfSales { get; set; }
+        public decimal Income { get; set; }
+        public decimal NetProfit { get; set; }
+        public decimal OperatingExpenses { get; set; }
+        public decimal OtherExpenses { get; set; }
+        public decimal OtherIncome { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class ReceivablesRequest
+    {
+        public int AgingInterval { get; set; }
+        public string BranchIds { get; set; }
+        public CollectionDimension CollectionDimension { get; set; }
+        public AnalysisCompareMode CompareMode { get; set; }
+        public DateTime FromDate { get; set; }
+        public DateTime ToDate { get; set; }
+    }
+}

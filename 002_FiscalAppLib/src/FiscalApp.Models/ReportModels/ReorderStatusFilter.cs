@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public enum ReorderStatusFilter
+    {
+        LowStock = 1,
+        Shortfall,
+    }
+}

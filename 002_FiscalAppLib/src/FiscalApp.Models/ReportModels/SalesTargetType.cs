@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public enum SalesTargetType
+    {
+        Branch = 1,
+        Company,
+        Monthly,
+        Salesman,
+    }
+}

@@ -1,0 +1,14 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class TaxAccountLedgerRow
+    {
+        public string AccName { get; set; }
+        public int AccountId { get; set; }
+        public decimal Balance { get; set; }
+        public decimal Credit { get; set; }
+        public decimal Debit { get; set; }
+        public string DocumentNo { get; set; }
+        public string RefType { get; set; }
+        public DateTime TranDate { get; set; }
+    }
+}

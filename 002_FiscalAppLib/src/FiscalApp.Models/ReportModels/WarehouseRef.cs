@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.ReportModels
+{
+    public class WarehouseRef
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+}

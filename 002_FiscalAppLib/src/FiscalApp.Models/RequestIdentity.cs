@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum RequestIdentity
+    {
+        AuthenticatedUserId = 1,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum RoleRightLevel
+    {
+        Entry = 1,
+        Full,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum SlsCreditNoteStatuses
+    {
+        Fulfilled = 1,
+        Posted,
+        Settled,
+    }
+}

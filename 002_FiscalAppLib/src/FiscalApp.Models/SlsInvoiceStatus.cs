@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum SlsInvoiceStatus
+    {
+        Paid = 1,
+        Posted,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum StockAdjustmentReason
+    {
+        Other = 1,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum StockFlow
+    {
+        Decrease = 1,
+        In,
+        Out,
+    }
+}

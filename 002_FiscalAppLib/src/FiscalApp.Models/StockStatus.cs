@@ -1,0 +1,10 @@
+namespace FiscalApp.Models
+{
+    public enum StockStatus
+    {
+        Available = 1,
+        InStock,
+        PackingInProgress,
+        PendingPack,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum StockTransferStatus
+    {
+        Accepted = 1,
+        Cancelled,
+        Initiated,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum TrackingMethod
+    {
+        Batch = 1,
+    }
+}

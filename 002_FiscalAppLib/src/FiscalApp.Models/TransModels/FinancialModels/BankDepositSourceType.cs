@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.TransModels.FinancialModels
+{
+    public enum BankDepositSourceType
+    {
+        Invoice = 1,
+        Payment,
+    }
+}

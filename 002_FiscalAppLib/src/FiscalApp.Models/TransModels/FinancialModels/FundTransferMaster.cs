@@ -1,0 +1,22 @@
+using FiscalApp.Models;
+
+namespace FiscalApp.Models.TransModels.FinancialModels
+{
+    public class FundTransferMaster
+    {
+        public decimal Amount { get; set; }
+        public int BranchId { get; set; }
+        public int FromAccId { get; set; }
+        public string? FullVchNo { get; set; }
+        public int Id { get; set; }
+        public string Note { get; set; }
+        public string RefNumber { get; set; }
+        public FundTransferStatus Status { get; set; }
+        public int ToAccId { get; set; }
+        public int UserIdAdd { get; set; }
+        public int? UserIdModify { get; set; }
+        public DateTime VchDateTime { get; set; }
+        public int VchNo { get; set; }
+        public int VchTypeId { get; set; }
+    }
+}

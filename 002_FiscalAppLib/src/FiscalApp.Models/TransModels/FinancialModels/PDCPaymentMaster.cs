@@ -1,0 +1,26 @@
+using FiscalApp.Models;
+
+namespace FiscalApp.Models.TransModels.FinancialModels
+{
+    public class PDCPaymentMaster
+    {
+        public List<PDCPaymentDetail> Allocations { get; set; }
+        public decimal Amount { get; set; }
+        public int BranchId { get; set; }
+        public DateTime ChequeDate { get; set; }
+        public string? ChequeNumber { get; set; }
+        public int CurrencyId { get; set; }
+        public string DraweeBankName { get; set; }
+        public decimal ExchangeRate { get; set; }
+        public string? FullVchNo { get; set; }
+        public int Id { get; set; }
+        public string Note { get; set; }
+        public PDCPaymentStatus Status { get; set; }
+        public int UserIdAdd { get; set; }
+        public int? UserIdModify { get; set; }
+        public DateTime VchDateTime { get; set; }
+        public int VchNo { get; set; }
+        public int VchTypeId { get; set; }
+        public int? VendorId { get; set; }
+    }
+}

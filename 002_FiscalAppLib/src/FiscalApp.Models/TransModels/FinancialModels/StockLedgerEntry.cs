@@ -1,0 +1,26 @@
+using FiscalApp.Models;
+
+namespace FiscalApp.Models.TransModels.FinancialModels
+{
+    public class StockLedgerEntry
+    {
+        public DateTime? AlertDate { get; set; }
+        public decimal BaseQty { get; set; }
+        public string? BatchNumber { get; set; }
+        public DateTime? BestBeforeDate { get; set; }
+        public DateTime? ExpiryDate { get; set; }
+        public StockFlow Flow { get; set; }
+        public bool IsRootBatch { get; set; }
+        public int ItemId { get; set; }
+        public string? ManBatchNumber { get; set; }
+        public int Pack { get; set; }
+        public decimal Qty { get; set; }
+        public int RefDtlId { get; set; }
+        public int RefTrId { get; set; }
+        public string RefType { get; set; }
+        public StockStatus StockStatus { get; set; }
+        public DateTime TranDate { get; set; }
+        public int UnitId { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

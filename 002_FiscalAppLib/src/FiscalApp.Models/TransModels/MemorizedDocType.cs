@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.TransModels
+{
+    public class MemorizedDocType
+    {
+
+    }
+}

@@ -1,0 +1,11 @@
+namespace FiscalApp.Models.TransModels
+{
+    public enum MemorizedFrequency
+    {
+        Annually = 1,
+        Monthly,
+        SemiAnnually,
+        Value,
+        Weekly,
+    }
+}

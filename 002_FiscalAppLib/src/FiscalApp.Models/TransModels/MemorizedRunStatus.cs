@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.TransModels
+{
+    public enum MemorizedRunStatus
+    {
+        Posted = 1,
+        Skipped,
+    }
+}

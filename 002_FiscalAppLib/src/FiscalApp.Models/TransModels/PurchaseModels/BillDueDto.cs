@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.TransModels.PurchaseModels
+{
+    public class BillDueDto
+    {
+
+    }
+}

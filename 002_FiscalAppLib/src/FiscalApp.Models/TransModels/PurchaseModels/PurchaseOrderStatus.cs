@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.TransModels.PurchaseModels
+{
+    public enum PurchaseOrderStatus
+    {
+        Cancelled = 1,
+        Draft,
+    }
+}

@@ -1,0 +1,35 @@
+using FiscalApp.Models.MasterModels;
+using FiscalApp.Models.NonDBModels;
+
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public class CreditNoteDetail
+    {
+        public List<ItemUnit> AvailableUnits { get; set; }
+        public List<BatchAllocation>? BatchAllocations { get; set; }
+        public long? CreditNoteId { get; set; }
+        public string? Description { get; set; }
+        public decimal DiscRate { get; set; }
+        public int Id { get; set; }
+        public string? ItemCode { get; set; }
+        public int ItemId { get; set; }
+        public string? ItemName { get; set; }
+        public decimal LineAmount { get; set; }
+        public decimal LineAmountAfterDiscount { get; set; }
+        public decimal LineAmountWithTax { get; set; }
+        public decimal LineDiscount { get; set; }
+        public int LineNo { get; set; }
+        public decimal LineTaxAmount { get; set; }
+        public decimal LineTaxableAmount { get; set; }
+        public decimal Qty { get; set; }
+        public decimal Rate { get; set; }
+        public bool ReturnToStock { get; set; }
+        public Item SelectedItem { get; set; }
+        public TaxTemplate SelectedTax { get; set; }
+        public ItemUnit SelectedUnit { get; set; }
+        public int SourceInvoiceDetailId { get; set; }
+        public int TaxId { get; set; }
+        public string? UnitCode { get; set; }
+        public int UnitId { get; set; }
+    }
+}

@@ -1,0 +1,46 @@
+using FiscalApp.Models.MasterModels;
+
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public class InvoiceDetail
+    {
+        public decimal AmountAfterDiscount { get; set; }
+        public List<ItemUnit> AvailableUnits { get; set; }
+        public string BatchAllocations { get; set; }
+        public int ComboOptionId { get; set; }
+        public string Description { get; set; }
+        public decimal DiscRate { get; set; }
+        public decimal DocumentDiscountAllocated { get; set; }
+        public int Id { get; set; }
+        public long? InvoiceId { get; set; }
+        public int ItemId { get; set; }
+        public string ItemName { get; set; }
+        public decimal LineAmount { get; set; }
+        public decimal LineAmountAfterDiscount { get; set; }
+        public decimal LineAmountWithTax { get; set; }
+        public decimal LineDiscount { get; set; }
+        public int LineKind { get; set; }
+        public int LineNo { get; set; }
+        public decimal LineTaxAmount { get; set; }
+        public decimal LineTaxableAmount { get; set; }
+        public int ModifierOptionId { get; set; }
+        public int? ParentDetailId { get; set; }
+        public int? PortionId { get; set; }
+        public decimal Qty { get; set; }
+        public decimal Quantity { get; set; }
+        public decimal Rate { get; set; }
+        public List<CreditNoteDetail> ReturnedDetails { get; set; }
+        public Item SelectedItem { get; set; }
+        public TaxTemplate SelectedTax { get; set; }
+        public ItemUnit SelectedUnit { get; set; }
+        public int? SourceDeliveryNoteDetailId { get; set; }
+        public int? SourceEstimateDetailId { get; set; }
+        public int? SourceSalesOrderDetailId { get; set; }
+        public int TaxId { get; set; }
+        public string TaxName { get; set; }
+        public decimal TotalDiscount { get; set; }
+        public int UnitId { get; set; }
+        public decimal UnitPrice { get; set; }
+        public int WarehouseId { get; set; }
+    }
+}

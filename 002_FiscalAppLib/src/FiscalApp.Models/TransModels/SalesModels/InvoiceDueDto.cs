@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public class InvoiceDueDto
+    {
+
+    }
+}

@@ -1,0 +1,70 @@
+using FiscalApp.Models;
+using FiscalApp.Models.EInvoicingModels;
+using FiscalApp.Models.MasterModels;
+
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public class InvoiceMaster
+    {
+        public int BranchId { get; set; }
+        public Client Client { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public TenantCurrency Currency { get; set; }
+        public int CurrencyId { get; set; }
+        public string CustomFieldData { get; set; }
+        public int? CustomerId { get; set; }
+        public List<InvoiceDetail> Details { get; set; }
+        public decimal DocumentDiscountAmount { get; set; }
+        public int DocumentDiscountType { get; set; }
+        public decimal DocumentDiscountValue { get; set; }
+        public DateTime DueDate { get; set; }
+        public EInvoiceRecord? EInvoice { get; set; }
+        public eInvoiceType? EInvoiceType { get; set; }
+        public decimal ExchangeRate { get; set; }
+        public string FullVchNo { get; set; }
+        public int Id { get; set; }
+        public InvoiceMode InvoiceMode { get; set; }
+        public int? MasAccId { get; set; }
+        public string Note { get; set; }
+        public bool OverrideCreditLimit { get; set; }
+        public int PayModeId { get; set; }
+        public int PayTermId { get; set; }
+        public PaymentStatus PaymentStatus { get; set; }
+        public int PosCheckNo { get; set; }
+        public int PosOrderId { get; set; }
+        public int PosShiftId { get; set; }
+        public int PosTerminalId { get; set; }
+        public int? ProjectId { get; set; }
+        public string RefNumber { get; set; }
+        public decimal RetentionAmount { get; set; }
+        public decimal RetentionPercentage { get; set; }
+        public decimal RoundOffAmount { get; set; }
+        public int SalesManId { get; set; }
+        public Employee Salesman { get; set; }
+        public int SourceDeliveryNoteId { get; set; }
+        public int SourceEstimateId { get; set; }
+        public long SourceSalesOrderId { get; set; }
+        public InvoiceStatus Status { get; set; }
+        public string StatusName { get; set; }
+        public decimal TotalAdjustmentTax { get; set; }
+        public decimal TotalAdjustmentTaxable { get; set; }
+        public decimal TotalAdjustmentWithTax { get; set; }
+        public decimal TotalAmount { get; set; }
+        public decimal TotalAmountAfterDiscount { get; set; }
+        public decimal TotalAmountAfterRetention { get; set; }
+        public decimal TotalAmountWithTax { get; set; }
+        public decimal TotalDiscountAmount { get; set; }
+        public decimal TotalLineDiscount { get; set; }
+        public decimal TotalTaxAmount { get; set; }
+        public decimal TotalTaxableAmount { get; set; }
+        public int UserIdAdd { get; set; }
+        public int UserIdModify { get; set; }
+        public int? VanDaySessionId { get; set; }
+        public int VanId { get; set; }
+        public DateTime VchDateTime { get; set; }
+        public int VchNo { get; set; }
+        public int VchTypeId { get; set; }
+        public int WarehouseId { get; set; }
+        public Project project { get; set; }
+    }
+}

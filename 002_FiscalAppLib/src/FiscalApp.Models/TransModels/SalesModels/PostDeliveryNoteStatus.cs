@@ -1,0 +1,9 @@
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public enum PostDeliveryNoteStatus
+    {
+        Active = 1,
+        Cancelled,
+        Draft,
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public enum SalesReportPeriod
+    {
+        Day = 1,
+        Quarter,
+        Week,
+        Year,
+    }
+}

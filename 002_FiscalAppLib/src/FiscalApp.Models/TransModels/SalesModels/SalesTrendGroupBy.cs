@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public enum SalesTrendGroupBy
+    {
+        Branch = 1,
+        Category,
+        Customer,
+        Item,
+        Salesperson,
+        SubCategory,
+    }
+}

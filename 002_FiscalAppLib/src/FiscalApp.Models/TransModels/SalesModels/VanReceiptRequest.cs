@@ -1,0 +1,12 @@
+namespace FiscalApp.Models.TransModels.SalesModels
+{
+    public class VanReceiptRequest
+    {
+        public string Allocations { get; set; }
+        public int BranchId { get; set; }
+        public int? CustomerId { get; set; }
+        public int PayModeId { get; set; }
+        public int UserId { get; set; }
+        public int VanId { get; set; }
+    }
+}

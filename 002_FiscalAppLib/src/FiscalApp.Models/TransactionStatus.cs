@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum TransactionStatus
+    {
+        Draft = 1,
+    }
+}

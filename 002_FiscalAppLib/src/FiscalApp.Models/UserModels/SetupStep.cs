@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.UserModels
+{
+    public enum SetupStep
+    {
+        MasterData = 1,
+    }
+}

@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.VanSaleModels
+{
+    public static class AppRequestContext
+    {
+        public static int AuthenticatedUserId { get; set; }
+    }
+}

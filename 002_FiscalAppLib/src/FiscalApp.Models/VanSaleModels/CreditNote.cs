@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.VanSaleModels
+{
+    public class CreditNote
+    {
+        public static string VanStatus { get; set; }
+    }
+}

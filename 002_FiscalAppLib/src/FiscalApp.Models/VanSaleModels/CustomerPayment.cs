@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.VanSaleModels
+{
+    public class CustomerPayment
+    {
+        public static string VanStatus { get; set; }
+    }
+}

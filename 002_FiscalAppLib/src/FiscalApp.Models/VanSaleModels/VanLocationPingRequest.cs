@@ -1,0 +1,7 @@
+namespace FiscalApp.Models.VanSaleModels
+{
+    public class VanLocationPingRequest
+    {
+        public string Points { get; set; }
+    }
+}

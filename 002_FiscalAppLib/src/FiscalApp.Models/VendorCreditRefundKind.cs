@@ -1,0 +1,7 @@
+namespace FiscalApp.Models
+{
+    public enum VendorCreditRefundKind
+    {
+        RefundReceived = 1,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum VendorCreditRefundStatus
+    {
+        Cancelled = 1,
+        Completed,
+        Saved,
+    }
+}

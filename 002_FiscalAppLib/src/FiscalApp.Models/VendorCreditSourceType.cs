@@ -1,0 +1,8 @@
+namespace FiscalApp.Models
+{
+    public enum VendorCreditSourceType
+    {
+        OverPayment = 1,
+        VendorCredit,
+    }
+}

@@ -1,0 +1,9 @@
+namespace FiscalApp.Models
+{
+    public enum VendorCreditUsageType
+    {
+        BillAdjustment = 1,
+        CreditRefund,
+        VendorRefund,
+    }
+}

@@ -1,0 +1,8 @@
+namespace FiscalApp.Models.VendorModels
+{
+    public enum VendorOpeningBalanceStatus
+    {
+        Active = 1,
+        Cancelled,
+    }
+}

@@ -1,0 +1,10 @@
+namespace FiscalApp.Models
+{
+    public enum eInvoiceType
+    {
+        B2B = 1,
+        B2C,
+        Simplified,
+        Standard,
+    }
+}
