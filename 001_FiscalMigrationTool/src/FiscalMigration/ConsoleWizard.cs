@@ -15,7 +15,7 @@ public static partial class ConsoleWizard
     private enum ExistingChoice { Keep, Replace, Cancel }
 
     /// <summary>Runs the wizard until Back is chosen or this customer is removed from the list.</summary>
-    public static async Task RunAsync(MigrationProfile profile)
+    public static async Task CustomerMenuAsync(MigrationProfile profile)
     {
         while (true)
         {

@@ -25,8 +25,8 @@ public static partial class ConsoleWizard
         Line("General (balance sheet) accounts", s.Rows.Where(r => r.Group == general), "[green]Yes[/]");
         Line("Income / expense accounts", s.Rows.Where(r => r.Group == pl),
             s.IncludeProfitAndLoss ? "[green]Yes[/]" : "[grey]No — net goes to Opening Balance Equity[/]");
-        Line("Receivables / payables", s.Rows.Where(r => r.Group == FiscalMigrationTool.OpeningBalances.AccountBalanceGroup.Party), "[grey]No — customer / vendor opening balances[/]");
-        Line("Stock account", s.Rows.Where(r => r.Group == FiscalMigrationTool.OpeningBalances.AccountBalanceGroup.Stock), "[grey]No — opening stock[/]");
+        Line("Receivables / payables", s.Rows.Where(r => r.Group == FiscalMigrationTool.OpeningBalances.AccountBalanceGroup.CustomerVendor), "[grey]No — customer / vendor opening balances[/]");
+        Line("Stock account", s.Rows.Where(r => r.Group == FiscalMigrationTool.OpeningBalances.AccountBalanceGroup.Inventory), "[grey]No — opening stock[/]");
         Line("Non-posting accounts", s.Rows.Where(r => r.Group == FiscalMigrationTool.OpeningBalances.AccountBalanceGroup.NonPosting), "[grey]No[/]");
         Line("[bold]Whole old trial balance[/]", s.Rows, "");
         AnsiConsole.Write(table);
@@ -49,7 +49,7 @@ public static partial class ConsoleWizard
             AnsiConsole.MarkupLine("[yellow]These balances are left out of the voucher, so they end up in Opening Balance Equity. Fix them and run again, or enter them by hand in FiscalApp.[/]");
         }
         if (s.ExistingVoucher is { } existing)
-            AnsiConsole.MarkupLine($"[yellow]An earlier run posted journal voucher {Markup.Escape(existing.Number!)} ({existing.Date:dd-MMM-yyyy}). Posting again replaces it.[/]");
+            AnsiConsole.MarkupLine($"[yellow]An earlier run posted journal voucher {Markup.Escape(existing.VchNo!)} ({existing.Date:dd-MMM-yyyy}). Posting again replaces it.[/]");
     }
 
     private static void WriteAccountBalanceCsv(string path, FiscalMigrationTool.OpeningBalances.AccountBalanceSnapshot s, DateTime opening, string? result)

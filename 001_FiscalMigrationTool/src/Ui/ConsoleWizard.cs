@@ -1,4 +1,3 @@
-using System.Data;
 using System.Text;
 using Dapper;
 using FiscalMigrationTool.Config;
@@ -33,7 +32,7 @@ namespace FiscalMigrationTool.Ui
             }
 
             var modes = new Dictionary<string, ExistingDataMode>(StringComparer.OrdinalIgnoreCase);
-            var existing = reading.Result!;
+            var existing = reading.Value!;
             if (existing.Count == 0) return modes;
 
             AnsiConsole.Write(new Rule("[bold]Data already in the new database[/]").LeftJustified());
@@ -157,23 +156,23 @@ namespace FiscalMigrationTool.Ui
                 await cnBranches.OpenAsync();
                 return (await cnBranches.QueryAsync<NamedId>("SELECT Id, Name FROM TblBranch ORDER BY Id")).ToList();
             });
-            if (branches.Error != null || branches.Result!.Count == 0)
+            if (branches.Error != null || branches.Value!.Count == 0)
             {
                 ShowError("No branch", branches.Error ?? "The new company has no branch.");
                 Pause();
                 return;
             }
-            var branch = branches.Result!.Count == 1
-                ? branches.Result![0]
-                : Choose("Post the opening balances into which branch?", branches.Result!, b => b.Name ?? $"#{b.Id}");
+            var branch = branches.Value!.Count == 1
+                ? branches.Value![0]
+                : Choose("Post the opening balances into which branch?", branches.Value!, b => b.Name ?? $"#{b.Id}");
 
             var migrator = new OpeningBalances.ClientOpeningBalanceMigrator(p);
 
             var ready = await WithSpinner("Checking FiscalApp preferences...",
                 () => migrator.CheckNewCompanyAsync(customers, vendors));
-            if (ready.Error != null || ready.Result != null)
+            if (ready.Error != null || ready.Value != null)
             {
-                ShowError("FiscalApp is not ready for opening balances", ready.Error ?? ready.Result);
+                ShowError("FiscalApp is not ready for opening balances", ready.Error ?? ready.Value);
                 Pause();
                 return;
             }
@@ -186,7 +185,7 @@ namespace FiscalMigrationTool.Ui
                 Pause();
                 return;
             }
-            var snap = read.Result!;
+            var snap = read.Value!;
 
             ShowBalanceSummary(snap, customers, vendors);
 

@@ -1,16 +1,17 @@
 namespace FiscalApp.Models
 {
+    // TblAccountTypes.MasterType, as seeded in Lib/CentralDb/Database.cs.
     public enum AccountMasterType
     {
-        Asset = 1,
-        Assets,
-        Equity,
-        Expense,
-        Expenses,
-        Income,
-        Liabilities,
-        Liability,
-        NonPosting,
-        Revenues,
+        Equity = 1,
+        Asset = 2,
+        Assets = Asset,
+        Liability = 3,
+        Liabilities = Liability,
+        Expense = 4,
+        Expenses = Expense,
+        Income = 5,
+        Revenues = Income,
+        NonPosting = 6,
     }
 }

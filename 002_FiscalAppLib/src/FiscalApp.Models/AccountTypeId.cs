@@ -1,8 +1,9 @@
 namespace FiscalApp.Models
 {
+    // TblAccountTypes.Id: 4 Cheque or Saving (cash), 16 Bank.
     public enum AccountTypeId
     {
-        Bank = 1,
-        Cash,
+        Cash = 4,
+        Bank = 16,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum AdjustmentStatus
     {
-        Posted = 1,
+        Posted = (int)AssetModels.AssetAdjustmentStatus.Posted,
     }
 }

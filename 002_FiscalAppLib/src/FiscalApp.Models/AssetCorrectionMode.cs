@@ -2,11 +2,11 @@ namespace FiscalApp.Models
 {
     public enum AssetCorrectionMode
     {
+        None = 0,
         Adjust = 1,
-        CatchUp,
-        DepRevision,
-        None,
-        Prospective,
-        Retrospective,
+        CatchUp = 2,
+        DepRevision = 3,
+        Prospective = 4,
+        Retrospective = 5,
     }
 }

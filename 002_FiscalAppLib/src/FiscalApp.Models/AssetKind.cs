@@ -1,11 +1,12 @@
 namespace FiscalApp.Models
 {
+    // TblFixedAsset.Kind / TblAssetCategory.Kind
     public enum AssetKind
     {
-        Asset = 1,
-        FixedAsset,
-        Prepaid,
-        PrepaidExpense,
-        RouAsset,
+        FixedAsset = 1,
+        Asset = FixedAsset,
+        Prepaid = 2,
+        PrepaidExpense = Prepaid,
+        RouAsset = 3,
     }
 }

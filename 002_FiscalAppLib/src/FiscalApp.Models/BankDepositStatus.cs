@@ -1,10 +1,11 @@
 namespace FiscalApp.Models
 {
+    // TblBankDeposit.Status
     public enum BankDepositStatus
     {
-        Cancelled = 1,
-        Draft,
-        Posted,
-        Recorded,
+        Draft = 1,
+        Posted = 2,
+        Recorded = Posted,
+        Cancelled = 3,
     }
 }

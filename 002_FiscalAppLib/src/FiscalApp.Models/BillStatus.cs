@@ -2,13 +2,14 @@ namespace FiscalApp.Models
 {
     public enum BillStatus
     {
-        Approved = 1,
-        Canceled,
-        Cancelled,
-        Confirmed,
-        Draft,
-        Open,
-        Reversed,
-        Void,
+        Draft = 1,
+        Approved = 2,
+        Open = Approved,
+        Confirmed = Approved,
+        Posted = Approved,
+        Cancelled = 3,
+        Canceled = Cancelled,
+        Void = Cancelled,
+        Reversed = Cancelled,
     }
 }

@@ -1,10 +1,11 @@
 namespace FiscalApp.Models
 {
+    // TblBuildAssembly.Status
     public enum BuildAssemblyStatus
     {
-        Assembled = 1,
-        Cancelled,
-        Complete,
-        Draft,
+        Draft = 1,
+        Assembled = 2,
+        Complete = Assembled,
+        Cancelled = 3,
     }
 }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models
 {
+    // TblPreference.CostingMethod / TblItem.CostingMethod
     public enum CostingMethod
     {
         Fifo = 1,
-        MovingAverage,
+        MovingAverage = 2,
     }
 }

@@ -1,14 +1,15 @@
 namespace FiscalApp.Models
 {
+    // TblCreditNoteMaster.Status
     public enum CreditNoteStatus
     {
-        Approved = 1,
-        Draft,
-        Final,
-        FullyRefunded,
-        PartiallyApplied,
-        PartiallyRefunded,
-        Posted,
-        Void,
+        Draft = 1,
+        Posted = 2,
+        Approved = Posted,
+        Final = Posted,
+        PartiallyRefunded = 3,
+        PartiallyApplied = PartiallyRefunded,
+        FullyRefunded = 4,
+        Void = 5,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum CreditRefundStatus
     {
-        Refunded = 1,
+        Refunded = (int)VendorCreditRefundStatus.Completed,
     }
 }

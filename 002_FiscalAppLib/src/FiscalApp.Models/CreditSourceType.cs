@@ -1,10 +1,11 @@
 namespace FiscalApp.Models
 {
+    // TblCustomerCredit.SourceType
     public enum CreditSourceType
     {
-        CreditNote = 1,
-        CustomerPayment,
-        OverPayment,
-        Payment,
+        CustomerPayment = 1,
+        OverPayment = CustomerPayment,
+        Payment = CustomerPayment,
+        CreditNote = 2,
     }
 }

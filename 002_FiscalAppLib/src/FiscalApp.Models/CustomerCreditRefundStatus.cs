@@ -1,9 +1,10 @@
 namespace FiscalApp.Models
 {
+    // TblCustomerCreditRefund.Status
     public enum CustomerCreditRefundStatus
     {
-        Cancelled = 1,
-        Completed,
-        Posted,
+        Completed = 1,
+        Posted = Completed,
+        Cancelled = 2,
     }
 }

@@ -1,10 +1,11 @@
 namespace FiscalApp.Models
 {
+    // TblCustomerCreditUsage.UsageType
     public enum CustomerCreditUsageType
     {
-        CustomerCreditRefund = 1,
-        CustomerPayment,
-        InvoiceAdjustment,
-        Refund,
+        CustomerPayment = 1,
+        InvoiceAdjustment = CustomerPayment,
+        CustomerCreditRefund = 2,
+        Refund = CustomerCreditRefund,
     }
 }

@@ -1,15 +1,16 @@
 namespace FiscalApp.Models
 {
+    // TblCustomerPaymentMaster.Status
     public enum CustomerPaymentStatus
     {
-        CANCELLED = 1,
-        Cancelled,
-        Completed,
-        Confirmed,
-        Draft,
-        Finalized,
-        OnAccount,
-        Posted,
-        Received,
+        Draft = 1,
+        Confirmed = 2,
+        Posted = Confirmed,
+        Completed = Confirmed,
+        Received = Confirmed,
+        Finalized = Confirmed,
+        OnAccount = Confirmed,
+        Cancelled = 3,
+        CANCELLED = Cancelled,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum DeliveryStatus
     {
-        New = 1,
+        New = (int)PosModels.PosDeliveryStatus.New,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum DeviceKind
     {
-        Counter = 1,
+        Counter = (int)PosModels.PosDeviceKind.Counter,
     }
 }

@@ -1,10 +1,11 @@
 namespace FiscalApp.Models
 {
+    // DocumentDiscountType
     public enum DiscountType
     {
-        Amount = 1,
-        Fixed,
-        Percent,
-        Value,
+        Percent = 1,
+        Amount = 2,
+        Fixed = Amount,
+        Value = Amount,
     }
 }

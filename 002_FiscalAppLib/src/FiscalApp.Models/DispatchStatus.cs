@@ -2,9 +2,9 @@ namespace FiscalApp.Models
 {
     public enum DispatchStatus
     {
-        Dispatched = 1,
-        OverDispatched,
-        PartiallyDispatched,
-        Pending,
+        Pending = 1,
+        PartiallyDispatched = 2,
+        Dispatched = 3,
+        OverDispatched = 4,
     }
 }

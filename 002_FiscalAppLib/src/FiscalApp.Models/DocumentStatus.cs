@@ -2,9 +2,10 @@ namespace FiscalApp.Models
 {
     public enum DocumentStatus
     {
-        Cancelled = 1,
-        Final,
-        Initiated,
-        Void,
+        Initiated = (int)StockTransferStatus.Initiated,
+        Posted = (int)BillStatus.Open,
+        Final = (int)InventoryModels.InventoryAdjustmentStatus.Posted,
+        Cancelled = (int)StockTransferStatus.Cancelled,
+        Void = (int)CreditNoteStatus.Void,
     }
 }

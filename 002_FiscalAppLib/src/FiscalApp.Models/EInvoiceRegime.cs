@@ -1,19 +1,20 @@
 namespace FiscalApp.Models
 {
+    // TblPreference.EInvoiceRegime / TblEInvoiceRecord.Regime
     public enum EInvoiceRegime
     {
-        Ksa = 1,
-        KsaPhase1,
-        KsaPhase2,
-        None,
-        Off,
-        PeppolPint,
-        Phase2,
-        Uae,
-        UaeFta,
-        UaePeppol,
-        Zatca,
-        ZatcaPhase1,
-        ZatcaPhase2,
+        None = 0,
+        Off = None,
+        ZatcaPhase1 = 1,
+        KsaPhase1 = ZatcaPhase1,
+        Ksa = ZatcaPhase1,
+        ZatcaPhase2 = 2,
+        KsaPhase2 = ZatcaPhase2,
+        Phase2 = ZatcaPhase2,
+        Zatca = ZatcaPhase2,
+        PeppolPint = 3,
+        Uae = PeppolPint,
+        UaeFta = PeppolPint,
+        UaePeppol = PeppolPint,
     }
 }

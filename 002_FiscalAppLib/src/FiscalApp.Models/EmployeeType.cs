@@ -1,12 +1,13 @@
 namespace FiscalApp.Models
 {
+    // TblEmployee.EmployeeType
     public enum EmployeeType
     {
-        Employee = 1,
-        General,
-        PackingStaff,
-        Production,
-        ProductionStaff,
-        Sales,
+        General = 1,
+        Employee = General,
+        Sales = 2,
+        Production = 3,
+        ProductionStaff = Production,
+        PackingStaff = 4,
     }
 }

@@ -1,11 +1,12 @@
 namespace FiscalApp.Models
 {
+    // TblExpense.Status
     public enum ExpenseStatus
     {
-        Approved = 1,
-        Cancelled,
-        Finalized,
-        Posted,
-        Void,
+        Posted = 2,
+        Approved = Posted,
+        Finalized = Posted,
+        Cancelled = 3,
+        Void = Cancelled,
     }
 }

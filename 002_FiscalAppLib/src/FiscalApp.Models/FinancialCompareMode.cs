@@ -3,6 +3,6 @@ namespace FiscalApp.Models
     public enum FinancialCompareMode
     {
         PreviousPeriod = 1,
-        PreviousYear,
+        PreviousYear = 2,
     }
 }

@@ -1,9 +1,10 @@
 namespace FiscalApp.Models
 {
+    // TblFundTransfer.Status
     public enum FundTransferStatus
     {
         Active = 1,
-        Cancelled,
-        Posted,
+        Posted = Active,
+        Cancelled = 2,
     }
 }

@@ -2,14 +2,14 @@ namespace FiscalApp.Models
 {
     public enum InventoryTrackingMethod
     {
-        Batch = 1,
-        BatchNo,
-        BatchTracking,
-        BatchWise,
-        Batchwise,
-        ByBatch,
-        None,
-        Normal,
-        PerpetualBatchTracking,
+        None = 1,
+        Normal = None,
+        Batch = 2,
+        BatchNo = Batch,
+        BatchTracking = Batch,
+        BatchWise = Batch,
+        Batchwise = Batch,
+        ByBatch = Batch,
+        PerpetualBatchTracking = Batch,
     }
 }

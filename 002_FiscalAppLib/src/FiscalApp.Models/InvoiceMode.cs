@@ -1,12 +1,13 @@
 namespace FiscalApp.Models
 {
+    // TblInvoiceMaster.InvoiceMode
     public enum InvoiceMode
     {
-        Advance = 1,
-        Cash,
-        CashSale,
-        Credit,
-        Immediate,
-        POS,
+        Cash = 1,
+        CashSale = Cash,
+        Immediate = Cash,
+        POS = Cash,
+        Credit = 2,
+        Advance = Credit,
     }
 }

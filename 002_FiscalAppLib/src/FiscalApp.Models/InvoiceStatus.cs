@@ -1,22 +1,25 @@
 namespace FiscalApp.Models
 {
+    // TblInvoiceMaster.Status
     public enum InvoiceStatus
     {
-        CancelBegin = 1,
-        Cancelled,
-        CancelledDraft,
-        Completed,
-        Deleted,
-        Draft,
-        Final,
-        Finalized,
-        FullySettled,
-        NormalOperation,
-        Open,
-        PartiallyPaid,
-        PaymentReceived,
-        Posted,
-        Rejected,
-        Void,
+        Draft = 1,
+        Open = 2,
+        Posted = Open,
+        Confirmed = Open,
+        Final = Open,
+        Finalized = Open,
+        NormalOperation = Open,
+        Completed = Open,
+        Cancelled = 3,
+        Void = 4,
+        Deleted = Void,
+        Rejected = Void,
+        CancelBegin = Void,
+        CancelledDraft = Void,
+        CancelledDeleted = Void,
+        FullySettled = 5,
+        PaymentReceived = FullySettled,
+        PartiallyPaid = FullySettled,
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models
 {
     public enum ItemTrackingMethod
     {
-        Batch = 1,
-        Normal,
+        Normal = 1,
+        Batch = 2,
     }
 }

@@ -1,11 +1,12 @@
 namespace FiscalApp.Models
 {
+    // TblJournalVoucherMaster.Status
     public enum JournalVoucherStatus
     {
-        Approved = 1,
-        Cancelled,
-        Draft,
-        Posted,
-        Void,
+        Draft = 1,
+        Posted = 2,
+        Approved = Posted,
+        Cancelled = 3,
+        Void = Cancelled,
     }
 }

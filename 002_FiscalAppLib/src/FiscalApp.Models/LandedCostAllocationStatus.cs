@@ -1,8 +1,9 @@
 namespace FiscalApp.Models
 {
+    // TblLandedCostAllocation.Status
     public enum LandedCostAllocationStatus
     {
-        Cancelled = 1,
-        Open,
+        Open = 1,
+        Cancelled = 2,
     }
 }

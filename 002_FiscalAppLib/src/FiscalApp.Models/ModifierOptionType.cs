@@ -3,6 +3,6 @@ namespace FiscalApp.Models
     public enum ModifierOptionType
     {
         Item = 1,
-        Note,
+        Note = 2,
     }
 }

@@ -1,7 +1,8 @@
 namespace FiscalApp.Models
 {
+    // TblVoucherType.Id
     public enum NRTransactionTypes
     {
-        CustomerPayment = 1,
+        CustomerPayment = 14,
     }
 }

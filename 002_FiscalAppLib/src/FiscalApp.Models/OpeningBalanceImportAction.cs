@@ -3,9 +3,10 @@ namespace FiscalApp.Models
     public enum OpeningBalanceImportAction
     {
         Created = 1,
-        NoChange,
-        Overwritten,
-        Skipped,
-        Unchanged,
+        Overwritten = 2,
+        Updated = Overwritten,
+        Unchanged = 3,
+        NoChange = Unchanged,
+        Skipped = Unchanged,
     }
 }

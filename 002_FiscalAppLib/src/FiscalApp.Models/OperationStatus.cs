@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum OperationStatus
     {
-        NormalOperation = 1,
+        NormalOperation = (int)InvoiceStatus.Open,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum OrderType
     {
-        DineIn = 1,
+        DineIn = (int)PosModels.PosOrderMode.TableService,
     }
 }

@@ -1,11 +1,12 @@
 namespace FiscalApp.Models
 {
+    // TblPDCPayment.Status
     public enum PDCPaymentStatus
     {
-        Bounced = 1,
-        Cancelled,
-        Cleared,
-        Issued,
-        Pending,
+        Pending = 1,
+        Issued = Pending,
+        Cleared = 2,
+        Bounced = 3,
+        Cancelled = 4,
     }
 }

@@ -1,12 +1,13 @@
 namespace FiscalApp.Models
 {
+    // TblPDCReceipt.Status
     public enum PDCReceiptStatus
     {
-        Bounced = 1,
-        Cancelled,
-        Cleared,
-        Deposited,
-        Pending,
-        Received,
+        Pending = 1,
+        Received = Pending,
+        Deposited = Pending,
+        Cleared = 2,
+        Bounced = 3,
+        Cancelled = 4,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum PermissionActivity
     {
-        Pos = 1,
+        Pos = (int)AppActivity.PosSale,
     }
 }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models
 {
+    // TblPriceListDtl.Mode
     public enum PriceEntryMode
     {
         Manual = 1,
-        PercentageDifference,
+        PercentageDifference = 2,
     }
 }

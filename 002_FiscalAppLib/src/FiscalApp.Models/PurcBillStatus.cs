@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum PurcBillStatus
     {
-        Posted = 1,
+        Posted = (int)BillStatus.Open,
     }
 }

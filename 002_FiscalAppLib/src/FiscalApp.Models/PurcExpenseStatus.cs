@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum PurcExpenseStatus
     {
-        Posted = 1,
+        Posted = (int)ExpenseStatus.Posted,
     }
 }

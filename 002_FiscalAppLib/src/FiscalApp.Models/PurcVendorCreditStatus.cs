@@ -2,8 +2,8 @@ namespace FiscalApp.Models
 {
     public enum PurcVendorCreditStatus
     {
-        Fulfilled = 1,
-        Posted,
-        Settled,
+        Posted = (int)VendorCreditStatus.Posted,
+        Settled = (int)VendorCreditStatus.PartiallyApplied,
+        Fulfilled = (int)VendorCreditStatus.FullyApplied,
     }
 }

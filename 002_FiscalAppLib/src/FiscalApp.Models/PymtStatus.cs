@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum PymtStatus
     {
-        Cancelled = 1,
+        Cancelled = (int)CustomerPaymentStatus.Cancelled,
     }
 }

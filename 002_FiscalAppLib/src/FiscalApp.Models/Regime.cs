@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum Regime
     {
-        Phase2 = 1,
+        Phase2 = (int)EInvoiceRegime.ZatcaPhase2,
     }
 }

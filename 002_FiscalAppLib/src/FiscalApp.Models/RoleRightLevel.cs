@@ -3,6 +3,6 @@ namespace FiscalApp.Models
     public enum RoleRightLevel
     {
         Entry = 1,
-        Full,
+        Full = 2,
     }
 }

@@ -2,8 +2,8 @@ namespace FiscalApp.Models
 {
     public enum SlsCreditNoteStatuses
     {
-        Fulfilled = 1,
-        Posted,
-        Settled,
+        Posted = (int)CreditNoteStatus.Posted,
+        Settled = (int)CreditNoteStatus.PartiallyRefunded,
+        Fulfilled = (int)CreditNoteStatus.FullyRefunded,
     }
 }

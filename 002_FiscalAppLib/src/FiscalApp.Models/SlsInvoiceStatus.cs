@@ -2,7 +2,7 @@ namespace FiscalApp.Models
 {
     public enum SlsInvoiceStatus
     {
-        Paid = 1,
-        Posted,
+        Posted = (int)InvoiceStatus.Posted,
+        Paid = (int)InvoiceStatus.FullySettled,
     }
 }

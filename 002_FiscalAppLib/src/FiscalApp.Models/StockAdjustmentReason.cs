@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum StockAdjustmentReason
     {
-        Other = 1,
+        Other = 3,
     }
 }

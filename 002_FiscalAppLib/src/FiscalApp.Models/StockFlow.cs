@@ -2,8 +2,8 @@ namespace FiscalApp.Models
 {
     public enum StockFlow
     {
-        Decrease = 1,
-        In,
-        Out,
+        In = 1,
+        Out = -1,
+        Decrease = Out,
     }
 }

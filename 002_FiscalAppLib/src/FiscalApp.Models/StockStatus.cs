@@ -3,8 +3,8 @@ namespace FiscalApp.Models
     public enum StockStatus
     {
         Available = 1,
-        InStock,
-        PackingInProgress,
-        PendingPack,
+        InStock = Available,
+        PackingInProgress = 2,
+        PendingPack = PackingInProgress,
     }
 }

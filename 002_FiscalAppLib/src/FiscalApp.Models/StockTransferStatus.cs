@@ -1,9 +1,10 @@
 namespace FiscalApp.Models
 {
+    // TblStockTransfer.Status
     public enum StockTransferStatus
     {
-        Accepted = 1,
-        Cancelled,
-        Initiated,
+        Initiated = 1,
+        Accepted = 2,
+        Cancelled = 3,
     }
 }

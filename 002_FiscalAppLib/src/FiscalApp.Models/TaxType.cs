@@ -1,12 +1,13 @@
 namespace FiscalApp.Models
 {
+    // TblTaxTemplate.Type
     public enum TaxType
     {
+        None = 0,
         Exclusive = 1,
-        ExclusiveTax,
-        Inclusive,
-        InclusiveTax,
-        None,
-        VatInclusive,
+        ExclusiveTax = Exclusive,
+        Inclusive = 2,
+        InclusiveTax = Inclusive,
+        VatInclusive = Inclusive,
     }
 }

@@ -2,6 +2,7 @@ namespace FiscalApp.Models
 {
     public enum TrackingMethod
     {
-        Batch = 1,
+        Normal = 1,
+        Batch = 2,
     }
 }

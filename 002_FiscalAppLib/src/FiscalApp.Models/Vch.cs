@@ -1,7 +1,8 @@
 namespace FiscalApp.Models
 {
+    // TblVoucherType.Id
     public enum Vch
     {
-        InventoryUsage = 1,
+        InventoryUsage = 26,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models
 {
     public enum VendorCreditRefundKind
     {
-        RefundReceived = 1,
+        RefundReceived = (int)VendorCreditRefundStatus.Completed,
     }
 }

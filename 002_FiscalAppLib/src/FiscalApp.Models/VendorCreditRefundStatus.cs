@@ -1,9 +1,10 @@
 namespace FiscalApp.Models
 {
+    // TblVendorCreditRefund.Status
     public enum VendorCreditRefundStatus
     {
-        Cancelled = 1,
-        Completed,
-        Saved,
+        Completed = 1,
+        Saved = Completed,
+        Cancelled = 2,
     }
 }

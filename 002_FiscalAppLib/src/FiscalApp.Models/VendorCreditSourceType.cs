@@ -1,8 +1,9 @@
 namespace FiscalApp.Models
 {
+    // TblVendorCredit.SourceType
     public enum VendorCreditSourceType
     {
         OverPayment = 1,
-        VendorCredit,
+        VendorCredit = 2,
     }
 }

@@ -1,15 +1,16 @@
 namespace FiscalApp.Models
 {
+    // TblVendorCreditMaster.Status
     public enum VendorCreditStatus
     {
-        Approved = 1,
-        Confirmed,
-        Draft,
-        FullyApplied,
-        FullyRefunded,
-        PartiallyApplied,
-        PartiallyRefunded,
-        Posted,
-        Void,
+        Draft = 1,
+        Posted = 2,
+        Approved = Posted,
+        Confirmed = Posted,
+        PartiallyApplied = 3,
+        PartiallyRefunded = PartiallyApplied,
+        FullyApplied = 4,
+        FullyRefunded = FullyApplied,
+        Void = 5,
     }
 }

@@ -1,9 +1,10 @@
 namespace FiscalApp.Models
 {
+    // TblVendorCreditUsage.UsageType
     public enum VendorCreditUsageType
     {
         BillAdjustment = 1,
-        CreditRefund,
-        VendorRefund,
+        CreditRefund = 2,
+        VendorRefund = CreditRefund,
     }
 }

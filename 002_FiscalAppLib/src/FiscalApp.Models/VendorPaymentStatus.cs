@@ -1,10 +1,11 @@
 namespace FiscalApp.Models
 {
+    // TblVendorPaymentMaster.Status
     public enum VendorPaymentStatus
     {
-        Cancelled = 1,
-        Draft,
-        Finalized,
-        Paid,
+        Draft = 1,
+        Finalized = 2,
+        Paid = Finalized,
+        Cancelled = 3,
     }
 }

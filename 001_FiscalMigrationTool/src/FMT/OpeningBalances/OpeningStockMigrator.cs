@@ -222,7 +222,7 @@ public class OpeningStockMigrator
         if (snap.ExistingAdjustments.Count > 0)
         {
             if (!replaceExisting)
-                throw new InvalidOperationException("Opening stock " + string.Join(", ", snap.ExistingAdjustments.Select(e => e.FullVchNo)) + " from an earlier run is still posted.");
+                throw new InvalidOperationException("Opening stock " + string.Join(", ", snap.ExistingAdjustments.Select(e => e.Number)) + " from an earlier run is still posted.");
             foreach (var e in snap.ExistingAdjustments)
                 await adjustments.CancelAsync(e.Id, "Replaced by a new run of the migration tool", _profile.FiscalAppUserId);
         }

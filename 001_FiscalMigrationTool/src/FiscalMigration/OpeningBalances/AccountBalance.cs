@@ -26,9 +26,14 @@ public class AccountBalance
     /// <summary>The account's own ledger total, in accounting terms (+ means debited), when it has entries.</summary>
     public decimal? LedgerDrMinusCr { get; set; }
 
+    /// <summary>The ledger total is only kept when it disagrees with the balance table.</summary>
+    public bool LedgerMismatch => LedgerDrMinusCr != null;
+
     public int? NewAccountId { get; set; }
     public string? NewAccount { get; set; }
 
     /// <summary>An English reason this row will not be posted (closed account, no mapping, subgroup band, …); <c>null</c> when it will be.</summary>
     public string? Problem { get; set; }
+
+    public bool Ready => Problem == null;
 }

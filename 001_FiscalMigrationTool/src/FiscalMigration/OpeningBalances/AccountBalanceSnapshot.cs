@@ -16,10 +16,10 @@ public class AccountBalanceSnapshot
     public List<AccountBalance> Rows { get; } = new();
 
     /// <summary>
-    /// An opening-balance voucher already on this date — <c>(Id, VoucherNo, CreatedDate)</c> — when there is one, so the
+    /// An opening-balance voucher already on this date — <c>(Id, VchNo, Date)</c> — when there is one, so the
     /// panel can say what is already there before anything is changed.
     /// </summary>
-    public (int Id, string VoucherNo, DateTime CreatedDate)? ExistingVoucher { get; set; }
+    public (int Id, string VchNo, DateTime Date)? ExistingVoucher { get; set; }
 
     public IEnumerable<AccountBalance> Ready => Rows.Where(r => r.Problem == null);
 

@@ -10,10 +10,10 @@ namespace FiscalMigrationTool.Infrastructure;
 /// </summary>
 public static class DbValue
 {
-    /// <param name="whenNull">value to use when the source value is NULL</param>
-    public static bool ToBool(object? value, bool whenNull) => value switch
+    /// <param name="defaultValue">value to use when the source value is NULL</param>
+    public static bool ToBool(object? value, bool defaultValue = false) => value switch
     {
-        null or DBNull => whenNull,
+        null or DBNull => defaultValue,
         bool b => b,
         byte or sbyte or short or ushort or int or uint or long or ulong => Convert.ToInt64(value) != 0,
         decimal d => d != 0,
@@ -21,11 +21,11 @@ public static class DbValue
         float f => f != 0,
         string s => s.Trim().ToUpperInvariant() switch
         {
-            "" => whenNull,
+            "" => defaultValue,
             "YES" or "TRUE" or "1" or "T" or "Y" => true,
             "NO" or "FALSE" or "0" or "F" or "N" => false,
-            _ => whenNull,
+            _ => defaultValue,
         },
-        _ => whenNull,
+        _ => defaultValue,
     };
 }

@@ -55,11 +55,11 @@ public static class ExistingDataService
     /// whose delete is refused — foreign key still in use — is kept and reported
     /// with the rows that referenced it.
     /// </summary>
-    public static async Task<Dictionary<string, (int Removed, List<string> InUse)>> RemoveAsync(
+    public static async Task<Dictionary<string, (int Removed, List<string> KeptInUse)>> RemoveAsync(
         MySqlConnection cn, MySqlTransaction tx,
         IEnumerable<string> stageNamesInRunOrder, ILogger log)
     {
-        var result = new Dictionary<string, (int Removed, List<string> InUse)>(StringComparer.OrdinalIgnoreCase);
+        var result = new Dictionary<string, (int Removed, List<string> KeptInUse)>(StringComparer.OrdinalIgnoreCase);
         foreach (var stageName in stageNamesInRunOrder.Reverse())
         {
             var spec = ExistingDataCatalog.Find(stageName);

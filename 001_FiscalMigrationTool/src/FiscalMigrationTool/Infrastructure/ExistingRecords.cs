@@ -74,9 +74,9 @@ public class ExistingRecords
     /// row and counts it as reused; the caller then skips the insert.
     /// </summary>
     public async Task<bool> UseExistingAsync(MySqlConnection cn, MySqlTransaction tx, IdMapService idMap,
-        StageResult result, ILogger log, object oldId, string oldLabel, params string?[] keys)
+        StageResult result, ILogger log, object oldId, string oldLabel, params string?[] composites)
     {
-        if (_spec is null || !TryMatch(out var id, out var label, keys)) return false;
+        if (_spec is null || !TryMatch(out var id, out var label, composites)) return false;
 
         await idMap.RecordAsync(cn, tx, _spec.EntityType, oldId, id);
         result.Reused++;

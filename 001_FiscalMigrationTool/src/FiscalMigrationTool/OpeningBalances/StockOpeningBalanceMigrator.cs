@@ -48,7 +48,7 @@ namespace FiscalMigrationTool.OpeningBalances
 
         public List<StockBalance> Rows { get; } = new List<StockBalance>();
         public List<StockBranch> Branches { get; } = new List<StockBranch>();
-        public List<(int VchNo, string FullVchNo, DateTime VchDate, string Remark)> ExistingAdjustments { get; }
-            = new List<(int VchNo, string FullVchNo, DateTime VchDate, string Remark)>();
+        public List<(int Id, string Number, DateTime Date, string Warehouse)> ExistingAdjustments { get; }
+            = new List<(int Id, string Number, DateTime Date, string Warehouse)>();
     }
 }

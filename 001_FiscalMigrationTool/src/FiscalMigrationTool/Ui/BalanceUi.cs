@@ -33,7 +33,7 @@ public static partial class ConsoleWizard
         each("Owed (customer owes us / we owe vendor)", l => l.Where(r => r.Balance > 0).Sum(r => r.Balance).ToString("N2"), l => l.Where(r => r.Balance > 0).Sum(r => r.Balance).ToString("N2"));
         each("Advances (credit balances)", l => l.Where(r => r.Balance < 0).Sum(r => r.Balance).ToString("N2"), l => l.Where(r => r.Balance < 0).Sum(r => r.Balance).ToString("N2"));
         each("[bold]Net of all clients[/]", l => l.Sum(r => r.Balance).ToString("N2"), l => l.Sum(r => r.Balance).ToString("N2"));
-        each("Whole AR / AP account in the old app", _ => s.ArTotal.ToString("N2"), _ => s.ApTotal.ToString("N2"));
+        each("Whole AR / AP account in the old app", _ => s.ReceivableAccountTotal.ToString("N2"), _ => s.PayableAccountTotal.ToString("N2"));
         each("Not linked to any client", _ => s.UnattachedAr.ToString("N2"), _ => s.UnattachedAp.ToString("N2"));
         each("[green]Ready to post[/]", l => l.Count(r => r.Ready).ToString("N0"), l => l.Count(r => r.Ready).ToString("N0"));
         each("Already have an opening balance (will be updated)", l => l.Count(r => r.Problem == null && r.ExistingOpeningBalance != null).ToString("N0"), l => l.Count(r => r.Problem == null && r.ExistingOpeningBalance != null).ToString("N0"));

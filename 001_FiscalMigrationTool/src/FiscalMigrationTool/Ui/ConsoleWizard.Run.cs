@@ -22,7 +22,7 @@ public static partial class ConsoleWizard
                 {
                     try
                     {
-                        s.InOldDb = await oldCn.ExecuteScalarAsync<long>(s.Stage.SourceCountSql, new { c = p.SourceCompanyId });
+                        s.InOldDb = await oldCn.ExecuteScalarAsync<long>(s.Stage.SourceCountSql, new { CompanyId = p.SourceCompanyId });
                     }
                     catch (Microsoft.Data.SqlClient.SqlException)
                     {

@@ -39,11 +39,11 @@ public static class CreditLeftoverGuard
 
     /// <summary>Detaches credits/usages pointing at the given customer document Id (if it is about to be written).</summary>
     public static Task ClearForNewCustomerDocumentAsync(IDbConnection cn, IDbTransaction? transaction,
-        int newId, CreditSourceType? sourceType, CustomerCreditUsageType? usageType)
-        => DetachForNewDocumentAsync(cn, transaction, Customer, newId, (int?)sourceType, (int?)usageType);
+        int newId, CreditSourceType? sourceType = null, CustomerCreditUsageType? targetUsageType = null)
+        => DetachForNewDocumentAsync(cn, transaction, Customer, newId, (int?)sourceType, (int?)targetUsageType);
 
     public static Task ClearForNewVendorDocumentAsync(IDbConnection cn, IDbTransaction? transaction,
-        int newId, VendorCreditSourceType? sourceType, VendorCreditUsageType? usageType)
+        int newId, VendorCreditSourceType? sourceType, VendorCreditUsageType? usageType = null)
         => DetachForNewDocumentAsync(cn, transaction, Vendor, newId, (int?)sourceType, (int?)usageType);
 
     private static async Task DetachForNewDocumentAsync(IDbConnection cn, IDbTransaction? transaction,

@@ -70,7 +70,8 @@ UPDATE `TblPayrollSetting` SET
     `AccIdSocialInsuranceExpense` = COALESCE(`AccIdSocialInsuranceExpense`, {string.Format(accountByNumber, "'610004'")})
 WHERE `Id` = 1;", transaction: transaction, commandTimeout: 180);
 
-            var components = DefaultPayComponents(!uae);
+            var components = DefaultPayComponents(!uae).Select(c => (c.Code, c.Name, Arabic: c.Regional, c.Kind, c.CalcType, c.Role, InSi: c.Gosi,
+                InEos: c.Item8.Eos, InLeave: c.Item8.Leave, Prorated: c.Item8.Prorated, Variable: c.Item8.Variable, AccNumber: c.Item8.Account, Sort: c.Item8.Sort)).ToList();
 
             if (await cn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM `TblPayComponent`;", null, transaction) == 0)
             {

@@ -1,9 +1,6 @@
 using System.Text.Json;
 using Dapper;
-using FiscalApp.Lib.Domain;
-using FiscalApp.Lib.Fiscal.Response;
 using FiscalApp.Models;
-using FiscalApp.Lib.Fiscal.Request;
 using MySqlConnector;
 
 namespace FiscalApp.Lib.MySqlLib
@@ -777,5 +774,182 @@ namespace FiscalApp.Lib.MySqlLib
                 </tbody>
             </table>
         """;
+
+        /// <summary>The standard invoice: English / Arabic, ZATCA layout with the QR code.</summary>
+        private static readonly string DefaultTaxInvoiceTemplate = ItemDocument(
+            titleEn: "{{ZatcaTitle}}",
+            titleAr: "{{ZatcaTitleAr}}",
+            partyEn: "Customer",
+            partyAr: "العميل",
+            partyName: "{{CustomerName}}",
+            partyCode: "{{CustomerCode}}",
+            info: new[]
+            {
+                    ("Invoice no.", "رقم الفاتورة", "{{FullVchNo}}"),
+                    ("Issue date", "تاريخ الإصدار", "{{IssueDateTime}}"),
+                    ("Supply date", "تاريخ التوريد", "{{VchDateTime}}"),
+                    ("Due date", "تاريخ الاستحقاق", "{{DueDate}}"),
+                    ("Reference", "المرجع", "{{RefNumber}}"),
+            },
+            prices: true, qr: true,
+            signLeft: ("Received by", "المستلم"),
+            signRight: ("Authorised signature", "التوقيع"),
+            zatca: true);
+
+        private static readonly string ZatcaTaxInvoiceTemplate = ZatcaDocument(
+            ("Invoice no.", "رقم الفاتورة", "<b>{{FullVchNo}}</b>"),
+            ("Issue date", "تاريخ الإصدار", "{{IssueDateTime}}"),
+            ("Supply date", "تاريخ التوريد", "{{VchDateTime}}"),
+            ("Due date", "تاريخ الاستحقاق", "{{DueDate}}"),
+            ("Sale type", "نوع البيع", "{{SaleType}} / <span dir=\"rtl\">{{SaleTypeAr}}</span>"));
+
+        private static readonly string ZatcaCreditNoteTemplate = ZatcaDocument(
+            ("Credit note no.", "رقم الإشعار", "<b>{{FullVchNo}}</b>"),
+            ("Issue date", "تاريخ الإصدار", "{{IssueDateTime}}"),
+            ("Against invoice", "مقابل الفاتورة", "{{SourceInvoiceFullVchNo}}"),
+            ("Invoice date", "تاريخ الفاتورة", "{{SourceInvoiceDateText}}"),
+            ("Reason", "السبب", "{{Reason}}"));
+
+        private static readonly string ZatcaPhase2InvoiceTemplate = ZatcaPhase2Document(
+            ("Invoice no.", "رقم الفاتورة", "<b>{{FullVchNo}}</b>"),
+            ("Issue date", "تاريخ الإصدار", "{{IssueDateTime}}"),
+            ("Supply date", "تاريخ التوريد", "{{VchDateTime}}"),
+            ("Due date", "تاريخ الاستحقاق", "{{DueDate}}"),
+            ("Reference", "المرجع", "{{RefNumber}}"));
+
+        private static readonly string ZatcaPhase2CreditNoteTemplate = ZatcaPhase2Document(
+            ("Credit note no.", "رقم الإشعار", "<b>{{FullVchNo}}</b>"),
+            ("Issue date", "تاريخ الإصدار", "{{IssueDateTime}}"),
+            ("Against invoice", "مقابل الفاتورة", "{{SourceInvoiceFullVchNo}}"),
+            ("Invoice date", "تاريخ الفاتورة", "{{SourceInvoiceDateText}}"),
+            ("Reason", "السبب", "{{Reason}}"));
+
+        /// <summary>One labelled cell of a ZATCA document's info row.</summary>
+        private static string ZatcaInfoCell(string en, string ar, string value) =>
+            $"<td style=\"padding:6px 8px; vertical-align:top; border-right:1px solid #e2e8f0;\"><div style=\"font-size:9.5px; color:#64748b;\">{en} / <span dir=\"rtl\">{ar}</span></div><div style=\"margin-top:2px;\">{value}</div></td>";
+
+        /// <summary>Seller and buyer side by side: names in English and Arabic, VAT and CR numbers and the
+        /// full national address of both, as ZATCA asks for.</summary>
+        private static string ZatcaParties()
+        {
+            var rows = new[]
+            {
+                ("Name", "الاسم", "<b>{{CompanyRegName}}</b><div dir=\"rtl\">{{CompanyRegRegionalName}}</div>", "<b>{{CustomerName}}</b><div dir=\"rtl\">{{CustomerRegionalName}}</div>"),
+                ("VAT no.", "الرقم الضريبي", "{{CompanyVatRegNumber}}", "{{CustomerTaxNumber}}"),
+                ("CR no.", "السجل التجاري", "{{CompanyRegNumber}}", "{{CustomerCrNumber}}"),
+                ("Building no.", "رقم المبنى", "{{BuildingNo}}", "{{CustomerBuildingNo}}"),
+                ("Street", "الشارع", "{{StreetName}}", "{{CustomerStreetName}}"),
+                ("District", "الحي", "{{District}}", "{{CustomerDistrict}}"),
+                ("City", "المدينة", "{{CityName}}", "{{CustomerCity}}"),
+                ("Country", "الدولة", "{{CountryName}}", "{{CustomerCountry}}"),
+                ("Postal code", "الرمز البريدي", "{{PostalCode}}", "{{CustomerPostalCode}}"),
+                ("Additional no.", "الرقم الإضافي", "{{AdditionalNo}}", "{{CustomerAdditionalNo}}"),
+            };
+
+            var cells = string.Join("\n", rows.Select(r =>
+                $"        <tr><td style=\"padding:3px 8px; color:#64748b; width:14%;\">{r.Item1}</td><td style=\"padding:3px 8px; width:26%;\">{r.Item3}</td><td dir=\"rtl\" style=\"padding:3px 8px; color:#64748b; width:10%;\">{r.Item2}</td>" +
+                $"<td style=\"padding:3px 8px; color:#64748b; width:14%; border-left:1px solid #cbd5e1;\">{r.Item1}</td><td style=\"padding:3px 8px; width:26%;\">{r.Item4}</td><td dir=\"rtl\" style=\"padding:3px 8px; color:#64748b; width:10%;\">{r.Item2}</td></tr>"));
+
+            return $$$"""
+    <table style="width:100%; border-collapse:collapse; margin-top:10px; border:1px solid #cbd5e1;">
+        <tr style="background:#f1f5f9;">
+            <td colspan="3" style="padding:5px 8px; font-weight:bold;">Seller / <span dir="rtl">البائع</span></td>
+            <td colspan="3" style="padding:5px 8px; font-weight:bold; border-left:1px solid #cbd5e1;">Buyer / <span dir="rtl">المشتري</span></td>
+        </tr>
+{{{cells}}}
+    </table>
+""";
+        }
+
+        // Totals, amount in words and note of the ZATCA documents.
+        private const string ZatcaTotals = """
+    <table style="width:100%; border-collapse:collapse; margin-top:10px;">
+        <tr>
+            <td style="width:55%; vertical-align:top; padding-right:16px;">
+                <div style="font-size:10px; text-transform:uppercase; color:#64748b;">Amount in words / المبلغ كتابة</div>
+                <div style="font-weight:bold;">{{AmountInWords}}</div>
+                <div style="font-weight:bold; direction:rtl; text-align:right; margin-top:4px;">{{AmountInWordsAr}}</div>
+                <div style="font-size:10px; text-transform:uppercase; color:#64748b; margin-top:10px;">Note / ملاحظات</div>
+                <div>{{Note}}</div>
+            </td>
+            <td style="vertical-align:top;">
+                <table style="width:100%; border-collapse:collapse;">
+                    <tr><td style="padding:3px 4px;">Total excl. VAT / الإجمالي غير شامل الضريبة</td><td style="padding:3px 4px; text-align:right;">{{TotalAmount}}</td></tr>
+                    <tr><td style="padding:3px 4px;">Discount / الخصم</td><td style="padding:3px 4px; text-align:right;">{{TotalDiscountAmount}}</td></tr>
+                    <tr><td style="padding:3px 4px;">Taxable amount / المبلغ الخاضع للضريبة</td><td style="padding:3px 4px; text-align:right;">{{TotalTaxableAmount}}</td></tr>
+                    <tr><td style="padding:3px 4px;">Total VAT / إجمالي ضريبة القيمة المضافة</td><td style="padding:3px 4px; text-align:right;">{{TotalTaxAmount}}</td></tr>
+                    <tr><td style="padding:3px 4px;">Round off / التقريب</td><td style="padding:3px 4px; text-align:right;">{{RoundOffAmount}}</td></tr>
+                    <tr style="background:#0f172a; color:#ffffff; font-weight:bold;"><td style="padding:5px 4px;">Total incl. VAT ({{CurrencyCode}}) / الإجمالي شامل الضريبة</td><td style="padding:5px 4px; text-align:right;">{{TotalAmountWithTax}}</td></tr>
+                </table>
+            </td>
+        </tr>
+    </table>
+""";
+
+        /// <summary>The KSA tax / simplified tax document with the national address: bilingual header with the
+        /// QR code, the info row, seller and buyer, VAT per line and the totals.</summary>
+        private static string ZatcaDocument(params (string En, string Ar, string Value)[] info) => $$$"""
+<div style="font-family:Arial, Tahoma, sans-serif; font-size:11px; color:#1f2937; padding:20px;">
+{{{DocumentHeader("{{ZatcaTitle}}", "{{ZatcaTitleAr}}", true)}}}
+    <table style="width:100%; border-collapse:collapse; margin-top:12px; border:1px solid #cbd5e1; background:#f8fafc;">
+        <tr>
+{{{string.Join("\n", info.Select(i => "            " + ZatcaInfoCell(i.En, i.Ar, i.Value)))}}}
+        </tr>
+    </table>
+{{{ZatcaParties()}}}
+{{{ZatcaLines}}}
+{{{ZatcaTotals}}}
+</div>
+""";
+
+        /// <summary>The KSA Phase 2 print: English / Arabic letterhead, the title next to the QR code, the info
+        /// row, seller and buyer side by side, VAT per line, the totals and a company footer.</summary>
+        private static string ZatcaPhase2Document(params (string En, string Ar, string Value)[] info) => $$$"""
+<div style="font-family:'Segoe UI', Tahoma, Arial, sans-serif; font-size:10.5px; color:#1f2937; padding:16px;">
+    <table style="width:100%; border-collapse:collapse; border-bottom:3px solid {{{P2Navy}}};">
+        <tr>
+            <td style="width:40%; vertical-align:middle; padding-bottom:8px;">
+                <div style="font-size:18px; font-weight:bold; color:{{{P2Navy}}};">{{CompanyRegName}}</div>
+                <div style="color:{{{P2Muted}}};">VAT No. {{CompanyVatRegNumber}} &nbsp;·&nbsp; CR No. {{CompanyRegNumber}}</div>
+            </td>
+            <td style="width:20%; text-align:center; vertical-align:middle; padding-bottom:8px;">
+                <img src="data:image/png;base64,{{CompanyLogoBase64}}" style="max-height:70px; max-width:120px;" />
+            </td>
+            <td dir="rtl" style="width:40%; text-align:right; vertical-align:middle; padding-bottom:8px;">
+                <div style="font-size:20px; font-weight:bold; color:{{{P2Navy}}};">{{CompanyRegRegionalName}}</div>
+                <div style="color:{{{P2Muted}}};">الرقم الضريبي {{CompanyVatRegNumber}} &nbsp;·&nbsp; السجل التجاري {{CompanyRegNumber}}</div>
+            </td>
+        </tr>
+    </table>
+    <div style="border-top:1px solid {{{P2Gold}}}; margin-top:2px;"></div>
+
+    <table style="width:100%; border-collapse:collapse; margin-top:10px;">
+        <tr>
+            <td style="vertical-align:middle;">
+                <div style="font-size:18px; font-weight:bold; letter-spacing:.5px; color:{{{P2Navy}}};">{{ZatcaTitle}}</div>
+                <div dir="rtl" style="text-align:left; font-size:16px; font-weight:bold; color:{{{P2Gold}}};">{{ZatcaTitleAr}}</div>
+            </td>
+            <td style="width:120px; text-align:right; vertical-align:top;">
+                <img src="data:image/png;base64,{{EInvoiceQrImageBase64}}" style="width:110px; height:110px;" />
+            </td>
+        </tr>
+    </table>
+
+    <table style="width:100%; border-collapse:collapse; margin-top:8px; border:1px solid {{{P2Line}}}; background:{{{P2Tint}}};">
+        <tr>
+{{{string.Join("\n", info.Select(i => "            " + ZatcaInfoCell(i.En, i.Ar, i.Value)))}}}
+        </tr>
+    </table>
+{{{ZatcaParties()}}}
+{{{ZatcaLines}}}
+{{{ZatcaTotals}}}
+
+    <div style="margin-top:24px; border-top:1px solid {{{P2Line}}}; padding-top:6px; text-align:center; color:{{{P2Muted}}};">
+        <div><b style="color:{{{P2Navy}}};">{{CompanyRegName}}</b> &nbsp;·&nbsp; <span dir="rtl">{{CompanyRegRegionalName}}</span></div>
+        <div>{{NationalAddress}}</div>
+        <div><bdi>VAT No.</bdi> / <bdi>الرقم الضريبي</bdi> <bdi>{{CompanyVatRegNumber}}</bdi> &nbsp;·&nbsp; <bdi>C.R No.</bdi> / <bdi>السجل التجاري</bdi> <bdi>{{CompanyRegNumber}}</bdi></div>
+    </div>
+</div>
+""";
     }
 }

@@ -61,7 +61,7 @@ namespace FiscalApp.Lib.Services
         };
 
         public async Task<bool> SendTransactionEmailAsync(SendEmailRequest request,
-            List<(string fileName, byte[] data, string contentType)>? extraAttachments = null)
+            List<(string FileName, byte[] Bytes, string MimeType)>? extraAttachments = null)
         {
             if (!_vchTypeMap.ContainsKey(request.RefType))
                 throw new InvalidOperationException($"Email sending is not supported for '{request.RefType}'.");

@@ -6,8 +6,9 @@ namespace FiscalApp.Models.AssetModels
     {
         public DateTime AdjDate { get; set; }
         public AssetAdjustmentType AdjType { get; set; }
-        public int Amount { get; set; }
+        public decimal Amount { get; set; }
         public int AssetId { get; set; }
+        public DateTime CreatedAt { get; set; }
         public decimal DepAdjustment { get; set; }
         public DateTime EffectiveMonth { get; set; }
         public int Id { get; set; }
@@ -16,7 +17,8 @@ namespace FiscalApp.Models.AssetModels
         public int NewLifeMonths { get; set; }
         public decimal NewResidual { get; set; }
         public string? Note { get; set; }
-        public int? OffsetAccId { get; set; }
+        public int OffsetAccId { get; set; }
+        public string? OffsetAccName { get; set; }
         public decimal OldCost { get; set; }
         public int OldLifeMonths { get; set; }
         public decimal OldResidual { get; set; }
@@ -24,5 +26,6 @@ namespace FiscalApp.Models.AssetModels
         public AssetAdjustmentStatus Status { get; set; }
         public string TypeText { get; set; }
         public int UserIdAdd { get; set; }
+        public string? UserName { get; set; }
     }
 }

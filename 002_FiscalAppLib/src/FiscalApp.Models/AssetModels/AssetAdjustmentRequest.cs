@@ -6,14 +6,14 @@ namespace FiscalApp.Models.AssetModels
     {
         public DateTime AdjDate { get; set; }
         public decimal Amount { get; set; }
-        public long? AssetId { get; set; }
+        public int AssetId { get; set; }
         public bool ChangeSourceEntry { get; set; }
         public int ExtendMonths { get; set; }
         public AssetCorrectionMode Mode { get; set; }
         public decimal NewCost { get; set; }
         public decimal NewResidual { get; set; }
         public string Note { get; set; }
-        public int OffsetAccId { get; set; }
+        public int? OffsetAccId { get; set; }
         public string? Reference { get; set; }
         public AssetAdjustmentType Type { get; set; }
         public int UserId { get; set; }

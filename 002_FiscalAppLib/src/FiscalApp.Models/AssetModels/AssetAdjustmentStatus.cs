@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.AssetModels
 {
+    // TblAssetAdjustment.Status
     public enum AssetAdjustmentStatus
     {
         Posted = 1,
-        Undone,
+        Undone = 2,
     }
 }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.AssetModels
 {
+    // TblAssetAdjustment.AdjType
     public enum AssetAdjustmentType
     {
         AddValue = 1,
-        CostCorrection,
+        CostCorrection = 2,
     }
 }

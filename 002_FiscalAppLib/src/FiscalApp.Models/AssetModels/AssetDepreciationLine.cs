@@ -7,10 +7,10 @@ namespace FiscalApp.Models.AssetModels
         public int AssetId { get; set; }
         public decimal BookValue { get; set; }
         public int Id { get; set; }
-        public string IsPosted { get; set; }
+        public bool IsPosted { get; set; }
         public int LineNo { get; set; }
         public DateTime PeriodEnd { get; set; }
         public DateTime PeriodStart { get; set; }
-        public int RunId { get; set; }
+        public int? RunId { get; set; }
     }
 }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.AssetModels
 {
+    // TblAssetDepreciationRun.Status
     public enum AssetDepreciationRunStatus
     {
         Posted = 1,
-        Undone,
+        Undone = 2,
     }
 }

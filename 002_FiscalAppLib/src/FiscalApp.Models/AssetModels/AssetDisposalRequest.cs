@@ -6,8 +6,8 @@ namespace FiscalApp.Models.AssetModels
         public DateTime DisposalDate { get; set; }
         public bool IsSale { get; set; }
         public string? Note { get; set; }
-        public int ReceivedAccId { get; set; }
-        public int SaleAmount { get; set; }
+        public int? ReceivedAccId { get; set; }
+        public decimal SaleAmount { get; set; }
         public int UserId { get; set; }
     }
 }

@@ -2,9 +2,9 @@ namespace FiscalApp.Models.AssetModels
 {
     public enum AssetFirstMonthRule
     {
-        CountFromStart = 1,
-        FirstOfMonthAfterService,
-        LumpInYearEnd,
-        Prorated,
+        Prorated = 1,
+        LumpInYearEnd = 2,
+        CountFromStart = LumpInYearEnd,
+        FirstOfMonthAfterService = 3,
     }
 }

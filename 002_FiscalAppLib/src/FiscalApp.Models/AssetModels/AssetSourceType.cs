@@ -1,11 +1,12 @@
 namespace FiscalApp.Models.AssetModels
 {
+    // TblFixedAsset.SourceType
     public enum AssetSourceType
     {
-        Bill = 1,
-        FromAccountLine,
-        FromPurchaseBill,
-        Manual,
-        PrepaidExpense,
+        Manual = 1,
+        FromPurchaseBill = 2,
+        Bill = FromPurchaseBill,
+        FromAccountLine = 3,
+        PrepaidExpense = FromAccountLine,
     }
 }

@@ -1,13 +1,14 @@
 namespace FiscalApp.Models.AssetModels
 {
+    // TblFixedAsset.Status
     public enum AssetStatus
     {
-        Active = 1,
-        Disposed,
-        Draft,
-        FullyDepreciated,
-        Running,
-        Sold,
-        WrittenOff,
+        Draft = 1,
+        Running = 2,
+        Active = Running,
+        FullyDepreciated = 3,
+        Sold = 4,
+        Disposed = Sold,
+        WrittenOff = 5,
     }
 }

@@ -6,9 +6,9 @@ namespace FiscalApp.Models.AssetModels
     {
         public int AccIdAccumDep { get; set; }
         public int AccIdAsset { get; set; }
-        public int? AccIdDepExpense { get; set; }
+        public int AccIdDepExpense { get; set; }
         public decimal AccumulatedDepreciation { get; set; }
-        public int AcqCreditAccId { get; set; }
+        public int? AcqCreditAccId { get; set; }
         public string? AssetCode { get; set; }
         public decimal BookValue { get; set; }
         public int BranchId { get; set; }
@@ -25,21 +25,21 @@ namespace FiscalApp.Models.AssetModels
         public string? Name { get; set; }
         public decimal OpeningAccumDep { get; set; }
         public DateTime? OpeningAsOfDate { get; set; }
-        public DateTime? PurchaseDate { get; set; }
+        public DateTime PurchaseDate { get; set; }
         public string? RegionalName { get; set; }
         public decimal ResidualValue { get; set; }
         public string? SerialNo { get; set; }
-        public int SourceAccId { get; set; }
-        public int SourceBillDetailId { get; set; }
-        public int SourceBillId { get; set; }
+        public int? SourceAccId { get; set; }
+        public int? SourceBillDetailId { get; set; }
+        public int? SourceBillId { get; set; }
         public string? SourceBillNo { get; set; }
-        public int SourceRefTrId { get; set; }
-        public string SourceRefType { get; set; }
+        public int? SourceRefTrId { get; set; }
+        public string? SourceRefType { get; set; }
         public AssetSourceType SourceType { get; set; }
         public AssetStatus Status { get; set; }
         public int UsefulLifeMonths { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public int? VendorId { get; set; }
     }
 }

@@ -1,3 +1,5 @@
+using FiscalApp.Models;
+
 namespace FiscalApp.Models.AssetModels
 {
     public class FixedAssetFilter
@@ -5,8 +7,8 @@ namespace FiscalApp.Models.AssetModels
         public int? BranchId { get; set; }
         public int? CategoryId { get; set; }
         public int? CustodianId { get; set; }
-        public int Kind { get; set; }
+        public AssetKind Kind { get; set; }
         public string? Search { get; set; }
-        public int Status { get; set; }
+        public AssetStatus? Status { get; set; }
     }
 }

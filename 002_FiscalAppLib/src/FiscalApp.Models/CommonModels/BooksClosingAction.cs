@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.CommonModels
 {
+    // TblBooksClosingLog.Action
     public enum BooksClosingAction
     {
-        CloseUnlock = 1,
-        SetDate,
-        Unlock,
+        SetDate = 1,
+        Unlock = 2,
+        CloseUnlock = 3,
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.CommonModels
 {
     public class BooksClosingInfo
     {
-        public string ClosedUpTo { get; set; }
-        public string Unlocked { get; set; }
+        public DateTime? ClosedUpTo { get; set; }
+        public List<BooksUnlockRange> Unlocked { get; set; } = new();
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.CommonModels
 {
     public class BooksClosingStatus
     {
-        public string ClosedUpTo { get; set; }
+        public DateTime? ClosedUpTo { get; set; }
         public List<BooksClosingLog> History { get; set; }
         public List<BooksUnlock> Unlocks { get; set; }
     }

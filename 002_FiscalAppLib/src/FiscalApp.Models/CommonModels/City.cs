@@ -6,5 +6,6 @@ namespace FiscalApp.Models.CommonModels
         public int Id { get; set; }
         public string? Name { get; set; }
         public int RegionId { get; set; }
+        public string RegionalName { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.CommonModels
 {
     public class SetBooksClosingRequest
     {
-        public string ClosedUpTo { get; set; }
+        public DateTime? ClosedUpTo { get; set; }
         public string Reason { get; set; }
         public int UserId { get; set; }
     }

@@ -5,8 +5,8 @@ namespace FiscalApp.Models.CommonModels
         public int ChildTaxId { get; set; }
         public int LineNo { get; set; }
         public int MasterTaxId { get; set; }
-        public int PayableAccId { get; set; }
-        public int ReceivableAccId { get; set; }
+        public int? PayableAccId { get; set; }
+        public int? ReceivableAccId { get; set; }
         public decimal TaxAmount { get; set; }
         public string TaxName { get; set; }
         public decimal TaxRate { get; set; }

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace FiscalApp.Models.CompanyModels
 {
     public class AdminUser
@@ -6,14 +8,18 @@ namespace FiscalApp.Models.CompanyModels
         public bool HasUaeRegion { get; set; }
         public int Id { get; set; }
         public bool IsActive { get; set; }
-        public bool IsSuperUser { get; set; }
-        // TODO method IsSuperUserEmail: boolx1 | string
-        public static string IsUaeRegionName { get; set; }
+        // The super user is the one identity with this email; it sees every region.
+        public bool IsSuperUser => IsSuperUserEmail(Email);
+        public static bool IsSuperUserEmail(string email) =>
+            string.Equals(email?.Trim(), SuperUserEmail, StringComparison.OrdinalIgnoreCase);
+        // A platform region that stands for the UAE, by its name.
+        public static bool IsUaeRegionName(string name) =>
+            Regex.IsMatch(name ?? "", @"\bU\.?A\.?E\b|EMIRATES|الإمارات", RegexOptions.IgnoreCase);
         public string Name { get; set; }
         public string? NewPassword { get; set; }
         public string? PasswordHash { get; set; }
         public List<int> RegionIds { get; set; }
         public string RegionNames { get; set; }
-        public static string SuperUserEmail { get; set; }
+        public const string SuperUserEmail = "superuser@fenrezo.com";
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.CompanyModels
 {
     public class ChartTemplateContent
     {
-        public List<ChartTemplateAccount> Accounts { get; set; }
-        public string Preferences { get; set; }
+        public List<ChartTemplateAccount> Accounts { get; set; } = new();
+        public Dictionary<string, string> Preferences { get; set; } = new();
     }
 }

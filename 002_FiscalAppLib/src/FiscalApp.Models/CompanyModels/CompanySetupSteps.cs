@@ -1,5 +1,6 @@
 namespace FiscalApp.Models.CompanyModels
 {
+    // TblCompanies.SetupStep
     public enum CompanySetupSteps
     {
         TablesCreated = 1,

@@ -4,7 +4,7 @@ namespace FiscalApp.Models.CompanyModels
     {
         public string Document { get; set; }
         public int FailureCount { get; set; }
-        public string Rows { get; set; }
+        public List<CustomerModels.StartingDataRowResult> Rows { get; set; } = new();
         public int SuccessCount { get; set; }
         public int TotalRows { get; set; }
     }

@@ -3,7 +3,7 @@ namespace FiscalApp.Models.CompanyModels
     public class TemplateCopyRequest
     {
         public bool IsEmail { get; set; }
-        public string Items { get; set; }
-        public int SourceCompanyId { get; set; }
+        public List<TemplateCopyItem> Items { get; set; } = new();
+        public int? SourceCompanyId { get; set; }
     }
 }

@@ -13,7 +13,7 @@ namespace FiscalApp.Models.CompanyModels
         public int CompanyId { get; set; }
         public bool CompanyIsActive { get; set; }
         public string CompanyName { get; set; }
-        public int CompanyTaxId { get; set; }
+        public string CompanyTaxId { get; set; }
         public List<VoucherTypeCustomFieldConfig> CustomFields { get; set; }
         public string? DefaultLandingRoute { get; set; }
         public string? DefaultNavGroup { get; set; }
@@ -39,8 +39,9 @@ namespace FiscalApp.Models.CompanyModels
         public List<TenantCurrency> TenantCurrencies { get; set; }
         public string? UiLanguage { get; set; }
         public string UserEmail { get; set; }
+        public int UserId { get; set; }
         public string UserName { get; set; }
         public string UserPassword { get; set; }
-        public string preference { get; set; }
+        public Preference preference { get; set; }
     }
 }

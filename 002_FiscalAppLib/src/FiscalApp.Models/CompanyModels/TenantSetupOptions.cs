@@ -1,3 +1,5 @@
+using FiscalApp.Models.CommonModels;
+
 namespace FiscalApp.Models.CompanyModels
 {
     public class TenantSetupOptions
@@ -15,17 +17,18 @@ namespace FiscalApp.Models.CompanyModels
         public int CountryId { get; set; }
         public string District { get; set; }
         public SetupEInvoice EInvoice { get; set; }
-        public string EmailTemplates { get; set; }
+        public List<SetupTemplateChoice> EmailTemplates { get; set; } = new();
         public string? LogoBase64 { get; set; }
-        public List<SetupNumbering> Numbering { get; set; }
+        public List<SetupNumbering> Numbering { get; set; } = new();
         public string PostalCode { get; set; }
         public SetupPreferences Preferences { get; set; }
-        public string PrintTemplates { get; set; }
+        public List<SetupTemplateChoice> PrintTemplates { get; set; } = new();
         public int? RegionId { get; set; }
-        public string RoleTemplates { get; set; }
+        public List<string> RoleTemplates { get; set; } = new();
         public bool SeedTaxes { get; set; }
         public string StreetName { get; set; }
-        public string Users { get; set; }
+        public List<SetupUser> Users { get; set; } = new();
+        public string? WarehouseAddress { get; set; }
         public string? WarehouseCode { get; set; }
         public string? WarehouseName { get; set; }
     }

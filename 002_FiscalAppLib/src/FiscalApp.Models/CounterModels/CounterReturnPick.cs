@@ -3,6 +3,6 @@ namespace FiscalApp.Models.CounterModels
     public class CounterReturnPick
     {
         public int InvoiceDetailId { get; set; }
-        public int Qty { get; set; }
+        public decimal Qty { get; set; }
     }
 }

@@ -4,9 +4,9 @@ namespace FiscalApp.Models.DashBoardModels
     {
         public decimal CashAndBankBalance { get; set; }
         public decimal LastMonthPurchases { get; set; }
-        public string LastMonthSales { get; set; }
+        public decimal LastMonthSales { get; set; }
         public decimal ThisMonthPurchases { get; set; }
-        public string ThisMonthSales { get; set; }
+        public decimal ThisMonthSales { get; set; }
         public decimal TotalPayable { get; set; }
         public decimal TotalReceivable { get; set; }
     }

@@ -6,6 +6,6 @@ namespace FiscalApp.Models.DashBoardModels
         public int DaysOverdue { get; set; }
         public string Label { get; set; }
         public int RefId { get; set; }
-        public string SubLabel { get; set; }
+        public string? SubLabel { get; set; }
     }
 }

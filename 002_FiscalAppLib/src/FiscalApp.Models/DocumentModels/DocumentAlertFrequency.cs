@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.DocumentModels
 {
+    // TblDocumentAlertSetting.Frequency
     public enum DocumentAlertFrequency
     {
         Daily = 1,
-        Weekly,
+        Weekly = 2,
     }
 }

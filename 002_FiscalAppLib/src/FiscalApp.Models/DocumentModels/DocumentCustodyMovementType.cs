@@ -2,8 +2,9 @@ namespace FiscalApp.Models.DocumentModels
 {
     public enum DocumentCustodyMovementType
     {
-        Released = 1,
-        Returned,
-        TemporarilyWithdrawn,
+        Received = 1,
+        TemporarilyWithdrawn = 2,
+        Returned = 3,
+        Released = 4,
     }
 }

@@ -3,7 +3,7 @@ namespace FiscalApp.Models.DocumentModels
     public enum DocumentCustodyStatus
     {
         InCustody = 1,
-        Released,
-        TemporarilyOut,
+        TemporarilyOut = 2,
+        Released = 3,
     }
 }

@@ -6,6 +6,6 @@ namespace FiscalApp.Models.DocumentModels
         public int? DocumentTypeId { get; set; }
         public int OwnerType { get; set; }
         public string Search { get; set; }
-        public int WithinDays { get; set; }
+        public int? WithinDays { get; set; }
     }
 }

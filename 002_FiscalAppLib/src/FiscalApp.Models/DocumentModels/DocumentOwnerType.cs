@@ -1,10 +1,11 @@
 namespace FiscalApp.Models.DocumentModels
 {
+    // TblDocumentRecord.OwnerType
     public enum DocumentOwnerType
     {
         Company = 1,
-        Employee,
-        FixedAsset,
-        Other,
+        Employee = 2,
+        FixedAsset = 3,
+        Other = 4,
     }
 }

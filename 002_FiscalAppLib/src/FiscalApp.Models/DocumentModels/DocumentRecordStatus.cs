@@ -1,5 +1,6 @@
 namespace FiscalApp.Models.DocumentModels
 {
+    // TblDocumentRecord.Status
     public enum DocumentRecordStatus
     {
         Active = 1,

@@ -3,5 +3,6 @@ namespace FiscalApp.Models.EInvoicingModels
     public enum BatchAllocationMode
     {
         Manual = 1,
+        Auto = 2,
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.EInvoicingModels
 {
     public enum BatchAllocationRule
     {
-        Fefo = 1,
-        Fifo,
+        Fifo = 1,
+        Fefo = 2,
     }
 }

@@ -12,5 +12,7 @@ namespace FiscalApp.Models.EInvoicingModels
         public string Note { get; set; }
         public string? PlanRef { get; set; }
         public string? SubmitPath { get; set; }
+        public bool HasSecret { get; set; }
+        public int CompanyCount { get; set; }
     }
 }

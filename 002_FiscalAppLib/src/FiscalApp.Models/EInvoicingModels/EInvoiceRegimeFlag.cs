@@ -2,6 +2,6 @@ namespace FiscalApp.Models.EInvoicingModels
 {
     public enum EInvoiceRegimeFlag
     {
-        Uae = 1,
+        Uae = (int)EInvoiceRegime.Uae,
     }
 }

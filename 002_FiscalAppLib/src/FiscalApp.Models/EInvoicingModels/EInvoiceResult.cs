@@ -10,7 +10,7 @@ namespace FiscalApp.Models.EInvoicingModels
         public string Pih { get; set; }
         public string QrCodeBase64 { get; set; }
         public string RawResponse { get; set; }
-        public EInvoiceRegime Regime { get; set; }
+        public EInvoiceRegime? Regime { get; set; }
         public EInvoiceStatus Status { get; set; }
         public bool Success { get; set; }
         public string Uuid { get; set; }

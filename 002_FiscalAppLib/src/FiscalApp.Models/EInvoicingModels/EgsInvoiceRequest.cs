@@ -16,7 +16,7 @@ namespace FiscalApp.Models.EInvoicingModels
         public string? CustomerSubDivision { get; set; }
         public string? CustomerTaxID { get; set; }
         public string? DeliveryDate { get; set; }
-        public decimal ExchangeRate { get; set; }
+        public decimal? ExchangeRate { get; set; }
         public string FullVchNo { get; set; }
         public int InvoiceType { get; set; }
         public int InvoiceTypeCode { get; set; }
@@ -30,6 +30,6 @@ namespace FiscalApp.Models.EInvoicingModels
         public int TrId { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
-        public string invoiceDtls { get; set; }
+        public List<EgsInvoiceLine> invoiceDtls { get; set; } = new();
     }
 }

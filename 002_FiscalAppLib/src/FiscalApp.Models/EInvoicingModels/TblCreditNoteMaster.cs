@@ -2,6 +2,9 @@ namespace FiscalApp.Models.EInvoicingModels
 {
     public class TblCreditNoteMaster
     {
-        public static string DocumentStatus { get; set; }
+        public enum DocumentStatus
+        {
+            Open = (int)CreditNoteStatus.Posted,
+        }
     }
 }

@@ -2,6 +2,9 @@ namespace FiscalApp.Models.EInvoicingModels
 {
     public class TblInvoiceMaster
     {
-        public static string DocumentStatus { get; set; }
+        public enum DocumentStatus
+        {
+            Open = (int)InvoiceStatus.Open,
+        }
     }
 }

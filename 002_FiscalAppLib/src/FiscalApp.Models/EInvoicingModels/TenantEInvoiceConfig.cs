@@ -4,7 +4,7 @@ namespace FiscalApp.Models.EInvoicingModels
 {
     public class TenantEInvoiceConfig
     {
-        public int CompanyId { get; set; }
+        public int? CompanyId { get; set; }
         public string CountryCode { get; set; }
         public string? EgsClientUid { get; set; }
         public string EgsComputerUniqueId { get; set; }

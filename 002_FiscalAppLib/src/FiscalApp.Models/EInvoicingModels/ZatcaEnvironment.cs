@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.EInvoicingModels
 {
+    // TblPreference.ZatcaEnvironment
     public enum ZatcaEnvironment
     {
-        Production = 1,
-        Simulation,
+        Simulation = 1,
+        Production = 2,
     }
 }

@@ -3,10 +3,10 @@ namespace FiscalApp.Models.EmailModels
     public class SendEmailRequest
     {
         public string? AdditionalMessage { get; set; }
-        public int AttachmentTemplateId { get; set; }
+        public int? AttachmentTemplateId { get; set; }
         public string BccEmail { get; set; }
         public string CcEmail { get; set; }
-        public int EmailTemplateId { get; set; }
+        public int? EmailTemplateId { get; set; }
         public int RefTrId { get; set; }
         public string RefType { get; set; }
         public string? ReplyTo { get; set; }

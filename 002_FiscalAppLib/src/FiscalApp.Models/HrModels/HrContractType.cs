@@ -1,5 +1,6 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblEmployeeHr.ContractType
     public enum HrContractType
     {
         OpenEnded = 1,

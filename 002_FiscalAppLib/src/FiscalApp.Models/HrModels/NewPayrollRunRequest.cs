@@ -6,6 +6,6 @@ namespace FiscalApp.Models.HrModels
         public string? Note { get; set; }
         public int PeriodMonth { get; set; }
         public int PeriodYear { get; set; }
-        public DateTime PostingDate { get; set; }
+        public DateTime? PostingDate { get; set; }
     }
 }

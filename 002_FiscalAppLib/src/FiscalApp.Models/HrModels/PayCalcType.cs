@@ -1,10 +1,11 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblPayComponent.CalcType
     public enum PayCalcType
     {
-        EnteredInPayroll = 1,
-        Fixed,
-        Percent,
-        PercentOfBasic,
+        Fixed = 1,
+        Percent = 2,
+        PercentOfBasic = Percent,
+        EnteredInPayroll = 3,
     }
 }

@@ -2,10 +2,10 @@ namespace FiscalApp.Models.HrModels
 {
     public class PayComponent
     {
-        public int AccId { get; set; }
+        public int? AccId { get; set; }
         public PayCalcType CalcType { get; set; }
         public string Code { get; set; }
-        public int? Id { get; set; }
+        public int Id { get; set; }
         public bool InEndOfServiceWage { get; set; }
         public bool InLeaveWage { get; set; }
         public bool InSocialInsuranceWage { get; set; }

@@ -1,5 +1,6 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblPayComponent.Kind
     public enum PayComponentKind
     {
         Earning = 1,

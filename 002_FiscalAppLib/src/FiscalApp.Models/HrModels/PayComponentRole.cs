@@ -1,12 +1,13 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblPayComponent.SystemRole
     public enum PayComponentRole
     {
+        None = 0,
         Basic = 1,
-        BasicSalary,
-        Housing,
-        None,
-        Overtime,
-        UnpaidAbsence,
+        BasicSalary = Basic,
+        Housing = 2,
+        Overtime = 3,
+        UnpaidAbsence = 4,
     }
 }

@@ -6,21 +6,24 @@ namespace FiscalApp.Models.HrModels
         public string DepartmentName { get; set; }
         public string DesignationName { get; set; }
         public decimal Earnings { get; set; }
-        public ClosedXML.Excel.XLCellValue EmployeeCode { get; set; }
+        public string? EmployeeCode { get; set; }
         public decimal EmployeeContribution { get; set; }
         public int EmployeeId { get; set; }
-        public ClosedXML.Excel.XLCellValue EmployeeName { get; set; }
+        public string EmployeeName { get; set; }
         public decimal EmployerContribution { get; set; }
-        public string Iban { get; set; }
-        public int? Id { get; set; }
-        public List<PayrollLine> Lines { get; set; }
-        public ClosedXML.Excel.XLCellValue Net { get; set; }
-        public string Note { get; set; }
+        public string? Iban { get; set; }
+        public string? BankRoutingCode { get; set; }
+        public bool HasAttendanceCode { get; set; }
+        public int Id { get; set; }
+        public List<PayrollLine> Lines { get; set; } = new();
+        public decimal Net { get; set; }
+        public string? Note { get; set; }
+        public decimal Paid { get; set; }
         public decimal OvertimeHours { get; set; }
-        public int PaidDays { get; set; }
+        public decimal PaidDays { get; set; }
         public SalaryPaymentMethod PaymentMethod { get; set; }
-        public int PeriodDays { get; set; }
+        public decimal PeriodDays { get; set; }
         public decimal RestDayOvertimeHours { get; set; }
-        public int UnpaidDays { get; set; }
+        public decimal UnpaidDays { get; set; }
     }
 }

@@ -2,10 +2,10 @@ namespace FiscalApp.Models.HrModels
 {
     public class PayrollEmployeeUpdate
     {
-        public string Entered { get; set; }
+        public List<PayrollEnteredLine> Entered { get; set; } = new();
         public string? Note { get; set; }
-        public int OvertimeHours { get; set; }
-        public int RestDayOvertimeHours { get; set; }
-        public int UnpaidDays { get; set; }
+        public decimal OvertimeHours { get; set; }
+        public decimal RestDayOvertimeHours { get; set; }
+        public decimal UnpaidDays { get; set; }
     }
 }

@@ -4,6 +4,6 @@ namespace FiscalApp.Models.HrModels
     {
         public string ContentBase64 { get; set; }
         public string FileName { get; set; }
-        public string Warnings { get; set; }
+        public List<string> Warnings { get; set; } = new();
     }
 }

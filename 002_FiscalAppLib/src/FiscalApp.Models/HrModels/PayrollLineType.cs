@@ -1,10 +1,11 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblPayrollLine.LineType
     public enum PayrollLineType
     {
-        Deduction = 1,
-        Earning,
-        EmployeeContribution,
-        EmployerContribution,
+        Earning = 1,
+        Deduction = 2,
+        EmployeeContribution = 3,
+        EmployerContribution = 4,
     }
 }

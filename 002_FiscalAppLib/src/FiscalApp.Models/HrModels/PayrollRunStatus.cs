@@ -2,9 +2,9 @@ namespace FiscalApp.Models.HrModels
 {
     public enum PayrollRunStatus
     {
-        Approved = 1,
-        Cancelled,
-        Draft,
-        Posted,
+        Draft = 1,
+        Approved = 2,
+        Posted = 3,
+        Cancelled = 4,
     }
 }

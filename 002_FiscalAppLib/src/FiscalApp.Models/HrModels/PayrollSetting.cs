@@ -3,9 +3,9 @@ namespace FiscalApp.Models.HrModels
     public class PayrollSetting
     {
         public bool AbsenceFromAttendance { get; set; }
-        public int AccIdSalariesPayable { get; set; }
-        public int AccIdSocialInsuranceExpense { get; set; }
-        public int AccIdSocialInsurancePayable { get; set; }
+        public int? AccIdSalariesPayable { get; set; }
+        public int? AccIdSocialInsuranceExpense { get; set; }
+        public int? AccIdSocialInsurancePayable { get; set; }
         public int BreakMinutes { get; set; }
         public int DayBasis { get; set; }
         public string? EmployerBankRoutingCode { get; set; }
@@ -15,9 +15,9 @@ namespace FiscalApp.Models.HrModels
         public bool OvertimeFromAttendance { get; set; }
         public decimal OvertimeRate { get; set; }
         public decimal OvertimeRateRestDay { get; set; }
-        public string Weekend { get; set; }
+        public List<DayOfWeek> Weekend { get; set; } = new();
         public string WeekendDays { get; set; }
-        public TimeSpan? WorkEnd { get; set; }
-        public TimeSpan? WorkStart { get; set; }
+        public TimeSpan WorkEnd { get; set; }
+        public TimeSpan WorkStart { get; set; }
     }
 }

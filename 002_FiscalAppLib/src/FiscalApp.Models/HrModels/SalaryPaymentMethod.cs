@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblEmployeeHr.PaymentMethod
     public enum SalaryPaymentMethod
     {
-        Bank = 1,
-        BankTransfer,
-        Cash,
+        BankTransfer = 1,
+        Bank = BankTransfer,
+        Cash = 2,
     }
 }

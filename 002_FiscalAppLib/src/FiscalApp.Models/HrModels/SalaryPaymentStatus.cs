@@ -1,7 +1,8 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblSalaryPayment.Status
     public enum SalaryPaymentStatus
     {
-        Cancelled = 1,
+        Cancelled = 2,
     }
 }

@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.HrModels
 {
+    // TblEmployeeHr.SocialInsuranceScheme
     public enum SocialInsuranceScheme
     {
-        Gpssa = 1,
-        GpssaManager,
-        None,
+        None = 0,
+        Gpssa = 4,
+        GpssaManager = 5,
     }
 }

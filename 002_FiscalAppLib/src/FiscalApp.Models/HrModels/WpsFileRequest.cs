@@ -3,6 +3,6 @@ namespace FiscalApp.Models.HrModels
     public class WpsFileRequest
     {
         public bool ControlRecordFirst { get; set; }
-        public string PayrollEmployeeIds { get; set; }
+        public List<int>? PayrollEmployeeIds { get; set; }
     }
 }

@@ -8,9 +8,9 @@ namespace FiscalApp.Models.InventoryModels
         public int Id { get; set; }
         public int ItemToProduceId { get; set; }
         public string Note { get; set; }
-        public int Priority { get; set; }
+        public AssemblyRequestPriority Priority { get; set; }
         public int? ProductionStaffId { get; set; }
-        public int Qty { get; set; }
+        public decimal Qty { get; set; }
         public AssemblyRequestStatus Status { get; set; }
         public DateTime TargetDate { get; set; }
         public int UnitId { get; set; }

@@ -1,11 +1,12 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblAssemblyRequest.Status
     public enum AssemblyRequestStatus
     {
-        Cancelled = 1,
-        Draft,
-        InProduction,
-        Posted,
-        Produced,
+        Draft = 1,
+        Posted = 2,
+        InProduction = 3,
+        Produced = 4,
+        Cancelled = 5,
     }
 }

@@ -3,7 +3,7 @@ namespace FiscalApp.Models.InventoryModels
     public class BOMCopyResult
     {
         public int CreatedCount { get; set; }
-        public string Notes { get; set; }
-        public string Skipped { get; set; }
+        public List<string> Notes { get; set; } = new();
+        public List<string> Skipped { get; set; } = new();
     }
 }

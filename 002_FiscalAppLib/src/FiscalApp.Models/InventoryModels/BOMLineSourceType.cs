@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblBOMDetail.SourceType
     public enum BOMLineSourceType
     {
-        BOM = 1,
-        Item,
+        Item = 1,
+        BOM = 2,
     }
 }

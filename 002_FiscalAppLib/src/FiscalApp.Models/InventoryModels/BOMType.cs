@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblBOMMaster.BOMType
     public enum BOMType
     {
-        Packing = 1,
-        Production,
+        Production = 1,
+        Packing = 2,
     }
 }

@@ -6,14 +6,17 @@ namespace FiscalApp.Models.InventoryModels
     public class BuildAssemblyDetail
     {
         public decimal ActualQty { get; set; }
+        public decimal BOMQty { get; set; }
         public List<BatchAllocation> BatchAllocations { get; set; }
-        public long? BuildAssemblyId { get; set; }
-        public int Cost { get; set; }
+        public int BuildAssemblyId { get; set; }
+        public decimal Cost { get; set; }
         public int Id { get; set; }
-        public int? ItemId { get; set; }
+        public string? ItemCode { get; set; }
+        public int ItemId { get; set; }
         public string ItemName { get; set; }
         public int LineNo { get; set; }
         public InventoryTrackingMethod TrackingMethod { get; set; }
+        public string? UnitCode { get; set; }
         public int UnitId { get; set; }
     }
 }

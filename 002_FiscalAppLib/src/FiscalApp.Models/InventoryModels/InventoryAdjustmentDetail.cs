@@ -5,18 +5,19 @@ namespace FiscalApp.Models.InventoryModels
 {
     public class InventoryAdjustmentDetail
     {
-        public int AdjustedQty { get; set; }
-        public long? AdjustmentId { get; set; }
+        public decimal AdjustedQty { get; set; }
+        public int AdjustmentId { get; set; }
         public List<BatchAllocation> BatchAllocations { get; set; }
         public int Id { get; set; }
         public decimal InHandQty { get; set; }
         public string ItemCode { get; set; }
-        public int? ItemId { get; set; }
+        public int ItemId { get; set; }
         public string ItemName { get; set; }
         public int LineNo { get; set; }
         public decimal NewQty { get; set; }
         public decimal Rate { get; set; }
         public InventoryTrackingMethod TrackingMethod { get; set; }
+        public string? UnitCode { get; set; }
         public int UnitId { get; set; }
     }
 }

@@ -1,7 +1,9 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblInventoryAdjustment.Reason
     public enum InventoryAdjustmentReason
     {
-        TakingStock = 1,
+        OpeningStock = 1,
+        TakingStock = 2,
     }
 }

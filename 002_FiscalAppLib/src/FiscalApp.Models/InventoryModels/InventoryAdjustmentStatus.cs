@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblInventoryAdjustment.Status
     public enum InventoryAdjustmentStatus
     {
-        Cancelled = 1,
-        Draft,
-        Posted,
+        Draft = 1,
+        Posted = 2,
+        Cancelled = 3,
     }
 }

@@ -5,10 +5,10 @@ namespace FiscalApp.Models.InventoryModels
         public int BillsReposted { get; set; }
         public int CancelledDocumentsReversed { get; set; }
         public bool Committed { get; set; }
-        public string Corrections { get; set; }
+        public List<InventoryCostCorrection> Corrections { get; set; } = new();
         public int DocumentsCorrected { get; set; }
-        public string GoodsReceiptsReposted { get; set; }
-        public string Notes { get; set; }
+        public int GoodsReceiptsReposted { get; set; }
+        public List<string> Notes { get; set; } = new();
         public int OrphanBalanceRowsRemoved { get; set; }
         public int StockRowsRecosted { get; set; }
         public int StockRowsScanned { get; set; }

@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblInventoryRequest.Status
     public enum InventoryRequestStatus
     {
-        Cancelled = 1,
-        Converted,
-        Pending,
+        Pending = 1,
+        Converted = 2,
+        Cancelled = 3,
     }
 }

@@ -3,18 +3,24 @@ namespace FiscalApp.Models.InventoryModels
     public class InventoryUsageMaster
     {
         public int AccId { get; set; }
+        public string? AccName { get; set; }
         public int BranchId { get; set; }
+        public string? BranchName { get; set; }
+        public string? CancelReason { get; set; }
+        public DateTime CreatedAt { get; set; }
         public List<InventoryUsageDetail> Details { get; set; }
         public string FullVchNo { get; set; }
         public int Id { get; set; }
         public string Note { get; set; }
         public int Reason { get; set; }
         public InventoryUsageStatus Status { get; set; }
+        public DateTime? UpdatedAt { get; set; }
         public int UserIdAdd { get; set; }
         public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
         public int WarehouseId { get; set; }
+        public string? WarehouseName { get; set; }
     }
 }

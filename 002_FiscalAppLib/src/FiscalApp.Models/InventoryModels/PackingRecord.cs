@@ -9,6 +9,7 @@ namespace FiscalApp.Models.InventoryModels
         public int PackageBOMId { get; set; }
         public decimal PackedQty { get; set; }
         public int? PackingStaffId { get; set; }
+        public PackingRecordStatus Status { get; set; } = PackingRecordStatus.Finalized;
         public int UserIdAdd { get; set; }
         public DateTime VchDateTime { get; set; }
         public int WarehouseId { get; set; }

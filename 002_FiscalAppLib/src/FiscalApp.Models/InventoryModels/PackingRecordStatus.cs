@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblPackingRecord.Status
     public enum PackingRecordStatus
     {
-        Cancelled = 1,
-        Finalized,
+        Finalized = 1,
+        Cancelled = 2,
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.InventoryModels
 {
     public class StockCountSheetRequest
     {
-        public string CategoryIds { get; set; }
+        public List<int>? CategoryIds { get; set; }
         public bool IncludeZeroStock { get; set; }
         public bool ShowSystemQty { get; set; }
         public StockCountSheetSort SortBy { get; set; }

@@ -2,9 +2,9 @@ namespace FiscalApp.Models.InventoryModels
 {
     public enum StockCountSheetSort
     {
-        Category = 1,
-        ItemCode,
-        RackPosition,
-        RackThenCode,
+        RackPosition = 1,
+        Category = 2,
+        RackThenCode = Category,
+        ItemCode = 3,
     }
 }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.InventoryModels
 {
+    // TblStockCount.Status
     public enum StockCountStatus
     {
         Counting = 1,
-        Posted,
+        Posted = 2,
     }
 }

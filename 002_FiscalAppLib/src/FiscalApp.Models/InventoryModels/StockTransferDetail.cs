@@ -9,12 +9,14 @@ namespace FiscalApp.Models.InventoryModels
         public List<BatchAllocation> BatchAllocations { get; set; }
         public decimal CostPerUnit { get; set; }
         public int Id { get; set; }
-        public int? ItemId { get; set; }
+        public string? ItemCode { get; set; }
+        public int ItemId { get; set; }
         public string ItemName { get; set; }
         public int LineNo { get; set; }
         public decimal Qty { get; set; }
         public InventoryTrackingMethod TrackingMethod { get; set; }
         public int TransferId { get; set; }
+        public string? UnitCode { get; set; }
         public int UnitId { get; set; }
     }
 }

@@ -22,5 +22,10 @@ namespace FiscalApp.Models.MasterModels
         public int UserIdCreated { get; set; }
         public int UserIdModified { get; set; }
         public AccountType accountType { get; set; }
+        public string RegionalName { get; set; }
+        public string Description { get; set; }
+        public string Note { get; set; }
+        public int? OpBalTrId { get; set; }
+        public string AccTypeName { get; set; }
     }
 }

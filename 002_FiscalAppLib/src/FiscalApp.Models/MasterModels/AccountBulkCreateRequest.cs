@@ -4,7 +4,7 @@ namespace FiscalApp.Models.MasterModels
     {
         public int AccTypeId { get; set; }
         public int ParentId { get; set; }
-        public string Rows { get; set; }
+        public List<AccountBulkCreateRow> Rows { get; set; } = new();
         public int UserId { get; set; }
     }
 }

@@ -8,5 +8,8 @@ namespace FiscalApp.Models.MasterModels
         public string Name { get; set; }
         public int RegionId { get; set; }
         public string ShipToAddress { get; set; }
+        public int? CityId { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public DateTime? UpdatedAt { get; set; }
     }
 }

@@ -4,5 +4,6 @@ namespace FiscalApp.Models.MasterModels
     {
         public int Id { get; set; }
         public string? Name { get; set; }
+        public bool IsActive { get; set; }
     }
 }

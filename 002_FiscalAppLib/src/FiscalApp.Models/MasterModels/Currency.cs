@@ -7,5 +7,7 @@ namespace FiscalApp.Models.MasterModels
         public int Id { get; set; }
         public string? Name { get; set; }
         public string Symbol { get; set; }
+        public string RegionalName { get; set; }
+        public bool IsActive { get; set; }
     }
 }

@@ -16,7 +16,7 @@ namespace FiscalApp.Models.MasterModels
         public Account AccountCogs { get; set; }
         public Account AccountIncome { get; set; }
         public bool AlwaysManualBatch { get; set; }
-        public int AssetCategoryId { get; set; }
+        public int? AssetCategoryId { get; set; }
         public string BarCode { get; set; }
         public decimal BaseSellPrice { get; set; }
         public int BaseUnitId { get; set; }
@@ -38,7 +38,7 @@ namespace FiscalApp.Models.MasterModels
         public bool HasMultiUnit { get; set; }
         public int IsActive { get; set; }
         public string ItemBrand { get; set; }
-        public int ItemBrandMakeYear { get; set; }
+        public int? ItemBrandMakeYear { get; set; }
         public string ItemBrandModel { get; set; }
         public string ItemCode { get; set; }
         public decimal ItemCost { get; set; }
@@ -53,16 +53,23 @@ namespace FiscalApp.Models.MasterModels
         public string? PosImagePath { get; set; }
         public int PreferedClientId { get; set; }
         public List<ItemPriceListEntry> PriceListEntries { get; set; }
-        public int RackPosition { get; set; }
+        public string RackPosition { get; set; }
         public string RegionalName { get; set; }
-        public int ReorderLevel { get; set; }
+        public decimal ReorderLevel { get; set; }
         public bool RequiredPacking { get; set; }
         public bool RestockOnSaleReturn { get; set; }
-        public int SubCatId { get; set; }
+        public int? SubCatId { get; set; }
         public InventoryTrackingMethod TrackingMethod { get; set; }
         public int TypeId { get; set; }
         public List<ItemUnit> Units { get; set; }
         public int UserIdAdd { get; set; }
         public int UserIdModify { get; set; }
+        public DateTime? CostingMethodFrom { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public DateTime? UpdatedAt { get; set; }
+        public string TypeName { get; set; }
+        public string CatName { get; set; }
+        public string SubCatName { get; set; }
+        public decimal QtyInHand { get; set; }
     }
 }

@@ -1,12 +1,13 @@
 namespace FiscalApp.Models.MasterModels
 {
-    public enum ItemTypeValues
+    // TblItemType ids as Item.TypeId holds them.
+    public static class ItemTypeValues
     {
-        FixedAsset = 1,
-        ModifierOption,
-        Product,
-        Recipe,
-        Service,
-        Voucher,
+        public const int Service = 1;
+        public const int Product = 2;
+        public const int Voucher = 3;
+        public const int FixedAsset = 4;
+        public const int Recipe = 5;
+        public const int ModifierOption = 6;
     }
 }

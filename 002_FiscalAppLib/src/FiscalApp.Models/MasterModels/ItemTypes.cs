@@ -1,10 +1,11 @@
 namespace FiscalApp.Models.MasterModels
 {
+    // TblItemType.Id
     public enum ItemTypes
     {
-        Assembly = 1,
-        Combo,
-        Inventory,
-        MenuItem,
+        Inventory = 2,
+        Assembly = 3,
+        MenuItem = 5,
+        Combo = 6,
     }
 }

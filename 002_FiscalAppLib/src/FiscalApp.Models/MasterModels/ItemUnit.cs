@@ -10,5 +10,9 @@ namespace FiscalApp.Models.MasterModels
         public int ItemId { get; set; }
         public decimal Pack { get; set; }
         public int UnitId { get; set; }
+        public string BarCode { get; set; }
+        public bool IsDefaultProduction { get; set; }
+        public string UnitCode { get; set; }
+        public string UnitName { get; set; }
     }
 }

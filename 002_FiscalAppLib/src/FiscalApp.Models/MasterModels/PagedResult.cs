@@ -1,8 +1,8 @@
 namespace FiscalApp.Models.MasterModels
 {
-    public class PagedResult
+    public class PagedResult<T>
     {
-        public List<Client> Items { get; set; }
+        public List<T> Items { get; set; }
         public int TotalCount { get; set; }
     }
 }

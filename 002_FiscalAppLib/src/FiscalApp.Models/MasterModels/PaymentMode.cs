@@ -6,5 +6,6 @@ namespace FiscalApp.Models.MasterModels
         public int DefAccId { get; set; }
         public int Id { get; set; }
         public string ModeName { get; set; }
+        public bool IsCash { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.MasterModels
 {
     public class PaymentTerm
     {
-        public double DAYS { get; set; }
+        public int DAYS { get; set; }
         public string DESCR { get; set; }
         public char EOM { get; set; }
         public int EOM_PLUS_DAYS { get; set; }

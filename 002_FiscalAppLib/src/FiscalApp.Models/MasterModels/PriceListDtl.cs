@@ -6,10 +6,17 @@ namespace FiscalApp.Models.MasterModels
     {
         public decimal EffectivePrice { get; set; }
         public int ItemId { get; set; }
-        public int ManualPrice { get; set; }
+        public decimal ManualPrice { get; set; }
         public PriceEntryMode Mode { get; set; }
-        public int PercentValue { get; set; }
+        public decimal PercentValue { get; set; }
         public int PriceListId { get; set; }
         public int UnitId { get; set; }
+        public string ItemCode { get; set; }
+        public string ItemName { get; set; }
+        public string ItemRegionalName { get; set; }
+        public string ItemTypeName { get; set; }
+        public string ItemCategoryName { get; set; }
+        public string UnitCode { get; set; }
+        public decimal? MasterPrice { get; set; }
     }
 }

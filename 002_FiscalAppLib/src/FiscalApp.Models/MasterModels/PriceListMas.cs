@@ -2,7 +2,7 @@ namespace FiscalApp.Models.MasterModels
 {
     public class PriceListMas
     {
-        public decimal DifferenceAsDiscount { get; set; }
+        public bool DifferenceAsDiscount { get; set; }
         public int Id { get; set; }
         public bool IsActive { get; set; }
         public string Note { get; set; }

@@ -18,9 +18,14 @@ namespace FiscalApp.Models.MasterModels
         public string District { get; set; }
         public int Id { get; set; }
         public byte[] LogoImage { get; set; }
+        public int MaxBranchLimit { get; set; }
+        public int MaxUserLimit { get; set; }
         public string Name { get; set; }
         public string PostalCode { get; set; }
+        public string SecretCode { get; set; }
         public string StreetName { get; set; }
         public Country country { get; set; }
+        public int? RegionId { get; set; }
+        public int? CityId { get; set; }
     }
 }

@@ -6,5 +6,6 @@ namespace FiscalApp.Models.MasterModels
         public int Id { get; set; }
         public string? Name { get; set; }
         public string? UneceCode { get; set; }
+        public bool IsActive { get; set; }
     }
 }

@@ -7,5 +7,8 @@ namespace FiscalApp.Models.MasterModels
         public int Id { get; set; }
         public bool IsActive { get; set; }
         public string Name { get; set; }
+        public string LocationAddress { get; set; }
+        public bool IsVirtual { get; set; }
+        public bool AllowUnpackedStock { get; set; }
     }
 }

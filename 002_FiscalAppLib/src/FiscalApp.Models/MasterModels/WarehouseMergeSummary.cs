@@ -2,15 +2,15 @@ namespace FiscalApp.Models.MasterModels
 {
     public class WarehouseMergeSummary
     {
-        public string Blockers { get; set; }
+        public string SourceName { get; set; }
+        public string TargetName { get; set; }
         public string BranchName { get; set; }
-        public bool CanMerge { get; set; }
+        public List<WarehouseMergeTableCount> Tables { get; set; } = new();
+        public List<string> Blockers { get; set; } = new();
+        public List<string> Warnings { get; set; } = new();
+        public bool CanMerge => Blockers.Count == 0;
+        public int TotalRows => Tables.Sum(t => t.Rows);
         public bool Merged { get; set; }
         public bool SourceDeleted { get; set; }
-        public string SourceName { get; set; }
-        public string Tables { get; set; }
-        public string TargetName { get; set; }
-        public string TotalRows { get; set; }
-        public string Warnings { get; set; }
     }
 }

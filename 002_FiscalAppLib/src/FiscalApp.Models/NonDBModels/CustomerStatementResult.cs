@@ -8,6 +8,6 @@ namespace FiscalApp.Models.NonDBModels
         public string CustomerName { get; set; }
         public List<StatementOpenItem> OpenItems { get; set; }
         public DateTime StatementDate { get; set; }
-        public int TotalOutstanding { get; set; }
+        public decimal TotalOutstanding { get; set; }
     }
 }

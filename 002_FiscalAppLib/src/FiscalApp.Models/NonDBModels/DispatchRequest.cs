@@ -2,7 +2,7 @@ namespace FiscalApp.Models.NonDBModels
 {
     public class DispatchRequest
     {
-        public string Lines { get; set; }
+        public List<DispatchLineRequest> Lines { get; set; } = new();
         public string? Note { get; set; }
         public int RefTrId { get; set; }
         public string RefType { get; set; }

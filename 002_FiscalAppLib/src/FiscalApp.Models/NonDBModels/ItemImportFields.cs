@@ -1,7 +1,25 @@
 namespace FiscalApp.Models.NonDBModels
 {
-    public class ItemImportFields
+    /// <summary>
+    /// The columns an item sheet can map, by the field key ItemImportRepository reads.
+    /// </summary>
+    public static class ItemImportFields
     {
-        public static string Fields { get; set; }
+        public static readonly List<(string Key, string Label, bool IsRequired)> Fields =
+        [
+            ("ItemCode", "Item Code", true),
+            ("ItemName", "Item Name", true),
+            ("ItemTypeName", "Item Type", false),
+            ("BaseUnitCode", "Base Unit", true),
+            ("BaseSellPrice", "Sell Price", true),
+            ("BaseCostPrice", "Cost Price", false),
+            ("ItemCategoryName", "Category", false),
+            ("ItemSubCategoryName", "Sub Category", false),
+            ("Barcode", "Barcode", false),
+            ("Description", "Description", false),
+            ("TrackingMethod", "Tracking Method", false),
+            ("DefaultExpiryDayCount", "Default Expiry Days", false),
+            ("IsActive", "Active", false),
+        ];
     }
 }

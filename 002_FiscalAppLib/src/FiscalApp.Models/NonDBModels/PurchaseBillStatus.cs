@@ -2,6 +2,6 @@ namespace FiscalApp.Models.NonDBModels
 {
     public enum PurchaseBillStatus
     {
-        Confirmed = 1,
+        Confirmed = (int)BillStatus.Open,
     }
 }

@@ -4,7 +4,7 @@ namespace FiscalApp.Models.NonDBModels
     {
         public int AccId { get; set; }
         public string AccName { get; set; }
-        public string AccNumber { get; set; }
+        public string? AccNumber { get; set; }
         public decimal ClosingCr { get; set; }
         public decimal ClosingDr { get; set; }
         public bool IsGroup { get; set; }

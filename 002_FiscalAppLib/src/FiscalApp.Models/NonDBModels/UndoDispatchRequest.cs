@@ -4,7 +4,7 @@ namespace FiscalApp.Models.NonDBModels
     {
         public int EntryId { get; set; }
         public string? Note { get; set; }
-        public int Qty { get; set; }
+        public decimal Qty { get; set; }
         public int UserId { get; set; }
     }
 }

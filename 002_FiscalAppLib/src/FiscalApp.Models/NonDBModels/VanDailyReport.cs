@@ -7,7 +7,7 @@ namespace FiscalApp.Models.NonDBModels
         public int PaymentsCount { get; set; }
         public int ReturnsCount { get; set; }
         public int SalesCount { get; set; }
-        public string Session { get; set; }
+        public VanSaleModels.VanDaySession Session { get; set; }
         public decimal TotalPaymentsCollected { get; set; }
         public decimal TotalReturns { get; set; }
         public decimal TotalSales { get; set; }

@@ -5,7 +5,7 @@ namespace FiscalApp.Models.NonDBModels
         public decimal CrAmount { get; set; }
         public decimal DrAmount { get; set; }
         public string FullVchNo { get; set; }
-        public string Narration { get; set; }
+        public string? Narration { get; set; }
         public string RefType { get; set; }
         public decimal RunningBalance { get; set; }
         public DateTime TranDate { get; set; }

@@ -6,7 +6,7 @@ namespace FiscalApp.Models.NonDBModels
         public decimal AvailableCredit { get; set; }
         public List<StatementOpenItem> OpenItems { get; set; }
         public DateTime StatementDate { get; set; }
-        public int TotalOutstanding { get; set; }
+        public decimal TotalOutstanding { get; set; }
         public string VendorCode { get; set; }
         public string VendorName { get; set; }
     }

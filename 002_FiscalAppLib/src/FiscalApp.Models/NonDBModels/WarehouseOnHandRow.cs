@@ -3,5 +3,6 @@ namespace FiscalApp.Models.NonDBModels
     public class WarehouseOnHandRow
     {
         public int WarehouseId { get; set; }
+        public string WarehouseName { get; set; }
     }
 }

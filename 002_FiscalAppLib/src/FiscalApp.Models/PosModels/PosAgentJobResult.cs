@@ -3,7 +3,7 @@ namespace FiscalApp.Models.PosModels
     public class PosAgentJobResult
     {
         public string? Error { get; set; }
-        public int JobId { get; set; }
+        public long JobId { get; set; }
         public bool Success { get; set; }
     }
 }

@@ -3,7 +3,7 @@ namespace FiscalApp.Models.PosModels
     public class PosBill
     {
         public string BranchName { get; set; }
-        public string Checks { get; set; }
+        public List<PosBillCheck> Checks { get; set; } = new();
         public string CompanyName { get; set; }
         public string CompanyNameRegional { get; set; }
         public int Guests { get; set; }

@@ -3,6 +3,7 @@ namespace FiscalApp.Models.PosModels
     public enum PosCashMovementType
     {
         In = 1,
-        PayIn,
+        PayIn = In,
+        Out = 2,
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosChecksRequest
     {
-        public string Lines { get; set; }
+        public List<PosLineCheck> Lines { get; set; } = new();
         public int OrderId { get; set; }
     }
 }

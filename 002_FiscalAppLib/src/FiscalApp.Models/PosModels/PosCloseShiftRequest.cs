@@ -4,8 +4,8 @@ namespace FiscalApp.Models.PosModels
     {
         public string? ApproverPin { get; set; }
         public int? ApproverUserId { get; set; }
-        public int CashCounted { get; set; }
-        public string DenominationJson { get; set; }
+        public decimal CashCounted { get; set; }
+        public string? DenominationJson { get; set; }
         public string? Note { get; set; }
     }
 }

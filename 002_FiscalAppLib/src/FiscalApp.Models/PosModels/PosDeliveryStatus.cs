@@ -1,8 +1,12 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosOrder.DeliveryStatus; NULL reads as New.
     public enum PosDeliveryStatus
     {
-        Delivered = 1,
-        New,
+        New = 1,
+        Preparing = 2,
+        Ready = 3,
+        OutForDelivery = 4,
+        Delivered = 5,
     }
 }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosDevice.DeviceKind; a till pairs as 1
     public enum PosDeviceKind
     {
-        Counter = 1,
-        PrintAgent,
+        PrintAgent = 2,
+        Counter = 3,
     }
 }

@@ -6,6 +6,8 @@ namespace FiscalApp.Models.PosModels
         public int Id { get; set; }
         public string Name { get; set; }
         public string? RegionalName { get; set; }
-        public List<PosTable> Tables { get; set; }
+        public int SortOrder { get; set; }
+        public bool IsActive { get; set; }
+        public List<PosTable> Tables { get; set; } = new();
     }
 }

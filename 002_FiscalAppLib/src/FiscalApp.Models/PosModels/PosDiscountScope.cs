@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosDiscount.Scope
     public enum PosDiscountScope
     {
         Document = 1,
-        Items,
-        PosGroup,
+        Items = 2,
+        PosGroup = 3,
     }
 }

@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosDiscountTarget.TargetType
     public enum PosDiscountTargetType
     {
         Item = 1,
-        PosGroup,
-        PosTerminal,
+        PosGroup = 2,
+        PosTerminal = 3,
     }
 }

@@ -3,7 +3,7 @@ namespace FiscalApp.Models.PosModels
     public enum PosDiscountType
     {
         Amount = 1,
-        Percent,
-        Percentage,
+        Percent = 2,
+        Percentage = Percent,
     }
 }

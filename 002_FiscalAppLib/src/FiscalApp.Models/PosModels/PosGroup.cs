@@ -5,5 +5,7 @@ namespace FiscalApp.Models.PosModels
         public int Id { get; set; }
         public string Name { get; set; }
         public string? RegionalName { get; set; }
+        public int SortOrder { get; set; }
+        public bool IsActive { get; set; }
     }
 }

@@ -2,7 +2,9 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosImage
     {
-        public int ContentType { get; set; }
-        public string ImageData { get; set; }
+        public int Id { get; set; }
+        public string? ContentType { get; set; }
+        public byte[]? ImageData { get; set; }
+        public int ByteSize { get; set; }
     }
 }

@@ -2,6 +2,7 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosImageRules
     {
-        public static string ContentTypes { get; set; }
+        // The picture types a menu accepts: JPG, PNG or WebP
+        public static readonly string[] ContentTypes = { "image/jpeg", "image/png", "image/webp" };
     }
 }

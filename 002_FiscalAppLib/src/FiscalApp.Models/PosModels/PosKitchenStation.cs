@@ -7,6 +7,6 @@ namespace FiscalApp.Models.PosModels
         public int Id { get; set; }
         public bool IsActive { get; set; }
         public string Name { get; set; }
-        public int PrinterId { get; set; }
+        public int? PrinterId { get; set; }
     }
 }

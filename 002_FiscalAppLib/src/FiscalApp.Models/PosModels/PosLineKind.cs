@@ -2,13 +2,12 @@ namespace FiscalApp.Models.PosModels
 {
     public enum PosLineKind
     {
-        Added = 1,
-        BendKit,
-        Combo,
-        Component,
-        Main,
-        MenuKit,
-        Modifier,
-        Note,
+        Main = 1,
+        Modifier = 2,
+        Added = Modifier,
+        Component = 3,
+        Combo = Component,
+        BendKit = Component,
+        Note = 4,
     }
 }

@@ -1,7 +1,8 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosOrderLine.Status: 1 is a live line
     public enum PosLineStatus
     {
-        Voided = 1,
+        Voided = 2,
     }
 }

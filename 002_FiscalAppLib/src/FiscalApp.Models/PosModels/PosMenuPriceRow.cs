@@ -6,7 +6,7 @@ namespace FiscalApp.Models.PosModels
         public int ItemId { get; set; }
         public string ItemName { get; set; }
         public int PortionId { get; set; }
-        public decimal Price { get; set; }
+        public decimal? Price { get; set; }
         public int UnitId { get; set; }
     }
 }

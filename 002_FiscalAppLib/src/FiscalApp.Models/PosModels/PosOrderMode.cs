@@ -2,10 +2,10 @@ namespace FiscalApp.Models.PosModels
 {
     public enum PosOrderMode
     {
-        Delivery = 1,
-        DineIn,
-        QuickService,
-        Table,
-        TableService,
+        QuickService = 1,
+        TableService = 2,
+        Table = TableService,
+        DineIn = TableService,
+        Delivery = 3,
     }
 }

@@ -2,11 +2,11 @@ namespace FiscalApp.Models.PosModels
 {
     public enum PosOrderStatus
     {
-        Abandoned = 1,
-        Merged,
-        Open,
-        Served,
-        Settled,
-        Voided,
+        Open = 1,
+        Served = 2,
+        Settled = 3,
+        Voided = 4,
+        Merged = 5,
+        Abandoned = 6,
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.PosModels
 {
     public enum PosOrderType
     {
-        Delivery = 1,
-        QuickService,
+        QuickService = PosOrderMode.QuickService,
+        Delivery = PosOrderMode.Delivery,
     }
 }

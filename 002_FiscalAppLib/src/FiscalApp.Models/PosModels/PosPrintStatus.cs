@@ -4,6 +4,6 @@ namespace FiscalApp.Models.PosModels
     {
         public bool AgentOnline { get; set; }
         public bool HasReceiptPrinter { get; set; }
-        public string Printers { get; set; }
+        public List<PosPrinterStatus> Printers { get; set; } = new();
     }
 }

@@ -11,8 +11,8 @@ namespace FiscalApp.Models.PosModels
         public bool IsActive { get; set; }
         public string? LastError { get; set; }
         public string Name { get; set; }
-        public DateTime OldestPendingAt { get; set; }
+        public DateTime? OldestPendingAt { get; set; }
         public int PaperWidthMm { get; set; }
-        public string PendingJobs { get; set; }
+        public int PendingJobs { get; set; }
     }
 }

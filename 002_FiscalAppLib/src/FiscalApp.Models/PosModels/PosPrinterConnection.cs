@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosPrinter.ConnectionType
     public enum PosPrinterConnection
     {
         Network = 1,
-        WindowsQueue,
+        WindowsQueue = 2,
     }
 }

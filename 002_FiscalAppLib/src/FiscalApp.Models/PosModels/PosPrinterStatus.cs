@@ -4,7 +4,7 @@ namespace FiscalApp.Models.PosModels
     {
         public bool IsOffline { get; set; }
         public string Name { get; set; }
-        public string PendingJobs { get; set; }
+        public int PendingJobs { get; set; }
         public int PrinterId { get; set; }
         public string? Problem { get; set; }
     }

@@ -4,7 +4,7 @@ namespace FiscalApp.Models.PosModels
     {
         public int Id { get; set; }
         public bool IsActive { get; set; }
-        public int ReasonType { get; set; }
+        public PosReasonType ReasonType { get; set; }
         public string? RegionalText { get; set; }
         public string Text { get; set; }
     }

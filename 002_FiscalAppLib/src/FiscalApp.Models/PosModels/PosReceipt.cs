@@ -12,9 +12,9 @@ namespace FiscalApp.Models.PosModels
         public decimal DiscountAmount { get; set; }
         public string FullVchNo { get; set; }
         public bool IsCreditNote { get; set; }
-        public List<PosReceiptLine> Lines { get; set; }
+        public List<PosReceiptLine> Lines { get; set; } = new();
         public int OrderNo { get; set; }
-        public List<PosReceiptPayment> Payments { get; set; }
+        public List<PosReceiptPayment> Payments { get; set; } = new();
         public string? QrCodeBase64 { get; set; }
         public decimal RoundOffAmount { get; set; }
         public PosServiceType ServiceType { get; set; }

@@ -3,6 +3,6 @@ namespace FiscalApp.Models.PosModels
     public class PosReturnPick
     {
         public int DetailId { get; set; }
-        public int Qty { get; set; }
+        public decimal Qty { get; set; }
     }
 }

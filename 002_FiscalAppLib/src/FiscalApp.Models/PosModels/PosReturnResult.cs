@@ -4,8 +4,8 @@ namespace FiscalApp.Models.PosModels
     {
         public long? CreditNoteId { get; set; }
         public string FullVchNo { get; set; }
-        public string PrintWarning { get; set; }
-        public string ReceiptQueued { get; set; }
+        public string? PrintWarning { get; set; }
+        public bool ReceiptQueued { get; set; }
         public decimal RefundAmount { get; set; }
         public decimal TaxAmount { get; set; }
     }

@@ -2,6 +2,8 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosScreenMenu
     {
-        public List<PosScreenCategory> Categories { get; set; }
+        public int Id { get; set; }
+        public string? Name { get; set; }
+        public List<PosScreenCategory> Categories { get; set; } = new();
     }
 }

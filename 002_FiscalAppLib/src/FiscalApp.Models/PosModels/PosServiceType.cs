@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosOrder.ServiceType
     public enum PosServiceType
     {
         DineIn = 1,
-        TakeAway,
+        TakeAway = 2,
     }
 }

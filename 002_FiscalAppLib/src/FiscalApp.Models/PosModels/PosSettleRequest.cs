@@ -2,7 +2,7 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosSettleRequest
     {
-        public int Order { get; set; }
-        public List<PosPaymentInput> Payments { get; set; }
+        public PosOrder Order { get; set; }
+        public List<PosPaymentInput> Payments { get; set; } = new();
     }
 }

@@ -8,8 +8,8 @@ namespace FiscalApp.Models.PosModels
         public bool OrderClosed { get; set; }
         public int OrderId { get; set; }
         public int OrderNo { get; set; }
-        public string PrintWarning { get; set; }
-        public string ReceiptQueued { get; set; }
+        public string? PrintWarning { get; set; }
+        public bool ReceiptQueued { get; set; }
         public decimal TotalAmount { get; set; }
     }
 }

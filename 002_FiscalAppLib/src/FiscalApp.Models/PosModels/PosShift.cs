@@ -4,10 +4,10 @@ namespace FiscalApp.Models.PosModels
     {
         public int BranchId { get; set; }
         public string BranchName { get; set; }
-        public decimal CashCounted { get; set; }
-        public decimal CashExpected { get; set; }
-        public decimal CashVariance { get; set; }
-        public DateTime ClosedAt { get; set; }
+        public decimal? CashCounted { get; set; }
+        public decimal? CashExpected { get; set; }
+        public decimal? CashVariance { get; set; }
+        public DateTime? ClosedAt { get; set; }
         public int Id { get; set; }
         public DateTime OpenedAt { get; set; }
         public int OpenedOnTerminalId { get; set; }

@@ -16,7 +16,7 @@ namespace FiscalApp.Models.PosModels
         public decimal SalesTotal { get; set; }
         public PosShift Shift { get; set; }
         public decimal TaxTotal { get; set; }
-        public List<PosShiftTenderLine> Tenders { get; set; }
+        public List<PosShiftTenderLine> Tenders { get; set; } = new();
         public decimal TipsTotal { get; set; }
     }
 }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosShift.Status
     public enum PosShiftStatus
     {
-        Closed = 1,
-        Open,
+        Open = 1,
+        Closed = 2,
     }
 }

@@ -7,5 +7,6 @@ namespace FiscalApp.Models.PosModels
         public string Name { get; set; }
         public int Seats { get; set; }
         public int SortOrder { get; set; }
+        public bool IsActive { get; set; }
     }
 }

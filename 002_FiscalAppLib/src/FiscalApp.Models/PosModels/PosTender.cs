@@ -4,7 +4,7 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosTender
     {
-        public int AccId { get; set; }
+        public int? AccId { get; set; }
         public int Id { get; set; }
         public bool IsActive { get; set; }
         public string Name { get; set; }

@@ -7,7 +7,7 @@ namespace FiscalApp.Models.PosModels
         public int LineId { get; set; }
         public string? Note { get; set; }
         public int OrderId { get; set; }
-        public int Qty { get; set; }
+        public decimal Qty { get; set; }
         public int ReasonId { get; set; }
     }
 }

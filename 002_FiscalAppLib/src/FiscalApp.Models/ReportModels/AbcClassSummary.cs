@@ -5,7 +5,7 @@ namespace FiscalApp.Models.ReportModels
         public string Class { get; set; }
         public int Count { get; set; }
         public decimal CountPercent { get; set; }
-        public string NetSales { get; set; }
+        public decimal NetSales { get; set; }
         public decimal SharePercent { get; set; }
     }
 }

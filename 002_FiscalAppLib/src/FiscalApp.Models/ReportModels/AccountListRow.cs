@@ -9,10 +9,15 @@ namespace FiscalApp.Models.ReportModels
         public bool IsActive { get; set; }
         public bool IsFreeze { get; set; }
         public bool IsGroup { get; set; }
+        public bool IsLocked { get; set; }
         public int Level { get; set; }
+        public int MasterType { get; set; }
         public decimal OwnBalance { get; set; }
         public int ParentId { get; set; }
+        public string? ParentName { get; set; }
+        public string? ParentNumber { get; set; }
         public int Postings { get; set; }
+        public string? RegionalName { get; set; }
         public string TypeName { get; set; }
     }
 }

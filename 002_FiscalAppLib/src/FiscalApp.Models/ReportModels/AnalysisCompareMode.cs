@@ -2,9 +2,9 @@ namespace FiscalApp.Models.ReportModels
 {
     public enum AnalysisCompareMode
     {
-        None = 1,
-        PreviousPeriod,
-        SameMonthLastYear,
-        SamePeriodBefore,
+        None = 0,
+        SamePeriodBefore = 1,
+        PreviousPeriod = SamePeriodBefore,
+        SameMonthLastYear = 2,
     }
 }

@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.ReportModels
 {
+    // TblAnalysisEmailSchedule.Frequency
     public enum AnalysisEmailFrequency
     {
         Daily = 1,
-        Monthly,
-        Weekly,
+        Weekly = 2,
+        Monthly = 3,
     }
 }

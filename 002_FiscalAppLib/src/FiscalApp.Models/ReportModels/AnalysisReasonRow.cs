@@ -2,7 +2,7 @@ namespace FiscalApp.Models.ReportModels
 {
     public class AnalysisReasonRow
     {
-        public decimal Count { get; set; }
+        public int Count { get; set; }
         public string? Reason { get; set; }
         public decimal Value { get; set; }
     }

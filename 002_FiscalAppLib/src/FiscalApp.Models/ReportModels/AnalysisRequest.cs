@@ -2,9 +2,9 @@ namespace FiscalApp.Models.ReportModels
 {
     public class AnalysisRequest
     {
-        public string ColumnDimension { get; set; }
+        public AnalysisDimension? ColumnDimension { get; set; }
         public AnalysisCompareMode CompareMode { get; set; }
-        public AnalysisDimension? Dimension { get; set; }
+        public AnalysisDimension Dimension { get; set; }
         public DateTime FromDate { get; set; }
         public bool IncludeTax { get; set; }
         public string Measure { get; set; }

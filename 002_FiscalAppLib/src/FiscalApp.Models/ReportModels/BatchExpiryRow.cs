@@ -5,7 +5,7 @@ namespace FiscalApp.Models.ReportModels
         public string? BaseUnitCode { get; set; }
         public string? BatchNumber { get; set; }
         public DateTime? BestBeforeDate { get; set; }
-        public int DaysToExpiry { get; set; }
+        public int? DaysToExpiry { get; set; }
         public DateTime? ExpiryDate { get; set; }
         public string ExpiryStatus { get; set; }
         public string? ItemCode { get; set; }

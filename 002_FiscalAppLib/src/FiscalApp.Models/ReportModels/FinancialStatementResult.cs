@@ -5,6 +5,6 @@ namespace FiscalApp.Models.ReportModels
         public string? ComparePeriod { get; set; }
         public string? Note { get; set; }
         public string Period { get; set; }
-        public List<StatementRow> Rows { get; set; }
+        public List<StatementRow> Rows { get; set; } = new();
     }
 }

@@ -3,8 +3,8 @@ namespace FiscalApp.Models.ReportModels
     public class LedgerSummaryRow
     {
         public int AccId { get; set; }
-        public string AccName { get; set; }
-        public string AccNumber { get; set; }
+        public string? AccName { get; set; }
+        public string? AccNumber { get; set; }
         public decimal Closing { get; set; }
         public decimal Credit { get; set; }
         public decimal Debit { get; set; }

@@ -2,8 +2,8 @@ namespace FiscalApp.Models.ReportModels
 {
     public class MasterDataIssueRow
     {
-        public string Code { get; set; }
-        public string Group { get; set; }
+        public string? Code { get; set; }
+        public string? Group { get; set; }
         public int Id { get; set; }
         public string Issue { get; set; }
         public string Name { get; set; }

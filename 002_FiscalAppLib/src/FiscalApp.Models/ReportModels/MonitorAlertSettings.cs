@@ -5,7 +5,7 @@ namespace FiscalApp.Models.ReportModels
         public decimal DiscountPercent { get; set; }
         public int DraftAgeDays { get; set; }
         public int ExpiryDays { get; set; }
-        public string FailedLoginHours { get; set; }
+        public int FailedLoginHours { get; set; }
         public int RecentDays { get; set; }
         public int UtcOffsetMinutes { get; set; }
     }

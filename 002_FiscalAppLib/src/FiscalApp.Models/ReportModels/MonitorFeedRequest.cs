@@ -4,13 +4,13 @@ namespace FiscalApp.Models.ReportModels
     {
         public string? Action { get; set; }
         public int AfterId { get; set; }
-        public int BeforeId { get; set; }
-        public int BranchId { get; set; }
-        public DateTime FromDate { get; set; }
+        public int? BeforeId { get; set; }
+        public int? BranchId { get; set; }
+        public DateTime? FromDate { get; set; }
         public string? RefType { get; set; }
-        public string Take { get; set; }
-        public DateTime ToDate { get; set; }
-        public int UserId { get; set; }
+        public int Take { get; set; }
+        public DateTime? ToDate { get; set; }
+        public int? UserId { get; set; }
         public int UtcOffsetMinutes { get; set; }
     }
 }

@@ -3,8 +3,8 @@ namespace FiscalApp.Models.ReportModels
     public class MonitorSummary
     {
         public int ActiveUsers { get; set; }
-        public string DocumentsCancelled { get; set; }
-        public string DocumentsCreated { get; set; }
+        public int DocumentsCancelled { get; set; }
+        public int DocumentsCreated { get; set; }
         public int InvoiceCount { get; set; }
         public int OnlineUsers { get; set; }
         public decimal PaidAmount { get; set; }

@@ -16,7 +16,7 @@ namespace FiscalApp.Models.ReportModels
         public string PartyCode { get; set; }
         public int PartyId { get; set; }
         public string PartyName { get; set; }
-        public int RefNumber { get; set; }
+        public string? RefNumber { get; set; }
         public DateTime VchDateTime { get; set; }
     }
 }

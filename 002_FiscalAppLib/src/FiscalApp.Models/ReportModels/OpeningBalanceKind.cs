@@ -2,6 +2,6 @@ namespace FiscalApp.Models.ReportModels
 {
     public enum OpeningBalanceKind
     {
-        PayablesOpening = 1,
+        PayablesOpening = (int)VendorModels.VendorOpeningBalanceStatus.Active,
     }
 }

@@ -5,10 +5,10 @@ namespace FiscalApp.Models.ReportModels
         public decimal Amount { get; set; }
         public decimal Balance { get; set; }
         public string BranchName { get; set; }
-        public string CurrencyCode { get; set; }
+        public string? CurrencyCode { get; set; }
         public decimal ExchangeRate { get; set; }
         public string FullVchNo { get; set; }
-        public string Note { get; set; }
+        public string? Note { get; set; }
         public int OpeningBalanceId { get; set; }
         public decimal OriginalAmount { get; set; }
         public decimal Paid { get; set; }

@@ -13,7 +13,7 @@ namespace FiscalApp.Models.ReportModels
         public int DaysOverdue { get; set; }
         public int DocId { get; set; }
         public string DocType { get; set; }
-        public DateTime DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
         public string FullVchNo { get; set; }
         public int GroupId { get; set; }
         public string? GroupName { get; set; }
@@ -29,7 +29,7 @@ namespace FiscalApp.Models.ReportModels
         public string? PartyRegionalName { get; set; }
         public string PartyType { get; set; }
         public string? PartyVatRegNo { get; set; }
-        public int RefNumber { get; set; }
+        public string? RefNumber { get; set; }
         public string StatusText { get; set; }
         public DateTime VchDateTime { get; set; }
         public decimal WriteOff { get; set; }

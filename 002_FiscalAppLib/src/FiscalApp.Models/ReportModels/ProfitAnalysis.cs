@@ -5,9 +5,9 @@ namespace FiscalApp.Models.ReportModels
         public ProfitFigures? Compare { get; set; }
         public AnalysisPeriodInfo? ComparePeriod { get; set; }
         public ProfitFigures Current { get; set; }
-        public string Expenses { get; set; }
+        public List<ExpenseAccountRow> Expenses { get; set; } = new();
         public AnalysisPeriodInfo Period { get; set; }
-        public string Trend { get; set; }
+        public List<ProfitTrendPoint> Trend { get; set; } = new();
         public AnalysisDimension TrendGrain { get; set; }
     }
 }

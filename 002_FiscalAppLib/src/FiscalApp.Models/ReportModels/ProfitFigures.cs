@@ -4,7 +4,7 @@ namespace FiscalApp.Models.ReportModels
     {
         public decimal CostOfSales { get; set; }
         public decimal Income { get; set; }
-        public decimal NetProfit { get; set; }
+        public decimal NetProfit => Income + OtherIncome - CostOfSales - OperatingExpenses - OtherExpenses;
         public decimal OperatingExpenses { get; set; }
         public decimal OtherExpenses { get; set; }
         public decimal OtherIncome { get; set; }

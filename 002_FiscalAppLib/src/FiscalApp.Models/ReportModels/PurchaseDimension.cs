@@ -2,11 +2,11 @@ namespace FiscalApp.Models.ReportModels
 {
     public enum PurchaseDimension
     {
-        Branch = 1,
-        Item,
-        ItemBrand,
-        ItemCategory,
-        Month,
-        Vendor,
+        Vendor = 1,
+        Item = 2,
+        ItemCategory = 3,
+        ItemBrand = 4,
+        Branch = 5,
+        Month = 6,
     }
 }

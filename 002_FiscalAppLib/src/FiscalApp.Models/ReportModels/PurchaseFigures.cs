@@ -3,7 +3,7 @@ namespace FiscalApp.Models.ReportModels
     public class PurchaseFigures
     {
         public int Bills { get; set; }
-        public decimal NetPurchases { get; set; }
+        public decimal NetPurchases => Purchases - Returns;
         public decimal Purchases { get; set; }
         public decimal Quantity { get; set; }
         public decimal Returns { get; set; }

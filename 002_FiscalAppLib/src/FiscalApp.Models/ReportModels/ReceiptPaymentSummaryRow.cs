@@ -10,8 +10,8 @@ namespace FiscalApp.Models.ReportModels
         public string Name { get; set; }
         public decimal Net { get; set; }
         public int? PayModeId { get; set; }
-        public decimal Percent { get; set; }
-        public string RowType { get; set; }
+        public decimal? Percent { get; set; }
+        public string? RowType { get; set; }
         public string Section { get; set; }
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.ReportModels
 {
     public class ReorderByWarehouseResult
     {
-        public string Rows { get; set; }
-        public List<WarehouseRef> Warehouses { get; set; }
+        public List<ReorderWarehouseRow> Rows { get; set; } = new();
+        public List<WarehouseRef> Warehouses { get; set; } = new();
     }
 }

@@ -2,9 +2,9 @@ namespace FiscalApp.Models.ReportModels
 {
     public class RetentionStatusSummary
     {
-        public string CompareNetSales { get; set; }
+        public decimal CompareNetSales { get; set; }
         public int Customers { get; set; }
-        public string NetSales { get; set; }
+        public decimal NetSales { get; set; }
         public RetentionStatus Status { get; set; }
     }
 }

@@ -1,10 +1,11 @@
 namespace FiscalApp.Models.ReportModels
 {
+    // TblSalesTarget.TargetType
     public enum SalesTargetType
     {
-        Branch = 1,
-        Company,
-        Monthly,
-        Salesman,
+        Company = 1,
+        Monthly = Company,
+        Branch = 2,
+        Salesman = 3,
     }
 }

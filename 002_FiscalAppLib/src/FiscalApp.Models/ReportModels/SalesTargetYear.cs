@@ -1,8 +1,10 @@
+using FiscalApp.Models.TransModels.SalesModels;
+
 namespace FiscalApp.Models.ReportModels
 {
     public class SalesTargetYear
     {
-        public string Lines { get; set; }
+        public List<SalesTargetLine> Lines { get; set; } = new();
         public SalesTargetType TargetType { get; set; }
         public int Year { get; set; }
     }

@@ -4,7 +4,7 @@ namespace FiscalApp.Models.ReportModels
     {
         public bool HasTargets { get; set; }
         public AnalysisPeriodInfo Period { get; set; }
-        public string Rows { get; set; }
+        public List<TargetAchievementRow> Rows { get; set; } = new();
         public SalesTargetType TargetType { get; set; }
     }
 }

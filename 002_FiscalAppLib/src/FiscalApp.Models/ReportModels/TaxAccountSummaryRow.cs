@@ -3,6 +3,7 @@ namespace FiscalApp.Models.ReportModels
     public class TaxAccountSummaryRow
     {
         public string AccName { get; set; }
+        public string? AccNumber { get; set; }
         public int AccountId { get; set; }
         public decimal ClosingBalance { get; set; }
         public decimal Credit { get; set; }

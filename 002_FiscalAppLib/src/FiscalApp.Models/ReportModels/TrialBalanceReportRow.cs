@@ -3,8 +3,8 @@ namespace FiscalApp.Models.ReportModels
     public class TrialBalanceReportRow
     {
         public int AccId { get; set; }
-        public string AccName { get; set; }
-        public string AccNumber { get; set; }
+        public string? AccName { get; set; }
+        public string? AccNumber { get; set; }
         public decimal ClosingCr { get; set; }
         public decimal ClosingDr { get; set; }
         public decimal OpeningCr { get; set; }

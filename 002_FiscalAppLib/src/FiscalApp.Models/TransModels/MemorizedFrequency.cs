@@ -2,10 +2,9 @@ namespace FiscalApp.Models.TransModels
 {
     public enum MemorizedFrequency
     {
-        Annually = 1,
-        Monthly,
-        SemiAnnually,
-        Value,
-        Weekly,
+        Weekly = 1,
+        Monthly = 2,
+        SemiAnnually = 3,
+        Annually = 4,
     }
 }

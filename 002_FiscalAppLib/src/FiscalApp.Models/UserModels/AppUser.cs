@@ -14,5 +14,9 @@ namespace FiscalApp.Models.UserModels
         public string? UiLanguage { get; set; }
         public DateTime? UpdatedAt { get; set; }
         public Role UserRole { get; set; }
+        public string UserName { get; set; }
+        public bool HasAllBranchAccess { get; set; }
+        public string PosPinHash { get; set; }
+        public bool IsPosOnly { get; set; }
     }
 }

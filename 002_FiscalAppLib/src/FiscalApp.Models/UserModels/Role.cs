@@ -7,5 +7,7 @@ namespace FiscalApp.Models.UserModels
         public int Id { get; set; }
         public List<RoleRight> Rights { get; set; }
         public string RoleName { get; set; }
+        public DateTime? CreatedAt { get; set; }
+        public DateTime? UpdatedAt { get; set; }
     }
 }

@@ -2,8 +2,8 @@ namespace FiscalApp.Models.UserModels
 {
     public class RoleMembersRequest
     {
-        public string AttachUserIds { get; set; }
-        public string DetachUserIds { get; set; }
-        public int MoveToRoleId { get; set; }
+        public List<int>? AttachUserIds { get; set; }
+        public List<int>? DetachUserIds { get; set; }
+        public int? MoveToRoleId { get; set; }
     }
 }

@@ -1,7 +1,8 @@
 namespace FiscalApp.Models.UserModels
 {
+    // TblCompanies.SetupStep
     public enum SetupStep
     {
-        MasterData = 1,
+        MasterData = 2,
     }
 }

@@ -2,6 +2,10 @@ namespace FiscalApp.Models.VanSaleModels
 {
     public class CreditNote
     {
-        public static string VanStatus { get; set; }
+        public enum VanStatus
+        {
+            Draft = (int)CreditNoteStatus.Draft,
+            VanVoid = (int)CreditNoteStatus.Void,
+        }
     }
 }

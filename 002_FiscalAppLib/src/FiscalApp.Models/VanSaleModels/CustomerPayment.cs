@@ -2,6 +2,9 @@ namespace FiscalApp.Models.VanSaleModels
 {
     public class CustomerPayment
     {
-        public static string VanStatus { get; set; }
+        public enum VanStatus
+        {
+            Confirmed = (int)CustomerPaymentStatus.Completed,
+        }
     }
 }

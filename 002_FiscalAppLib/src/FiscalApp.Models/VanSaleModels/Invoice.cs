@@ -2,6 +2,10 @@ namespace FiscalApp.Models.VanSaleModels
 {
     public class Invoice
     {
-        public static string InvoiceStatusEnum { get; set; }
+        public enum InvoiceStatusEnum
+        {
+            Open = (int)InvoiceStatus.Open,
+            Closed = (int)InvoiceStatus.FullySettled,
+        }
     }
 }

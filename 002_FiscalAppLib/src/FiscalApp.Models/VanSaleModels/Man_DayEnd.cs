@@ -2,6 +2,10 @@ namespace FiscalApp.Models.VanSaleModels
 {
     public class Man_DayEnd
     {
-        public static string VanDayStatus { get; set; }
+        public enum VanDayStatus
+        {
+            Open = 1,
+            Closed = 2,
+        }
     }
 }

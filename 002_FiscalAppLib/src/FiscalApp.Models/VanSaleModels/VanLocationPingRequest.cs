@@ -2,6 +2,6 @@ namespace FiscalApp.Models.VanSaleModels
 {
     public class VanLocationPingRequest
     {
-        public string Points { get; set; }
+        public List<VanLocationPoint> Points { get; set; } = new();
     }
 }

@@ -2,7 +2,7 @@ namespace FiscalApp.Models.VanSaleModels
 {
     public class VanTrackingStatus
     {
-        public string Accepted { get; set; }
+        public int Accepted { get; set; }
         public int? SessionId { get; set; }
         public bool SessionOpen { get; set; }
         public int VanId { get; set; }

@@ -4,7 +4,7 @@ namespace FiscalApp.Models.VendorModels
 {
     public class OpeningBalanceImportRowResult
     {
-        public OpeningBalanceImportAction Action { get; set; }
+        public OpeningBalanceImportAction? Action { get; set; }
         public string? ClientCode { get; set; }
         public string? ClientName { get; set; }
         public string FullVchNo { get; set; }

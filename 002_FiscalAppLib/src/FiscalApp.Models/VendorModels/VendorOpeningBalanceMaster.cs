@@ -16,7 +16,7 @@ namespace FiscalApp.Models.VendorModels
         public int UserIdAdd { get; set; }
         public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
-        public string VchNo { get; set; }
+        public int VchNo { get; set; }
         public int VchTypeId { get; set; }
         public int VendorId { get; set; }
     }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.VendorModels
 {
+    // TblVendorOpeningBalance.Status
     public enum VendorOpeningBalanceStatus
     {
         Active = 1,
-        Cancelled,
+        Cancelled = 2,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Lib.Services
 {
     public interface IGeoLinkResolver
     {
-        Task<(double lat, double lng)?> ResolveAsync(string text, CancellationToken cancellationToken = default);
+        Task<(double Latitude, double Longitude)?> ResolveAsync(string text, CancellationToken cancellationToken = default);
     }
 }

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using FiscalApp.Models;
 using FiscalApp.Models.CompanyModels;
 using FiscalApp.Models.NonDBModels;
-using static FiscalApp.Models.MasterModels;
+using FiscalApp.Models.MasterModels;
 
 namespace FiscalApp.Lib.MySqlLib
 {
@@ -16,8 +16,10 @@ namespace FiscalApp.Lib.MySqlLib
     {
         /// <summary>Seeds the tenant's default data inside one transaction: the company row, the first branch and
         /// warehouse, reference lists, the Admin role with its rights, the master user and the starter print templates.</summary>
-        public async Task UpdateTenantAllDataAsync(MySqlConnection cn, TenantCompany company, BusinessSetup? setup = null, bool deferChoices = false, IReadOnlyList<CoaSeedAccount>? chart = null)
+        public async Task CreateTenantDefaultData(IDbConnection cn, Company company, TenantSetupOptions? setup = null, ChartTemplateContent? chart = null, bool completeFirstSetup = false)
         {
+            // The first pass, from the database set-up, leaves the wizard's choices (chart, branch, taxes...) for later.
+            bool deferChoices = completeFirstSetup;
             if (company == null) { throw new Exception("Invalid company data!!!"); }
             try
             {
@@ -26,7 +28,7 @@ namespace FiscalApp.Lib.MySqlLib
                     cn.Open();
                 }
 
-                using MySqlTransaction aget = cn.BeginTransaction();
+                using IDbTransaction aget = cn.BeginTransaction();
                 try
                 {
                     SqlQuery = "SELECT * FROM `TblTenantCompany`;";
@@ -309,8 +311,8 @@ INSERT IGNORE INTO `TblCountries` (`Id`, `Code`, `Name`, `RegionalName`) VALUES
 (16, 'AS', 'American Samoa', 'ساموا الأمريكية'),
 (20, 'AD', 'Andorra', 'أندورا'),
 (24, 'AO', 'Angola', 'أنغولا'),
-(28, 'AI', 'Anguilla', 'أنجويلا'),
-(31, 'AQ', 'Antarctica', 'أنتاركتيكا'),
+(660, 'AI', 'Anguilla', 'أنجويلا'),
+(10, 'AQ', 'Antarctica', 'أنتاركتيكا'),
 (28, 'AG', 'Antigua and Barbuda', 'أنتيجوا وبربودا'),
 (32, 'AR', 'Argentina', 'الأرجنتين'),
 (51, 'AM', 'Armenia', 'أرمينيا'),
@@ -541,7 +543,7 @@ INSERT IGNORE INTO `TblCountries` (`Id`, `Code`, `Name`, `RegionalName`) VALUES
 (840, 'US', 'United States of America', 'الولايات المتحدة الأمريكية'),
 (858, 'UY', 'Uruguay', 'أوروغواي'),
 (860, 'UZ', 'Uzbekistan', 'أوزبكستان'),
-(882, 'VU', 'Vanuatu', 'فانواتو'),(862, 'VE', 'Venezuela (Bolivarian Republic of)', 'فنزويلا'),(704, 'VN', 'Viet Nam', 'فيتنام'),(92, 'VG', 'Virgin Islands (British)', 'جزر العذراء البريطانية'),(850, 'VI', 'Virgin Islands (U.S.)', 'جزر العذراء الأمريكية'),(876, 'WF', 'Wallis and Futuna', 'واليس وفوتونا'),(732, 'EH', 'Western Sahara', 'الصحراء الغربية'),(887, 'YE', 'Yemen', 'اليمن'),(894, 'ZM', 'Zambia', 'زامبيا'),(716, 'ZW', 'Zimbabwe', 'زيمبابوي');";
+(548, 'VU', 'Vanuatu', 'فانواتو'),(862, 'VE', 'Venezuela (Bolivarian Republic of)', 'فنزويلا'),(704, 'VN', 'Viet Nam', 'فيتنام'),(92, 'VG', 'Virgin Islands (British)', 'جزر العذراء البريطانية'),(850, 'VI', 'Virgin Islands (U.S.)', 'جزر العذراء الأمريكية'),(876, 'WF', 'Wallis and Futuna', 'واليس وفوتونا'),(732, 'EH', 'Western Sahara', 'الصحراء الغربية'),(887, 'YE', 'Yemen', 'اليمن'),(894, 'ZM', 'Zambia', 'زامبيا'),(716, 'ZW', 'Zimbabwe', 'زيمبابوي');";
                     await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
                     SqlQuery = "UPDATE `TblCountries` SET `IsActive`=0";
                     await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);

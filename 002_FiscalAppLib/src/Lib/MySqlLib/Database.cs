@@ -1,11 +1,9 @@
 using Dapper;
-using FiscalApp.Lib.Models;
 using FiscalApp.Lib.Repositories;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Lib.Services;
 using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.CompanyModels;
-using FiscalApp.Models.IdnModels;
 using System;
 using System.Data;
 using System.Data.Common;
@@ -214,6 +212,8 @@ CREATE TABLE IF NOT EXISTS TblCompanies (
                     "ALTER TABLE `TblCompanySubscriptions` ADD COLUMN `ExtraVans` INT NOT NULL DEFAULT 0;");
                 await EnsureColumnAsync(cn, "TblCompanySubscriptions", "ExtraEmployees",
                     "ALTER TABLE `TblCompanySubscriptions` ADD COLUMN `ExtraEmployees` INT NOT NULL DEFAULT 0;");
+                await EnsureColumnAsync(cn, "TblCompanyUser", "UserName",
+                    "ALTER TABLE `TblCompanyUser` ADD COLUMN `UserName` VARCHAR(100) NULL, ADD COLUMN `FirstName` VARCHAR(100) NULL, ADD COLUMN `LastName` VARCHAR(100) NULL, ADD COLUMN `Phone` VARCHAR(100) NULL;");
             }
 
             //---- editable platform settings, one row per key instead of wiring every new tunable
@@ -420,6 +420,152 @@ WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'TblCompanies' AND COLUMN_NAME 
             bool locked = false, string description = null) =>
             new(no, group, type, name, arabic, locked, description);
 
+        // The standard chart (trading). Groups carry no parent; every account a setting posts to is locked.
+        private static readonly DefaultAccount[] DefaultChartOfAccounts =
+        [
+            G("110000", 16, "Cash and Bank", "النقدية والبنوك"),
+            A("110001", "110000", 16, "Cash in Hand", "النقدية بالصندوق"),
+            A("110002", "110000", 16, "Petty Cash", "العهد النقدية"),
+            A("110003", "110000", 16, "Bank - Current Account", "البنك - الحساب الجاري"),
+            G("111000", 12, "Funds in Transit", "أموال تحت التحصيل"),
+            A("111001", "111000", 12, "Undeposited Funds", "أموال غير مودعة", true, "Receipts waiting to be deposited to the bank"),
+            A("111002", "111000", 12, "Card Payments Clearing", "تسوية مدفوعات البطاقات", false, "Card receipts until the bank settles them"),
+            A("111003", "111000", 12, "Post-dated Cheques Receivable", "شيكات آجلة تحت التحصيل", true),
+            G("120000", 2, "Accounts Receivable", "الذمم المدينة"),
+            A("120001", "120000", 2, "Trade Receivables", "ذمم العملاء", true),
+            A("120002", "120000", 2, "Retention Receivable", "محتجزات لدى العملاء", true),
+            G("130000", 12, "Inventory", "المخزون"),
+            A("130001", "130000", 12, "Merchandise Inventory", "مخزون البضاعة", true),
+            A("130002", "130000", 12, "Goods in Transit", "بضاعة في الطريق"),
+            G("140000", 12, "Prepayments and Other Receivables", "المدفوعات المقدمة والذمم المدينة الأخرى"),
+            A("140001", "140000", 12, "Prepaid Expenses", "مصروفات مدفوعة مقدماً"),
+            A("140002", "140000", 12, "Advances to Suppliers", "دفعات مقدمة للموردين"),
+            A("140003", "140000", 12, "Employee Advances and Loans", "سلف وقروض الموظفين"),
+            A("140004", "140000", 12, "Refundable Deposits", "تأمينات مستردة"),
+            A("140005", "140000", 12, "Inter-Branch Clearing", "جاري الفروع", true, "Stock moved between branches until it is received"),
+            A("140006", "140000", 12, "Other Receivables", "ذمم مدينة أخرى"),
+            G("150000", 8, "Property, Plant and Equipment", "الممتلكات والآلات والمعدات"),
+            A("150001", "150000", 8, "Land", "الأراضي"),
+            A("150002", "150000", 8, "Buildings", "المباني"),
+            A("150003", "150000", 8, "Furniture and Fixtures", "الأثاث والتجهيزات"),
+            A("150004", "150000", 8, "Computers and Office Equipment", "أجهزة الحاسب والمعدات المكتبية"),
+            A("150005", "150000", 8, "Vehicles", "السيارات"),
+            A("150006", "150000", 8, "Machinery and Equipment", "الآلات والمعدات"),
+            G("160000", 8, "Accumulated Depreciation", "مجمع الإهلاك"),
+            A("160001", "160000", 8, "Accumulated Depreciation - Buildings", "مجمع إهلاك المباني"),
+            A("160002", "160000", 8, "Accumulated Depreciation - Furniture and Fixtures", "مجمع إهلاك الأثاث والتجهيزات"),
+            A("160003", "160000", 8, "Accumulated Depreciation - Computers and Office Equipment", "مجمع إهلاك أجهزة الحاسب والمعدات المكتبية"),
+            A("160004", "160000", 8, "Accumulated Depreciation - Vehicles", "مجمع إهلاك السيارات"),
+            A("160005", "160000", 8, "Accumulated Depreciation - Machinery and Equipment", "مجمع إهلاك الآلات والمعدات"),
+            G("210000", 1, "Accounts Payable", "الذمم الدائنة"),
+            A("210001", "210000", 1, "Trade Payables", "ذمم الموردين", true),
+            G("220000", 13, "Accruals and Other Payables", "المستحقات والذمم الدائنة الأخرى"),
+            A("220001", "220000", 13, "Goods Received Not Invoiced", "بضاعة مستلمة لم تصل فواتيرها", true, "Goods received from suppliers before their bill"),
+            A("220002", "220000", 13, "Accrued Expenses", "مصروفات مستحقة"),
+            A("220003", "220000", 13, "Customer Advances", "دفعات مقدمة من العملاء"),
+            A("220004", "220000", 13, "Salaries Payable", "رواتب مستحقة"),
+            A("220005", "220000", 13, "Social Insurance Payable", "التأمينات الاجتماعية المستحقة"),
+            A("220006", "220000", 13, "Post-dated Cheques Payable", "شيكات آجلة مستحقة الدفع", true),
+            A("220007", "220000", 13, "Retention Payable", "محتجزات للموردين", true),
+            A("220008", "220000", 13, "Zakat Payable", "الزكاة المستحقة"),
+            G("230000", 13, "Value Added Tax", "ضريبة القيمة المضافة"),
+            A("230001", "230000", 13, "Output VAT", "ضريبة القيمة المضافة على المبيعات", true, "VAT charged on sales"),
+            A("230002", "230000", 13, "Input VAT", "ضريبة القيمة المضافة على المشتريات", true, "VAT paid on purchases"),
+            G("240000", 10, "Long-term Liabilities", "الالتزامات طويلة الأجل"),
+            A("240001", "240000", 10, "End of Service Benefits Provision", "مخصص مكافأة نهاية الخدمة"),
+            A("240002", "240000", 10, "Long-term Loans", "القروض طويلة الأجل"),
+            G("310000", 3, "Equity", "حقوق الملكية"),
+            A("310001", "310000", 3, "Share Capital", "رأس المال"),
+            A("310002", "310000", 3, "Statutory Reserve", "الاحتياطي النظامي"),
+            A("310003", "310000", 3, "Retained Earnings", "الأرباح المبقاة"),
+            A("310004", "310000", 3, "Opening Balance Equity", "حقوق ملكية الأرصدة الافتتاحية", true),
+            A("310005", "310000", 3, "Owner's Current Account", "جاري المالك"),
+            G("410000", 9, "Sales", "المبيعات"),
+            A("410001", "410000", 9, "Sales - Goods", "مبيعات البضاعة", true),
+            A("410002", "410000", 9, "Sales - Services", "مبيعات الخدمات"),
+            A("410003", "410000", 9, "Sales Returns", "مردودات المبيعات"),
+            A("410004", "410000", 9, "Discount Allowed", "خصم مسموح به", true),
+            A("410005", "410000", 9, "Other Sales Income", "إيرادات مبيعات أخرى"),
+            G("420000", 15, "Other Income", "إيرادات أخرى"),
+            A("420001", "420000", 15, "Discount Received", "خصم مكتسب", true),
+            A("420002", "420000", 15, "Realized Exchange Gain or Loss", "أرباح وخسائر فروق العملة المحققة", true),
+            A("420003", "420000", 15, "Excess Payments Income", "إيرادات المبالغ الزائدة المستلمة", true),
+            A("420004", "420000", 15, "Uncategorized Income", "إيرادات غير مصنفة", true),
+            A("420005", "420000", 15, "Rounding Differences", "فروق التقريب", true),
+            A("420006", "420000", 15, "Gain on Disposal of Fixed Assets", "أرباح بيع الأصول الثابتة"),
+            G("510000", 5, "Cost of Sales", "تكلفة المبيعات"),
+            A("510001", "510000", 5, "Cost of Goods Sold", "تكلفة البضاعة المباعة", true),
+            A("510002", "510000", 5, "Inventory Usage", "المخزون المستهلك", true),
+            A("510003", "510000", 5, "Inventory Adjustments", "تسويات المخزون", true),
+            A("510004", "510000", 5, "Freight and Landed Costs", "مصاريف الشحن وتكاليف الاستيراد"),
+            G("610000", 7, "Salaries and Employee Costs", "الرواتب وتكاليف الموظفين"),
+            A("610001", "610000", 7, "Basic Salaries", "الرواتب الأساسية"),
+            A("610002", "610000", 7, "Allowances", "البدلات"),
+            A("610003", "610000", 7, "Overtime", "العمل الإضافي"),
+            A("610004", "610000", 7, "Social Insurance Expense", "مصروف التأمينات الاجتماعية"),
+            A("610005", "610000", 7, "End of Service Benefits", "مكافأة نهاية الخدمة"),
+            A("610006", "610000", 7, "Medical Insurance", "التأمين الطبي"),
+            A("610007", "610000", 7, "Visas and Work Permits", "التأشيرات ورخص العمل"),
+            A("610008", "610000", 7, "Bonuses and Incentives", "المكافآت والحوافز"),
+            G("620000", 7, "Rent and Utilities", "الإيجارات والمرافق"),
+            A("620001", "620000", 7, "Rent", "الإيجار"),
+            A("620002", "620000", 7, "Electricity", "الكهرباء"),
+            A("620003", "620000", 7, "Water", "المياه"),
+            A("620004", "620000", 7, "Telephone and Internet", "الهاتف والإنترنت"),
+            G("630000", 7, "General and Administrative Expenses", "المصروفات العمومية والإدارية"),
+            A("630001", "630000", 7, "Office Supplies and Stationery", "الأدوات المكتبية والقرطاسية"),
+            A("630002", "630000", 7, "Repairs and Maintenance", "الإصلاح والصيانة"),
+            A("630003", "630000", 7, "Insurance", "التأمين"),
+            A("630004", "630000", 7, "Government Fees and Licences", "الرسوم الحكومية والتراخيص"),
+            A("630005", "630000", 7, "Professional Fees", "الأتعاب المهنية"),
+            A("630006", "630000", 7, "Bank Charges", "المصاريف البنكية"),
+            A("630007", "630000", 7, "Depreciation Expense", "مصروف الإهلاك"),
+            A("630008", "630000", 7, "Travel", "السفر والتنقلات"),
+            A("630009", "630000", 7, "Vehicle Expenses", "مصروفات السيارات"),
+            A("630010", "630000", 7, "Postage and Courier", "البريد والشحن"),
+            A("630011", "630000", 7, "Software and Subscriptions", "البرامج والاشتراكات"),
+            A("630012", "630000", 7, "Uncategorized Expenses", "مصروفات غير مصنفة", true),
+            A("630013", "630000", 7, "Miscellaneous Expenses", "مصروفات متنوعة"),
+            G("640000", 7, "Selling and Marketing Expenses", "مصروفات البيع والتسويق"),
+            A("640001", "640000", 7, "Advertising and Marketing", "الدعاية والإعلان"),
+            A("640002", "640000", 7, "Sales Commissions", "عمولات المبيعات"),
+            A("640003", "640000", 7, "Delivery and Shipping", "مصاريف التوصيل والشحن"),
+            G("650000", 14, "Other Expenses", "مصروفات أخرى"),
+            A("650001", "650000", 14, "Loss on Disposal of Fixed Assets", "خسائر بيع الأصول الثابتة"),
+            A("650002", "650000", 14, "Zakat", "الزكاة")
+        ];
+
+        // The account each preference setting posts to in the standard chart.
+        private static readonly (string Column, string No)[] DefaultPreferenceAccounts =
+        [
+            ("AccIdReceivable", "120001"),
+            ("AccIdPayable", "210001"),
+            ("AccIdIncome", "410001"),
+            ("AccIdCogs", "510001"),
+            ("AccIdAsset", "130001"),
+            ("AccIdRoundOff", "420005"),
+            ("AccIdDiscountAllowed", "410004"),
+            ("AccIdDiscountReceived", "420001"),
+            ("AccIdRetentionPayable", "220007"),
+            ("AccIdRetentionReceivable", "120002"),
+            ("AccIdUndepositedFunds", "111001"),
+            ("AccIdRealizedExchangeGainLoss", "420002"),
+            ("AccIdInventoryUsage", "510002"),
+            ("AccIdInventoryAdjustment", "510003"),
+            ("AccIdPDCReceivable", "111003"),
+            ("AccIdPDCPayable", "220006"),
+            ("AccIdOpeningBalanceEquity", "310004"),
+            ("AccIdUnCategorizedExpenses", "630012"),
+            ("AccIdUnCategorizedIncome", "420004"),
+            ("AccIdExcessPaymentIncome", "420003"),
+            ("AccIdInterBranchClearing", "140005"),
+            ("AccIdGoodsReceivedNotInvoiced", "220001")
+        ];
+
+        // The TblPreference columns that hold an account.
+        internal static readonly HashSet<string> PreferenceAccountColumns =
+            DefaultPreferenceAccounts.Select(p => p.Column).ToHashSet(StringComparer.Ordinal);
+
         // The standard chart as the shared wizard type, including IsGroup.
         internal static ChartTemplateContent StandardChart() => new()
         {
@@ -434,7 +580,7 @@ WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'TblCompanies' AND COLUMN_NAME 
                 Locked = a.Locked,
                 Description = a.Description
             }).ToList(),
-            Preferences = DefaultPreferenceAccounts.ToDictionary(p => p.Key, p => p.AccountNo)
+            Preferences = DefaultPreferenceAccounts.ToDictionary(p => p.Column, p => p.No)
         };
         #endregion
     }

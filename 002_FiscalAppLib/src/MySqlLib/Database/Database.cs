@@ -5,7 +5,6 @@ using FiscalApp.Lib.Helpers;
 using FiscalApp.Models;
 using FiscalApp.Models.NonDBModels;
 using MySqlConnector;
-using MySqlPlib.Models;
 
 namespace FiscalApp.Lib.MySqlLib;
 

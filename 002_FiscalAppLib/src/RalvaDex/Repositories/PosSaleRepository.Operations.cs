@@ -32,7 +32,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                 DeviceTerminal device = await ResolveDeviceAsync(cn, transaction, deviceToken);
                 await EnsureUserOnTerminalAsync(cn, transaction, device, userId);
 
-                await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, lockRow: true);
+                await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, forUpdate: true);
                 await EnsureLockAsync(cn, transaction, request.OrderId, device, userId);
 
                 List<int> settled = await SettledChecksAsync(cn, transaction, request.OrderId);
@@ -82,7 +82,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                 DeviceTerminal device = await ResolveDeviceAsync(cn, transaction, deviceToken);
                 await EnsureUserOnTerminalAsync(cn, transaction, device, userId);
 
-                PosOrder order = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, lockRow: true);
+                PosOrder order = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, forUpdate: true);
                 await EnsureLockAsync(cn, transaction, order.Id, device, userId);
 
                 string table = await cn.ExecuteScalarAsync<string>(
@@ -135,7 +135,7 @@ WHERE t.`Id` = @Id AND a.`BranchId` = @BranchId AND t.`IsActive` = 1;",
                 DeviceTerminal device = await ResolveDeviceAsync(cn, transaction, deviceToken);
                 await EnsureUserOnTerminalAsync(cn, transaction, device, userId);
 
-                PosOrder source = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, lockRow: true);
+                PosOrder source = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, forUpdate: true);
                 await EnsureLockAsync(cn, transaction, source.Id, device, userId);
 
                 List<int> settled = await SettledChecksAsync(cn, transaction, source.Id);
@@ -155,7 +155,7 @@ WHERE t.`Id` = @Id AND a.`BranchId` = @BranchId AND t.`IsActive` = 1;",
                 {
                     if (request.TargetOrderId == source.Id)
                         throw new InvalidOperationException("Choose another order.");
-                    target = await LoadOpenTableOrderAsync(cn, transaction, request.TargetOrderId, device.BranchId, lockRow: true);
+                    target = await LoadOpenTableOrderAsync(cn, transaction, request.TargetOrderId, device.BranchId, forUpdate: true);
                     await EnsureLockAsync(cn, transaction, target.Id, device, userId);
                 }
                 else
@@ -215,8 +215,8 @@ WHERE t.`Id` = @Id AND a.`BranchId` = @BranchId AND t.`IsActive` = 1;",
                 DeviceTerminal device = await ResolveDeviceAsync(cn, transaction, deviceToken);
                 await EnsureUserOnTerminalAsync(cn, transaction, device, userId);
 
-                PosOrder source = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, lockRow: true);
-                PosOrder target = await LoadOpenTableOrderAsync(cn, transaction, request.TargetOrderId, device.BranchId, lockRow: true);
+                PosOrder source = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, forUpdate: true);
+                PosOrder target = await LoadOpenTableOrderAsync(cn, transaction, request.TargetOrderId, device.BranchId, forUpdate: true);
 
                 await EnsureLockAsync(cn, transaction, source.Id, device, userId);
                 await EnsureLockAsync(cn, transaction, target.Id, device, userId);
@@ -324,7 +324,7 @@ WHERE `Id` = @Id;",
                 DeviceTerminal device = await ResolveDeviceAsync(cn, transaction, deviceToken);
                 await EnsureUserOnTerminalAsync(cn, transaction, device, userId);
 
-                PosOrder order = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, lockRow: true);
+                PosOrder order = await LoadOpenTableOrderAsync(cn, transaction, request.OrderId, device.BranchId, forUpdate: true);
                 await EnsureLockAsync(cn, transaction, order.Id, device, userId);
 
                 await VerifyManagerAsync(cn, transaction, request.ApproverUserId, request.ApproverPin, "Voiding a sent item");

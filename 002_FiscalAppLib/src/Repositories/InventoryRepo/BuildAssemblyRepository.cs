@@ -158,7 +158,7 @@ namespace FiscalApp.Lib.Repositories.InventoryRepo
             // Saving a draft as Assembled posts its material issues and output
             // receipt — a mutation, not just a field edit.
             await EnsureModifyRightAsync(model.UserIdModify, AppActivity.BuildAssembly,
-                "TblBuildAssembly", model.Id, "assembly build", isMutation: true);
+                "TblBuildAssembly", model.Id, "assembly build", draftAware: false);
             Validate(model);
             await EnsureActiveEmployeeAsync(model.ProductionStaffId, "Production staff",
                 EmployeeType.Production);   // null = optional
@@ -468,7 +468,7 @@ namespace FiscalApp.Lib.Repositories.InventoryRepo
                 }
             }
 
-            await PostJournalEntriesAsync1(cn, transaction, journal, saveStatus: false);
+            await PostJournalEntriesAsync(cn, transaction, journal, saveStatus: false);
         }
 
         // =============================================================

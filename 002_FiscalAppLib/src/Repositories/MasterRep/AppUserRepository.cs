@@ -1,5 +1,4 @@
 using Dapper;
-using FiscalApp.Lib.DataLog;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models.UserModels;
@@ -67,7 +66,7 @@ WHERE `Email` = @Email;";
         // ── License limits ───────────────────────────────────────────────────
 
         /// <summary>Max licensed users allowed (0 = unlimited).</summary>
-        public int UserLimit => Shared.FiscalSetting.MaxUserLimit;
+        public int UserLimit => joo.MaxUserLimit;
 
         /// <summary>Counts all active users that are not POS-only, including masters.</summary>
         public async Task<int> CountLicensedUsersAsync(int? exceptUserId = null)

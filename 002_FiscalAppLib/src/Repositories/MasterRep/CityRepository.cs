@@ -1,5 +1,4 @@
 using Dapper;
-using FiscalApp.Lib.DataLog;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models.CommonModels;

@@ -80,7 +80,7 @@ VALUES (@Name, @Code, @Email, @PhoneNo, @EmployeeType, @IsSalesMan, @IsActive, @
         {
             using var cnSlot = DapperConnection();
             await FiscalApp.Lib.Helpers.SubscriptionLimitGuard
-                .EnsureEmployeeSlotAsync(cnSlot, null, SessionHelper.MaxEmployeeLimit, model.Id);
+                .EnsureEmployeeSlotAsync(cnSlot, null, joo.MaxEmployeeLimit, model.Id);
         }
 
         SqlQuery = @"
@@ -117,7 +117,7 @@ WHERE `Id` = @Id;";
         {
             using var cnSlot = DapperConnection();
             await FiscalApp.Lib.Helpers.SubscriptionLimitGuard
-                .EnsureEmployeeSlotAsync(cnSlot, null, SessionHelper.MaxEmployeeLimit, id);
+                .EnsureEmployeeSlotAsync(cnSlot, null, joo.MaxEmployeeLimit, id);
         }
 
         SqlQuery = @"UPDATE `TblEmployee` SET `IsActive` = @IsActive WHERE `Id` = @Id;";

@@ -1,6 +1,5 @@
 using Dapper;
 using FiscalApp.Models.CompanyModels;
-using FiscalApp.Models.OtherModels;
 using FiscalApp.Lib.MySqlLib;
 
 namespace FiscalApp.Lib.Repositories.MultiTenancyRep

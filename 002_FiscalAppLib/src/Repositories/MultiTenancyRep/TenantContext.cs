@@ -1,4 +1,3 @@
-using FiscalApp.Models.OtherModels;
 using FiscalApp.Models;
 using FiscalApp.Models.CompanyModels;
 using FiscalApp.Lib.MySqlLib;

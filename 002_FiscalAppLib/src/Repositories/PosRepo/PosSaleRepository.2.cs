@@ -2,13 +2,10 @@ using System.Data;
 using System.Text.Json;
 using Dapper;
 using FiscalApp.Lib.Helpers;
-using FiscalApp.Lib.Interface.PosIRepo;
 using FiscalApp.Lib.Repositories.TransactionRep;
-using FiscalApp.Lib.Security;
 using FiscalApp.Models;
 using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.PosModels;
-using FiscalApp.Models.SalesModels.ModelsDto;
 using FiscalApp.Models.TransModels;
 using FiscalApp.Models.TransModels.FinancialModels;
 using FiscalApp.Models.TransModels.SalesModels;
@@ -40,8 +37,6 @@ namespace FiscalApp.Lib.Repositories.PosRepo;
 /// </remarks>
 public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleRepository
 {
-    private readonly IEInvoiceDispatchService _eInvoiceDispatch;
-    private readonly IEInvoiceRecordRepository _eInvoiceRecordRepo;
     // <summary>
     // The refund's own ledger movements - a reversal, not a reuse of the return's one. It is
     // built against an existing invoice line rather than a selected item, so the selected-item
@@ -70,7 +65,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
 
         foreach (var by in refunds.GroupBy(p => (p.AccId, p.TenderName)))
         {
-            rows.Add(jnr(by.Key.AccId, 0m, by.Sum(p => p.Amount), $"Refund {by.Key.TenderName}", null));
+            rows.Add(JE(by.Key.AccId, 0m, by.Sum(p => p.Amount), $"Refund {by.Key.TenderName}", null));
         }
 
         var items = await LoadItemFactsAsync(cn, transaction,
@@ -83,7 +78,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
             {
                 throw new InvalidOperationException($"{item.ItemName} has no income account.");
             }
-            rows.Add(jnr(item.AccIdIncome.Value, by.Sum(d => d.LineTaxableAmount), 0m, "Income Reversal", item.ItemId));
+            rows.Add(JE(item.AccIdIncome.Value, by.Sum(d => d.LineTaxableAmount), 0m, "Income Reversal", item.ItemId));
         }
 
         foreach (var by in note.Details.Where(d => d.LineTaxAmount != 0).GroupBy(d => d.TaxId))
@@ -95,7 +90,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
             {
                 throw new InvalidOperationException("A sales tax has no payable account.");
             }
-            rows.Add(jnr(acc.Value, by.Sum(d => d.LineTaxAmount), 0m, "Tax Reversal", null));
+            rows.Add(JE(acc.Value, by.Sum(d => d.LineTaxAmount), 0m, "Tax Reversal", null));
         }
 
         if (note.RoundOffAmount != 0)
@@ -105,7 +100,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
             {
                 throw new InvalidOperationException("Default Round Off account is not configured in Preferences.");
             }
-            rows.Add(jnr(preference.AccIdRoundOff.Value,
+            rows.Add(JE(preference.AccIdRoundOff.Value,
                 note.RoundOffAmount > 0 ? note.RoundOffAmount : 0,
                 note.RoundOffAmount < 0 ? -note.RoundOffAmount : 0,
                 "Round Off", null));
@@ -129,12 +124,18 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
                 : items[note.Details[i].ItemId];
             var item = items[note.Details[i].ItemId];
 
-            rows.Add(jnr(item.AccIdAsset ?? throw new InvalidOperationException($"{item.ItemName} has no inventory (asset) account."),
+            rows.Add(JE(item.AccIdAsset ?? throw new InvalidOperationException($"{item.ItemName} has no inventory (asset) account."),
                 refunded, 0m, "Inventory Return", item.ItemId));
-            rows.Add(jnr(source.AccIdCogs ?? throw new InvalidOperationException($"{source.ItemName} has no cost of sales account."),
+            rows.Add(JE(source.AccIdCogs ?? throw new InvalidOperationException($"{source.ItemName} has no cost of sales account."),
                 0m, refunded, "COGS Reversal", source.ItemId));
         }
 
+        foreach (var row in rows)
+        {
+            row.TranDate = note.VchDateTime; row.RefType = "CreditNote"; row.RefTrId = note.Id;
+            row.BranchId = note.BranchId; row.ClientId = note.CustomerId;
+            row.Narration = $"Credit Note {note.FullVchNo} - {row.Narration}";
+        }
         await PostJournalEntriesAsync(cn, transaction, rows);
     }
     
@@ -256,7 +257,7 @@ public async Task<PosReceipt> GetRefundReceiptAsync(string deviceToken, int user
             WHERE s.`UserId` = @UserId AND s.`Status` = @Open
             ORDER BY s.`Id` DESC LIMIT 1;
             """,
-            new { UserId = userId, Open = (int)ShiftStatus.Open },
+            new { UserId = userId, Open = (int)PosShiftStatus.Open },
             transaction);
  
     /// <summary>The terminal's own drawer for cash in and out; the till's default for a terminal that never named one.</summary>
@@ -334,7 +335,7 @@ public async Task<PosReceipt> GetRefundReceiptAsync(string deviceToken, int user
                     device.BranchId,
                     TerminalId = device.TerminalId,
                     Float = Math.Round(request.OpeningFloat, 4),
-                    Open = (int)ShiftStatus.Open
+                    Open = (int)PosShiftStatus.Open
                 },
                 transaction);
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Dapper;
 using FiscalApp.Lib.Helpers;
 using FiscalApp.Lib.Repositories.TransactionRep;
-using FiscalApp.Lib.Repositories.SettingsRep;
 using FiscalApp.Lib.Services;
 using FiscalApp.Models;
 using FiscalApp.Models.CommonModels;
@@ -132,16 +131,16 @@ SELECT LAST_INSERT_ID();", new
         // requests for each priced line; the two lists are posted with
         // different settings.
         (List<StockMovementRequest> direct, List<StockMovementRequest> recipe) =
-            await CollectStockRequestsAsync(
-                cn,
-                transaction,
+            await BuildKitCogsRequestsAsync(
                 InvoiceLines(mains).ToList(),
                 items,
                 invoice.WarehouseId.GetValueOrDefault(),
                 invoice.VchDateTime,
                 "Invoice",
                 invoice.Id,
-                p => p.DetailId);
+                p => p.DetailId,
+                cn,
+                transaction);
 
         await PostStockRequestsAsync(cn, transaction, direct, recipe, preference);
     }
@@ -302,6 +301,12 @@ GROUP BY COALESCE(`RefDtlId`, 0), `ItemId`;",
         foreach (KeyValuePair<(int Acc, int ItemId), decimal> kv in inventoryByGroup)
         { var (acc, itemId) = kv.Key; rows.Add(JE(acc, 0m, kv.Value, "Inventory", itemId)); }
 
+        foreach (JournalEntry row in rows)
+        {
+            row.TranDate = invoice.VchDateTime; row.RefType = "Invoice"; row.RefTrId = invoice.Id;
+            row.BranchId = invoice.BranchId; row.ClientId = invoice.CustomerId;
+            row.Narration = $"Invoice {invoice.FullVchNo} - {row.Narration}";
+        }
         await PostJournalEntriesAsync(cn, transaction, rows, false);
     }
 

@@ -1,6 +1,5 @@
 using Dapper;
 using FiscalApp.Lib.Helpers;
-using FiscalApp.Lib.Interfaces;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models;
@@ -31,6 +30,20 @@ INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
 INNER JOIN `TblWarehouse` w ON m.`WarehouseId` = w.`Id`
 ORDER BY m.`VchDateTime` DESC;";
         return await GetDataListAsync<GoodsReceiptMaster>(SqlQuery);
+    }
+
+    public async Task<IEnumerable<GoodsReceiptMaster>> GetAllByClientAsync(int ClientId)
+    {
+        SqlQuery = @"
+SELECT m.*, v.`ClientName` AS VendorName, v.`ClientCode` AS VendorCode, cur.`Code` AS CurrencyCode, b.`Name` AS BranchName, w.`Name` AS WarehouseName
+FROM `TblGoodsReceiptMaster` m
+INNER JOIN `TblClient` v ON m.`VendorId` = v.`Id`
+INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
+INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
+INNER JOIN `TblWarehouse` w ON m.`WarehouseId` = w.`Id`
+WHERE m.`VendorId` = @ClientId
+ORDER BY m.`VchDateTime` DESC;";
+        return await GetDataListAsync<GoodsReceiptMaster>(SqlQuery, new { ClientId });
     }
 
     public async Task<GoodsReceiptMaster?> GetByIdAsync(int id)
@@ -474,7 +487,7 @@ GROUP BY gd.`ItemId`, i.`AccIdAsset`;";
             BranchId = gr.BranchId, ProjectId = gr.ProjectId, ClientId = gr.VendorId
         });
 
-        await PostJournalEntriesAsync1(cn, transaction, journalRows, recalcBalance: false);
+        await PostJournalEntriesAsync(cn, transaction, journalRows, recalcBalance: false);
     }
 
     // Finds every distinct source PO touched by this receipt's lines and fully rebuilds its tracked quantities + status.

@@ -245,6 +245,20 @@ ORDER BY m.`VchDateTime` DESC;";
             return await GetDataListAsync<InvoiceMaster>(SqlQuery);
         }
 
+        public async Task<IEnumerable<InvoiceMaster>> GetAllByClientAsync(int ClientId)
+        {
+            SqlQuery = @"
+SELECT m.*, c.`ClientName` AS CustomerName, c.`ClientCode` AS CustomerCode,
+       cur.`Code` AS CurrencyCode, b.`Name` AS BranchName
+FROM `TblInvoiceMaster` m
+INNER JOIN `TblClient` c ON m.`CustomerId` = c.`Id`
+INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
+INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
+WHERE m.`CustomerId` = @ClientId
+ORDER BY m.`VchDateTime` DESC;";
+            return await GetDataListAsync<InvoiceMaster>(SqlQuery, new { ClientId });
+        }
+
         public async Task<IEnumerable<InvoiceMaster>> GetFiltered(TransactionListFilter filter, List<int> accessibleBranchIds)
         {
             var branchIds = filter.BranchIds?.Any() == true
@@ -1195,7 +1209,7 @@ ORDER BY dd.`Id` ASC;";
             var wasCredit = isOpen && before.Value.Mode == 2;
             var wasCash = isOpen && before.Value.Mode == 1;
 
-            var position = await CustomerCreditHelper.GetPositionAsync(cn, transaction, model.CustomerId, exceptInvoiceId: model.Id <= 0 ? null : model.Id)
+            var position = await CustomerCreditHelper.GetPositionAsync(cn, transaction, model.CustomerId, excludeInvoiceId: model.Id <= 0 ? null : model.Id)
                 ?? throw new InvalidOperationException("Customer not found.");
             if (model.InvoiceMode == InvoiceMode.Cash)
             {
@@ -1208,7 +1222,7 @@ ORDER BY dd.`Id` ASC;";
 
             var amountBase = model.TotalAmountWithTax * model.ExchangeRate;
             var delta = wasCredit ? amountBase - before!.Value.Amount : amountBase;
-            var problems = CustomerCreditHelper.LimitProblems(position, amountBase, delta, newInvoice: !wasCredit);
+            var problems = CustomerCreditHelper.LimitProblems(position, amountBase, delta, isNewCredit: !wasCredit);
             if (problems.Count == 0)
                 return null;
 

@@ -74,7 +74,7 @@ WHERE `ClosedAt` IS NULL AND `ExpiresAt` > UTC_TIMESTAMP() AND (`UserId` IS NULL
         await EnsureStockOpenAsync(cn, transaction, refType, refTrId, action);
     }
 
-    public static async Task<DateTime?> GetClosedUpToAsync(IDbConnection cn, IDbTransaction? transaction)
+    public static async Task<DateTime?> GetClosedUpToAsync(IDbConnection cn, IDbTransaction? transaction = null)
     {
         try
         {

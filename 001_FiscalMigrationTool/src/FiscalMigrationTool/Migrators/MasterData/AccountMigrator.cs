@@ -1,6 +1,7 @@
 using Dapper;
 using FiscalMigrationTool.Config;
 using FiscalMigrationTool.Infrastructure;
+using Microsoft.Data.SqlClient;
 using MySqlConnector;
 using Serilog;
 
@@ -113,7 +114,7 @@ public class AccountMigrator : IMigrator
 
                 if (oldParentObj is not null && Convert.ToInt64(oldParentObj) != 0)
                 {
-                    parentNew = await idMap.TryResolveAsync(newConn, "Account", oldParentObj);
+                    parentNew = await idMap.TryResolveAsync(newConn, tx, "Account", oldParentObj);
                     if (parentNew is null)
                         continue; // parent not inserted yet; retry next pass
                 }

@@ -1,4 +1,8 @@
 using Dapper;
+using FiscalApp.Lib.Repositories.FinancialRepo;
+using FiscalApp.Lib.Repositories.MultiTenancyRep;
+using FiscalApp.Models;
+using FiscalApp.Models.TransModels.FinancialModels;
 using FiscalMigrationTool.Config;
 using Microsoft.Data.SqlClient;
 using MySqlConnector;
@@ -82,7 +86,7 @@ public class AccountOpeningBalanceMigrator
                 : CustomerVendorTypes.Contains(r.AccTypeId) || partyAccounts.Contains(r.AccId) ? AccountBalanceGroup.CustomerVendor
                 : r.AccId == stockAccount ? AccountBalanceGroup.Inventory
                 : ProfitAndLossTypes.Contains(r.AccTypeId) ? AccountBalanceGroup.ProfitAndLoss
-                : AccountBalanceGroup.Balance;
+                : AccountBalanceGroup.General;
 
             snap.Rows.Add(new AccountBalance
             {
@@ -189,5 +193,63 @@ public class AccountOpeningBalanceMigrator
         await cn.OpenAsync();
         var equity = await cn.ExecuteScalarAsync<long?>("SELECT AccIdOpeningBalanceEquity FROM TblPreference WHERE Id = 1");
         return equity is null or 0 ? "Set the default Opening Balance Equity account in FiscalApp Preferences first." : null;
+    }
+
+    /// <summary>
+    /// Posts the ready balances as one posted journal voucher on the opening date, balanced against Opening Balance
+    /// Equity, through FiscalApp's own JournalVoucherRepository. A voucher an earlier run posted is cancelled first
+    /// (FiscalApp has no editing a posted voucher). Returns the new voucher's number.
+    /// </summary>
+    public async Task<string> PostAsync(AccountBalanceSnapshot snap, DateTime openingDate, int branchId, bool replaceExisting)
+    {
+        if (snap.EquityAccountId == null) throw new InvalidOperationException("Opening Balance Equity is not set in FiscalApp Preferences.");
+        var details = snap.Ready.Where(r => r.DrMinusCr != 0m).Select(r => new JournalVoucherDetail
+        {
+            AccId = r.NewAccountId!.Value,
+            DrAmount = r.Debit,
+            CrAmount = r.Credit,
+            Narration = VoucherRef
+        }).ToList();
+        if (details.Count == 0) throw new InvalidOperationException("There is no balance to post.");
+
+        var balancing = snap.BalancingAmount;
+        if (balancing != 0m)
+            details.Add(new JournalVoucherDetail
+            {
+                AccId = snap.EquityAccountId.Value,
+                DrAmount = balancing > 0 ? balancing : 0,
+                CrAmount = balancing < 0 ? -balancing : 0,
+                Narration = "Balancing amount"
+            });
+
+        var tenant = new TenantContext
+        {
+            ConnectionString = _profile.BuildNewConnectionString(),
+            // Postings are signed as the FiscalApp user configured for the migration.
+            AuthenticatedUserId = _profile.FiscalAppUserId
+        };
+        var journals = new JournalVoucherRepository(tenant);
+
+        if (snap.ExistingVoucher is { } existing)
+        {
+            if (!replaceExisting)
+                throw new InvalidOperationException($"Journal voucher {existing.VchNo} from an earlier run is still posted.");
+            await journals.CancelAsync(existing.Id, "Replaced by a new run of the migration tool", _profile.FiscalAppUserId);
+        }
+
+        var journal = new JournalVoucherMaster
+        {
+            VchDateTime = openingDate.Date,
+            BranchId = branchId,
+            CurrencyId = _profile.BaseCurrencyId,
+            ExchangeRate = 1m,
+            Status = JournalVoucherStatus.Posted,
+            RefNumber = VoucherRef,
+            Narration = $"Migrated from old Fiscal: closing balances on {snap.ClosingDate:dd-MMM-yyyy}",
+            UserIdAdd = _profile.FiscalAppUserId,
+            Details = details.Select((l, i) => { l.LineNo = i + 1; return l; }).ToList()
+        };
+        await journals.AddAsync(journal);
+        return journal.FullVchNo;
     }
 }

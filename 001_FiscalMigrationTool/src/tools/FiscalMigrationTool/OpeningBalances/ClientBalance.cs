@@ -12,6 +12,7 @@ public class ClientBalance
 
     public decimal Balance { get; set; }
     public decimal? CacheBalance { get; set; }
+    public bool CacheDisagrees => CacheBalance != null;
 
 
     public int? NewClientId { get; set; }
@@ -19,4 +20,5 @@ public class ClientBalance
     public string? Problem { get; set; }
     public string? PostedVchNo { get; set; }
     public string? PostResult { get; set; }
+    public bool Ready => Problem == null;
 }

@@ -11,6 +11,9 @@ public class ClientBalanceSnapshot
     public decimal ReceivableAccountTotal { get; set; }
     public decimal PayableAccountTotal { get; set; }
 
+    public decimal UnattachedAr => ReceivableAccountTotal - Customers.Sum(r => r.Balance);
+    public decimal UnattachedAp => PayableAccountTotal - Vendors.Sum(r => r.Balance);
+
 
     public List<ClientBalance> Rows { get; } = [];
     public List<(string ClientName, bool IsCustomer, decimal Balance)> ExistingWithoutOldBalance { get; } = [];

@@ -1,9 +1,7 @@
 using Dapper;
 using FiscalApp.Lib.Helpers;
-using FiscalApp.Lib.Interfaces.PosInt;
 using FiscalApp.Lib.Repositories.TransactionRep;
 using FiscalApp.Lib.Services;
-using FiscalApp.Lib.Services.DocumentServies;
 using FiscalApp.Models;
 using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.PosModels;
@@ -14,7 +12,6 @@ using System.Data;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using FiscalApp.Lib.Repositories.ApiRepo;
 using MySqlConnector;
 
 
@@ -98,7 +95,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
     /// longer fits. The second element is who approved a discount that needs
     /// the manager.
     /// </summary>
-    private async Task<List<(PosDiscount Preset, int? ApprovedBy)>> ResolveQsDiscountsAsync(
+    private async Task<List<(PosDiscount discount, int? approvedBy)>> ResolveQsDiscountsAsync(
         IDbConnection cn, IDbTransaction? transaction, DeviceTerminal device, PosOrder order, bool verifyApprovals)
     {
         // One pick per preset: a grid that double-taps should not be able to
@@ -195,7 +192,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
         {
             var d = presets[p];
             if (d.Scope == PosDiscountScope.Document) continue;
-            foreach (var g in groups.Where(g => d.AppliesToItem(g.Line.Item.Id)))
+            foreach (var g in groups.Where(g => d.AppliesToItem(g.Line.Line.ItemId ?? 0, items.GetValueOrDefault(g.Line.Line.ItemId ?? 0)?.PosGroupId)))
             {
                 decimal basis = g.Idx.Sum(Left);
                 if (basis <= 0) continue;

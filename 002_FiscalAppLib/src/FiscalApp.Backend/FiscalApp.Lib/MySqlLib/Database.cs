@@ -1,10 +1,7 @@
 using BCrypt.Net;
 using Dapper;
-using FiscalApp.Lib.Admin;
 using FiscalApp.Models;
 using FiscalApp.Models.AdminModels;
-using FiscalApp.Models.AiModels;
-using FiscalApp.Models.AttendanceModels;
 using FiscalApp.Models.CompanyModels;
 using MySqlConnector;
 using Entities = FiscalApp.Models.AdminModels.Entities;

@@ -13,7 +13,7 @@ namespace FiscalApp.Lib.Repositories.AttachmentRepo
                                byte[] fileBytes, string? note, int userId);
 
         /// <summary>Returns (bytes, fileName, contentType) for download.</summary>
-        Task<(byte[] bytes, string fileName, string contentType)?> DownloadAsync(int documentId);
+        Task<(byte[] Bytes, string FileName, string FileType)?> DownloadAsync(int documentId);
 
         Task<bool> DeleteAsync(int documentId, int userId);
     }

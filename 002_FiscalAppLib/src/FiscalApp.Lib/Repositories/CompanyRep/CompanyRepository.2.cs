@@ -2,7 +2,6 @@ using Dapper;
 using FiscalApp.Lib.Helpers;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Models;
-using FiscalApp.Models.AuditModels;
 using FiscalApp.Models.CompanyModels;
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.NonDBModels;
@@ -485,7 +484,7 @@ WHERE `Id` = @Id AND `UserId` = @UserId AND `LogoutAt` IS NULL;",
                 companyUser.Password = await GetCurrentUserPassword(companyUser.TenantAppUserId, companyUser.CompanyId);
                 SqlQuery = @"
                     INSERT INTO TblCompanyUser
-                    (CompanyId, TenantAppUserId, UserName, Email, FirstName, LastName, Phone, UserPassword, IsActive)
+                    (CompanyId, TenantAppUserId, UserName, Email, FirstName, LastName, Phone, Password, IsActive)
                     VALUES
                     (@CompanyId, @TenantAppUserId, @UserName, @Email, @FirstName, @LastName, @Phone, @Password, @IsActive);";
 
@@ -511,6 +510,30 @@ WHERE `Id` = @Id AND `UserId` = @UserId AND `LogoutAt` IS NULL;",
 
                 return (await UpdateAsync(companyUser, "TblCompanyUser",  ConditionString )) > 0;
             }
+        }
+
+        // Columns the generic UpdateAsync below leaves alone, and the WHERE clause it updates by.
+        private List<string> NonUpdatableKeys = new List<string>();
+        private string ConditionString = "";
+
+        // The tenant user's password hash, so the master login matches the company's own.
+        private async Task<string> GetCurrentUserPassword(int tenantAppUserId, int companyId)
+        {
+            using IDbConnection tenant = DapperConnection(await GetTenantConnectionForAdminAsync(companyId));
+            return await tenant.ExecuteScalarAsync<string>("SELECT `Password` FROM `TblAppUser` WHERE `Id` = @Id;", new { Id = tenantAppUserId }, commandTimeout: 180);
+        }
+
+        // Sets the table's columns from the model's like-named properties that hold a value,
+        // except Id and NonUpdatableKeys, on the rows the condition picks.
+        private async Task<int> UpdateAsync<T>(T model, string tableName, string condition)
+        {
+            var columns = (await GetDataListAsync<string>("SELECT `COLUMN_NAME` FROM information_schema.COLUMNS WHERE `TABLE_SCHEMA` = DATABASE() AND `TABLE_NAME` = @TableName;", new { TableName = tableName }))
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var sets = typeof(T).GetProperties()
+                .Where(p => columns.Contains(p.Name) && p.Name != "Id" && !NonUpdatableKeys.Contains(p.Name) && p.GetValue(model) != null)
+                .Select(p => $"`{p.Name}` = @{p.Name}").ToList();
+            if (sets.Count == 0) return 0;
+            return await ExecuteAsync($"UPDATE `{tableName}` SET {string.Join(", ", sets)} {condition};", model);
         }
 
         public async Task<bool> IsEmailExist(string email, int ExeceptId = 0)

@@ -1,10 +1,7 @@
 using Dapper;
-using FiscalApp.Lib.Services.CacheService;
-using FiscalApp.Lib.Services.System;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.CompanyModels;
-using FiscalApp.Models.DBModels;
 using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.UserModels;
 using System.Text.Json;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using BCrypt.Net;
 using Dapper;
-using FiscalApp.Lib.Auth;
 using FiscalApp.Lib.Common;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Models.CompanyModels;
@@ -18,7 +17,7 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
         /// Every active company that has a database connection, as (id, connection string),
         /// ordered by id.
         /// </summary>
-        public async Task<List<(int Id, string ConnS)>> GetActiveCompanyConnectionsAsync()
+        public async Task<List<(int CompanyId, string ConnString)>> GetActiveCompanyConnectionsAsync()
         {
             SqlQuery = "SELECT `Id`, `DbConnectionString` FROM `TblCompanies` " +
                        "WHERE `IsActive` = 1 AND `DbConnectionString` <> '' ORDER BY `Id`;";

@@ -59,7 +59,7 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
 		/// Where a clock with this serial number should land, or nothing if the serial is unknown
 		/// or its company has no tenant database.
 		/// </summary>
-		public async Task<(int CompanyId, TenantAccess Tenant)?> GetAttendanceDeviceTenantAsync(string serialNo)
+		public async Task<(int CompanyId, TenantAccess TenantAccess)?> GetAttendanceDeviceTenantAsync(string serialNo)
 		{
 			(int CompanyId, string SecretCode) company = await GetDataSingleAsync<(int, string)>(
 				"""

@@ -402,6 +402,13 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
             }
         }
 
+        public async Task<bool> DeleteAsync(int id)
+        {
+            // users, subscriptions and links go with the company (ON DELETE CASCADE); refresh tokens have no FK
+            SqlQuery = "DELETE FROM TblRefreshToken WHERE CompanyId=@id; DELETE FROM TblCompanies WHERE Id=@id;";
+            return await base.ExecuteAsync(SqlQuery, new { id }) > 0;
+        }
+
         public async Task<IEnumerable<Company>> GetAllAsync(List<int>? regionIds = null)
         {
             if (regionIds != null && regionIds.Count == 0)

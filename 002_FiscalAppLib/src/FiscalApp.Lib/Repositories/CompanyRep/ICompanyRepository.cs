@@ -253,7 +253,7 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
         Task<string?> SetupDatabaseAsync(int companyId, DatabaseConnectionInfo info);
 
         /// <summary>Lookup counts for the wizard's Region/Branch pickers.</summary>
-        Task<CompanySetupData> GetSetupDataAsync(int companyId);
+        Task<CompanySetupData> GetCompanySetupDataAsync(int companyId);
 
         /// <summary>Adds a setup region.</summary>
         Task<SetupListItem> AddSetupRegionAsync(int companyId, SetupRegionRequest request);
@@ -324,7 +324,7 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
         Task DeleteCompanyEInvoiceLinkAsync(int companyId);
 
         /// <summary>Authoritative UAE route for one company — server-side ASP creds, MSP key, tenant APIUrl.</summary>
-        Task<(FenrezoAspRoute? Route, string? Error)> GetFenrezoAspRouteAsync(int companyId);
+        Task<(FenrezoAspRoute? Route, string? EncryptedClientSecret)> GetFenrezoAspRouteAsync(int companyId);
 
         Task RecordEInvoiceSubmissionAsync(int companyId, int partnerAspId, string refType, int refTrId,
             string? documentNo, string? aspUuid, string? aspStatus, string? rawResponse);

@@ -6,7 +6,6 @@ using FiscalApp.Lib.Helpers;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Lib.Repositories.PosRepo;
-using FiscalApp.Lib.Repositories.TransRepo.SalesRepo;
 using FiscalApp.Models;
 using FiscalApp.Models.CounterModels;
 using FiscalApp.Models.MasterModels;

@@ -140,7 +140,7 @@ ORDER BY p.`EffectiveFrom` DESC, c.`SortOrder`;", new { Id = employeeId })).ToLi
 
             // Enforce the subscription's employee-count cap when this save would leave the employee active.
             await SubscriptionLimitGuard.EnsureEmployeeSlotAsync(cn, null, joo.MaxEmployeeLimit, file.EmployeeId,
-                wouldActivate: file.IsActive && (hr.LeftDate == null || hr.LeftDate.Value.Date >= DateTime.Today));
+                willCount: file.IsActive && (hr.LeftDate == null || hr.LeftDate.Value.Date >= DateTime.Today));
 
             using var transaction = cn.BeginTransaction();
             try

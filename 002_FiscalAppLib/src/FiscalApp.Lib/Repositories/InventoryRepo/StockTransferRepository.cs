@@ -11,7 +11,6 @@ using FiscalApp.Models.InventoryModels;
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.TransModels.FinancialModels;
-using FiscalApp.Models.TransModels.VoucherModels;
 using FiscalApp.Models.UiModels;
 
 namespace FiscalApp.Lib.Repositories.InventoryRepo;
@@ -326,7 +325,7 @@ LIMIT 5;";
             });
         }
 
-        await PostJournalEntriesAsync1(cn, transaction, journalRows, isReversal: !isSourceSide);
+        await PostJournalEntriesAsync(cn, transaction, journalRows, isReversal: !isSourceSide);
     }
 
     public async Task<StockTransferMaster?> GetByIdAsync(int id)

@@ -1,5 +1,6 @@
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
+using FiscalApp.Models;
 using FiscalApp.Models.MasterModels;
 
 namespace FiscalApp.Lib.Repositories.MasterRep

@@ -1,13 +1,8 @@
 using System.Data;
 using System.Text.Json;
 using Dapper;
-using FiscalApp.Lib.Contracts;
 using FiscalApp.Lib.Helpers;
-using FiscalApp.Lib.InvTransactions;
 using FiscalApp.Models;
-using FiscalApp.Models.AccountModels;
-using FiscalApp.Models.CommonModel;
-using FiscalApp.Models.ItemModels;
 using FiscalApp.Models.PosModels;
 using FiscalApp.Models.TransModels;
 using FiscalApp.Models.TransModels.FinancialModels;

@@ -1,7 +1,6 @@
 using System.Data;
 using Dapper;
 using FiscalApp.Lib.Helpers;
-using FiscalApp.Models.Enums;
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.PosModels;
 

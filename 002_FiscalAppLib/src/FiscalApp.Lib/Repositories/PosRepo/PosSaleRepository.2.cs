@@ -38,7 +38,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                     order.OrderNo = await NextOrderNoAsync(cn, transaction, device.BranchId, businessDate);
                     order.Id = await InsertOrderAsync(cn, transaction, device, order, businessDate, userId, PosOrderStatus.Open);
                 }
-                await InsertOrderLinesAsync(cn, transaction, order.Id, mains, userId, round: 1);
+                await InsertOrderLinesAsync(cn, transaction, order.Id, mains, userId, firstLineNo: 1);
                 transaction.Commit();
                 return order.Id;
             }

@@ -144,7 +144,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                 await VerifyManagerAsync(cn, transaction, request.ApproverUserId, request.ApproverPin, "A return");
                 var reason = await cn.ExecuteScalarAsync<string>(
                     "SELECT `Text` FROM `TblPosReason` WHERE `Id` = @Id AND `ReasonType` = @Refund AND `IsActive` = 1;",
-                    new { Id = request.ReasonId, Refund = (int)CashReasonType.Refund }, transaction)
+                    new { Id = request.ReasonId, Refund = (int)PosReasonType.Refund }, transaction)
                     ?? throw new InvalidOperationException("Choose the reason for the return.");
 
                 // Who is taking the returned money - count and drawer are theirs.
@@ -163,7 +163,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                     new { Ids = refunds.Select(p => p.TenderId).ToArray() }, transaction) > 0;
 
                 await ZatcaPhase2Guard.EnsureReadyAsync(cn, transaction,
-                    "CreditNote", note.CustomerId, note.Details.Select(d => d.TaxId),
+                    "CreditNote", (int)note.CustomerId, note.Details.Select(d => d.TaxId),
                     true, note.RoundOffAmount, 0, note.CurrencyId, note.ExchangeRate,
                     invoice.Id, null, note.VchDateTime);
 
@@ -195,7 +195,7 @@ SELECT LAST_INSERT_ID();", new
                     note.RoundOffAmount, note.TotalAmountWithTax, note.PosTerminalId, note.PosShiftId, note.UserIdAdd,
                 }, transaction);
 
-                await CreditLeftoverGuard.ClearForNewCustomerDocumentAsync(cn, transaction, note.Id, CreditSourceType.CreditNote);
+                await CreditLeftoverGuard.ClearForNewCustomerDocumentAsync(cn, transaction, note.Id, CreditSourceType.CreditNote, null);
 
                 int lineNo = 0;
                 foreach (var line in note.Details)

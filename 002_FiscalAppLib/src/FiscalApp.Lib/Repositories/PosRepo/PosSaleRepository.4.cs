@@ -1,18 +1,9 @@
 using System.Data;
 using System.Runtime.CompilerServices;
 using Dapper;
-using FiscalApp.Lib.Repositories.BasicRepo;
-using FiscalApp.Lib.Repositories.FinanceRepo;
-using FiscalApp.Lib.Repositories.NonDbRepo;
 using FiscalApp.Lib.Repositories.TransactionRep;
 using FiscalApp.Models;
 using FiscalApp.Models.NonDBModels;
-using FiscalApp.Models.BasicModels;
-using FiscalApp.Models.EnumModels;
-using FiscalApp.Models.FinanceModels;
-using FiscalApp.Models.FinanceModels.D365Models;
-using FiscalApp.Models.FinanceModels.JournalModel;
-using FiscalApp.Models.HelperModels;
 using FiscalApp.Models.PosModels;
 using FiscalApp.Models.TransModels.SalesModels;
 
@@ -35,7 +26,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
         /// recipe row's qty, at the recipe row's own unit pack — the unit
         /// it was configured under, which need not be the header line's.
         /// </summary>
-        private async Task<(List<StockMovementRequest> Headers, List<StockMovementRequest> Recipes)> BuildKitCogsRequestsAsync(
+        private static async Task<(List<StockMovementRequest> Headers, List<StockMovementRequest> Recipes)> BuildKitCogsRequestsAsync(
             List<PricedLine> lines,
             Dictionary<int, ItemFacts> items,
             int warehouseId,
@@ -47,7 +38,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
         {
             var requests = new List<StockMovementRequest>();
             var CookRequests = new List<StockMovementRequest>();
-            foreach (var pl in lines.Where(l => l.Line.LineKind != PosLineKind.MenuKit && l.Line.ItemId != null))
+            foreach (var pl in lines.Where(l => l.ItemTypeId is not (ItemType.Dish or ItemType.Combo) && l.Line.ItemId != null))
             {
                 var facts = items[pl.Line.ItemId!.Value];
                 var pack = pl.Pack;
@@ -64,7 +55,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                     warehouseId, date, refType, refId));
             }
 
-            var tMenuKit = lines.Where(l => l.Line.LineKind == PosLineKind.MenuKit).ToList();
+            var tMenuKit = lines.Where(l => l.ItemTypeId is ItemType.Dish or ItemType.Combo && l.Line.PortionId != null).ToList();
             if (tMenuKit.Any())
             {
                 var rows = (await cn.QueryAsync<(int PortionId, int ItemId, int UnitId, decimal Qty, decimal Pack, int TrackingMethod)>("""
@@ -73,15 +64,15 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                 INNER JOIN `TblItem` i ON i.`ItemId` = r.`IngredientItemId`
                 LEFT JOIN `TblItemUnit` iu ON iu.`ItemId` = r.`IngredientItemId` AND iu.`UnitId` = r.`UnitId`
                 WHERE r.`PortionId` IN @Ids;
-                """, new { Ids = tMenuKit.Select(l => l.Line.ItemId!.Value).Distinct().ToArray() }, transaction))
+                """, new { Ids = tMenuKit.Select(l => l.Line.PortionId!.Value).Distinct().ToArray() }, transaction))
                     .ToList();
 
                 foreach (var pl in tMenuKit)
                 {
                     // 'replaced' holds the ingredients swapped out on this
                     // kit line; their recipe rows are left out.
-                    var replaced = pl.Children.Where(c => c.Line.IsReplaced == true).Select(c => c.Line.ItemId!.Value).ToHashSet();
-                    foreach (var r in rows.Where(r => r.PortionId == pl.Line.ItemId && !replaced.Contains(r.ItemId)))
+                    var replaced = pl.Children.Where(c => c.ReplacesIngredientItemId != null).Select(c => c.ReplacesIngredientItemId!.Value).ToHashSet();
+                    foreach (var r in rows.Where(r => r.PortionId == pl.Line.PortionId && !replaced.Contains(r.ItemId)))
                     {
                         CookRequests.Add(KitCogsRequest(
                             r.ItemId, r.UnitId, r.Pack, r.Qty * pl.TotalQty,
@@ -93,6 +84,23 @@ namespace FiscalApp.Lib.Repositories.PosRepo
 
             return (requests, CookRequests);
         }
+
+        /// <summary>A stock-out request for one line or recipe ingredient of the sale.</summary>
+        private static StockMovementRequest KitCogsRequest(int itemId, int unitId, decimal pack, decimal qty, int refDtlId,
+            InventoryTrackingMethod trackingMethod, int warehouseId, DateTime date, string refType, int refId) => new()
+        {
+            ItemId = itemId,
+            WarehouseId = warehouseId,
+            UnitId = unitId,
+            Pack = pack,
+            Qty = qty,
+            Flow = StockFlow.Out,
+            TranDate = date,
+            RefType = refType,
+            RefTrId = refId,
+            RefDtlId = refDtlId,
+            TrackingMethod = trackingMethod
+        };
         #endregion
     }
 }

@@ -1,5 +1,5 @@
 using Dapper;
-using FiscalApp.Lib.Services.TransactionSer;
+using FiscalApp.Models;
 using FiscalApp.Models.PosModels;
 using System.Data;
 

@@ -1,11 +1,6 @@
 using Dapper;
 using FiscalApp.Models;
 using FiscalApp.Models.PosModels;
-using FiscalApp.Lib.Repositories.BasicRepo;
-using FiscalApp.Lib.Repositories.NonDbRepo;
-using FiscalApp.Lib.Repositories.BgJobRepo;
-using FiscalApp.Models.BasicModels;
-using FiscalApp.Models.BgJobModel;
 
 using System.Security.Cryptography;
 

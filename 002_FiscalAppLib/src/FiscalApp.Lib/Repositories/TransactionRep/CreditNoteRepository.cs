@@ -46,6 +46,21 @@ ORDER BY m.`VchDateTime` DESC;";
             return await GetDataListAsync<CreditNoteMaster>(SqlQuery);
         }
 
+        public async Task<IEnumerable<CreditNoteMaster>> GetAllByClientAsync(int ClientId)
+        {
+            SqlQuery = @"
+SELECT m.*, c.`ClientName` AS CustomerName, c.`ClientCode` AS CustomerCode,
+       cur.`Code` AS CurrencyCode, b.`Name` AS BranchName, inv.`FullVchNo` AS SourceInvoiceFullVchNo
+FROM `TblCreditNoteMaster` m
+INNER JOIN `TblClient` c ON m.`CustomerId` = c.`Id`
+INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
+INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
+INNER JOIN `TblInvoiceMaster` inv ON m.`SourceInvoiceId` = inv.`Id`
+WHERE m.`CustomerId` = @ClientId
+ORDER BY m.`VchDateTime` DESC;";
+            return await GetDataListAsync<CreditNoteMaster>(SqlQuery, new { ClientId });
+        }
+
         public async Task<CreditNoteMaster> GetByIdAsync(int id)
         {
             var masterDictionary = new Dictionary<int, CreditNoteMaster>();
@@ -225,7 +240,7 @@ SELECT * FROM `TblEInvoiceRecord` WHERE `RefType` = 'CreditNote' AND `RefTrId` =
                     await ZatcaPhase2Guard.EnsureReadyAsync(cn, transaction, "CreditNote",
                         model.CustomerId,
                         model.Details.Select(d => d.TaxId),
-                        hasAdvanceSettlement: false,
+                        isPos: false,
                         model.RoundOffAmount,
                         0m,
                         model.CurrencyId,
@@ -867,7 +882,7 @@ WHERE `SourceInvoiceDetailId` = @Id
                     await ZatcaPhase2Guard.EnsureReadyAsync(cn, transaction, "CreditNote",
                         model.CustomerId,
                         model.Details.Select(d => d.TaxId),
-                        hasAdvanceSettlement: false,
+                        isPos: false,
                         model.RoundOffAmount,
                         0m,
                         model.CurrencyId,

@@ -2,7 +2,6 @@ using Dapper;
 using FiscalApp.Lib.Helpers;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models;
-using FiscalApp.Models.AppModels;
 using FiscalApp.Models.TransModels.FinancialModels;
 using FiscalApp.Models.TransModels.SalesModels;
 using FiscalApp.Models.UiModels;

@@ -10,6 +10,7 @@ using FiscalApp.Models;
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.NonDBModels;
 using System.Data;
+using CommonModels = FiscalApp.Models.CommonModels;
 
 namespace FiscalApp.Lib.Repositories.TransactionRep
 {

@@ -209,7 +209,7 @@ SELECT LAST_INSERT_ID();";
                     payment.FullVchNo = $"{model.FullVchNo}/{suffix++}";
                     var (sources, _) = await PrepareAllocationsAsync(cn, transaction, payment);
                     payment.Id = await InsertCustomerPaymentAsync(cn, transaction, payment);
-                    gainLoss[payment.CustomerId] = await PostPaymentAsync(cn, transaction, payment, sources, 0, model.UserIdAdd);
+                    gainLoss[payment.CustomerId] = await PostPaymentAsync(cn, transaction, payment, sources, 0, model.UserIdAdd, isEdit: false, postJournal: false);
 
                     await ActivityLogHelper.LogAsync(cn, transaction, "CustomerPayment", payment.Id, "Created",
                         $"Payment {payment.FullVchNo} recorded for {payment.AmountReceived:N2} via group payment {model.FullVchNo}.", model.UserIdAdd);
@@ -238,7 +238,7 @@ SELECT LAST_INSERT_ID();";
         {
             int userId = model.UserIdModify ?? model.UserIdAdd;
             await EnsureModifyRightAsync(userId, AppActivity.Payments, "TblGroupReceiptMaster", model.Id,
-                "group payment", checkEditable: false);
+                "group payment", draftAware: false);
 
             await ValidateGroupAsync(model);
 
@@ -303,7 +303,7 @@ WHERE `Id` = @Id;";
                     else
                         payment.Id = await InsertCustomerPaymentAsync(cn, transaction, payment);
 
-                    gainLoss[payment.CustomerId] = await PostPaymentAsync(cn, transaction, payment, sources, 0, userId, reposting: match != null);
+                    gainLoss[payment.CustomerId] = await PostPaymentAsync(cn, transaction, payment, sources, 0, userId, isEdit: match != null, postJournal: false);
 
                     await ActivityLogHelper.LogAsync(cn, transaction, "CustomerPayment", payment.Id, match != null ? "Modified" : "Created",
                         $"Payment {payment.FullVchNo} set to {payment.AmountReceived:N2} via group payment {model.FullVchNo}.", userId);

@@ -47,6 +47,6 @@ namespace FiscalApp.Lib.Repositories.TransactionRep
         /// units — feeds the settings-page EGS-unit status check so it
         /// probes with a REAL UUID (ZATCA rejects nil).
         /// </summary>
-        Task<(string, string)> GetLatestAcceptedResponseAsync();
+        Task<(string? FullVchNo, string? ResponseLog)> GetLatestAcceptedResponseAsync();
     }
 }

@@ -37,6 +37,19 @@ ORDER BY m.`VchDateTime` DESC;";
             return await GetDataListAsync<SalesOrderMaster>(SqlQuery);
         }
 
+        public async Task<IEnumerable<SalesOrderMaster>> GetAllByClientAsync(int ClientId)
+        {
+            SqlQuery = @"
+SELECT m.*, c.`ClientName` AS CustomerName, c.`ClientCode` AS CustomerCode, cur.`Code` AS CurrencyCode, b.`Name` AS BranchName
+FROM `TblSalesOrderMaster` m
+INNER JOIN `TblClient` c ON m.`CustomerId` = c.`Id`
+INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
+INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
+WHERE m.`CustomerId` = @ClientId
+ORDER BY m.`VchDateTime` DESC;";
+            return await GetDataListAsync<SalesOrderMaster>(SqlQuery, new { ClientId });
+        }
+
         public async Task<SalesOrderMaster?> GetByIdAsync(int id)
         {
             var masterDictionary = new Dictionary<int, SalesOrderMaster>();
@@ -525,6 +538,55 @@ SELECT LAST_INSERT_ID();";
             }
             CalculateTotals(model, _preferences);
             return true;
+        }
+
+        public async Task<int> ConvertFromEstimateAsync(ConvertEstimateToSalesOrderRequest request)
+        {
+            if (request.EstimateDetailIds == null || !request.EstimateDetailIds.Any()) return 0;
+
+            var estimate = await base.GetByIdAsync(request.EstimateId);
+            if (estimate == null) throw new ArgumentNullException(nameof(request.EstimateId), "Source Estimate is Invalid!");
+
+            // Selected estimate lines still open, copied at their remaining quantity.
+            var lines = estimate.Details
+                .Where(d => d.Id.HasValue && request.EstimateDetailIds.Contains(d.Id.Value) && d.Qty - d.ConvertedQty > 0)
+                .Select(d => new SalesOrderDetail
+                {
+                    ItemId = d.ItemId,
+                    Description = d.Description,
+                    UnitId = d.UnitId,
+                    TaxId = d.TaxId,
+                    Qty = d.Qty - d.ConvertedQty,
+                    Rate = d.Rate,
+                    DiscRate = d.DiscRate,
+                    SourceEstimateDetailId = d.Id,
+                    ItemName = d.ItemName
+                })
+                .ToList();
+            if (!lines.Any()) return 0;
+
+            var model = new SalesOrderMaster
+            {
+                VchDateTime = request.VchDateTime,
+                BranchId = estimate.BranchId,
+                CustomerId = estimate.CustomerId,
+                SalesManId = estimate.SalesManId,
+                ProjectId = estimate.ProjectId,
+                SourceEstimateId = estimate.Id,
+                Status = SalesOrderStatus.Open,
+                Note = estimate.Note,
+                RefNumber = estimate.RefNumber,
+                CustomFieldData = estimate.CustomFieldData,
+                CurrencyId = estimate.CurrencyId,
+                ExchangeRate = estimate.ExchangeRate,
+                DocumentDiscountType = estimate.DocumentDiscountType,
+                DocumentDiscountValue = estimate.DocumentDiscountValue,
+                UserIdAdd = request.UserId,
+                Details = lines
+            };
+
+            await AddAsync(model);
+            return model.Id;
         }
 
         private async Task UpdateConvertionAsync(IDbConnection cn,IDbTransaction trans,SalesOrderMaster model)

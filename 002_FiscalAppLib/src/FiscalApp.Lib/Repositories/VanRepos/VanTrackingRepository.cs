@@ -40,7 +40,7 @@ END";
     // drives no van matches nothing, so nothing is recorded.
     private async Task<(int VanId, string VanName, int? SessionId, DateTime? OpenedAt)?> GetMyVanAsync()
     {
-        int userId = AppRequestContext.AuthenticatedUserId ?? 0;
+        int userId = RequestIdentity.AuthenticatedUserId ?? 0;
         if (userId <= 0)
         {
             return null;
@@ -93,7 +93,7 @@ LIMIT 1;";
             {
                 van.VanId,
                 van.SessionId,
-                UserId = AppRequestContext.AuthenticatedUserId,
+                UserId = RequestIdentity.AuthenticatedUserId,
                 RecordedAt = DateTimeOffset.FromUnixTimeMilliseconds(p.RecordedAtMs).UtcDateTime,
                 p.Lat,
                 p.Lng,

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using FiscalApp.Models;
 using FiscalApp.Models.EInvoicingModels;
-using static FiscalApp.Lib.Repositories.TransactionRep;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Lib.Services.UaeAsp;
 

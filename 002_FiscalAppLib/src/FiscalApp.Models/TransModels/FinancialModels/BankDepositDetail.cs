@@ -2,10 +2,10 @@ namespace FiscalApp.Models.TransModels.FinancialModels
 {
     public class BankDepositDetail
     {
-        public int Amount { get; set; }
-        public int CustomerPaymentId { get; set; }
-        public long? DepositId { get; set; }
-        public int InvoiceId { get; set; }
+        public decimal Amount { get; set; }
+        public int? CustomerPaymentId { get; set; }
+        public int DepositId { get; set; }
+        public int? InvoiceId { get; set; }
         public int LineNo { get; set; }
         public BankDepositSourceType SourceType { get; set; }
     }

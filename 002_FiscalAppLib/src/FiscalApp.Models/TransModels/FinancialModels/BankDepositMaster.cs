@@ -5,8 +5,8 @@ namespace FiscalApp.Models.TransModels.FinancialModels
     public class BankDepositMaster
     {
         public int BranchId { get; set; }
-        public int CashBackAccId { get; set; }
-        public int CashBackAmount { get; set; }
+        public int? CashBackAccId { get; set; }
+        public decimal CashBackAmount { get; set; }
         public List<BankDepositDetail> Details { get; set; }
         public string? FullVchNo { get; set; }
         public int Id { get; set; }

@@ -1,8 +1,9 @@
 namespace FiscalApp.Models.TransModels.FinancialModels
 {
+    // TblBankDepositDetail.SourceType
     public enum BankDepositSourceType
     {
         Invoice = 1,
-        Payment,
+        Payment = 2,
     }
 }

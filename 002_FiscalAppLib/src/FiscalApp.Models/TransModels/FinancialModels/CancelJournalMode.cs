@@ -1,10 +1,11 @@
 namespace FiscalApp.Models.TransModels.FinancialModels
 {
+    // TblPreference.CancelJournalMode (DEFAULT 1 keeps the reversal)
     public enum CancelJournalMode
     {
-        Clear = 1,
-        ClearAndDecrement,
-        Delete,
-        ReverseWithReciprocal,
+        ReverseWithReciprocal = 1,
+        ClearAndDecrement = 2,
+        Clear = ClearAndDecrement,
+        Delete = ClearAndDecrement,
     }
 }

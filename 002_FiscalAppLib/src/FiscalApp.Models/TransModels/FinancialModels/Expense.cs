@@ -11,18 +11,18 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public string AttachmentFileType { get; set; }
         public int BranchId { get; set; }
         public Client? Client { get; set; }
-        public int ClientId { get; set; }
+        public int? ClientId { get; set; }
         public string? ClientName { get; set; }
         public int CurrencyId { get; set; }
         public decimal ExchangeRate { get; set; }
-        public int? ExpenseAccId { get; set; }
+        public int ExpenseAccId { get; set; }
         public string? ExpenseAccName { get; set; }
         public Account ExpenseAccount { get; set; }
         public string FullVchNo { get; set; }
         public int Id { get; set; }
         public bool IsBillable { get; set; }
         public string Narration { get; set; }
-        public int? PaidAccId { get; set; }
+        public int PaidAccId { get; set; }
         public string? PaidAccName { get; set; }
         public Account PaidAccount { get; set; }
         public int? ProjectId { get; set; }
@@ -31,7 +31,7 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public TaxTemplate? SelectedTax { get; set; }
         public ExpenseStatus Status { get; set; }
         public decimal TaxAmount { get; set; }
-        public int TaxId { get; set; }
+        public int? TaxId { get; set; }
         public string? TaxName { get; set; }
         public decimal TotalAmount { get; set; }
         public int UserIdAdd { get; set; }

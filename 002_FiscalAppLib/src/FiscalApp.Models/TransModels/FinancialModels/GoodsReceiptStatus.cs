@@ -1,12 +1,13 @@
 namespace FiscalApp.Models.TransModels.FinancialModels
 {
+    // TblGoodsReceiptMaster.Status
     public enum GoodsReceiptStatus
     {
-        Billed = 1,
-        Canceled,
-        Closed,
-        Draft,
-        Received,
-        Void,
+        Draft = 1,
+        Received = 2,
+        Billed = 3,
+        Closed = 4,
+        Canceled = 5,
+        Void = Canceled,
     }
 }

@@ -7,10 +7,10 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public int? ClientId { get; set; }
         public decimal CrAmount { get; set; }
         public decimal DrAmount { get; set; }
-        public int ItemId { get; set; }
+        public int? ItemId { get; set; }
         public string Narration { get; set; }
         public int? ProjectId { get; set; }
-        public long? RefTrId { get; set; }
+        public int RefTrId { get; set; }
         public string RefType { get; set; }
         public DateTime TranDate { get; set; }
     }

@@ -21,6 +21,6 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
-        public int? VendorId { get; set; }
+        public int VendorId { get; set; }
     }
 }

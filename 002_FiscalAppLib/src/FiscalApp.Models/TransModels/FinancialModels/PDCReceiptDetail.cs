@@ -2,9 +2,9 @@ namespace FiscalApp.Models.TransModels.FinancialModels
 {
     public class PDCReceiptDetail
     {
-        public int InvoiceId { get; set; }
-        public int OpeningBalanceId { get; set; }
+        public int? InvoiceId { get; set; }
+        public int? OpeningBalanceId { get; set; }
         public int PDCReceiptId { get; set; }
-        public int PayAmount { get; set; }
+        public decimal PayAmount { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public DateTime ChequeDate { get; set; }
         public string? ChequeNumber { get; set; }
         public int CurrencyId { get; set; }
-        public int? CustomerId { get; set; }
+        public int CustomerId { get; set; }
         public string DraweeBankName { get; set; }
         public decimal ExchangeRate { get; set; }
         public string FullVchNo { get; set; }

@@ -1,5 +1,6 @@
 namespace FiscalApp.Models.TransModels.FinancialModels
 {
+    // TblBankReconciliation.Status
     public enum ReconciliationStatus
     {
         Draft = 1,

@@ -7,6 +7,6 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public StockResetDispatchMode DispatchMode { get; set; }
         public StockResetTransitMode TransitMode { get; set; }
         public int UserId { get; set; }
-        public string WarehouseIds { get; set; }
+        public List<int> WarehouseIds { get; set; } = new();
     }
 }

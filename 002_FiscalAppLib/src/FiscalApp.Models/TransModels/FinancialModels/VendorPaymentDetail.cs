@@ -2,10 +2,10 @@ namespace FiscalApp.Models.TransModels.FinancialModels
 {
     public class VendorPaymentDetail
     {
-        public int BillId { get; set; }
-        public int OpeningBalanceId { get; set; }
-        public int PayAmount { get; set; }
+        public int? BillId { get; set; }
+        public int? OpeningBalanceId { get; set; }
+        public decimal PayAmount { get; set; }
         public long? PaymentId { get; set; }
-        public int WriteOffAmount { get; set; }
+        public decimal WriteOffAmount { get; set; }
     }
 }

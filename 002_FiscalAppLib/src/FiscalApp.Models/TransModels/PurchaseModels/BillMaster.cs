@@ -1,12 +1,13 @@
 using FiscalApp.Models;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.PurchaseModels
 {
-    public class BillMaster
+    public class BillMaster : ITransactionMaster<BillDetail>
     {
-        public DateTime AssetCorrectionDate { get; set; }
-        public string AssetCorrectionMode { get; set; }
+        public DateTime? AssetCorrectionDate { get; set; }
+        public AssetCorrectionMode? AssetCorrectionMode { get; set; }
         public int BranchId { get; set; }
         public DateTime CreatedAt { get; set; }
         public TenantCurrency Currency { get; set; }
@@ -14,19 +15,19 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public string CustomFieldData { get; set; }
         public List<BillDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
-        public DateTime DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
         public decimal ExchangeRate { get; set; }
         public string? FullVchNo { get; set; }
         public int Id { get; set; }
         public string Note { get; set; }
-        public int PayTermId { get; set; }
+        public int? PayTermId { get; set; }
         public int PaymentStatus { get; set; }
         public int? ProjectId { get; set; }
         public string RefNumber { get; set; }
-        public int RoundOffAmount { get; set; }
-        public int SourceGoodsReceiptId { get; set; }
+        public decimal RoundOffAmount { get; set; }
+        public int? SourceGoodsReceiptId { get; set; }
         public int SourcePurchaseOrderId { get; set; }
         public BillStatus Status { get; set; }
         public string StatusName { get; set; }
@@ -38,7 +39,7 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }

@@ -7,9 +7,9 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public decimal AllocatedAmount { get; set; }
         public int BranchId { get; set; }
         public List<LandedCostAllocationDetail> Details { get; set; }
-        public int DistributionMethod { get; set; }
+        public LandedCostDistributionMethod DistributionMethod { get; set; }
         public string? FullVchNo { get; set; }
-        public long? Id { get; set; }
+        public int Id { get; set; }
         public string Note { get; set; }
         public int SourceExpenseBillId { get; set; }
         public LandedCostAllocationStatus Status { get; set; }

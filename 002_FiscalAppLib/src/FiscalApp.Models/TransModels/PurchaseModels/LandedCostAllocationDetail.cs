@@ -2,7 +2,7 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
 {
     public class LandedCostAllocationDetail
     {
-        public int AllocatedAmount { get; set; }
+        public decimal AllocatedAmount { get; set; }
         public int AllocationId { get; set; }
         public decimal AmountToAsset { get; set; }
         public decimal AmountToCogs { get; set; }

@@ -1,20 +1,22 @@
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.PurchaseModels
 {
-    public class PurchaseOrderMaster
+    public class PurchaseOrderMaster : ITransactionMaster<PurchaseOrderDetail>
     {
         public int BranchId { get; set; }
+        public string? CancelReason { get; set; }
         public DateTime CreatedAt { get; set; }
         public TenantCurrency Currency { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
         public List<PurchaseOrderDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
         public decimal ExchangeRate { get; set; }
-        public DateTime ExpectedDeliveryDate { get; set; }
+        public DateTime? ExpectedDeliveryDate { get; set; }
         public string FullVchNo { get; set; }
         public int Id { get; set; }
         public string Note { get; set; }
@@ -32,7 +34,7 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }

@@ -2,7 +2,10 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
 {
     public enum PurchaseOrderStatus
     {
-        Cancelled = 1,
-        Draft,
+        Draft = 1,
+        Open = 2,
+        PartiallyConverted = 3,
+        FullyConverted = 4,
+        Cancelled = 5,
     }
 }

@@ -1,18 +1,20 @@
 using FiscalApp.Models;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.PurchaseModels
 {
-    public class VendorCreditMaster
+    public class VendorCreditMaster : ITransactionMaster<VendorCreditDetail>
     {
         public int BranchId { get; set; }
+        public string? CancelReason { get; set; }
         public DateTime CreatedAt { get; set; }
         public TenantCurrency Currency { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
-        public string Details { get; set; }
+        public List<VendorCreditDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
         public decimal ExchangeRate { get; set; }
         public string FullVchNo { get; set; }
@@ -22,7 +24,7 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public string Reason { get; set; }
         public string RefNumber { get; set; }
         public decimal RemainingAmount { get; set; }
-        public int RoundOffAmount { get; set; }
+        public decimal RoundOffAmount { get; set; }
         public int SourceBillId { get; set; }
         public VendorCreditStatus Status { get; set; }
         public string StatusName { get; set; }
@@ -34,13 +36,13 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
         public Client Vendor { get; set; }
         public int? VendorId { get; set; }
-        public int WarehouseId { get; set; }
+        public int? WarehouseId { get; set; }
         public Project project { get; set; }
     }
 }

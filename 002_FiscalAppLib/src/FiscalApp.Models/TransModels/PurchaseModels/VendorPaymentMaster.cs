@@ -7,9 +7,9 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
     {
         public List<VendorPaymentDetail> Allocations { get; set; }
         public decimal AmountAdjusted { get; set; }
-        public int AmountPaid { get; set; }
-        public int BankCharges { get; set; }
-        public int BankChargesAccId { get; set; }
+        public decimal AmountPaid { get; set; }
+        public decimal BankCharges { get; set; }
+        public int? BankChargesAccId { get; set; }
         public int BranchId { get; set; }
         public decimal CreditApplied { get; set; }
         public int CurrencyId { get; set; }
@@ -21,16 +21,16 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public int PaidFromAccId { get; set; }
         public int PayModeId { get; set; }
         public string? PayeeBank { get; set; }
-        public DateTime RefDate { get; set; }
+        public DateTime? RefDate { get; set; }
         public string? RefNo { get; set; }
         public VendorPaymentStatus Status { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
         public int VendorId { get; set; }
-        public int WriteOffAccId { get; set; }
+        public int? WriteOffAccId { get; set; }
         public decimal WriteOffAmount { get; set; }
     }
 }

@@ -1,15 +1,18 @@
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.NonDBModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class CreditNoteDetail
+    public class CreditNoteDetail : IItemLine, IItemDetailLine, IStockPostingLine
     {
+        public decimal AmountAfterDiscount { get; set; }
         public List<ItemUnit> AvailableUnits { get; set; }
         public List<BatchAllocation>? BatchAllocations { get; set; }
         public long? CreditNoteId { get; set; }
         public string? Description { get; set; }
         public decimal DiscRate { get; set; }
+        public decimal DocumentDiscountAllocated { get; set; }
         public int Id { get; set; }
         public string? ItemCode { get; set; }
         public int ItemId { get; set; }
@@ -29,6 +32,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public ItemUnit SelectedUnit { get; set; }
         public int SourceInvoiceDetailId { get; set; }
         public int TaxId { get; set; }
+        public decimal TotalDiscount { get; set; }
         public string? UnitCode { get; set; }
         public int UnitId { get; set; }
     }

@@ -1,21 +1,23 @@
 using FiscalApp.Models;
 using FiscalApp.Models.EInvoicingModels;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class CreditNoteMaster
+    public class CreditNoteMaster : ITransactionMaster<CreditNoteDetail>, ITransactionMasterBase
     {
         public int BranchId { get; set; }
+        public string? CancelReason { get; set; }
         public Client Client { get; set; }
         public DateTime CreatedAt { get; set; }
         public TenantCurrency Currency { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
-        public int? CustomerId { get; set; }
+        public int CustomerId { get; set; }
         public List<CreditNoteDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
         public EInvoiceRecord? EInvoice { get; set; }
         public decimal ExchangeRate { get; set; }
@@ -28,7 +30,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public string? Reason { get; set; }
         public string RefNumber { get; set; }
         public decimal RemainingAmount { get; set; }
-        public int RoundOffAmount { get; set; }
+        public decimal RoundOffAmount { get; set; }
         public int? SalesManId { get; set; }
         public int SourceInvoiceId { get; set; }
         public CreditNoteStatus Status { get; set; }
@@ -41,7 +43,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }

@@ -7,17 +7,17 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public List<CustomerPaymentDetail> Allocations { get; set; }
         public decimal AmountAdjusted { get; set; }
         public decimal AmountReceived { get; set; }
-        public int BankCharges { get; set; }
+        public decimal BankCharges { get; set; }
         public int? BankChargesAccId { get; set; }
         public int BranchId { get; set; }
         public decimal CreditApplied { get; set; }
         public int CurrencyId { get; set; }
         public string CustomerCode { get; set; }
-        public int? CustomerId { get; set; }
+        public int CustomerId { get; set; }
         public string CustomerName { get; set; }
         public int DepositAccId { get; set; }
         public string? DrawerBank { get; set; }
-        public int ExcessAmount { get; set; }
+        public decimal ExcessAmount { get; set; }
         public bool ExcessToIncome { get; set; }
         public decimal ExchangeRate { get; set; }
         public string? FullVchNo { get; set; }
@@ -29,7 +29,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public string? RefNo { get; set; }
         public CustomerPaymentStatus Status { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public int? VanDaySessionId { get; set; }
         public int? VanId { get; set; }
         public DateTime VchDateTime { get; set; }

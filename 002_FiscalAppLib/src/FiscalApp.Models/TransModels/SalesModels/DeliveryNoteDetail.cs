@@ -1,23 +1,40 @@
+using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class DeliveryNoteDetail
+    public class DeliveryNoteDetail : IItemLine, IItemDetailLine, IStockPostingLine
     {
+        public decimal AmountAfterDiscount { get; set; }
         public List<ItemUnit> AvailableUnits { get; set; }
-        public string BatchAllocations { get; set; }
+        public List<BatchAllocation> BatchAllocations { get; set; }
+        public decimal ConvertedQtyToInvoice { get; set; }
         public long? DeliveryNoteId { get; set; }
+        public string Description { get; set; }
+        public decimal DiscRate { get; set; }
+        public decimal DocumentDiscountAllocated { get; set; }
         public int Id { get; set; }
         public List<InvoiceDetail> Invoiced { get; set; }
         public int ItemId { get; set; }
         public string ItemName { get; set; }
+        public decimal LineAmount { get; set; }
+        public decimal LineAmountAfterDiscount { get; set; }
+        public decimal LineAmountWithTax { get; set; }
+        public decimal LineDiscount { get; set; }
         public int LineNo { get; set; }
+        public decimal LineTaxableAmount { get; set; }
+        public decimal LineTaxAmount { get; set; }
         public decimal Qty { get; set; }
+        public decimal Rate { get; set; }
         public Item SelectedItem { get; set; }
         public TaxTemplate SelectedTax { get; set; }
         public ItemUnit SelectedUnit { get; set; }
-        public int SourceInvoiceDetailId { get; set; }
-        public int SourceSalesOrderDetailId { get; set; }
+        public int? SourceEstimateDetailId { get; set; }
+        public int? SourceInvoiceDetailId { get; set; }
+        public int? SourceSalesOrderDetailId { get; set; }
+        public int TaxId { get; set; }
+        public decimal TotalDiscount { get; set; }
         public int UnitId { get; set; }
     }
 }

@@ -1,8 +1,9 @@
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class DeliveryNoteMaster
+    public class DeliveryNoteMaster : ITransactionMaster<DeliveryNoteDetail>
     {
         public int BranchId { get; set; }
         public Client Client { get; set; }
@@ -10,10 +11,10 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public TenantCurrency Currency { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
-        public int? CustomerId { get; set; }
+        public int CustomerId { get; set; }
         public List<DeliveryNoteDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
         public decimal ExchangeRate { get; set; }
         public string FullVchNo { get; set; }
@@ -25,7 +26,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int SalesManId { get; set; }
         public Employee Salesman { get; set; }
         public int SourceEstimateId { get; set; }
-        public int SourceInvoiceId { get; set; }
+        public int? SourceInvoiceId { get; set; }
         public int SourceSalesOrderId { get; set; }
         public DeliveryNoteStatus Status { get; set; }
         public string StatusName { get; set; }
@@ -37,12 +38,11 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
-        public int Value { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
-        public DeliveryNoteMaster WarehouseId { get; set; }
+        public int WarehouseId { get; set; }
         public Project project { get; set; }
     }
 }

@@ -1,8 +1,9 @@
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class EstimateMaster
+    public class EstimateMaster : ITransactionMaster<EstimateDetail>
     {
         public int BranchId { get; set; }
         public Client? Client { get; set; }
@@ -13,7 +14,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int CustomerId { get; set; }
         public List<EstimateDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
         public decimal ExchangeRate { get; set; }
         public DateTime ExpiryDate { get; set; }
@@ -35,7 +36,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }

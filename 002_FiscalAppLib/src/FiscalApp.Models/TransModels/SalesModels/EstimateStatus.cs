@@ -1,12 +1,13 @@
 namespace FiscalApp.Models.TransModels.SalesModels
 {
+    // TblEstimateMaster.Status
     public enum EstimateStatus
     {
-        Accepted = 1,
-        Converted,
-        Declined,
-        Draft,
-        FullyConverted,
-        Sent,
+        Draft = 1,
+        Sent = 2,
+        Accepted = 3,
+        Declined = 4,
+        Converted = 5,
+        FullyConverted = Converted,
     }
 }

@@ -5,9 +5,9 @@ namespace FiscalApp.Models.TransModels.SalesModels
 {
     public class GroupReceiptMaster
     {
-        public int AmountAdjusted { get; set; }
-        public int AmountReceived { get; set; }
-        public int BankCharges { get; set; }
+        public decimal AmountAdjusted { get; set; }
+        public decimal AmountReceived { get; set; }
+        public decimal BankCharges { get; set; }
         public int? BankChargesAccId { get; set; }
         public int BranchId { get; set; }
         public string BranchName { get; set; }
@@ -18,9 +18,9 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int CurrencyId { get; set; }
         public int DepositAccId { get; set; }
         public string DepositAccName { get; set; }
-        public string Details { get; set; }
+        public List<GroupReceiptLine> Details => Lines;
         public string DrawerBank { get; set; }
-        public int ExcessAmount { get; set; }
+        public decimal ExcessAmount { get; set; }
         public int? ExcessCustomerId { get; set; }
         public string? ExcessCustomerName { get; set; }
         public bool ExcessToIncome { get; set; }
@@ -36,11 +36,11 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public CustomerPaymentStatus Status { get; set; }
         public string SummaryRows { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
-        public int WriteOffAccId { get; set; }
-        public int WriteOffAmount { get; set; }
+        public int? WriteOffAccId { get; set; }
+        public decimal WriteOffAmount { get; set; }
     }
 }

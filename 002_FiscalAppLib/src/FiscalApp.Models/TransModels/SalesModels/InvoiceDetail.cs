@@ -1,13 +1,15 @@
+using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class InvoiceDetail
+    public class InvoiceDetail : IItemLine, IItemDetailLine, IStockPostingLine, IWarehouseLine
     {
         public decimal AmountAfterDiscount { get; set; }
         public List<ItemUnit> AvailableUnits { get; set; }
-        public string BatchAllocations { get; set; }
-        public int ComboOptionId { get; set; }
+        public List<BatchAllocation> BatchAllocations { get; set; }
+        public int? ComboOptionId { get; set; }
         public string Description { get; set; }
         public decimal DiscRate { get; set; }
         public decimal DocumentDiscountAllocated { get; set; }
@@ -23,7 +25,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int LineNo { get; set; }
         public decimal LineTaxAmount { get; set; }
         public decimal LineTaxableAmount { get; set; }
-        public int ModifierOptionId { get; set; }
+        public int? ModifierOptionId { get; set; }
         public int? ParentDetailId { get; set; }
         public int? PortionId { get; set; }
         public decimal Qty { get; set; }
@@ -41,6 +43,6 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal TotalDiscount { get; set; }
         public int UnitId { get; set; }
         public decimal UnitPrice { get; set; }
-        public int WarehouseId { get; set; }
+        public int? WarehouseId { get; set; }
     }
 }

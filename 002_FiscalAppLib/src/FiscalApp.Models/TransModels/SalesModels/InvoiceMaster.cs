@@ -1,10 +1,11 @@
 using FiscalApp.Models;
 using FiscalApp.Models.EInvoicingModels;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class InvoiceMaster
+    public class InvoiceMaster : ITransactionMaster<InvoiceDetail>, ITransactionMasterBase
     {
         public int BranchId { get; set; }
         public Client Client { get; set; }
@@ -12,12 +13,12 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public TenantCurrency Currency { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
-        public int? CustomerId { get; set; }
+        public int CustomerId { get; set; }
         public List<InvoiceDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
-        public DateTime DueDate { get; set; }
+        public DateTime? DueDate { get; set; }
         public EInvoiceRecord? EInvoice { get; set; }
         public eInvoiceType? EInvoiceType { get; set; }
         public decimal ExchangeRate { get; set; }
@@ -27,10 +28,10 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int? MasAccId { get; set; }
         public string Note { get; set; }
         public bool OverrideCreditLimit { get; set; }
-        public int PayModeId { get; set; }
-        public int PayTermId { get; set; }
+        public int? PayModeId { get; set; }
+        public int? PayTermId { get; set; }
         public PaymentStatus PaymentStatus { get; set; }
-        public int PosCheckNo { get; set; }
+        public int? PosCheckNo { get; set; }
         public int PosOrderId { get; set; }
         public int PosShiftId { get; set; }
         public int PosTerminalId { get; set; }
@@ -41,7 +42,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal RoundOffAmount { get; set; }
         public int SalesManId { get; set; }
         public Employee Salesman { get; set; }
-        public int SourceDeliveryNoteId { get; set; }
+        public int? SourceDeliveryNoteId { get; set; }
         public int SourceEstimateId { get; set; }
         public long SourceSalesOrderId { get; set; }
         public InvoiceStatus Status { get; set; }
@@ -58,13 +59,13 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public int? VanDaySessionId { get; set; }
-        public int VanId { get; set; }
+        public int? VanId { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
-        public int WarehouseId { get; set; }
+        public int? WarehouseId { get; set; }
         public Project project { get; set; }
     }
 }

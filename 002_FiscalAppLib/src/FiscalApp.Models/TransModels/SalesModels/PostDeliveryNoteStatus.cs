@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.TransModels.SalesModels
 {
+    // TblPostDeliveryNoteMaster.Status
     public enum PostDeliveryNoteStatus
     {
-        Active = 1,
-        Cancelled,
-        Draft,
+        Draft = 1,
+        Active = 2,
+        Cancelled = 3,
     }
 }

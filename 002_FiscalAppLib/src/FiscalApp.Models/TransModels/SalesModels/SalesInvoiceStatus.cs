@@ -2,6 +2,6 @@ namespace FiscalApp.Models.TransModels.SalesModels
 {
     public enum SalesInvoiceStatus
     {
-        Open = 1,
+        Open = (int)InvoiceStatus.Open,
     }
 }

@@ -1,22 +1,38 @@
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class SalesOrderDetail
+    public class SalesOrderDetail : IItemLine, IItemDetailLine
     {
+        public decimal AmountAfterDiscount { get; set; }
         public List<ItemUnit> AvailableUnits { get; set; }
         public decimal ConvertedQtyToDirectInvoice { get; set; }
+        public decimal ConvertedQtyToDN { get; set; }
         public List<DeliveryNoteDetail> Delivered { get; set; }
+        public string Description { get; set; }
+        public decimal DiscRate { get; set; }
+        public decimal DocumentDiscountAllocated { get; set; }
         public int Id { get; set; }
         public List<InvoiceDetail> Invoiced { get; set; }
         public int ItemId { get; set; }
         public string ItemName { get; set; }
+        public decimal LineAmount { get; set; }
+        public decimal LineAmountAfterDiscount { get; set; }
+        public decimal LineAmountWithTax { get; set; }
+        public decimal LineDiscount { get; set; }
         public int LineNo { get; set; }
+        public decimal LineTaxableAmount { get; set; }
+        public decimal LineTaxAmount { get; set; }
         public decimal Qty { get; set; }
+        public decimal Rate { get; set; }
         public long SalesOrderId { get; set; }
         public Item? SelectedItem { get; set; }
         public TaxTemplate? SelectedTax { get; set; }
         public ItemUnit? SelectedUnit { get; set; }
-        public int SourceEstimateDetailId { get; set; }
+        public int? SourceEstimateDetailId { get; set; }
+        public decimal TotalDiscount { get; set; }
+        public int UnitId { get; set; }
+        public int TaxId { get; set; }
     }
 }

@@ -1,8 +1,9 @@
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Lib.Repositories.TransactionRep;
 
 namespace FiscalApp.Models.TransModels.SalesModels
 {
-    public class SalesOrderMaster
+    public class SalesOrderMaster : ITransactionMaster<SalesOrderDetail>
     {
         public int BranchId { get; set; }
         public string CancelReason { get; set; }
@@ -14,10 +15,10 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int CustomerId { get; set; }
         public List<SalesOrderDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
-        public int DocumentDiscountType { get; set; }
+        public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }
         public decimal ExchangeRate { get; set; }
-        public DateTime ExpectedDeliveryDate { get; set; }
+        public DateTime? ExpectedDeliveryDate { get; set; }
         public string FullVchNo { get; set; }
         public int Id { get; set; }
         public string Note { get; set; }
@@ -27,7 +28,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal RoundOffAmount { get; set; }
         public int SalesManId { get; set; }
         public Employee Salesman { get; set; }
-        public int SourceEstimateId { get; set; }
+        public int? SourceEstimateId { get; set; }
         public SalesOrderStatus Status { get; set; }
         public string StatusName { get; set; }
         public decimal TotalAmount { get; set; }
@@ -38,7 +39,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal TotalTaxAmount { get; set; }
         public decimal TotalTaxableAmount { get; set; }
         public int UserIdAdd { get; set; }
-        public int UserIdModify { get; set; }
+        public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }

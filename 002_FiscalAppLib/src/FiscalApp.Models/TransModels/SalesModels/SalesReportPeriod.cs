@@ -3,8 +3,8 @@ namespace FiscalApp.Models.TransModels.SalesModels
     public enum SalesReportPeriod
     {
         Day = 1,
-        Quarter,
-        Week,
-        Year,
+        Week = 2,
+        Quarter = 3,
+        Year = 4,
     }
 }

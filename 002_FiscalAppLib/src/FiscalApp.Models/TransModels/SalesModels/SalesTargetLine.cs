@@ -2,9 +2,9 @@ namespace FiscalApp.Models.TransModels.SalesModels
 {
     public class SalesTargetLine
     {
-        public string GrossProfit { get; set; }
+        public decimal[] GrossProfit { get; set; } = new decimal[12];
         public string Name { get; set; }
-        public string NetSales { get; set; }
+        public decimal[] NetSales { get; set; } = new decimal[12];
         public int RefId { get; set; }
     }
 }

@@ -15,7 +15,7 @@ public class EmailSenderService : IEmailSenderService
         string? replyTo,
         string subject,
         string bodyHtml,
-        List<(string FileName, byte[] Content, string ContentType)> attachments)
+        List<(string FileName, byte[] Bytes, string MimeType)> attachments)
     {
         var message = new MimeMessage();
         message.From.Add(new MailboxAddress(account.FromDisplayName ?? account.FromEmail, account.FromEmail));

@@ -10,6 +10,6 @@ public interface IVanSaleRepository
     Task<IEnumerable<InvoiceMaster>>        GetInvoicesByVanIdAsync(int vanId);
     Task<IEnumerable<CreditNoteMaster>>     GetCreditNotesByVanIdAsync(int vanId);
     Task<IEnumerable<CustomerPaymentMaster>> GetReceiptsByVanIdAsync(int vanId);
-    Task<(decimal Total, int Count)>        GetTodaySummaryAsync(int vanId, DateTime businessDate);
+    Task<(decimal TotalValue, int InvoiceCount)> GetTodaySummaryAsync(int vanId, DateTime businessDate);
     Task<List<VanStockItem>>                GetStockInHandAsync(int warehouseId);
 }

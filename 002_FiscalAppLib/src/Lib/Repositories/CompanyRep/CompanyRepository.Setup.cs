@@ -55,21 +55,21 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
                 }
 
                 var events = await cn.QueryAsync<string>("SELECT `EVENT_NAME` FROM information_schema.EVENTS WHERE `EVENT_SCHEMA` = DATABASE();");
-                foreach (var ev in events) await Drop($"DROP EVENT IF EXISTS {J(ev)};", ev);
+                foreach (var ev in events) await Drop($"DROP EVENT IF EXISTS {QuoteIdentifier(ev)};", ev);
 
                 var triggers = await cn.QueryAsync<string>("SELECT `TRIGGER_NAME` FROM information_schema.TRIGGERS WHERE `TRIGGER_SCHEMA` = DATABASE();");
-                foreach (var trigger in triggers) await Drop($"DROP TRIGGER IF EXISTS {J(trigger)};", trigger);
+                foreach (var trigger in triggers) await Drop($"DROP TRIGGER IF EXISTS {QuoteIdentifier(trigger)};", trigger);
 
                 var routines = await cn.QueryAsync<(string Name, string Type)>("SELECT `ROUTINE_NAME`, `ROUTINE_TYPE` FROM information_schema.ROUTINES WHERE `ROUTINE_SCHEMA` = DATABASE();");
-                foreach (var routine in routines) await Drop($"DROP {(routine.Type == "FUNCTION" ? "FUNCTION" : "PROCEDURE")} IF EXISTS {J(routine.Name)};", routine.Name);
+                foreach (var routine in routines) await Drop($"DROP {(routine.Type == "FUNCTION" ? "FUNCTION" : "PROCEDURE")} IF EXISTS {QuoteIdentifier(routine.Name)};", routine.Name);
 
                 // Views reference tables, so they go before tables.
-                foreach (var view in tables.Where(t => t.Type == "VIEW")) await Drop($"DROP VIEW IF EXISTS {J(view.Name)};", view.Name);
+                foreach (var view in tables.Where(t => t.Type == "VIEW")) await Drop($"DROP VIEW IF EXISTS {QuoteIdentifier(view.Name)};", view.Name);
 
                 await cn.ExecuteAsync("SET FOREIGN_KEY_CHECKS = 0;");
                 try
                 {
-                    foreach (var table in tables.Where(t => t.Type != "VIEW")) await Drop($"DROP TABLE IF EXISTS {J(table.Name)};", table.Name);
+                    foreach (var table in tables.Where(t => t.Type != "VIEW")) await Drop($"DROP TABLE IF EXISTS {QuoteIdentifier(table.Name)};", table.Name);
                 }
                 finally { await cn.ExecuteAsync("SET FOREIGN_KEY_CHECKS = 1;"); }
 
@@ -171,13 +171,13 @@ FROM `TblPreference` WHERE `Id` = 1;") ?? new SetupPreferences();
             if (countryCode != null && ArabicCountries.Contains(countryCode)) prefs.EnableArabicLanguage = true;
             data.Defaults.Preferences = prefs;
 
-            var numberedTypes = NumberedDocumentTypes.All.Select(t => t.VoucherType).ToArray();
+            var numberedTypes = NumberedDocumentTypes.All.Select(t => t.Id).ToArray();
             var types = (await cn.QueryAsync<(int Id, string PrefixString, int SufixLength)>(
                 "SELECT `Id`, `PrefixString`, `SufixLength` FROM `TblVoucherType` WHERE `Id` IN @Ids;", new { Ids = numberedTypes }))
                 .ToDictionary(t => t.Id);
             data.Defaults.Numbering = NumberedDocumentTypes.All
-                .Where(t => types.ContainsKey(t.VoucherType))
-                .Select(t => new SetupNumbering { VchTypeId = t.VoucherType, Prefix = types[t.VoucherType].PrefixString, Digits = types[t.VoucherType].SufixLength })
+                .Where(t => types.ContainsKey(t.Id))
+                .Select(t => new SetupNumbering { VchTypeId = t.Id, Prefix = types[t.Id].PrefixString, Digits = types[t.Id].SufixLength })
                 .ToList();
 
             // With no regime chosen yet, a Saudi company holding a VAT number starts on the first regime.

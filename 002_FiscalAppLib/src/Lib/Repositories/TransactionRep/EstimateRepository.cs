@@ -37,6 +37,19 @@ INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
 ORDER BY m.`VchDateTime` DESC;";
             return await GetDataListAsync<EstimateMaster>(SqlQuery);
         }
+
+        public async Task<IEnumerable<EstimateMaster>> GetAllByClientAsync(int ClientId)
+        {
+            SqlQuery = @"
+SELECT m.*, c.`ClientName` AS CustomerName, c.`ClientCode` AS CustomerCode, cur.`Code` AS CurrencyCode, b.`Name` AS BranchName
+FROM `TblEstimateMaster` m
+INNER JOIN `TblClient` c ON m.`CustomerId` = c.`Id`
+INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
+INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
+WHERE m.`CustomerId` = @ClientId
+ORDER BY m.`VchDateTime` DESC;";
+            return await GetDataListAsync<EstimateMaster>(SqlQuery, new { ClientId });
+        }
         /// <summary>
         /// Gets an Estimate by its ID using a single optimized query with 
         /// LEFT JOIN to fetch all related data (header, client, currency, details, etc.)

@@ -89,6 +89,13 @@ namespace FiscalApp.Lib.Repositories.TransactionRep
         }
 
         /// <summary>
+        /// Form of <see cref="AssignVoucherNoAsync{TMaster,TDetail}"/> that takes the line type from the model.
+        /// </summary>
+        protected Task AssignVoucherNoAsync<TDetail>(IDbConnection cn, IDbTransaction transaction, ITransactionMaster<TDetail> model, string voucherTable, string voucherNoColumn = "VchNo")
+            where TDetail : class, IItemLine
+            => AssignVoucherNoAsync<ITransactionMaster<TDetail>, TDetail>(cn, transaction, model, voucherTable, voucherNoColumn);
+
+        /// <summary>
         /// Accepts only plain table/column names, since identifiers cannot be bound as SQL parameters.
         /// </summary>
         private static string SafeIdentifier(string name)
@@ -189,6 +196,13 @@ namespace FiscalApp.Lib.Repositories.TransactionRep
                 }
             }
         }
+
+        /// <summary>
+        /// Form of <see cref="SaveTransactionTaxLogAsync{TMaster,TDetail}"/> that takes the line type from the master.
+        /// </summary>
+        public Task SaveTransactionTaxLogAsync<TDetail>(IDbConnection cn, IDbTransaction trans, ITransactionMaster<TDetail> master)
+            where TDetail : class, IFinancialLine
+            => SaveTransactionTaxLogAsync<ITransactionMaster<TDetail>, TDetail>(cn, trans, master);
 
         /// <summary>
         /// Loads the first row of the <c>TblPreference</c> table, which holds the tenant's settings —
@@ -448,7 +462,7 @@ VALUES (@TrId, @AccId, @BranchId, @VchDate, @AccBalance, @AccTypeId);";
         /// <c>false</c>, which always clears-then-reinserts.
         /// </summary>
         protected async Task PostJournalEntriesAsync1(IDbConnection cn, IDbTransaction transaction,
-            List<JournalEntry> journalRows, bool isAdditive = false)
+            List<JournalEntry> journalRows, bool isAdditive = false, bool checkLockDates = true, bool throwIfUnbalanced = true)
         {
             try
             {
@@ -483,14 +497,15 @@ VALUES (@TrId, @AccId, @BranchId, @VchDate, @AccBalance, @AccTypeId);";
                 // Debit and Credit.
                 decimal totalDebit = Math.Round(nonZeroRows.Sum(r => r.DrAmount), 4);
                 decimal totalCredit = Math.Round(nonZeroRows.Sum(r => r.CrAmount), 4);
-                if (totalDebit != totalCredit)
+                if (totalDebit != totalCredit && throwIfUnbalanced)
                 {
                     throw new InvalidOperationException(
                         $"Journal entry is not balanced — Total Debit ({totalDebit:N4}) does not equal Total Credit ({totalCredit:N4}). Posting aborted.");
                 }
 
                 // Books-closing guard — every posted row's TranDate must be in an open accounting period.
-                await BooksClosingGuard.EnsureOpenAsync(cn, transaction, nonZeroRows.Select(r => r.TranDate), "posted");
+                if (checkLockDates)
+                    await BooksClosingGuard.EnsureOpenAsync(cn, transaction, nonZeroRows.Select(r => r.TranDate), "posted");
 
                 if (!isAdditive)
                 {
@@ -518,6 +533,22 @@ SELECT LAST_INSERT_ID();";
                 throw new Exception(ex.Message, ex);
             }
         }
+
+        /// <summary>
+        /// The journal posting callers use: posts through <see cref="PostJournalEntriesAsync1"/>.
+        /// <paramref name="isAdditive"/> and its other names — <paramref name="isReversal"/> (a second leg, such as a
+        /// transfer's receiving side), <paramref name="isUpdate"/> (a later event of the same document, such as a cheque
+        /// clearing), <paramref name="allowDuplicateAccountsPerRefTrId"/>, <paramref name="saveStatus"/> and
+        /// <paramref name="recalcBalance"/> — append the rows to the document's existing postings instead of replacing
+        /// them. <paramref name="checkLockDates"/> = false skips the books-closing check and
+        /// <paramref name="throwIfUnbalanced"/> = false the Dr = Cr check.
+        /// </summary>
+        protected Task PostJournalEntriesAsync(IDbConnection cn, IDbTransaction transaction, List<JournalEntry> journalRows,
+            bool isAdditive = false, bool isReversal = false, bool isUpdate = false, bool allowDuplicateAccountsPerRefTrId = false,
+            bool saveStatus = false, bool recalcBalance = false, bool checkLockDates = true, bool throwIfUnbalanced = true)
+            => PostJournalEntriesAsync1(cn, transaction, journalRows,
+                isAdditive || isReversal || isUpdate || allowDuplicateAccountsPerRefTrId || saveStatus || recalcBalance,
+                checkLockDates, throwIfUnbalanced);
 
         /// <summary>
         /// Removes a transaction's postings from TblAccountBalance and TblJournalEntry, after checking that

@@ -1,7 +1,6 @@
 using Dapper;
 using FiscalApp.Lib.Helpers;
 using FiscalApp.Lib.Repositories.CommonRep;
-using FiscalApp.Lib.Repositories.InventoryRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Lib.Services;
 using FiscalApp.Models;
@@ -38,6 +37,21 @@ INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
 INNER JOIN `TblBillMaster` bl ON m.`SourceBillId` = bl.`Id`
 ORDER BY m.`VchDateTime` DESC;";
             return await GetDataListAsync<VendorCreditMaster>(SqlQuery);
+        }
+
+        public async Task<IEnumerable<VendorCreditMaster>> GetAllByClientAsync(int ClientId)
+        {
+            SqlQuery = @"
+SELECT m.*, v.`ClientName` AS VendorName, v.`ClientCode` AS VendorCode,
+       cur.`Code` AS CurrencyCode, b.`Name` AS BranchName, bl.`FullVchNo` AS SourceBillFullVchNo
+FROM `TblVendorCreditMaster` m
+INNER JOIN `TblClient` v ON m.`VendorId` = v.`Id`
+INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
+INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
+INNER JOIN `TblBillMaster` bl ON m.`SourceBillId` = bl.`Id`
+WHERE m.`VendorId` = @ClientId
+ORDER BY m.`VchDateTime` DESC;";
+            return await GetDataListAsync<VendorCreditMaster>(SqlQuery, new { ClientId });
         }
 
         public async Task<VendorCreditMaster?> GetByIdAsync(int id)

@@ -253,6 +253,31 @@ DEALLOCATE PREPARE stmt;";
             }
         }
 
+        // Document types a new company starts with: owner kind (1 company, 2 employee, 3 fixed asset, 4 other),
+        // name, Arabic name and the days of warning before expiry.
+        private static readonly (int AppliesTo, string Name, string Regional, int AlertDays)[] DefaultDocumentTypes =
+        {
+            (1, "Commercial Registration", "السجل التجاري", 30),
+            (1, "Municipality Licence", "رخصة البلدية", 30),
+            (1, "Chamber of Commerce Membership", "عضوية الغرفة التجارية", 30),
+            (1, "Civil Defence Certificate", "شهادة الدفاع المدني", 30),
+            (1, "Zakat and Tax Certificate", "شهادة الزكاة والضريبة", 30),
+            (1, "Social Insurance Certificate", "شهادة التأمينات الاجتماعية", 30),
+            (1, "Tenancy Contract", "عقد الإيجار", 60),
+            (2, "Passport", "جواز السفر", 90),
+            (2, "Residence Permit (Iqama)", "الإقامة", 30),
+            (2, "Work Permit", "رخصة العمل", 30),
+            (2, "Driving Licence", "رخصة القيادة", 30),
+            (2, "Medical Insurance Card", "بطاقة التأمين الطبي", 30),
+            (2, "Employment Contract", "عقد العمل", 60),
+            (3, "Vehicle Registration", "استمارة المركبة", 30),
+            (3, "Vehicle Insurance", "تأمين المركبة", 30),
+            (3, "Periodic Technical Inspection", "الفحص الفني الدوري", 30),
+            (3, "Warranty", "الضمان", 30),
+            (4, "Insurance Policy", "وثيقة التأمين", 30),
+            (4, "Contract", "العقد", 30)
+        };
+
         // Seeds the default document types per owner kind (only where that kind has none yet) and the single
         // alert-settings row.
         private async Task SeedDocumentDefaultsAsync(IDbConnection cn, IDbTransaction transaction)

@@ -49,7 +49,7 @@ namespace FiscalApp.Lib.Services
             var localToday = (utcNow + TimeSpan.FromMinutes(setting.UtcOffsetMinutes)).Date;
 
             // The due list at the tenant's local today.
-            var due = await _repo.GetDueAsync(localToday);
+            var due = await _repo.GetDueAsync(localToday, null);
             if (!due.Any())
                 return null;
 

@@ -479,7 +479,7 @@ public class InventoryReportRepository : MasterBase, IInventoryReportRepository
         if (!ledger.Any()) return [];
 
         using var cn = DapperConnection();
-        var costing = await CostingMethodSettings.LoadAllAsync(cn);
+        var costing = await CostingMethodSettings.LoadAllAsync(cn, null);
 
         // Vendor-credit return lines, keyed by their RefDtlId, resolved to their source so the FIFO replay can
         // cost them.
@@ -527,7 +527,7 @@ public class InventoryReportRepository : MasterBase, IInventoryReportRepository
                 continue;
             }
 
-            var methodSince = costing.For(scope.Key.ItemId).Since;
+            var methodSince = costing.For(scope.Key.ItemId).From;
             var fifo = StockCosting.ReplayLayers(rows, methodSince, vendorCreditSources);
             foreach (var (layerQty, layerCost, source) in fifo.RemainingLayers)
             {
@@ -636,7 +636,7 @@ public class InventoryReportRepository : MasterBase, IInventoryReportRepository
                 filter.CategoryId,
                 filter.SubCategoryId
             }))
-            .ToDictionary(g => ((int?)g.AccId, g.BranchId, g.ItemId), g => g.Amount);
+            .ToDictionary(g => (AccId: (int?)g.AccId, g.BranchId, g.ItemId), g => g.Amount);
 
         var keys = stock.Keys.Select(k => (AccId: (int?)k.Item1, k.Item2, ItemId: (int?)k.Item3))
             .Union(gl.Keys)

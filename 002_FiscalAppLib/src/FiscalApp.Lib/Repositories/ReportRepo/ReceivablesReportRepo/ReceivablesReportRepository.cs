@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using FiscalApp.Models;
 using FiscalApp.Models.ReportModels;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 
@@ -13,32 +14,32 @@ namespace FiscalApp.Lib.Repositories.ReportRepo.ReceivablesReportRepo
     public class ReceivablesReportRepository : PartyBalanceReportRepository, IReceivablesReportRepository
     {
         private static readonly PartySide CustomerSide = new PartySide(
-            PartyIdColumn: "CustomerId",
-            SaleTable: "TblInvoiceMaster",
-            SaleRefType: "Invoice",
-            SaleStatuses: new[]
+            PartyColumn: "CustomerId",
+            DocTable: "TblInvoiceMaster",
+            DocLabel: "Invoice",
+            DocStatuses: new[]
             {
                 2,
                 5
             },
-            PaymentTable: "TblCustomerPaymentMaster",
+            PaymentMasterTable: "TblCustomerPaymentMaster",
             PaymentDetailTable: "TblCustomerPaymentDetail",
-            PaymentAccountColumn: "InvoiceId",
-            PaymentVchType: 2,
-            OpeningBalanceTable: "TblCustomerOpeningBalance",
-            OpeningBalanceVchType: 1,
+            PaymentDetailDocColumn: "InvoiceId",
+            PaymentConfirmedStatus: 2,
+            OpeningTable: "TblCustomerOpeningBalance",
+            OpeningActiveStatus: 1,
             CreditTable: "TblCustomerCredit",
             CreditNoteTable: "TblCreditNoteMaster",
-            CreditNoteRefType: "Credit Note",
-            CreditNoteVchType: 2,
-            CreditStatus: 1,
-            CreditRefundTable: "TblCustomerCreditRefund",
-            CreditRefundVchType: 1,
+            CreditNoteLabel: "Credit Note",
+            CreditNoteSource: 2,
+            OverPaymentSource: 1,
+            RefundTable: "TblCustomerCreditRefund",
+            RefundConfirmedStatus: 1,
             ControlAccountColumn: "AccIdReceivable",
-            SupportsPendingUpdate: true,
-            PDCTable: "TblPDCReceipt",
-            PDCContraColumn: "ClearedToAccId",
-            RevenueSalesCondition: "`InvoiceMode` = 2 /* Credit */");
+            ControlAccountIsDebit: true,
+            PdcTable: "TblPDCReceipt",
+            PdcClearedAccountColumn: "ClearedToAccId",
+            OpenDocFilter: "`InvoiceMode` = 2 /* Credit */");
 
         public ReceivablesReportRepository(ITenantContext tenantContext) : base(tenantContext) { }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
+using FiscalApp.Models;
 using FiscalApp.Models.NonDBModels;
 
 namespace FiscalApp.Lib.Repositories.ReportRepo.VendorReportRepo

@@ -5,7 +5,6 @@ using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Models;
 using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.MasterModels;
-using FiscalApp.Models.TransModels.FinanceModels;
 using FiscalApp.Models.TransModels.PurchaseModels;
 using FiscalApp.Models.UiModels;
 using System;
@@ -37,6 +36,19 @@ INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
 INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
 ORDER BY m.`VchDateTime` DESC;";
             return await GetDataListAsync<PurchaseOrderMaster>(SqlQuery);
+        }
+
+        public async Task<IEnumerable<PurchaseOrderMaster>> GetAllByClientAsync(int ClientId)
+        {
+            SqlQuery = @"
+SELECT m.*, v.`ClientName` AS VendorName, v.`ClientCode` AS VendorCode, cur.`Code` AS CurrencyCode, b.`Name` AS BranchName
+FROM `TblPurchaseOrderMaster` m
+INNER JOIN `TblClient` v ON m.`VendorId` = v.`Id`
+INNER JOIN `TblCurrency` cur ON m.`CurrencyId` = cur.`Id`
+INNER JOIN `TblBranch` b ON m.`BranchId` = b.`Id`
+WHERE m.`VendorId` = @ClientId
+ORDER BY m.`VchDateTime` DESC;";
+            return await GetDataListAsync<PurchaseOrderMaster>(SqlQuery, new { ClientId });
         }
 
         private async Task<PurchaseOrderMaster?> GetByIdAsyncOld(int id)

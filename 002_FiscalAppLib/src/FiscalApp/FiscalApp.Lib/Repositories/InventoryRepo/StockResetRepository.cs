@@ -7,7 +7,6 @@ using FiscalApp.Lib.Repositories.TransactionRep;
 using FiscalApp.Models;
 using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.TransModels.FinancialModels;
-using FiscalApp.Models.TransModels.InventoryModels;
 
 namespace FiscalApp.Lib.Repositories.InventoryRepo
 {
@@ -133,6 +132,8 @@ ORDER BY t.`VchDateTime`, t.`Id`;",
             if (preview.Warehouses.Any(w => selected.Contains(w.WarehouseId) && w.NegativeLines > 0))
                 preview.Warnings.Add("Some stock is below zero; it is brought up to zero at the average cost.");
 
+            preview.CanReset = preview.Warehouses.Any(w => selected.Contains(w.WarehouseId) && w.Lines > 0)
+                || preview.TransfersInTransit.Any() || preview.OpenDispatchLines > 0;
             return preview;
         }
 

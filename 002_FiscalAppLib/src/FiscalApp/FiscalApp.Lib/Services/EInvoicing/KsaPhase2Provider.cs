@@ -184,6 +184,65 @@ public partial class KsaPhase2Provider : IEInvoiceProvider
         catch { return null; }
     }
 
+    /// <summary>
+    /// Sends one invoice or credit note through the gateway. Sends are one at a time per
+    /// company and in ICV order: a document waits while one numbered before it is still
+    /// unsettled, and a credit note waits for ZATCA to accept its invoice. A document ZATCA
+    /// already holds is not filed again.
+    /// </summary>
+    private async Task<EInvoiceResult> SendAsync(ITransactionMasterBase document, TenantEInvoiceConfig config, Action<EgsDocument> onLoaded)
+    {
+        EnsureConfigured(config);
+        string refType = document is FiscalApp.Models.TransModels.SalesModels.CreditNoteMaster ? "CreditNote" : "Invoice";
+        EgsDocument? doc = refType == "CreditNote"
+            ? await _egs.LoadCreditNoteAsync(document.Id)
+            : await _egs.LoadInvoiceAsync(document.Id);
+        if (doc == null) return Failed($"The {(refType == "CreditNote" ? "credit note" : "invoice")} was not found.", null);
+        onLoaded(doc);
+
+        await using IAsyncDisposable? sendLock = await _egs.AcquireSendLockAsync(30);
+        EgsSendState state = await _egs.GetSendStateAsync(refType, doc.Id) ?? new EgsSendState();
+        if (sendLock is null)
+            return Hold(state, "another document that is being sent to ZATCA. Resend this one in a moment.");
+
+        if (state.Status is EInvoiceStatus.Cleared or EInvoiceStatus.Reported)
+        {
+            var accepted = await _records.GetByRefAsync(refType, doc.Id);
+            return new EInvoiceResult
+            {
+                Success = true, Status = state.Status, Uuid = accepted?.Uuid, Hash = accepted?.Hash, Pih = accepted?.Pih,
+                QrCodeBase64 = accepted?.QrCode, Icv = state.Icv, RawResponse = accepted?.ResponseLog
+            };
+        }
+
+        if (refType == "CreditNote")
+        {
+            List<string> problems = await SourceInvoiceProblemsAsync(doc);
+            if (problems.Count > 0) return Failed(string.Join(" ", problems), state.Icv);
+        }
+
+        EgsBlockingDocument? blocking = await _egs.GetBlockingDocumentAsync(refType, doc.Id);
+        if (blocking != null)
+            return Hold(state, $"the pending document {blocking.FullVchNo ?? blocking.RefType + " " + blocking.RefTrId} to be accepted by ZATCA first.");
+
+        int icv = await _egs.AssignIcvAsync(refType, doc.Id);
+        EgsInvoiceRequest request = BuildRequest(doc, icv, config);
+
+        using HttpClient http = CreateClient(config);
+        HttpResponseMessage response;
+        try
+        {
+            response = await http.PostAsJsonAsync("api/Invoice/ReportInvoiceSingle", request);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return Pending("The gateway at " + config.GatewayUrl + " did not answer: " + ex.Message + " Resend this document.", icv);
+        }
+
+        string body = await response.Content.ReadAsStringAsync();
+        return ReadResponse(response.StatusCode, body, doc, icv);
+    }
+
     private static EgsInvoiceRequest BuildRequest(EgsDocument doc, int icv, TenantEInvoiceConfig config)
     {
         string currency = string.IsNullOrWhiteSpace(doc.CurrencyCode) ? "SAR" : doc.CurrencyCode.Trim().ToUpperInvariant();

@@ -4,8 +4,6 @@ using FiscalApp.Models.CompanyModels;
 using FiscalApp.Models.MobileModels;
 using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.PosModels;
-using FiscalApp.Models.SetupModels;
-using FiscalApp.Interfaces.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.PosRepo;
 using MySqlConnector;
@@ -224,7 +222,7 @@ ORDER BY u.`Name`;", new { device.TerminalId });
         private async Task CheckDevicePinAsync(IDbConnection cn, TenantLoginData login, string pinHash, int deviceId, PosPinLoginRequest request)
         {
             var key = new { request.UserId, DeviceId = deviceId };
-            var setting = (await cn.QueryAsync<(int LockAt, int Minutes)>("SELECT `PinLockAttempts`, `PinLockMinutes` FROM `TblPosSetting` WHERE `Id` = 1;")).FirstOrDefault((5, 5));
+            var setting = (await cn.QueryAsync<(int LockAt, int Minutes)>("SELECT `PinLockAttempts`, `PinLockMinutes` FROM `TblPosSetting` WHERE `Id` = 1;")).FirstOrDefault((LockAt: 5, Minutes: 5));
             var lockedUntil = await cn.ExecuteScalarAsync<DateTime?>("SELECT `LockedUntil` FROM `TblPosPinAttempt` WHERE `UserId` = @UserId AND `DeviceId` = @DeviceId;", key);
             if (lockedUntil.HasValue && lockedUntil.Value > DateTime.UtcNow)
             {

@@ -1,35 +1,9 @@
 using Dapper;
-using FiscalApp.Lib.MySqlLib.Mapping;
 using FiscalApp.Models;
-using FiscalApp.Models.AccountModels;
-using FiscalApp.Models.AdditionalModel;
-using FiscalApp.Models.AppSettings;
-using FiscalApp.Models.ApplicatinModels;
-using FiscalApp.Models.AuthModels;
-using FiscalApp.Models.BankModels;
-using FiscalApp.Models.BarcodeModels;
 using FiscalApp.Models.CompanyModels;
-using FiscalApp.Models.ControlsModel;
 using FiscalApp.Models.CustomerModels;
-using FiscalApp.Models.DataChangeModels;
 using FiscalApp.Models.EmailModels;
-using FiscalApp.Models.FilesModel;
-using FiscalApp.Models.InvestmentModels;
-using FiscalApp.Models.InvoiceModels;
-using FiscalApp.Models.ItemModels;
-using FiscalApp.Models.LoanModels;
 using FiscalApp.Models.NonDBModels;
-using FiscalApp.Models.NonDBModels.AdditionalModels.BackUp;
-using FiscalApp.Models.OrderModels;
-using FiscalApp.Models.ProductionModels;
-using FiscalApp.Models.ProjectModels;
-using FiscalApp.Models.Reports.Accounting;
-using FiscalApp.Models.Reports.Sales;
-using FiscalApp.Models.ServiceModels;
-using FiscalApp.Models.StoreModels;
-using FiscalApp.Models.SubscriptionService;
-using FiscalApp.Models.SuppliersModels;
-using FiscalApp.Models.ThirdPartyModels;
 using MimeKit;
 using MySqlConnector;
 using System.Data;
@@ -295,6 +269,38 @@ VALUES (@RoleId, @Activity, 1, @Entry, @Entry, @Full, @Cancel, @Full, 1);",
                             Cancel = right == RoleRightLevel.Full && ActivityRegistry.IsCancellable(activity)
                         }, transaction);
             }
+        }
+
+        /// <summary>
+        /// The print and email templates chosen in the wizard, each the default of its document type.
+        /// The wizard only offers types without a template, and a type that has one by now keeps it.
+        /// </summary>
+        private static async Task ApplySetupTemplatesAsync(IDbConnection cn, IDbTransaction transaction, TenantSetupOptions setup)
+        {
+            int userId = await cn.ExecuteScalarAsync<int?>(
+                "SELECT MIN(`Id`) FROM `TblAppUser` WHERE `IsMaster` = 1;", transaction: transaction) ?? 1;
+
+            foreach (var t in setup.PrintTemplates.Where(t => !string.IsNullOrWhiteSpace(t.Html)))
+                await cn.ExecuteAsync(@"
+INSERT INTO `TblVoucherTemplate` (`VchTypeId`, `Name`, `IsDefault`, `HtmlContent`, `PageSize`, `Orientation`, `UserIdAdd`)
+SELECT @VchTypeId, @Name, 1, @Html, @PageSize, @Orientation, @UserId
+WHERE NOT EXISTS (SELECT 1 FROM `TblVoucherTemplate` WHERE `VchTypeId` = @VchTypeId);",
+                    new
+                    {
+                        t.VchTypeId,
+                        Name = t.Name.Trim(),
+                        t.Html,
+                        PageSize = t.PageSize is "A5" or "Letter" ? t.PageSize : "A4",
+                        Orientation = t.Orientation == "Landscape" ? "Landscape" : "Portrait",
+                        UserId = userId
+                    }, transaction);
+
+            foreach (var t in setup.EmailTemplates.Where(t => !string.IsNullOrWhiteSpace(t.Html)))
+                await cn.ExecuteAsync(@"
+INSERT INTO `TblEmailTemplate` (`VchTypeId`, `Name`, `Subject`, `BodyHtml`, `IsDefault`, `IsActive`, `UserIdAdd`)
+SELECT @VchTypeId, @Name, @Subject, @Html, 1, 1, @UserId
+WHERE NOT EXISTS (SELECT 1 FROM `TblEmailTemplate` WHERE `VchTypeId` = @VchTypeId);",
+                    new { t.VchTypeId, Name = t.Name.Trim(), Subject = t.Subject?.Trim() ?? string.Empty, t.Html, UserId = userId }, transaction);
         }
 
         protected async Task<ChartTemplateContent> ReadTenantChartAsync(string connectionString)

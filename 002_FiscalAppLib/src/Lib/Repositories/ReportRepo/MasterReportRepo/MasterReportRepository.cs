@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Dapper;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
-using FiscalApp.Models.Enums;
 using FiscalApp.Models.ReportModels;
 
 

@@ -22,28 +22,28 @@ namespace FiscalApp.Lib.Repositories.ReportRepo.PayablesReportRepo
     public class PayablesReportRepository : PartyBalanceReportRepository, IPayablesReportRepository
     {
         private static readonly PartySide VendorSide = new PartySide(
-            Column: "VendorId",
-            BillTable: "TblBillMaster",
-            BillLabel: "Bill",
-            ConfirmedBillStatuses: [(int)BillStatus.Confirmed],
-            PaymentTable: "TblVendorPaymentMaster",
+            PartyColumn: "VendorId",
+            DocTable: "TblBillMaster",
+            DocLabel: "Bill",
+            DocStatuses: [(int)BillStatus.Confirmed],
+            PaymentMasterTable: "TblVendorPaymentMaster",
             PaymentDetailTable: "TblVendorPaymentDetail",
-            DetailReferenceColumn: "BillId",
-            ConfirmedPaymentStatus: (int)PaymentStatus.Confirmed,
-            OpeningBalanceTable: "TblVendorOpeningBalance",
-            OpeningBalanceKind: (int)OpeningBalanceKind.PayablesOpening,
+            PaymentDetailDocColumn: "BillId",
+            PaymentConfirmedStatus: (int)PaymentStatus.Confirmed,
+            OpeningTable: "TblVendorOpeningBalance",
+            OpeningActiveStatus: (int)OpeningBalanceKind.PayablesOpening,
             CreditTable: "TblVendorCredit",
-            CreditMasterTable: "TblVendorCreditMaster",
-            CreditLabel: "Vendor Credit",
-            ConfirmedCreditStatus: (int)VendorCreditStatus.Confirmed,
-            ClosedCreditStatus: (int)VendorCreditStatus.FullyApplied,
+            CreditNoteTable: "TblVendorCreditMaster",
+            CreditNoteLabel: "Vendor Credit",
+            CreditNoteSource: (int)VendorCreditSourceType.VendorCredit,
+            OverPaymentSource: (int)VendorCreditSourceType.OverPayment,
             RefundTable: "TblVendorCreditRefund",
-            RefundKind: (int)VendorCreditRefundKind.RefundReceived,
-            AccountsReceivableColumn: "AccIdPayable",
-            HasChequeJournal: false,
-            ChequeTable: "TblPDCPayment",
-            ChequeAccountColumn: "ClearedFromAccId",
-            ChequeLineFilter: string.Empty);
+            RefundConfirmedStatus: (int)VendorCreditRefundKind.RefundReceived,
+            ControlAccountColumn: "AccIdPayable",
+            ControlAccountIsDebit: false,
+            PdcTable: "TblPDCPayment",
+            PdcClearedAccountColumn: "ClearedFromAccId",
+            OpenDocFilter: string.Empty);
 
         private const string MasterFilter = """
             m.`Status` IN @Statuses

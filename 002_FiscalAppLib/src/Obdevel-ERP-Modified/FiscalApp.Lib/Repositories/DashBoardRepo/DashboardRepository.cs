@@ -6,7 +6,9 @@ using FiscalApp.Lib.Repositories.ReportRepo.MonitorRepo;
 using FiscalApp.Lib.Repositories.ReportRepo.PayablesReportRepo;
 using FiscalApp.Lib.Repositories.ReportRepo.ReceivablesReportRepo;
 using FiscalApp.Models.DashBoardModels;
+using FiscalApp.Models;
 using FiscalApp.Models.NonDBModels;
+using FiscalApp.Models.TransModels.SalesModels;
 
 namespace FiscalApp.Lib.Repositories.DashBoardRepo;
 
@@ -49,7 +51,7 @@ public class DashboardRepository : MasterBase, IDashboardRepository
 
         SqlQuery = $"SELECT COALESCE(SUM(CASE WHEN je.`DrAmount` > 0 THEN je.`DrAmount` ELSE -je.`CrAmount` END), 0) {CashBankFrom};";
         overview.CashAndBankBalance = await GetDataSingleAsync<decimal>(SqlQuery,
-            new { Asset = (int)AccountTypeMasterEnum.Asset, BranchIds = accessibleBranchIds });
+            new { Asset = (int)AccountMasterType.Asset, BranchIds = accessibleBranchIds });
 
         var thisMonthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         var lastMonthStart = thisMonthStart.AddMonths(-1);
@@ -86,7 +88,7 @@ public class DashboardRepository : MasterBase, IDashboardRepository
             GROUP BY a.`Id`, a.`AccNumber`, a.`AccName`, a.`RegionalName`, at.`TypeName`;
             """;
         var rows = await GetDataListAsync<DashboardAccountRow>(SqlQuery,
-            new { Asset = (int)AccountTypeMasterEnum.Asset, BranchIds = accessibleBranchIds });
+            new { Asset = (int)AccountMasterType.Asset, BranchIds = accessibleBranchIds });
         return rows.OrderByDescending(r => r.Balance).ThenBy(r => r.AccName).ToList();
     }
 

@@ -76,10 +76,10 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
 
         // Quick Service: the terminal's discounts go through the same invoice build the
         // settle uses, so the preview cannot say one thing and charge another.
-        var presets = await ResolveQsDiscountsAsync(cn, null, device, order, applying: false);
+        var presets = await ResolveQsDiscountsAsync(cn, null, device, order, verifyApprovals: false);
         var invoice = await BuildInvoiceAsync(cn, null, device, order, mains,
             await LoadSettingAsync(cn, null), preference, userId,
-            presets.Select(p => p.discount).ToList(), presetAmounts: null, items);
+            presets.Select(p => p.discount).ToList(), amountsOut: null, items);
         return TotalsOf(invoice);
     }
 
@@ -134,7 +134,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
             var setting = await LoadSettingAsync(cn, transaction);
 
             // --- the bill ---
-            var presets = await ResolveQsDiscountsAsync(cn, transaction, device, payload, applying: true);
+            var presets = await ResolveQsDiscountsAsync(cn, transaction, device, payload, verifyApprovals: true);
             var presetAmounts = new List<decimal>();
             invoice = await BuildInvoiceAsync(cn, transaction, device, payload, mains,
                 setting, preference, userId, presets.Select(x => x.discount).ToList(), presetAmounts, items);
@@ -196,9 +196,9 @@ VALUES (@OrderId, @DiscountId, @Sequence, @Amount, @ApprovedBy, @UserId);",
             // --- post the invoice and its payments against the shift, so the calling
             // cashier sees the sale in their shift report. ---
             await ZatcaPhase2Guard.EnsureReadyAsync(cn, transaction, "Invoice",
-                invoice.CustomerId, invoice.Details.Select(d => d.TaxId), true,
+                (int)invoice.CustomerId, invoice.Details.Select(d => d.TaxId), true,
                 invoice.RoundOffAmount, invoice.TotalAdjustmentWithTax, invoice.CurrencyId,
-                invoice.ExchangeRate, invoiceDate: invoice.VchDateTime);
+                invoice.ExchangeRate, vchDate: invoice.VchDateTime);
             await PostSettlementAsync(cn, transaction, device, invoice, mains, items, payments,
                 setting, preference, shift.Id, payload.Id, userId);
 
@@ -362,9 +362,9 @@ SELECT LAST_INSERT_ID();",
             await cn.ExecuteScalarAsync<int>(@"
 INSERT INTO `TblPosOrderLine` (`OrderId`, `ParentLineId`, `LineNo`, `ItemId`, `ItemName`, `ItemNameAlt`, `IsCombo`, `ParentButtonId`, `Qty`, `UnitId`, `BaseQty`, `UnitPrice`,
     `LineTotal`, `DiscountAmount`, `NetAmount`, `KitchenStatus`, `KitchenRouteId`, `KitchenFirstSentAt`,
-    `CreatedByUserId`)
+    `LineKind`, `PortionId`, `Price`, `ModifierOptionId`, `ComboOptionId`, `NoteText`, `CreatedByUserId`)
 VALUES (@OrderId, @ParentLineId, @LineNo, @ItemId, @ItemName, @ItemNameAlt, @IsCombo, @ParentButtonId, @Qty, @UnitId, @BaseQty, @UnitPrice,
-    @LineTotal, @Discount, @Net, 0, @Route, NULL, @UserId);
+    @LineTotal, @Discount, @Net, 0, @Route, NULL, @LineKind, @PortionId, @Price, @ModifierOptionId, @ComboOptionId, @NoteText, @UserId);
 SELECT LAST_INSERT_ID();",
                 new
                 {
@@ -384,6 +384,12 @@ SELECT LAST_INSERT_ID();",
                     Discount = line.DiscountAmount,
                     Net = line.NetAmount,
                     Route = line.KitchenRouteId,
+                    LineKind = (int)line.LineKind,
+                    line.PortionId,
+                    line.Price,
+                    line.ModifierOptionId,
+                    line.ComboOptionId,
+                    line.NoteText,
                     UserId = userId
                 }, transaction);
     }

@@ -8,11 +8,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Dapper;
 using FiscalApp.Lib.Repositories;
-using FiscalApp.Lib.Repositories.NotificationRepo;
 using FiscalApp.Lib.Repositories.TransactionRep;
-using FiscalApp.Lib.Services.Pdf;
-using FiscalApp.Lib.Services.UsageMeter;
-using FiscalApp.Lib.Services.Visits;
 using FiscalApp.Models;
 using FiscalApp.Models.InventoryModels;
 using FiscalApp.Models.PosModels;
@@ -21,19 +17,6 @@ namespace FiscalApp.Lib.Repositories.PosRepo
 {
     public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleRepository
     {
-        public async Task<bool> PrintShiftReportAsync(string deviceToken, int userId, PosPrintShiftRequest request)
-        {
-            using IDbConnection cn = DapperConnection();
-            if (cn.State == ConnectionState.Closed) cn.Open();
-            DeviceTerminal device = await ResolveDeviceAsync(cn, null, deviceToken);
-            await EnsureUserOnTerminalAsync(cn, null, device, userId);
-
-            var bytes = await new PosShiftReportService().BuildAsync(request.ShiftId, request);
-            if (bytes == null) return false;
-            await PosPrintQueue.QueueFiscalPdfAsync(cn, null, device, PosPrintSource.Closeout, request.ShiftId, bytes, userId);
-            return true;
-        }
-
         // The counter reads this to know what the printer is doing: jobs still waiting, the
         // Agent online or not, and whether the receipt printer has stopped with a problem.
         public async Task<PosPrintStatus> GetPrintStatusAsync(string deviceToken, int userId)

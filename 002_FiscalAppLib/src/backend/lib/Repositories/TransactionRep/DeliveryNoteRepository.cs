@@ -7,7 +7,6 @@ using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.TransModels.FinancialModels;
-using FiscalApp.Models.TransModels.InventoryModels;
 using FiscalApp.Models.TransModels.SalesModels;
 using FiscalApp.Models.UiModels;
 using System.Data;
@@ -348,7 +347,7 @@ WHERE `Id` = @Id;";
                 int rows = await cn.ExecuteAsync(SqlQuery, BuildMasterParams(model), transaction);
 
                 await SaveDetailsAsync(cn, transaction, model);
-                await ClearJournalEntriesAsync(cn, transaction, "DeliveryNote", model.Id, voidNarrationVerb: "edited");
+                await ClearJournalEntriesAsync(cn, transaction, "DeliveryNote", model.Id, action: "edited");
 
                 switch (model.Status)
                 {
@@ -541,7 +540,7 @@ WHERE `ItemId` = @ItemId AND `WarehouseId` = @WarehouseId;";
                 ledgerRows.Add(new StockLedgerEntry
                 {
                     ItemId = line.ItemId,
-                    WarehouseId = model.WarehouseId!.Value,
+                    WarehouseId = model.WarehouseId,
                     UnitId = line.UnitId,
                     Qty = -line.Qty,
                     TranDate = model.VchDateTime,

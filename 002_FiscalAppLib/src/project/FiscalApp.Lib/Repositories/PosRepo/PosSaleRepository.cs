@@ -369,7 +369,7 @@ WHERE `Id` = @Id;",
             device,
             orderId,
             checkNo,
-            locked: false
+            forUpdate: false
         );
         var preference = await GetPreferencesAsync()
             ?? throw new InvalidOperationException("Preferences are not configured.");
@@ -450,7 +450,7 @@ WHERE `Id` = @Id;",
                 device,
                 request.Order.Id,
                 checkNo,
-                locked: true
+                forUpdate: true
             );
             await EnsureLockAsync(cn, transaction, order.Id, device, userId);
 

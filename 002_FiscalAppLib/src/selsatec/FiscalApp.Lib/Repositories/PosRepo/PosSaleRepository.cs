@@ -11,7 +11,6 @@ using FiscalApp.Lib.Services;
 using FiscalApp.Models;
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.PosModels;
-using FiscalApp.Models.TransactionModels;
 
 namespace FiscalApp.Lib.Repositories.PosRepo;
 

@@ -7,9 +7,7 @@ using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.CompanyModels;
 using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.UserModels;
-using FiscalApp.Lib.Enums;
 using FiscalApp.Lib.Services;
-using static FiscalApp.Lib.Repositories.CommonRep.SqlPaging;
 
 namespace FiscalApp.Lib.Repositories.CompanyRep;
 
@@ -156,7 +154,7 @@ public partial class CompanyRepository : RepoBase, ICompanyRepository
 
         options.EmailTemplates = options.EmailTemplates
             .Where(c => c.LibraryTemplateId > 0
-                        && TemplateDocumentTypes.All.Any(t => t.Id == c.VchTypeId && t.Sendable))
+                        && TemplateDocumentTypes.All.Any(t => t.Id == c.VchTypeId && t.IsEmail))
             .GroupBy(c => c.VchTypeId).Select(g => g.First()).ToList();
 
         foreach (var choice in options.EmailTemplates)
@@ -278,7 +276,7 @@ public partial class CompanyRepository : RepoBase, ICompanyRepository
         public int Environment   { get; set; }
         public string? SubmitPath { get; set; }
         public string? ClientSecretEncrypted { get; set; }
-        public int Status        { get; set; }
+        public FiscalApp.Models.EInvoicingModels.EInvoiceLinkStatus Status { get; set; }
         public bool PartnerActive { get; set; }
         public string AspCode    { get; set; } = "";
         public string BaseUrl    { get; set; } = "";

@@ -17,7 +17,7 @@ SELECT LAST_INSERT_ID();", p, transaction);
         private async System.Threading.Tasks.Task<(int Id, string FullVchNo)?> PostWasteAsync(System.Data.IDbConnection cn, System.Data.IDbTransaction transaction, FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.DeviceTerminal device, System.Collections.Generic.List<FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.PricedLine> lines, System.Collections.Generic.Dictionary<int, FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.ItemFacts> items, FiscalApp.Models.CommonModels.Preference preference, string note, int userId)
         {
             var now = System.DateTime.Now;
-            var (direct, recipe) = await this.CollectStockRequestsAsync(cn, transaction, lines, items, device.WarehouseId, now, "InventoryUsage", 0, _ => 0);
+            var (direct, recipe) = await FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.BuildKitCogsRequestsAsync(lines, items, device.WarehouseId, now, "InventoryUsage", 0, _ => 0, cn, transaction);
             var all = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Concat(direct, recipe));
             if (!System.Linq.Enumerable.Any(all))
             {
@@ -60,7 +60,7 @@ SELECT LAST_INSERT_ID();", new
                 request.RefTrId = usageId;
                 request.RefDtlId = detailIds[(request.ItemId, request.UnitId)];
             }
-            await this.PostStockRequestsAsync(cn, transaction, direct, recipe, preference);
+            await FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.PostStockRequestsAsync(cn, transaction, direct, recipe, preference);
             var value = await FiscalApp.Lib.Repositories.TransactionRep.ItemTransactionRepoBase.GetPostedValueByDetailAsync(cn, transaction, "InventoryUsage", usageId);
             var stockItems = await FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.LoadItemFactsAsync(cn, transaction, System.Linq.Enumerable.Select(detailIds.Keys, k => k.ItemId));
             var rows = new System.Collections.Generic.List<FiscalApp.Models.TransModels.FinancialModels.JournalEntry>();
@@ -184,8 +184,8 @@ SELECT LAST_INSERT_ID();", new
                 device.BranchId
             }, null)) ?? throw new System.InvalidOperationException("Order not found.");
             head.PrintedAt = System.DateTime.UtcNow;
-            var settled = await this.SettledChecksAsync(cn, null, orderId);
-            var kept = await this.KeptDiscountsAsync(cn, null, orderId);
+            var settled = await FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.SettledChecksAsync(cn, null, orderId);
+            var kept = await FiscalApp.Lib.Repositories.PosRepo.PosSaleRepository.KeptDiscountsAsync(cn, null, orderId);
             var source = await Dapper.SqlMapper.QueryAsync<int>(cn, "SELECT DISTINCT `CheckNo` FROM `TblPosOrderLine` WHERE `OrderId` = @Id AND `ParentLineId` IS NULL AND `Status` = 1 ORDER BY `CheckNo`;", new
             {
                 Id = orderId
@@ -221,8 +221,8 @@ SELECT LAST_INSERT_ID();", new
         }
         private static readonly int[] CancelledInvoice = new[]
         {
-            (int)FiscalApp.Models.TransModels.SalesModels.InvoiceStatus.Cancelled,
-            (int)FiscalApp.Models.TransModels.SalesModels.InvoiceStatus.CancelledDeleted
+            (int)FiscalApp.Models.InvoiceStatus.Cancelled,
+            (int)FiscalApp.Models.InvoiceStatus.CancelledDeleted
         };
         private static readonly int[] OpenStatuses = new[]
         {

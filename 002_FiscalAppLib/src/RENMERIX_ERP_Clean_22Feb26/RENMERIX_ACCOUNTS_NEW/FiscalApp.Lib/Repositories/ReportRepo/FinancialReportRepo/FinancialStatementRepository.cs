@@ -1,4 +1,3 @@
-using FiscalApp.Lib.DBContext;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models;

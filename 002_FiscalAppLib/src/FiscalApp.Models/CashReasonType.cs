@@ -1,7 +1,0 @@
-namespace FiscalApp.Models
-{
-    public enum CashReasonType
-    {
-        Refund = 1,
-    }
-}

@@ -1,7 +1,0 @@
-namespace FiscalApp.Models.CompanyModels
-{
-    public class LibVatType
-    {
-
-    }
-}

@@ -1,7 +1,0 @@
-namespace FiscalApp.Models.NonDBModels
-{
-    public enum AccountTypeMasterEnum
-    {
-        Asset = 1,
-    }
-}

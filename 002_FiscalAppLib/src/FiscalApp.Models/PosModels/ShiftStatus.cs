@@ -1,7 +1,0 @@
-namespace FiscalApp.Models.PosModels
-{
-    public enum ShiftStatus
-    {
-        Open = 1,
-    }
-}

@@ -1,7 +1,0 @@
-namespace FiscalApp.Models
-{
-    public enum RequestIdentity
-    {
-        AuthenticatedUserId = 1,
-    }
-}
