@@ -215,6 +215,7 @@ public class OpeningStockMigrator
             // Postings are signed as the FiscalApp user configured for the migration.
             AuthenticatedUserId = _profile.FiscalAppUserId
         };
+        RequestIdentity.AuthenticatedUserId = _profile.FiscalAppUserId;
         var units = new UnitRepository(tenant);
         var adjustments = new InventoryAdjustmentRepository(tenant, new ItemRepository(tenant, units), units);
 

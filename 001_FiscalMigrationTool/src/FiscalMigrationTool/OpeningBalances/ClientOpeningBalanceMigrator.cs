@@ -262,6 +262,7 @@ namespace FiscalMigrationTool.OpeningBalances
                 ConnectionString = _profile.BuildNewConnectionString(),
                 AuthenticatedUserId = _profile.FiscalAppUserId
             };
+            RequestIdentity.AuthenticatedUserId = _profile.FiscalAppUserId;
             var customerRepo = new CustomerOpeningBalanceRepository(tenant);
             var vendorRepo = new VendorOpeningBalanceRepository(tenant);
 

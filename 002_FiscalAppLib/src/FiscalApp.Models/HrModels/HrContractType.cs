@@ -4,5 +4,6 @@ namespace FiscalApp.Models.HrModels
     public enum HrContractType
     {
         OpenEnded = 1,
+        Limited = 2,
     }
 }

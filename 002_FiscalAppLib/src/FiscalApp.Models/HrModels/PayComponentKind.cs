@@ -4,5 +4,6 @@ namespace FiscalApp.Models.HrModels
     public enum PayComponentKind
     {
         Earning = 1,
+        Deduction = 2,
     }
 }

@@ -6,5 +6,6 @@ namespace FiscalApp.Models.HrModels
         BankTransfer = 1,
         Bank = BankTransfer,
         Cash = 2,
+        SalaryCard = 3,
     }
 }

@@ -274,9 +274,9 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
                     {
                         SqlQuery = @"
                                 INSERT INTO `TblAppUser` 
-                                (`Name`, `Email`, `Password`, `RoleId`, `IsMaster`, `IsActive`) 
+                                (`Name`, `Email`, `Password`, `RoleId`, `IsMaster`, `IsActive`, `HasAllBranchAccess`) 
                                 VALUES 
-                                (@Name, @Email, @Password, @RoleId, @IsMaster, @IsActive);";
+                                (@Name, @Email, @Password, @RoleId, @IsMaster, @IsActive, 1);";
                         await cn.ExecuteAsync(SqlQuery, 
                             new { Name = "Admin",
                                   Email = company.Email, 

@@ -620,7 +620,7 @@ SELECT LAST_INSERT_ID();";
                 if (existingdata != null && DateTime.UtcNow - existingdata.CreatedAt <= TimeSpan.FromHours(24))
                 {
                     var modifyRights24Hours = await IsUserAuthorizeAsync(model.UserIdModify.Value,
-                        AppActivity.PURCHASE_RECEIPT, RightType.Modify);
+                        AppActivity.PURCHASE_RECEIPT, RightType.ModifyOneDay);
 
                     if (!modifyRights24Hours)
                     {

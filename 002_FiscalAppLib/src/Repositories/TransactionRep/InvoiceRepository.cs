@@ -1262,7 +1262,7 @@ ORDER BY dd.`Id` ASC;";
                 {
                     if (existingdata != null && (DateTime.UtcNow - existingdata.CreatedAt) <= TimeSpan.FromHours(24))
                     {
-                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.Invoice, RightType.Update))
+                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.Invoice, RightType.ModifyOneDay))
                             throw new UnauthorizedAccessException("Not authorised to modify this invoice");
                     }
 

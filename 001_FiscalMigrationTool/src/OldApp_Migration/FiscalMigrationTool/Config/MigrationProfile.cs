@@ -104,7 +104,8 @@ public class MigrationProfile
         UserID = NewUser,
         Password = NewPassword,
         ConnectionTimeout = 15,
-        DefaultCommandTimeout = 600
+        DefaultCommandTimeout = 600,
+        AllowUserVariables = true
     }.ConnectionString;
 
     /// <summary>Projects the profile onto the options object a migration run consumes.</summary>

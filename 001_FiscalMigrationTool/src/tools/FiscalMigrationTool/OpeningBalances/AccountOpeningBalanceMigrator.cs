@@ -228,6 +228,7 @@ public class AccountOpeningBalanceMigrator
             // Postings are signed as the FiscalApp user configured for the migration.
             AuthenticatedUserId = _profile.FiscalAppUserId
         };
+        RequestIdentity.AuthenticatedUserId = _profile.FiscalAppUserId;
         var journals = new JournalVoucherRepository(tenant);
 
         if (snap.ExistingVoucher is { } existing)

@@ -1014,7 +1014,7 @@ WHERE `Id` = @Id;";
                 {
                     if (existingdata != null && DateTime.UtcNow - existingdata.CreatedAt <= TimeSpan.FromHours(24))
                     {
-                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.CreditNote, RightType.Delete))
+                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.CreditNote, RightType.ModifyOneDay))
                             throw new UnauthorizedAccessException("Not authorised to modify this credit note");
                     }
                     else

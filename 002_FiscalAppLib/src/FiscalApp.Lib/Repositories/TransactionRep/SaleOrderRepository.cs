@@ -519,7 +519,7 @@ SELECT LAST_INSERT_ID();";
                 {
                     if (existingData != null && ((DateTime.UtcNow - existingData.CreatedAt) <= TimeSpan.FromHours(24)))
                     {
-                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.SalesOrder, RightType.Modify))
+                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.SalesOrder, RightType.ModifyOneDay))
                             throw new UnauthorizedAccessException("Not authorised to modify this sale order");
                     }
                     else

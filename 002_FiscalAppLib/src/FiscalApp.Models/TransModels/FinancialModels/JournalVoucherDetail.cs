@@ -5,6 +5,7 @@ namespace FiscalApp.Models.TransModels.FinancialModels
     public class JournalVoucherDetail
     {
         public int AccId { get; set; }
+        public int? ClientId { get; set; }
         public decimal CrAmount { get; set; }
         public decimal DrAmount { get; set; }
         public int Id { get; set; }

@@ -464,7 +464,7 @@ WHERE `Id` = @Id;";
                 {
                     if (existingData != null && (DateTime.UtcNow - existingData.CreatedAt) <= TimeSpan.FromHours(24))
                     {
-                        if (!await IsUserAuthorizeAsync(model.UserIdModify!.Value, AppActivity.estimates, RightType.Edit))
+                        if (!await IsUserAuthorizeAsync(model.UserIdModify!.Value, AppActivity.estimates, RightType.ModifyOneDay))
                             throw new UnauthorizedAccessException("Not authorised to modify this estimate");
                     }
                     else

@@ -54,7 +54,7 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
                 });
 
             if (await IsTenantUserAuthorizedAsync(tenantConnection, actingUserId, 
-                AppActivity.UserManagement, userModel != null ? RightType.Write : RightType.Add) == false)
+                AppActivity.UserManagement, userModel != null ? RightType.Modify : RightType.Add) == false)
             { throw new UnauthorizedAccessException("Not authorised to post users to the login system."); }
 
             if (userModel == null)

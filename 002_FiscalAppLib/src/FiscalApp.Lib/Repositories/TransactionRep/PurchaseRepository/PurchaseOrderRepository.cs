@@ -510,7 +510,7 @@ SELECT LAST_INSERT_ID();";
                 {
                     if (existingdata != null && DateTime.UtcNow - existingdata.CreatedAt <= TimeSpan.FromHours(24))
                     {
-                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.PurchaseOrder, RightType.Modify))
+                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.PurchaseOrder, RightType.ModifyOneDay))
                         {
                             throw new UnauthorizedAccessException("Not authorised to modify this purchase order");
                         }

@@ -716,7 +716,7 @@ SELECT LAST_INSERT_ID();";
                 {
                     if (existingdata != null && DateTime.UtcNow - existingdata.CreatedAt <= TimeSpan.FromHours(24))
                     {
-                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.DeliveryNote, RightType.Delete))
+                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.DeliveryNote, RightType.ModifyOneDay))
                             throw new UnauthorizedAccessException("Not authorised to modify this delivery note");
                     }
                     else

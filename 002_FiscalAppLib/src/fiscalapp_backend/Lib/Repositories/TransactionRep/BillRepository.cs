@@ -1078,7 +1078,7 @@ SELECT LAST_INSERT_ID();";
                 {
                     if (existingdata != null && (DateTime.UtcNow - existingdata.CreatedAt <= TimeSpan.FromHours(24)))
                     {
-                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.Bills, RightType.Modify))
+                        if (!await IsUserAuthorizeAsync(model.UserIdModify.Value, AppActivity.Bills, RightType.ModifyOneDay))
                         {
                             throw new UnauthorizedAccessException("Not authorised to modify this bill");
                         }
