@@ -65,7 +65,7 @@ public static partial class ConsoleWizard
                         break;
                     case "Open reports folder":
                         Directory.CreateDirectory(AppFolder("reports"));
-                        OpenInShell(AppFolder("reports"));
+                        if (!OpenInShell(AppFolder("reports"))) Pause();
                         break;
                     case "Remove this customer from the list":
                         if (AnsiConsole.Confirm($"Remove [yellow]{Markup.Escape(profile.CustomerName)}[/] from this list? (Only the saved " +

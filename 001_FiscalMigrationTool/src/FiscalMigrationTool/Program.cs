@@ -25,7 +25,7 @@ internal class Program
         // ---- headless mode --------------------------------------------------
         var configPath = args[configIndex + 1];
         var config = new ConfigurationBuilder()
-            .AddJsonFile(configPath, optional: false)
+            .AddJsonFile(Path.GetFullPath(configPath), optional: false)
             .Build();
 
         var options = new MigrationOptions();

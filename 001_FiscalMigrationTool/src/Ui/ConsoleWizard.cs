@@ -77,7 +77,7 @@ namespace FiscalMigrationTool.Ui
             return label;
         }
 
-        private static void WriteReport(string path, string logPath, MigrationProfile p, bool dryRun,
+        internal static void WriteReport(string path, string logPath, MigrationProfile p, bool dryRun,
             List<StageInfo> stages, List<StageResult> results, MigrationOutcome outcome,
             Exception? failure, TimeSpan elapsed)
         {

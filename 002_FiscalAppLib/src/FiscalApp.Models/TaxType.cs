@@ -5,9 +5,11 @@ namespace FiscalApp.Models
     {
         None = 0,
         Exclusive = 1,
-        ExclusiveTax = Exclusive,
+        // the credit note's recalculation names the two kinds by what it does to the line amount:
+        // ExclusiveTax takes the tax out of a tax-inclusive price, InclusiveTax adds it on top
+        InclusiveTax = Exclusive,
         Inclusive = 2,
-        InclusiveTax = Inclusive,
+        ExclusiveTax = Inclusive,
         VatInclusive = Inclusive,
     }
 }

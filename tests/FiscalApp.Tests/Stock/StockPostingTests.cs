@@ -3,9 +3,7 @@ using FiscalApp.Lib.Repositories.InventoryRepo;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.ReportRepo.FinancialReportRepo;
 using FiscalApp.Lib.Repositories.ReportRepo.StockReportRepo;
-using FiscalApp.Models;
 using FiscalApp.Models.InventoryModels;
-using FiscalApp.Models.MasterModels;
 using MySqlConnector;
 using Xunit;
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.InventoryRepo;
 using FiscalApp.Lib.Repositories.MasterRep;
@@ -8,6 +9,7 @@ using FiscalApp.Models;
 using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.InventoryModels;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Models.NonDBModels;
 using FiscalApp.Models.TransModels.SalesModels;
 using Microsoft.AspNetCore.DataProtection;
 using Xunit;
@@ -22,34 +24,35 @@ namespace FiscalApp.Tests.Stock
         public const int Cash = 21, Inventory = 29, Receivable = 27, OutputVat = 57, SalesGoods = 66, Cogs = 77, OpeningEquity = 64;
         public const int Vat5 = 1, Pieces = 1;
 
-        private static int _categoryId, _cityId, _customerId;
+        // The ids made once, per company database (classes with a company of their own run in parallel).
+        private static readonly ConcurrentDictionary<string, int> _categoryIds = new(), _cityIds = new(), _customerIds = new();
 
         public static async Task<int> CategoryAsync(TenantContext ctx)
         {
-            if (_categoryId == 0)
+            if (!_categoryIds.TryGetValue(ctx.ConnectionString, out var categoryId))
             {
                 var categories = new ItemCategoryRepository(ctx);
                 await categories.AddAsync(new ItemCategory { Name = "Stock tests", Description = "" });
-                _categoryId = (await categories.GetAllAsync()).Single(c => c.Name == "Stock tests").Id;
+                _categoryIds[ctx.ConnectionString] = categoryId = (await categories.GetAllAsync()).Single(c => c.Name == "Stock tests").Id;
             }
-            return _categoryId;
+            return categoryId;
         }
 
         public static async Task<int> CityAsync(TenantContext ctx)
         {
-            if (_cityId == 0)
+            if (!_cityIds.TryGetValue(ctx.ConnectionString, out var cityId))
             {
                 var regions = new RegionRepository(ctx);
                 await regions.AddAsync(new Region { CountryId = 784, Name = "Stock tests region" });
                 var regionId = (await regions.GetAllAsync()).Single(r => r.Name == "Stock tests region").Id;
                 var cities = new CityRepository(ctx);
                 await cities.AddAsync(new City { RegionId = regionId, Name = "Stock tests city" });
-                _cityId = (await cities.GetAllAsync()).Single(c => c.Name == "Stock tests city").Id;
+                _cityIds[ctx.ConnectionString] = cityId = (await cities.GetAllAsync()).Single(c => c.Name == "Stock tests city").Id;
             }
-            return _cityId;
+            return cityId;
         }
 
-        public static async Task<Item> NewItemAsync(TenantContext ctx, string code, int costingMethod = 0)
+        public static async Task<Item> NewItemAsync(TenantContext ctx, string code, int costingMethod = 0, Action<Item>? configure = null)
         {
             var items = new ItemRepository(ctx, new UnitRepository(ctx));
             var item = new Item
@@ -59,15 +62,16 @@ namespace FiscalApp.Tests.Stock
                 DefSalesTaxId = Vat5, DefPurchaseTaxId = Vat5, TrackingMethod = InventoryTrackingMethod.None, CostingMethod = costingMethod,
                 IsActive = 1, UserIdAdd = ctx.AuthenticatedUserId!.Value
             };
+            configure?.Invoke(item);
             Assert.True(await items.AddAsync(item));
             return await items.GetByIdAsync(item.ItemId);
         }
 
         public static async Task<int> CustomerAsync(TenantContext ctx)
         {
-            if (_customerId == 0)
-                _customerId = await NewClientAsync(ctx, 'C', "Stock tests customer");
-            return _customerId;
+            if (!_customerIds.TryGetValue(ctx.ConnectionString, out var customerId))
+                _customerIds[ctx.ConnectionString] = customerId = await NewClientAsync(ctx, 'C', "Stock tests customer");
+            return customerId;
         }
 
         // A customer ('C') or vendor ('V') in the base currency, allowed cash and credit invoices.
@@ -82,17 +86,19 @@ namespace FiscalApp.Tests.Stock
             return client.Id;
         }
 
-        // Stock in at a cost through an inventory adjustment (the new on-hand quantity and the rate of what it adds).
-        public static async Task<InventoryAdjustmentMaster> ReceiveAsync(TenantContext ctx, Item item, decimal newQty, decimal rate)
+        // Stock in at a cost through an inventory adjustment (the new on-hand quantity and the rate of what it adds), today unless dated;
+        // a batch-tracked item names the batches of what it adds.
+        public static async Task<InventoryAdjustmentMaster> ReceiveAsync(TenantContext ctx, Item item, decimal newQty, decimal rate, DateTime? date = null,
+            List<BatchAllocation>? batches = null)
         {
             var units = new UnitRepository(ctx);
             var adj = new InventoryAdjustmentMaster
             {
-                VchDateTime = DateTime.Today, BranchId = 1, WarehouseId = 1, Reason = InventoryAdjustmentReason.TakingStock,
+                VchDateTime = date ?? DateTime.Today, BranchId = 1, WarehouseId = 1, Reason = InventoryAdjustmentReason.TakingStock,
                 Status = InventoryAdjustmentStatus.Posted, Note = "Stock tests", UserIdAdd = ctx.AuthenticatedUserId!.Value,
                 Details = new List<InventoryAdjustmentDetail>
                 {
-                    new() { ItemId = item.ItemId, ItemName = item.ItemName, UnitId = item.BaseUnitId, NewQty = newQty, Rate = rate, TrackingMethod = item.TrackingMethod }
+                    new() { ItemId = item.ItemId, ItemName = item.ItemName, UnitId = item.BaseUnitId, NewQty = newQty, Rate = rate, TrackingMethod = item.TrackingMethod, BatchAllocations = batches ?? new() }
                 }
             };
             Assert.True(await new InventoryAdjustmentRepository(ctx, new ItemRepository(ctx, units), units).AddAsync(adj));

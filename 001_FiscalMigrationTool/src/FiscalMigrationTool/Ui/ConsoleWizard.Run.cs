@@ -9,7 +9,7 @@ namespace FiscalMigrationTool.Ui;
 
 public static partial class ConsoleWizard
 {
-    private static async Task<List<StageStatus>?> ReadStatusAsync(MigrationProfile p)
+    internal static async Task<List<StageStatus>?> ReadStatusAsync(MigrationProfile p)
     {
         var (stages, error) = await WithSpinner("Reading both databases...", async () =>
         {
@@ -70,6 +70,30 @@ public static partial class ConsoleWizard
         return stages;
     }
 
+    /// <summary>Adds to <paramref name="picked"/> the stages it depends on that are not in the new database yet;
+    /// returns the ones added.</summary>
+    internal static List<string> AddDependencies(HashSet<string> picked, Dictionary<string, long> alreadyThere)
+    {
+        var autoAdded = new List<string>();
+        bool grew;
+        do
+        {
+            grew = false;
+            foreach (var name in picked.ToList())
+            {
+                foreach (var dependency in StageCatalog.Find(name).DependsOn)
+                {
+                    if (picked.Contains(dependency)) continue;
+                    if (alreadyThere.GetValueOrDefault(dependency) > 0) continue; // already in the new db, links will work
+                    picked.Add(dependency);
+                    autoAdded.Add(dependency);
+                    grew = true;
+                }
+            }
+        } while (grew);
+        return autoAdded;
+    }
+
     private static async Task<List<StageStatus>?> ShowStatusAsync(MigrationProfile p)
     {
         var stages = await ReadStatusAsync(p);
@@ -127,23 +151,7 @@ public static partial class ConsoleWizard
         }
 
         var alreadyThere = statuses.ToDictionary(s => s.Stage.StageName, s => s.AlreadyMigrated);
-        var autoAdded = new List<string>();
-        bool grew;
-        do
-        {
-            grew = false;
-            foreach (var name in picked.ToList())
-            {
-                foreach (var dependency in StageCatalog.Find(name).DependsOn)
-                {
-                    if (picked.Contains(dependency)) continue;
-                    if (alreadyThere.GetValueOrDefault(dependency) > 0) continue; // already in the new db, links will work
-                    picked.Add(dependency);
-                    autoAdded.Add(dependency);
-                    grew = true;
-                }
-            }
-        } while (grew);
+        var autoAdded = AddDependencies(picked, alreadyThere);
 
         var stages = StageCatalog.All.Where(s => picked.Contains(s.StageName)).ToList();
 

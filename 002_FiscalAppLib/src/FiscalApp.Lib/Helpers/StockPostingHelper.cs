@@ -389,9 +389,7 @@ WHERE `RefType` = @RefType AND `RefDtlId` = @RefDtlId AND `Flow` = -1
             allocations.Add(new BatchAllocation { BatchNumber = "", Qty = baseQty - allocated });
         }
 
-        var item = await cn.QuerySingleAsync<(int DefaultExpiryDayCount, int DefaultBestBeforeDayCount, int DefaultAlertDayCount)>(@"
-SELECT COALESCE(`DefaultExpiryDayCount`, 0), COALESCE(`DefaultBestBeforeDayCount`, 0), COALESCE(`DefaultAlertDayCount`, 0)
-FROM `TblItem` WHERE `ItemId` = @ItemId;", new { request.ItemId }, transaction);
+        var dateConfig = await BatchDateRules.GetItemConfigAsync(cn, transaction, request.ItemId);
 
         int autoIndex = 0;
         foreach (var a in allocations)
@@ -413,12 +411,10 @@ ORDER BY `IsRootBatch` DESC, `Id` ASC LIMIT 1;", new { request.ItemId, BatchNumb
             row.BatchNumber = batchNumber;
             row.IsRootBatch = root == null || !root.IsRootBatch;
             row.ManBatchNumber = a.ManBatchNumber ?? root?.ManBatchNumber;
-            row.ExpiryDate = a.ExpiryDate ?? root?.ExpiryDate
-                ?? (item.DefaultExpiryDayCount > 0 ? request.TranDate.Date.AddDays(item.DefaultExpiryDayCount) : null);
-            row.BestBeforeDate = a.BestBeforeDate ?? root?.BestBeforeDate
-                ?? (item.DefaultBestBeforeDayCount > 0 ? request.TranDate.Date.AddDays(item.DefaultBestBeforeDayCount) : null);
-            row.AlertDate = a.AlertDate ?? root?.AlertDate
-                ?? (item.DefaultAlertDayCount > 0 && row.ExpiryDate.HasValue ? row.ExpiryDate.Value.AddDays(-item.DefaultAlertDayCount) : null);
+            var (expiry, bestBefore, alert) = BatchDateRules.Resolve(a.ExpiryDate ?? root?.ExpiryDate, request.TranDate, dateConfig);
+            row.ExpiryDate = expiry;
+            row.BestBeforeDate = a.BestBeforeDate ?? root?.BestBeforeDate ?? bestBefore;
+            row.AlertDate = a.AlertDate ?? root?.AlertDate ?? alert;
             rows.Add(row);
         }
         return rows;

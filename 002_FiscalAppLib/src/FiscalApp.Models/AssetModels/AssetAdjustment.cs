@@ -24,7 +24,7 @@ namespace FiscalApp.Models.AssetModels
         public decimal OldResidual { get; set; }
         public string? Reference { get; set; }
         public AssetAdjustmentStatus Status { get; set; }
-        public string TypeText { get; set; }
+        public string TypeText => AdjType == AssetAdjustmentType.AddValue ? "Value addition" : "Cost correction";
         public int UserIdAdd { get; set; }
         public string? UserName { get; set; }
     }

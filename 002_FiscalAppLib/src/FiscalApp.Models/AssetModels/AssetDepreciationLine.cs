@@ -7,7 +7,7 @@ namespace FiscalApp.Models.AssetModels
         public int AssetId { get; set; }
         public decimal BookValue { get; set; }
         public int Id { get; set; }
-        public bool IsPosted { get; set; }
+        public bool IsPosted => RunId != null;
         public int LineNo { get; set; }
         public DateTime PeriodEnd { get; set; }
         public DateTime PeriodStart { get; set; }

@@ -8,7 +8,7 @@ namespace FiscalApp.Models.AssetModels
         public int? CategoryId { get; set; }
         public DateTime FromDate { get; set; }
         public AssetKind Kind { get; set; }
-        public AssetStatus Status { get; set; }
+        public AssetStatus? Status { get; set; }
         public DateTime ToDate { get; set; }
     }
 }

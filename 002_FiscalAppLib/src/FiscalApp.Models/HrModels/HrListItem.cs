@@ -6,5 +6,6 @@ namespace FiscalApp.Models.HrModels
         public bool IsActive { get; set; }
         public string Name { get; set; }
         public string? RegionalName { get; set; }
+        public int EmployeeCount { get; set; }
     }
 }

@@ -3,6 +3,8 @@ namespace FiscalApp.Models.HrModels
     public class PayComponent
     {
         public int? AccId { get; set; }
+        public string? AccName { get; set; }
+        public bool InUse { get; set; }
         public PayCalcType CalcType { get; set; }
         public string Code { get; set; }
         public int Id { get; set; }

@@ -15,7 +15,14 @@ namespace FiscalApp.Models.HrModels
         public bool OvertimeFromAttendance { get; set; }
         public decimal OvertimeRate { get; set; }
         public decimal OvertimeRateRestDay { get; set; }
-        public List<DayOfWeek> Weekend { get; set; } = new();
+        // the weekend days of WeekendDays ("5,6": 0 = Sunday … 6 = Saturday), as the settings page edits them
+        public List<DayOfWeek> Weekend
+        {
+            get => _weekend ??= (WeekendDays ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+                .Select(d => (DayOfWeek)int.Parse(d.Trim())).ToList();
+            set => _weekend = value;
+        }
+        private List<DayOfWeek>? _weekend;
         public string WeekendDays { get; set; }
         public TimeSpan WorkEnd { get; set; }
         public TimeSpan WorkStart { get; set; }

@@ -1,7 +1,10 @@
 namespace FiscalApp.Models.HrModels
 {
-    public class PunchDirection
+    // TblAttendancePunch.Direction
+    public enum PunchDirection
     {
-
+        Unknown = 0,
+        In = 1,
+        Out = 2,
     }
 }

@@ -3,6 +3,7 @@ namespace FiscalApp.Models.HrModels
     // TblSalaryPayment.Status
     public enum SalaryPaymentStatus
     {
+        Posted = 1,
         Cancelled = 2,
     }
 }

@@ -3,7 +3,8 @@ namespace FiscalApp.Models.InventoryModels
     public class BOMExpandedLine
     {
         public int Depth { get; set; }
-        public decimal LineCost { get; set; }
+        // Qty is in the line's unit (Pack bases each), UnitCost per base unit
+        public decimal LineCost => Qty * Pack * UnitCost;
         public decimal Pack { get; set; }
         public decimal Qty { get; set; }
         public string? RowItemCode { get; set; }

@@ -7,7 +7,7 @@ namespace FiscalApp.Models.InventoryModels
     {
         public decimal AdjustedQty { get; set; }
         public int AdjustmentId { get; set; }
-        public List<BatchAllocation> BatchAllocations { get; set; }
+        public List<BatchAllocation> BatchAllocations { get; set; } = new();
         public int Id { get; set; }
         public decimal InHandQty { get; set; }
         public string ItemCode { get; set; }

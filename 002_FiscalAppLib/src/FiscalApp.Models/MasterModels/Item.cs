@@ -57,7 +57,7 @@ namespace FiscalApp.Models.MasterModels
         public string RegionalName { get; set; }
         public decimal ReorderLevel { get; set; }
         public bool RequiredPacking { get; set; }
-        public bool RestockOnSaleReturn { get; set; }
+        public bool RestockOnSaleReturn { get; set; } = true;
         public int? SubCatId { get; set; }
         public InventoryTrackingMethod TrackingMethod { get; set; }
         public int TypeId { get; set; }

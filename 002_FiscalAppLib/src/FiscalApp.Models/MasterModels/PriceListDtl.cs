@@ -4,7 +4,8 @@ namespace FiscalApp.Models.MasterModels
 {
     public class PriceListDtl
     {
-        public decimal EffectivePrice { get; set; }
+        // Manual is the stored price; a percentage applies to the item unit's master price.
+        public decimal EffectivePrice => Mode == PriceEntryMode.Manual ? ManualPrice : Math.Round((MasterPrice ?? 0m) * (PercentValue / 100m), 2);
         public int ItemId { get; set; }
         public decimal ManualPrice { get; set; }
         public PriceEntryMode Mode { get; set; }

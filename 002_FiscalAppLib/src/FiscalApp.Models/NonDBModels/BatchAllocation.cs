@@ -10,6 +10,7 @@ namespace FiscalApp.Models.NonDBModels
         public DateTime? BestBeforeDate { get; set; }
         public DateTime? AlertDate { get; set; }
         public decimal Qty { get; set; }
+        public decimal RemainingQty { get; set; }
         public StockStatus StockStatus { get; set; }
     }
 }

@@ -1,9 +1,10 @@
 namespace FiscalApp.Models.PosModels
 {
+    // TblPosDiscount.DiscountType (the POS report reads 1 as a percent)
     public enum PosDiscountType
     {
-        Amount = 1,
-        Percent = 2,
+        Percent = 1,
         Percentage = Percent,
+        Amount = 2,
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosFloor
     {
-        public List<PosFloorArea> Areas { get; set; }
+        public List<PosFloorArea> Areas { get; set; } = new();
     }
 }

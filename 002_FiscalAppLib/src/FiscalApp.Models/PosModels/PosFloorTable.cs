@@ -4,7 +4,7 @@ namespace FiscalApp.Models.PosModels
     {
         public int Id { get; set; }
         public string Name { get; set; }
-        public List<PosFloorOrder> Orders { get; set; }
+        public List<PosFloorOrder> Orders { get; set; } = new();
         public int Seats { get; set; }
     }
 }

@@ -2,6 +2,6 @@ namespace FiscalApp.Models.PosModels
 {
     public class PosPrintShiftRequest
     {
-        public int ShiftId { get; set; }
+        public int? ShiftId { get; set; }
     }
 }

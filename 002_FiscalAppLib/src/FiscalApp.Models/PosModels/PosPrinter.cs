@@ -6,10 +6,13 @@ namespace FiscalApp.Models.PosModels
         public int BranchId { get; set; }
         public bool CanOpenDrawer { get; set; }
         public PosPrinterConnection ConnectionType { get; set; }
-        public bool HasError { get; set; }
+        // an error reported after the printer's last good print
+        public bool HasError => LastErrorAt != null && (LastOkAt == null || LastErrorAt > LastOkAt);
         public int Id { get; set; }
         public bool IsActive { get; set; }
         public string? LastError { get; set; }
+        public DateTime? LastErrorAt { get; set; }
+        public DateTime? LastOkAt { get; set; }
         public string Name { get; set; }
         public DateTime? OldestPendingAt { get; set; }
         public int PaperWidthMm { get; set; }

@@ -8,7 +8,8 @@ namespace FiscalApp.Models.PosModels
         public decimal CashRefunds { get; set; }
         public decimal CashSales { get; set; }
         public decimal DiscountTotal { get; set; }
-        public decimal ExpectedCash { get; set; }
+        // what the drawer should hold: the float, cash taken and cash moved in, less cash refunded and moved out
+        public decimal ExpectedCash => (Shift?.OpeningFloat ?? 0) + CashSales - CashRefunds + CashIn - CashOut;
         public DateTime GeneratedAt { get; set; }
         public int RefundCount { get; set; }
         public decimal RefundTotal { get; set; }

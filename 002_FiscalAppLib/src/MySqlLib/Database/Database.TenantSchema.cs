@@ -507,6 +507,7 @@ public partial class Database : MySqlDb
     `ItemId` INT NULL,
     `ClientId` INT NULL,
     `ReconciliationId` INT NULL,                  -- cleared in this bank reconciliation
+    `CreatedAt` DATETIME NOT NULL DEFAULT UTC_TIMESTAMP(),
     INDEX `IX_TblJournalEntry_Ref` (`RefType`, `RefTrId`),
     INDEX `IX_TblJournalEntry_Acc` (`AccId`, `TranDate`),
     INDEX `IX_TblJournalEntry_Date` (`TranDate`),

@@ -1,16 +1,15 @@
-using System.Threading;
+using FiscalApp.Lib.Helpers;
 
 namespace FiscalApp.Lib.Repositories.MultiTenancyRep
 {
-    // Signed-in user of the current request — the host sets it after authentication
+    // Signed-in user of the current request — the host sets it after authentication.
+    // It is the same async-local value as BooksClosingGuard.RequestUserId, which picks that user's unlock windows.
     public static class RequestIdentity
     {
-        private static readonly AsyncLocal<int?> _authenticatedUserId = new();
-
         public static int? AuthenticatedUserId
         {
-            get => _authenticatedUserId.Value;
-            set => _authenticatedUserId.Value = value;
+            get => BooksClosingGuard.RequestUserId;
+            set => BooksClosingGuard.RequestUserId = value;
         }
     }
 }

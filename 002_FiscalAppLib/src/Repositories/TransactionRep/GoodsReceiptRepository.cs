@@ -649,6 +649,11 @@ SELECT LAST_INSERT_ID();";
             line.LineNo = lineNo++;
         }
 
+        _preferences = await GetPreferencesAsync()
+            ?? throw new InvalidOperationException("Fiscal preferences are not configured!, Go to settings and configure first.");
+
+        CalculateTotals(model, _preferences);
+
         return true;
     }
 

@@ -303,7 +303,7 @@ namespace FiscalApp.Lib.Repositories.AccountRepo
             SELECT 
                 a.*, 
                 t.Id AS AccountTypeId, t.TypeName, T.MasterType, T.ValueIncreaseBy,
-                c.Id AS ChildAccountId, c.AccNumber AS ChildAccNumber, c.AccName AS ChildAccName, c.IsGroup AS ChildIsGroup, c.AccountLevel AS ChildAccountLevel, c.AccTypeId AS ChildAccTypeId
+                c.Id, c.AccNumber, c.AccName, c.IsGroup, c.AccountLevel, c.AccTypeId
             FROM TblAccount a
             INNER JOIN TblAccountTypes t ON a.AccTypeId = t.Id
             LEFT JOIN TblAccount c ON c.ParentId = a.Id AND c.IsActive = 1
@@ -333,7 +333,7 @@ namespace FiscalApp.Lib.Repositories.AccountRepo
                         return parentAccount;
                     },
                     new { Id = id },
-                    splitOn: "AccountTypeId,ChildAccountId"
+                    splitOn: "AccountTypeId,Id"
                 );
 
                 return parentAccount;

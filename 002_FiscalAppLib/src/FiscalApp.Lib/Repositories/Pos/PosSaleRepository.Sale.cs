@@ -2,6 +2,7 @@ using System.Data;
 using System.Text.Json;
 using Dapper;
 using FiscalApp.Lib.Helpers;
+using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models;
 using FiscalApp.Models.PosModels;
 using FiscalApp.Models.TransModels;
@@ -78,8 +79,15 @@ SELECT `PosPinHash` FROM `TblAppUser` WHERE `Id` = @Id AND `IsActive` = 1;",
     if (string.IsNullOrEmpty(hash) || !BCrypt.Net.BCrypt.Verify(pin, hash, enhancedEntropy: false, hashType: BCrypt.Net.HashType.SHA384))
         throw new InvalidOperationException("The manager PIN is not correct.");
 
-    if (!await IsUserAuthorizeAsync(approverUserId.Value, AppActivity.PosManager, RightType.CanAdd))
-        throw new InvalidOperationException("That user cannot approve (POS Manager right needed).");
+    // The PIN has signed the approver in for this check: their own role decides.
+    var caller = RequestIdentity.AuthenticatedUserId;
+    RequestIdentity.AuthenticatedUserId = approverUserId;
+    try
+    {
+        if (!await IsUserAuthorizeAsync(approverUserId.Value, AppActivity.PosManager, RightType.CanAdd))
+            throw new InvalidOperationException("That user cannot approve (POS Manager right needed).");
+    }
+    finally { RequestIdentity.AuthenticatedUserId = caller; }
 }
 
 /// <summary>

@@ -10,13 +10,18 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public string AttachmentFileName { get; set; }
         public string AttachmentFileType { get; set; }
         public int BranchId { get; set; }
+        public string? BranchName { get; set; }
+        public string? CancelReason { get; set; }
         public Client? Client { get; set; }
         public int? ClientId { get; set; }
         public string? ClientName { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public string? CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
         public decimal ExchangeRate { get; set; }
         public int ExpenseAccId { get; set; }
         public string? ExpenseAccName { get; set; }
+        public string? ExpenseAccNumber { get; set; }
         public Account ExpenseAccount { get; set; }
         public string FullVchNo { get; set; }
         public int Id { get; set; }
@@ -24,8 +29,10 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public string Narration { get; set; }
         public int PaidAccId { get; set; }
         public string? PaidAccName { get; set; }
+        public string? PaidAccNumber { get; set; }
         public Account PaidAccount { get; set; }
         public int? ProjectId { get; set; }
+        public string? ProjectName { get; set; }
         public string ReceiptFileUrl { get; set; }
         public string RefNumber { get; set; }
         public TaxTemplate? SelectedTax { get; set; }
@@ -34,6 +41,7 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public int? TaxId { get; set; }
         public string? TaxName { get; set; }
         public decimal TotalAmount { get; set; }
+        public DateTime? UpdatedAt { get; set; }
         public int UserIdAdd { get; set; }
         public int? UserIdModify { get; set; }
         public DateTime VchDateTime { get; set; }

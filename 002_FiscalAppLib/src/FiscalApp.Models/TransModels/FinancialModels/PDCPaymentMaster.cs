@@ -6,9 +6,16 @@ namespace FiscalApp.Models.TransModels.FinancialModels
     {
         public List<PDCPaymentDetail> Allocations { get; set; }
         public decimal Amount { get; set; }
+        public string? BounceReason { get; set; }
         public int BranchId { get; set; }
+        public string? BranchName { get; set; }
         public DateTime ChequeDate { get; set; }
         public string? ChequeNumber { get; set; }
+        public DateTime? ClearedDate { get; set; }
+        public int? ClearedFromAccId { get; set; }
+        public string? ClearedFromAccName { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public string? CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
         public string DraweeBankName { get; set; }
         public decimal ExchangeRate { get; set; }
@@ -21,6 +28,8 @@ namespace FiscalApp.Models.TransModels.FinancialModels
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
+        public string? VendorCode { get; set; }
         public int VendorId { get; set; }
+        public string? VendorName { get; set; }
     }
 }

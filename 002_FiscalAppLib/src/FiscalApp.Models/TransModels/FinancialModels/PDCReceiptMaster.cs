@@ -6,11 +6,20 @@ namespace FiscalApp.Models.TransModels.FinancialModels
     {
         public List<PDCReceiptDetail> Allocations { get; set; }
         public decimal Amount { get; set; }
+        public string? BounceReason { get; set; }
         public int BranchId { get; set; }
+        public string? BranchName { get; set; }
         public DateTime ChequeDate { get; set; }
         public string? ChequeNumber { get; set; }
+        public DateTime? ClearedDate { get; set; }
+        public int? ClearedToAccId { get; set; }
+        public string? ClearedToAccName { get; set; }
+        public DateTime CreatedAt { get; set; }
+        public string? CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
+        public string? CustomerCode { get; set; }
         public int CustomerId { get; set; }
+        public string? CustomerName { get; set; }
         public string DraweeBankName { get; set; }
         public decimal ExchangeRate { get; set; }
         public string FullVchNo { get; set; }

@@ -4,5 +4,6 @@ namespace FiscalApp.Models.TransModels.FinancialModels
     public enum ReconciliationStatus
     {
         Draft = 1,
+        Completed = 2,
     }
 }

@@ -29,7 +29,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int? ParentDetailId { get; set; }
         public int? PortionId { get; set; }
         public decimal Qty { get; set; }
-        public decimal Quantity { get; set; }
+        public decimal Quantity { get => Qty; set => Qty = value; }
         public decimal Rate { get; set; }
         public List<CreditNoteDetail> ReturnedDetails { get; set; }
         public Item SelectedItem { get; set; }
@@ -42,7 +42,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public string TaxName { get; set; }
         public decimal TotalDiscount { get; set; }
         public int UnitId { get; set; }
-        public decimal UnitPrice { get; set; }
+        public decimal UnitPrice { get => Rate; set => Rate = value; }
         public int? WarehouseId { get; set; }
     }
 }

@@ -715,21 +715,21 @@ VALUES (@TrId, @AccId, @BranchId, @VchDate, @AccBalance, @AccTypeId);";
         }
 
         /// <summary>
-        /// An account's latest balance value from TblAccountBalance (highest TrId); 0 when it has none.
+        /// An account's balance: the sum of its TblAccountBalance values (one signed amount per journal row); 0 when it has none.
         /// </summary>
         public async Task<decimal> GetCurrentBalanceAsync(int accId)
         {
-            SqlQuery = "SELECT `AccBalance` FROM `TblAccountBalance` WHERE `AccId` = @AccId ORDER BY `TrId` DESC LIMIT 1;";
+            SqlQuery = "SELECT SUM(`AccBalance`) FROM `TblAccountBalance` WHERE `AccId` = @AccId;";
             return await GetDataSingleAsync<decimal?>(SqlQuery, new { AccId = accId }) ?? 0;
         }
 
         /// <summary>
-        /// An account's latest balance value among rows dated on or before <paramref name="asOfDate"/>;
+        /// An account's balance from its rows dated on or before <paramref name="asOfDate"/>;
         /// 0 when the account has no entry on or before the date.
         /// </summary>
         public async Task<decimal> GetBalanceAsOfAsync(int accId, DateTime asOfDate)
         {
-            SqlQuery = "SELECT `AccBalance` FROM `TblAccountBalance` WHERE `AccId` = @AccId AND `VchDate` <= @AsOfDate ORDER BY `TrId` DESC LIMIT 1;";
+            SqlQuery = "SELECT SUM(`AccBalance`) FROM `TblAccountBalance` WHERE `AccId` = @AccId AND `VchDate` <= @AsOfDate;";
             return await GetDataSingleAsync<decimal?>(SqlQuery, new { AccId = accId, AsOfDate = asOfDate }) ?? 0;
         }
 

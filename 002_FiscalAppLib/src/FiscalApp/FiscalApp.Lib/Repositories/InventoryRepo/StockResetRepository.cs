@@ -55,7 +55,7 @@ namespace FiscalApp.Lib.Repositories.InventoryRepo
             {
                 preview.Warehouses = (await cn.QueryAsync<StockResetWarehouseRow>(@"
 SELECT w.`Id` AS WarehouseId, w.`Name` AS WarehouseName, COALESCE(b.`Name`, '') AS BranchName,
-       CAST(COUNT(DISTINCT s.`ItemId`) AS SIGNED) AS Items, CAST(COUNT(s.`ItemId`) AS SIGNED) AS Lines,
+       CAST(COUNT(DISTINCT s.`ItemId`) AS SIGNED) AS Items, CAST(COUNT(s.`ItemId`) AS SIGNED) AS `Lines`,
        CAST(COALESCE(SUM(s.`Qty` < 0), 0) AS SIGNED) AS NegativeLines, COALESCE(SUM(s.`Value`), 0) AS Value
 FROM `TblWarehouse` w
 LEFT JOIN `TblBranch` b ON b.`Id` = w.`BranchId`

@@ -437,6 +437,15 @@ WHERE `Id` = @Id;";
 
                 await CancelJournalAsync(cn, transaction, "DeliveryNote", id, DateTime.Today, "Reversal - Delivery Note cancelled");
 
+                // The cancelled note no longer counts as delivered on its Sales Order lines.
+                SqlQuery = "SELECT DISTINCT `SourceSalesOrderDetailId` FROM `TblDeliveryNoteDetail` WHERE `DeliveryNoteId` = @Id AND `SourceSalesOrderDetailId` IS NOT NULL;";
+                foreach (var soDetailId in (await cn.QueryAsync<int>(SqlQuery, new { Id = id }, transaction)).ToList())
+                {
+                    await SyncSoLineConvertedQtyAsync(cn, transaction, soDetailId);
+                    SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
+                    await RecalculateSoStatusAsync(cn, transaction, await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = soDetailId }, transaction), userId);
+                }
+
                 transaction.Commit();
                 return rows > 0;
             }

@@ -679,6 +679,30 @@ SET `Status` = @Status, `CancelReason` = @Reason, `UserIdModify` = @UserId
 WHERE `Id` = @Id;";
                 int rows = await cn.ExecuteAsync(SqlQuery, new { Status = (int)BillStatus.Cancelled, Reason = reason, UserId = userId, Id = id }, transaction);
 
+                // Give the billed quantities back to the source PO and GR lines and recalculate their statuses
+                SqlQuery = "SELECT `SourcePurchaseOrderDetailId`, `SourceGoodsReceiptDetailId` FROM `TblBillDetail` WHERE `BillId` = @Id;";
+                var sources = (await cn.QueryAsync<(int? PoDetId, int? GrDetId)>(SqlQuery, new { Id = id }, transaction)).ToList();
+                var sourcePoIds = new HashSet<int>();
+                var sourceGrIds = new HashSet<int>();
+                foreach (var source in sources)
+                {
+                    if (source.PoDetId != null)
+                    {
+                        await SyncPoLineConvertedQtyAsync(cn, transaction, source.PoDetId.Value);
+                        sourcePoIds.Add(await GetPoIdForDetailAsync(cn, transaction, source.PoDetId.Value));
+                    }
+                    if (source.GrDetId != null)
+                    {
+                        await SyncGrLineConvertedQtyAsync(cn, transaction, source.GrDetId.Value);
+                        SqlQuery = "SELECT `GoodsReceiptId` FROM `TblGoodsReceiptDetail` WHERE `Id` = @Id;";
+                        sourceGrIds.Add(await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = source.GrDetId }, transaction));
+                    }
+                }
+                foreach (int grId in sourceGrIds)
+                    await RecalculateGrStatusAsync(cn, transaction, grId, userId);
+                foreach (int poId in sourcePoIds)
+                    await RecalculatePoStatusAsync(cn, transaction, poId, userId);
+
                 // Remove stock, restore receipt costs and reverse the journal
                 await BooksClosingGuard.EnsureStockOpenAsync(cn, transaction, "Bill", id, "changed");
                 SqlQuery = "DELETE FROM `TblStockLedger` WHERE `RefType` = 'Bill' AND `RefTrId` = @Id;";
