@@ -4,4 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 scripts/start-mariadb.sh
 dotnet build FiscalApp.sln -nologo -v q
+scripts/start-sqlserver-standin.sh --no-build   # the migration tests' old database
 dotnet test FiscalApp.sln --no-build -nologo -v q

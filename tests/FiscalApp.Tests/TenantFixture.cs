@@ -7,7 +7,7 @@ namespace FiscalApp.Tests
 {
     // One company provisioned the way a host does it (GUIDE: the library's own path): master database,
     // company with a plan, tenant database set up and finished, tenant access and a signed-in owner.
-    public sealed class TenantFixture : IAsyncLifetime
+    public class TenantFixture : IAsyncLifetime
     {
         public const string OwnerEmail = "owner@gulftrading.test";
         public const string OwnerPassword = "Owner#2026pass";
@@ -36,11 +36,7 @@ namespace FiscalApp.Tests
             });
             var plan = (await Master.GetAllPlansAsync()).Single(p => p.PlanName == "Business");
 
-            CompanyId = await Master.CreateCompanyAsync(new Company
-            {
-                CompanyName = "Gulf Trading LLC", Email = OwnerEmail, MasterPassword = OwnerPassword, CountryId = 784,
-                Address = "Sheikh Zayed Road, Dubai", CompanyVatRegNumber = "100123456700003", BusinessType = "trading"
-            });
+            CompanyId = await Master.CreateCompanyAsync(NewCompany());
             await Master.AssignSubscriptionPlanToCompanyAsync(CompanyId, new CompanySubscription
             {
                 PlanId = plan.Id, StartDate = DateTime.UtcNow.Date.AddDays(-1), EndDate = DateTime.UtcNow.Date.AddYears(1), Status = 1
@@ -58,6 +54,7 @@ namespace FiscalApp.Tests
             options.WarehouseName = "Dubai Warehouse";
             options.Preferences = new SetupPreferences { AmountDecimalPlaces = 2, QtyDecimalPlaces = 2, RateDecimalPlaces = 2, CostingMethod = 1, AllowBackdatedEntry = true };
             options.EInvoice = new SetupEInvoice { Regime = 0 };
+            await CompleteSetupAsync(options);
             SetupWarnings = await Master.FinishSetupAsync(CompanyId, options, 0);
 
             SecretCode = (await Master.GetSecretCodeByCompanyIdAsync(CompanyId))!;
@@ -71,6 +68,15 @@ namespace FiscalApp.Tests
                 MaxVanLimit = Access.MaxVanLimit, MaxEmployeeLimit = Access.MaxEmployeeLimit
             };
         }
+
+        // A fixture of its own kind (another country, the company's registration and address) overrides these two.
+        protected virtual Company NewCompany() => new()
+        {
+            CompanyName = "Gulf Trading LLC", Email = OwnerEmail, MasterPassword = OwnerPassword, CountryId = 784,
+            Address = "Sheikh Zayed Road, Dubai", CompanyVatRegNumber = "100123456700003", BusinessType = "trading"
+        };
+
+        protected virtual Task CompleteSetupAsync(TenantSetupOptions options) => Task.CompletedTask;
 
         // RequestIdentity flows with the caller's async context: each test signs in on its own flow.
         public TenantContext SignIn()

@@ -52,7 +52,7 @@ public static partial class ConsoleWizard
             AnsiConsole.MarkupLine($"[yellow]An earlier run posted journal voucher {Markup.Escape(existing.VchNo!)} ({existing.Date:dd-MMM-yyyy}). Posting again replaces it.[/]");
     }
 
-    private static void WriteAccountBalanceCsv(string path, FiscalMigrationTool.OpeningBalances.AccountBalanceSnapshot s, DateTime opening, string? result)
+    internal static void WriteAccountBalanceCsv(string path, FiscalMigrationTool.OpeningBalances.AccountBalanceSnapshot s, DateTime opening, string? result)
     {
         static string D(decimal? v) => v?.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) ?? "";
         var sb = new StringBuilder();

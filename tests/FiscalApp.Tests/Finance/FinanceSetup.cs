@@ -14,8 +14,8 @@ using Xunit;
 namespace FiscalApp.Tests.Finance
 {
     // Accounts of the seeded UAE chart the finance and report tests post to, the journal of one document,
-    // documents posted through the library on a given date, and customer/vendor opening balances for
-    // post-dated cheques to settle.
+    // documents posted through the library on a given date, and customers/vendors with an opening balance
+    // for receipts and post-dated cheques to settle.
     public static class FinanceSetup
     {
         public const int PettyCash = 22, Bank = 23, UndepositedFunds = 24, PdcReceivable = 26, Payable = 48, PdcPayable = 54,
@@ -33,7 +33,7 @@ namespace FiscalApp.Tests.Finance
         // A new customer who owes the amount as an opening balance.
         public static async Task<(int CustomerId, int OpeningBalanceId)> CustomerOwingAsync(TenantContext ctx, decimal amount)
         {
-            var customerId = await StockSetup.NewClientAsync(ctx, 'C', "PDC customer " + Guid.NewGuid().ToString("N")[..6]);
+            var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Finance customer " + Guid.NewGuid().ToString("N")[..6]);
             var result = await new CustomerOpeningBalanceRepository(ctx).UpsertFromImportAsync(new CustomerOpeningBalanceMaster
             {
                 VchDateTime = DateTime.Today, BranchId = 1, CustomerId = customerId, CurrencyId = 5, ExchangeRate = 1,
@@ -45,7 +45,7 @@ namespace FiscalApp.Tests.Finance
         // A new vendor who is owed the amount as an opening balance.
         public static async Task<(int VendorId, int OpeningBalanceId)> VendorOwedAsync(TenantContext ctx, decimal amount)
         {
-            var vendorId = await StockSetup.NewClientAsync(ctx, 'V', "PDC vendor " + Guid.NewGuid().ToString("N")[..6]);
+            var vendorId = await StockSetup.NewClientAsync(ctx, 'V', "Finance vendor " + Guid.NewGuid().ToString("N")[..6]);
             var result = await new VendorOpeningBalanceRepository(ctx).UpsertFromImportAsync(new VendorOpeningBalanceMaster
             {
                 VchDateTime = DateTime.Today, BranchId = 1, VendorId = vendorId, CurrencyId = 5, ExchangeRate = 1,

@@ -9,15 +9,15 @@ using Xunit;
 
 namespace FiscalApp.Tests.Inventory
 {
-    // What the inventory tests add to StockSetup: a second warehouse of the first branch, and the repositories
-    // that take other repositories, built as a host builds them.
+    // What the inventory tests add to StockSetup: another warehouse of the first branch, production and packing staff,
+    // the repositories that take other repositories (built as a host builds them), and stock and journal read-backs.
     public static class InventorySetup
     {
-        public static async Task<Warehouse> NewWarehouseAsync(TenantContext ctx, string name, bool allowUnpackedStock = false)
+        public static async Task<Warehouse> NewWarehouseAsync(TenantContext ctx, string name)
         {
             var warehouses = new WarehouseRepository(ctx);
             var code = "WH-" + Guid.NewGuid().ToString("N")[..6];
-            Assert.True(await warehouses.AddAsync(new Warehouse { BranchId = 1, Code = code, Name = name + " " + code, AllowUnpackedStock = allowUnpackedStock }));
+            Assert.True(await warehouses.AddAsync(new Warehouse { BranchId = 1, Code = code, Name = name + " " + code }));
             return (await warehouses.GetAllAsync()).Single(w => w.Code == code);
         }
 

@@ -1,8 +1,7 @@
-using Dapper;
+using FiscalApp.Lib.Repositories.TransactionRep;
 using FiscalApp.Models;
 using FiscalApp.Models.TransModels.SalesModels;
 using FiscalApp.Tests.Stock;
-using MySqlConnector;
 using Xunit;
 
 namespace FiscalApp.Tests.Sales
@@ -36,6 +35,39 @@ namespace FiscalApp.Tests.Sales
             Assert.Equal((25m, -25m), (je[StockSetup.Inventory], je[StockSetup.Cogs]));
             var credit = Assert.Single(await SalesSetup.Payments(ctx).GetOpenCreditsAsync(customerId));
             Assert.Equal((42m, 42m, note.Id), (credit.Amount, credit.RemainingAmount, credit.SourceTrId));
+        }
+
+        [Fact]
+        public async Task A_credit_note_returns_no_more_than_was_invoiced_its_cancel_reverses_it_and_a_used_one_cannot_be_cancelled()
+        {
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "C6X");
+            await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
+            var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Credit note cancel customer");
+            var invoice = StockSetup.NewInvoice(ctx, customerId, item, qty: 4, rate: 20);
+            Assert.True(await StockSetup.Invoices(ctx).AddAsync(invoice));
+            var notes = SalesSetup.CreditNotes(ctx);
+            var note = SalesSetup.ReturnOf(ctx, invoice, 3);
+            Assert.True(await notes.AddAsync(note));
+
+            var over = await Assert.ThrowsAnyAsync<Exception>(() => notes.AddAsync(SalesSetup.ReturnOf(ctx, invoice, 2)));
+            Assert.Contains("more than the invoiced quantity", over.Message);
+
+            Assert.True(await notes.CancelAsync(note.Id, "Entered twice", _t.Login.TenantAppUserId));
+
+            Assert.Equal(6m, await SalesSetup.OnHandAsync(ctx, item.ItemId));
+            Assert.All((await SalesSetup.JournalAsync(ctx, "CreditNote", note.Id)).Values, v => Assert.Equal(0m, v));
+            Assert.Empty(await SalesSetup.Payments(ctx).GetOpenCreditsAsync(customerId));
+
+            var again = SalesSetup.ReturnOf(ctx, invoice, 4);
+            Assert.True(await notes.AddAsync(again));
+            Assert.True(await new CustomerCreditRefundRepository(ctx).AddAsync(new CustomerCreditRefund
+            {
+                VchDateTime = DateTime.Today, BranchId = 1, CustomerId = customerId, PaidFromAccId = StockSetup.Cash, RefundAmount = 10,
+                Note = "Part refund", UserIdAdd = _t.Login.TenantAppUserId
+            }));
+            var used = await Assert.ThrowsAnyAsync<Exception>(() => notes.CancelAsync(again.Id, "Too late", _t.Login.TenantAppUserId));
+            Assert.Contains("already been partially or fully used", used.Message);
         }
     }
 }

@@ -1,4 +1,4 @@
-using Dapper;
+using FiscalApp.Lib.Helpers;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.TransactionRep;
 using FiscalApp.Models;
@@ -6,7 +6,6 @@ using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.TransModels.FinancialModels;
 using FiscalApp.Models.TransModels.SalesModels;
 using FiscalApp.Tests.Stock;
-using MySqlConnector;
 using Xunit;
 
 namespace FiscalApp.Tests.Sales
@@ -33,12 +32,12 @@ namespace FiscalApp.Tests.Sales
 
             var je = await SalesSetup.JournalAsync(ctx, "CustomerPayment", first.Id);
             Assert.Equal((50m, -50m), (je[StockSetup.Cash], je[StockSetup.Receivable]));
-            Assert.Equal(PaymentStatus.Partial, await PaymentStatusOf(ctx, invoice.Id));
+            Assert.Equal(PaymentStatus.Partial, await SalesSetup.PaymentStatusAsync(ctx, invoice.Id));
             Assert.Equal(34m, Assert.Single(await payments.GetUnpaidDueItemsAsync(customerId)).DueAmount);
 
             Assert.True(await payments.AddAsync(SalesSetup.Receipt(ctx, customerId, 34, (invoice, 34))));
 
-            Assert.Equal(PaymentStatus.Paid, await PaymentStatusOf(ctx, invoice.Id));
+            Assert.Equal(PaymentStatus.Paid, await SalesSetup.PaymentStatusAsync(ctx, invoice.Id));
             Assert.Empty(await payments.GetUnpaidDueItemsAsync(customerId));
         }
 
@@ -75,13 +74,13 @@ namespace FiscalApp.Tests.Sales
             Assert.Equal(2, receipt.Lines.Select(l => l.PaymentId).Distinct().Count());
             var je = await SalesSetup.JournalAsync(ctx, "GroupReceipt", id);
             Assert.Equal((136m, -136m), (je[StockSetup.Cash], je[StockSetup.Receivable]));
-            Assert.Equal((PaymentStatus.Paid, PaymentStatus.Paid), (await PaymentStatusOf(ctx, invoiceA.Id), await PaymentStatusOf(ctx, invoiceB.Id)));
+            Assert.Equal((PaymentStatus.Paid, PaymentStatus.Paid), (await SalesSetup.PaymentStatusAsync(ctx, invoiceA.Id), await SalesSetup.PaymentStatusAsync(ctx, invoiceB.Id)));
             Assert.Equal(10m, Assert.Single(await receipts.GetOpenCreditsAsync(a)).RemainingAmount);
 
             Assert.True(await receipts.CancelGroupReceiptAsync(id, "Cheque returned", _t.Login.TenantAppUserId));
 
             Assert.All((await SalesSetup.JournalAsync(ctx, "GroupReceipt", id)).Values, v => Assert.Equal(0m, v));
-            Assert.Equal((PaymentStatus.Unpaid, PaymentStatus.Unpaid), (await PaymentStatusOf(ctx, invoiceA.Id), await PaymentStatusOf(ctx, invoiceB.Id)));
+            Assert.Equal((PaymentStatus.Unpaid, PaymentStatus.Unpaid), (await SalesSetup.PaymentStatusAsync(ctx, invoiceA.Id), await SalesSetup.PaymentStatusAsync(ctx, invoiceB.Id)));
             Assert.Empty(await receipts.GetOpenCreditsAsync(a));
         }
 
@@ -116,10 +115,77 @@ namespace FiscalApp.Tests.Sales
             Assert.All((await SalesSetup.JournalAsync(ctx, "CustomerCreditRefund", refund.Id)).Values, v => Assert.Equal(0m, v));
         }
 
-        internal static async Task<PaymentStatus> PaymentStatusOf(Lib.Repositories.MultiTenancyRep.TenantContext ctx, int invoiceId)
+        [Fact]
+        public async Task A_receipt_cannot_settle_more_than_is_due_and_its_excess_is_held_as_credit_that_pays_the_next_invoice()
         {
-            using var cn = new MySqlConnection(ctx.ConnectionString);
-            return (PaymentStatus)await cn.ExecuteScalarAsync<int>("SELECT PaymentStatus FROM TblInvoiceMaster WHERE Id = @invoiceId", new { invoiceId });
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "C7X");
+            await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
+            var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Over-receipt customer");
+            var (first, second) = (await SalesSetup.InvoicedAsync(ctx, customerId, item), await SalesSetup.InvoicedAsync(ctx, customerId, item));
+            var payments = SalesSetup.Payments(ctx);
+
+            var over = await Assert.ThrowsAnyAsync<Exception>(() => payments.AddAsync(SalesSetup.Receipt(ctx, customerId, 90, (first, 90))));
+            Assert.Contains("exceeds its due amount 84.00", over.Message);
+
+            var receipt = SalesSetup.Receipt(ctx, customerId, 100, (first, 84));
+            Assert.True(await payments.AddAsync(receipt));
+            Assert.Equal(16m, receipt.ExcessAmount);
+            var je = await SalesSetup.JournalAsync(ctx, "CustomerPayment", receipt.Id);
+            Assert.Equal((100m, -100m), (je[StockSetup.Cash], je[StockSetup.Receivable]));
+            Assert.Equal(16m, Assert.Single(await payments.GetOpenCreditsAsync(customerId)).RemainingAmount);
+
+            var withCredit = SalesSetup.Receipt(ctx, customerId, 68, (second, 84));
+            withCredit.CreditApplied = 16;
+            Assert.True(await payments.AddAsync(withCredit));
+
+            Assert.Equal(PaymentStatus.Paid, await SalesSetup.PaymentStatusAsync(ctx, second.Id));
+            Assert.Empty(await payments.GetOpenCreditsAsync(customerId));
+            Assert.Equal(68m, (await SalesSetup.JournalAsync(ctx, "CustomerPayment", withCredit.Id))[StockSetup.Cash]);
+            var locked = await Assert.ThrowsAnyAsync<Exception>(() => payments.CancelAsync(receipt.Id, "Bounced", _t.Login.TenantAppUserId));
+            Assert.Contains("already been used", locked.Message);
+        }
+
+        [Fact]
+        public async Task Cancelling_a_receipt_reverses_its_journal_and_makes_the_invoice_due_again()
+        {
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "C7C");
+            await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
+            var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Receipt cancel customer");
+            var invoice = await SalesSetup.InvoicedAsync(ctx, customerId, item);
+            var payments = SalesSetup.Payments(ctx);
+            var receipt = SalesSetup.Receipt(ctx, customerId, 84, (invoice, 84));
+            Assert.True(await payments.AddAsync(receipt));
+
+            Assert.True(await payments.CancelAsync(receipt.Id, "Cheque bounced", _t.Login.TenantAppUserId));
+
+            Assert.All((await SalesSetup.JournalAsync(ctx, "CustomerPayment", receipt.Id)).Values, v => Assert.Equal(0m, v));
+            Assert.Equal(PaymentStatus.Unpaid, await SalesSetup.PaymentStatusAsync(ctx, invoice.Id));
+            Assert.Equal(84m, Assert.Single(await payments.GetUnpaidDueItemsAsync(customerId)).DueAmount);
+            Assert.Equal(CustomerPaymentStatus.Cancelled, (await payments.GetByIdAsync(receipt.Id))!.Status);
+        }
+
+        [Fact]
+        public async Task An_invoice_over_the_customers_credit_limit_is_refused_until_a_receipt_brings_the_balance_down()
+        {
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "C4L");
+            await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
+            var client = new Client
+            {
+                TypeCode = 'C', ClientTypeId = 1, ClientName = "Credit limit customer", CountryId = 784, CityId = await StockSetup.CityAsync(ctx), CurrencyId = 5,
+                AllowCashInvoice = true, AllowCreditInvoice = true, CreditLimit = 150, IsActive = true, UserIdAdd = _t.Login.TenantAppUserId
+            };
+            Assert.True(await new ClientRepository(ctx).AddAsync(client));
+            var first = await SalesSetup.InvoicedAsync(ctx, client.Id, item);
+            var invoices = StockSetup.Invoices(ctx);
+
+            var refused = await Assert.ThrowsAnyAsync<Exception>(() => invoices.AddAsync(StockSetup.NewInvoice(ctx, client.Id, item, 4, 20)));
+            Assert.IsType<CreditLimitExceededException>(refused.InnerException ?? refused);
+
+            Assert.True(await SalesSetup.Payments(ctx).AddAsync(SalesSetup.Receipt(ctx, client.Id, 84, (first, 84))));
+            Assert.True(await invoices.AddAsync(StockSetup.NewInvoice(ctx, client.Id, item, 4, 20)));
         }
     }
 }

@@ -75,7 +75,7 @@ namespace FiscalApp.Tests.Sales
         public static CustomerPaymentMaster Receipt(TenantContext ctx, int customerId, decimal received, params (InvoiceMaster Invoice, decimal Amount)[] settles) => new()
         {
             VchDateTime = DateTime.Today, BranchId = 1, CustomerId = customerId, PayModeId = 1, DepositAccId = StockSetup.Cash, CurrencyId = 5, ExchangeRate = 1,
-            AmountReceived = received, Status = CustomerPaymentStatus.Confirmed, UserIdAdd = ctx.AuthenticatedUserId!.Value,
+            AmountReceived = received, UserIdAdd = ctx.AuthenticatedUserId!.Value,
             Allocations = settles.Select(s => new CustomerPaymentDetail { InvoiceId = s.Invoice.Id, PayAmount = s.Amount }).ToList()
         };
 
@@ -86,6 +86,13 @@ namespace FiscalApp.Tests.Sales
             return (await cn.QueryAsync<(int AccId, decimal Net)>(
                 "SELECT AccId, SUM(DrAmount - CrAmount) FROM TblJournalEntry WHERE RefType = @refType AND RefTrId = @id GROUP BY AccId", new { refType, id }))
                 .ToDictionary(r => r.AccId, r => r.Net);
+        }
+
+        // An invoice's payment status as its receipts left it.
+        public static async Task<PaymentStatus> PaymentStatusAsync(TenantContext ctx, int invoiceId)
+        {
+            using var cn = new MySqlConnection(ctx.ConnectionString);
+            return (PaymentStatus)await cn.ExecuteScalarAsync<int>("SELECT PaymentStatus FROM TblInvoiceMaster WHERE Id = @invoiceId", new { invoiceId });
         }
 
         // On-hand quantity of an item in the first warehouse.

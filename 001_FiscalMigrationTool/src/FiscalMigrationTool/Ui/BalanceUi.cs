@@ -59,7 +59,7 @@ public static partial class ConsoleWizard
     }
 
     /// <summary>The reconciliation list: one row per client, with the old balance, the new one and the voucher.</summary>
-    static void WriteBalanceCsv(string path, ClientBalanceSnapshot s, DateTime closing, DateTime opening, bool posted)
+    internal static void WriteBalanceCsv(string path, ClientBalanceSnapshot s, DateTime closing, DateTime opening, bool posted)
     {
         static string D(decimal? v) => v?.ToString("0.00", CultureInfo.InvariantCulture) ?? "";
         var sb = new StringBuilder();

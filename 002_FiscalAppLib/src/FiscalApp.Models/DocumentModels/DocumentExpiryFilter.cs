@@ -4,7 +4,7 @@ namespace FiscalApp.Models.DocumentModels
     {
         public int? BranchId { get; set; }
         public int? DocumentTypeId { get; set; }
-        public int OwnerType { get; set; }
+        public DocumentOwnerType? OwnerType { get; set; }
         public string Search { get; set; }
         public int? WithinDays { get; set; }
     }

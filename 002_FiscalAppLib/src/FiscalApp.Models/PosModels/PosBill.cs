@@ -9,11 +9,12 @@ namespace FiscalApp.Models.PosModels
         public int Guests { get; set; }
         public int OrderNo { get; set; }
         public DateTime PrintedAt { get; set; }
-        public decimal RoundOffAmount { get; set; }
+        // the bill's figures are those of its checks still to pay
+        public decimal RoundOffAmount => Checks.Sum(c => c.RoundOffAmount);
         public string TableName { get; set; }
-        public decimal TaxAmount { get; set; }
-        public decimal TaxableAmount { get; set; }
-        public decimal TotalAmount { get; set; }
+        public decimal TaxAmount => Checks.Sum(c => c.TaxAmount);
+        public decimal TaxableAmount => Checks.Sum(c => c.TaxableAmount);
+        public decimal TotalAmount => Checks.Sum(c => c.TotalAmount);
         public string WaiterName { get; set; }
     }
 }

@@ -14,7 +14,7 @@ namespace FiscalApp.Models.ReportModels
         public string PartyName { get; set; }
         public int RefTrId { get; set; }
         public string RefType { get; set; }
-        public string RowType { get; set; }
+        public string RowType { get; set; } = "Line";
         public DateTime TranDate { get; set; }
     }
 }

@@ -157,6 +157,9 @@ WHERE t.`Id` = @Id AND a.`BranchId` = @BranchId AND t.`IsActive` = 1;",
                         throw new InvalidOperationException("Choose another order.");
                     target = await LoadOpenTableOrderAsync(cn, transaction, request.TargetOrderId, device.BranchId, forUpdate: true);
                     await EnsureLockAsync(cn, transaction, target.Id, device, userId);
+                    // moved items land on check 1, which must still be open to pay
+                    if ((await SettledChecksAsync(cn, transaction, target.Id)).Contains(1))
+                        throw new InvalidOperationException($"Check 1 of order #{target.OrderNo} is paid. Move the items to another order.");
                 }
                 else
                 {
