@@ -5,11 +5,9 @@ namespace FiscalApp.Models
     {
         None = 0,
         Exclusive = 1,
-        // the credit note's recalculation names the two kinds by what it does to the line amount:
-        // ExclusiveTax takes the tax out of a tax-inclusive price, InclusiveTax adds it on top
-        InclusiveTax = Exclusive,
+        ExclusiveTax = Exclusive,
         Inclusive = 2,
-        ExclusiveTax = Inclusive,
+        InclusiveTax = Inclusive,
         VatInclusive = Inclusive,
     }
 }

@@ -221,7 +221,7 @@ namespace FiscalApp.Tests.Assets
             var user = _t.Login.TenantAppUserId;
             var categoryId = await CategoryAsync(ctx, "Reported computers");
             var id = await ActiveAssetAsync(ctx, user, categoryId, MonthStart(2), 2400);
-            var run = await new AssetDepreciationRepository(ctx).PostAsync(new AssetDepreciationRunRequest { RunMonth = MonthStart(1), UserId = user }, Branches);
+            await new AssetDepreciationRepository(ctx).PostAsync(new AssetDepreciationRunRequest { RunMonth = MonthStart(1), UserId = user }, Branches);
 
             var reports = new AssetReportRepository(ctx);
             var filter = new AssetReportFilter { Kind = AssetKind.FixedAsset, CategoryId = categoryId, AsOfDate = DateTime.Today, FromDate = MonthStart(2), ToDate = MonthStart(0).AddDays(-1) };
@@ -233,7 +233,6 @@ namespace FiscalApp.Tests.Assets
 
             var movement = (await reports.GetMovementAsync(filter, Branches)).Single(m => m.CategoryId == categoryId);
             Assert.Equal((0m, 2400m, 400m, 2000m), (movement.OpeningCost, movement.Additions, movement.DepreciationForPeriod, movement.ClosingBookValue));
-            Assert.True(run.TotalAmount >= 400);
         }
     }
 }

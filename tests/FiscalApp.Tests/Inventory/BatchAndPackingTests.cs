@@ -24,18 +24,11 @@ namespace FiscalApp.Tests.Inventory
             return new PackingRecordRepository(ctx, new ItemRepository(ctx, units), units);
         }
 
-        // A batch-tracked item whose batches expire 30 days after receipt, best before 5 days and alert 10 days ahead of expiry.
-        private static Task<Item> BatchItemAsync(TenantContext ctx, string code, Action<Item>? more = null) => StockSetup.NewItemAsync(ctx, code, configure: i =>
-        {
-            (i.TrackingMethod, i.DefaultExpiryDayCount, i.DefaultBestBeforeDayCount, i.DefaultAlertDayCount) = (InventoryTrackingMethod.Batch, 30, 5, 10);
-            more?.Invoke(i);
-        });
-
         [Fact]
         public async Task Batches_take_their_dates_from_the_item_or_the_receipt_and_a_date_edit_moves_the_whole_batch()
         {
             var ctx = _t.SignIn();
-            var item = await BatchItemAsync(ctx, "E13");
+            var item = await InventorySetup.BatchItemAsync(ctx, "E13");
             var lot = "L" + Guid.NewGuid().ToString("N")[..6];
             await StockSetup.ReceiveAsync(ctx, item, 10, 5, batches: new List<BatchAllocation>
             {
@@ -59,36 +52,9 @@ namespace FiscalApp.Tests.Inventory
         {
             var ctx = _t.SignIn();
             var user = _t.Login.TenantAppUserId;
-            var fruit = await StockSetup.NewItemAsync(ctx, "FRUIT");
-            var box = await StockSetup.NewItemAsync(ctx, "BOX");
-            var jam = await BatchItemAsync(ctx, "JAM", i => (i.TypeId, i.RequiredPacking) = (ItemType.InventoryAssembly, true));
-            await StockSetup.ReceiveAsync(ctx, fruit, 20, 3);
-            await StockSetup.ReceiveAsync(ctx, box, 10, 2);
-            var boms = new BOMRepository(ctx);
-            var recipe = new BOMMaster
-            {
-                Code = jam.ItemCode, Name = "Jam", Description = "", ItemToProduceId = jam.ItemId, UnitId = jam.BaseUnitId, Qty = 1, BOMType = BOMType.Production, UserIdAdd = user,
-                Details = new List<BOMDetail> { new() { SourceType = BOMLineSourceType.Item, RowItemId = fruit.ItemId, UnitId = fruit.BaseUnitId, Qty = 2 } }
-            };
-            var package = new BOMMaster
-            {
-                Code = jam.ItemCode + "-PK", Name = "Jam two to a box", Description = "", ItemToProduceId = jam.ItemId, UnitId = jam.BaseUnitId, Qty = 2, BOMType = BOMType.Packing, UserIdAdd = user,
-                Details = new List<BOMDetail> { new() { SourceType = BOMLineSourceType.Item, RowItemId = box.ItemId, UnitId = box.BaseUnitId, Qty = 1, RoundDownWhole = true } }
-            };
-            Assert.True(await boms.AddAsync(recipe));
-            Assert.True(await boms.AddAsync(package));
-
             // four jars made into one batch wait for packing at 6 each
-            var lot = "J" + Guid.NewGuid().ToString("N")[..6];
+            var (jam, box, package, build, lot) = await InventorySetup.BatchWaitingForPackingAsync(ctx, user);
             var units = new UnitRepository(ctx);
-            var build = new BuildAssemblyMaster
-            {
-                VchDateTime = DateTime.Today, BranchId = 1, WarehouseId = 1, ItemToProduceId = jam.ItemId, BOMId = recipe.Id, Multiplier = 4, OutputUnitId = jam.BaseUnitId,
-                OutputQty = 4, Status = BuildAssemblyStatus.Assembled, Note = "", ProductionStaffId = await InventorySetup.StaffAsync(ctx, EmployeeType.Production), UserIdAdd = user,
-                OutputBatchAllocations = new List<BatchAllocation> { new() { BatchNumber = lot, Qty = 4 } },
-                Details = new List<BuildAssemblyDetail> { new() { ItemId = fruit.ItemId, ItemName = fruit.ItemName, UnitId = fruit.BaseUnitId, BOMQty = 8, ActualQty = 8, TrackingMethod = fruit.TrackingMethod, BatchAllocations = new() } }
-            };
-            Assert.True(await new BuildAssemblyRepository(ctx, boms, new ItemRepository(ctx, units), units).AddAsync(build));
             var packing = Packing(ctx);
             Assert.Equal(4m, (await packing.GetPackingQueueAsync(1)).Single(q => q.BatchNumber == lot).RemainingQty);
             Assert.Equal(lot, (await packing.GetBatchesForAssembly(build.Id)).Single().BatchNumber);

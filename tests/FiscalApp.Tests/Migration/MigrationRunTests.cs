@@ -52,12 +52,11 @@ namespace FiscalApp.Tests.Migration
             Assert.Equal(clients, await _m.ScalarAsync<long>("SELECT COUNT(*) FROM TblClient"));
             Assert.Equal(0, await _m.ScalarAsync<long>("SELECT COUNT(*) FROM MigrationIdMap"));
 
-            var report = Path.Combine(Path.GetTempPath(), _m.OldDb + "_test.txt");
+            var report = Path.Combine(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "reports")).FullName, _m.OldDb + "_test.txt");
             ConsoleWizard.WriteReport(report, "run.log", _m.Profile(), true, StageCatalog.All.ToList(), results, outcome, null, TimeSpan.FromSeconds(3));
             var text = File.ReadAllText(report);
             Assert.Contains("TEST RUN (nothing saved)", text);
             Assert.Contains("Result   : TestRunRolledBack", text);
-            File.Delete(report);
         }
 
         [Fact]

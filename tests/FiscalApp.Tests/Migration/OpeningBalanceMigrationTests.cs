@@ -12,7 +12,8 @@ namespace FiscalApp.Tests.Migration
         public OpeningBalanceMigrationTests(MigratedFixture m) => _m = m;
 
         private int BranchId => _m.Tenant.Login.AllowedBranches.First().BranchId;
-        private string Preview(string name) => Path.Combine(Path.GetTempPath(), _m.OldDb + name);
+        // previews go where the wizard puts them: reports/ beside the binary
+        private string Preview(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "reports")).FullName, _m.OldDb + name);
 
         [Fact]
         public async Task T4_status_counts_each_stage_in_the_old_and_new_database_and_what_is_migrated()

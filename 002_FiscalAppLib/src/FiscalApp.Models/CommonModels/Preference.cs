@@ -71,9 +71,9 @@ namespace FiscalApp.Models.CommonModels
         public string? EInvoiceGatewayApiKeyEncrypted { get; set; }
         public string EInvoiceGatewayUrl { get; set; }
         public int EInvoiceRegime { get; set; }
-        public string EgsClientUid { get; set; }
+        public Guid? EgsClientUid { get; set; }
         public string EgsComputerUniqueId { get; set; }
-        public string EgsDeviceUid { get; set; }
+        public Guid? EgsDeviceUid { get; set; }
         public bool EnableDispatchCenter { get; set; }
         public int FirstInvoiceNumber { get; set; }
         public int Id { get; set; }
@@ -88,7 +88,7 @@ namespace FiscalApp.Models.CommonModels
         public string? UaeAspClientSecretEncrypted { get; set; }
         public string? UaeAspCode { get; set; }
         public int? UaeAspEnvironment { get; set; }
-        public DateTime UaeEInvoiceStartDate { get; set; }
+        public DateTime? UaeEInvoiceStartDate { get; set; }
         // A copy to hand to the client: the encrypted gateway key and ASP secret stay on the server.
         public Preference WithoutSecrets()
         {

@@ -19,7 +19,7 @@ namespace FiscalApp.Models.EInvoicingModels
         public string? UaeAspClientSecret { get; set; }
         public string UaeAspCode { get; set; }
         public int? UaeAspEnvironment { get; set; }
-        public DateTime UaeEInvoiceStartDate { get; set; }
+        public DateTime? UaeEInvoiceStartDate { get; set; }
         public ZatcaEnvironment? ZatcaEnvironment { get; set; }
         public DateTime? ZatcaPhase2StartDate { get; set; }
     }

@@ -8,5 +8,6 @@ namespace FiscalApp.Models.MobileModels
         public string? Name { get; set; }
         public int Qty { get; set; }
         public decimal SharePercent { get; set; }
+        public string? SubLabel { get; set; }
     }
 }

@@ -1082,12 +1082,12 @@ WHERE `Id` = @Id;";
 
                 switch (taxType)
                 {
-                    case TaxType.ExclusiveTax:
+                    case TaxType.InclusiveTax:
                         line.LineTaxableAmount = Math.Round(line.LineAmountAfterDiscount / (1 + (taxRate / 100)), 2, MidpointRounding.AwayFromZero);
                         line.LineTaxAmount = Math.Round(line.LineAmountAfterDiscount - line.LineTaxableAmount, 2, MidpointRounding.AwayFromZero);
                         line.LineAmountWithTax = line.LineAmountAfterDiscount;
                         break;
-                    case TaxType.InclusiveTax:
+                    case TaxType.ExclusiveTax:
                         line.LineTaxableAmount = line.LineAmountAfterDiscount;
                         line.LineTaxAmount = Math.Round(line.LineTaxableAmount * (taxRate / 100), 2, MidpointRounding.AwayFromZero);
                         line.LineAmountWithTax = line.LineTaxableAmount + line.LineTaxAmount;

@@ -15,7 +15,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
         public int CustomerId { get; set; }
-        public List<CreditNoteDetail> Details { get; set; }
+        public List<CreditNoteDetail> Details { get; set; } = new();
         public decimal DocumentDiscountAmount { get; set; }
         public DiscountType DocumentDiscountType { get; set; }
         public decimal DocumentDiscountValue { get; set; }

@@ -23,12 +23,16 @@ namespace FiscalApp.Lib.Services
                 if (_browser != null && _browser.IsConnected)
                     return _browser;
 
-                // Downloads the Chromium build if it isn't already there.
-                await new BrowserFetcher().DownloadAsync();
+                // The host may name an installed Chromium (PUPPETEER_EXECUTABLE_PATH, e.g. /usr/bin/chromium);
+                // otherwise the Chromium build is downloaded if it isn't already there.
+                var executablePath = Environment.GetEnvironmentVariable("PUPPETEER_EXECUTABLE_PATH");
+                if (string.IsNullOrWhiteSpace(executablePath))
+                    await new BrowserFetcher().DownloadAsync();
 
                 _browser = await Puppeteer.LaunchAsync(new LaunchOptions
                 {
                     Headless = true,
+                    ExecutablePath = string.IsNullOrWhiteSpace(executablePath) ? null : executablePath,
                     Args = new[] { "--no-sandbox", "--disable-setuid-sandbox" }
                 });
                 return _browser;

@@ -38,7 +38,7 @@ public class ReceiptPaymentRepository : MasterBase, IReceiptPaymentRepository
             "m.`ExchangeRate`", "m.`BankCharges`"),
         // Committed cash sale: the listed statuses with InvoiceMode = CashSale.
         Src("CashSaleReceipts", "Invoice", "TblInvoiceMaster", "CustomerId",
-            $"m.`Status` IN {In(InvoiceStatus.Draft, InvoiceStatus.Finalized)} AND m.`InvoiceMode` = {(int)InvoiceMode.CashSale}",
+            $"m.`Status` IN {In(InvoiceStatus.Finalized, InvoiceStatus.FullySettled)} AND m.`InvoiceMode` = {(int)InvoiceMode.CashSale}",
             "m.`PayModeId`", "m.`MasAccId`", "NULLIF(m.`RefNumber`, '')", "m.`TotalAmountWithTax`",
             "m.`ExchangeRate`"),
         Src("PdcReceived", "PDCReceipt", "TblPDCReceipt", "CustomerId",
