@@ -152,12 +152,12 @@ namespace EInvoiceStandIn
     internal static class Program
     {
         /// <summary>
-        /// Usage: EInvoiceStandIn [port] [seed.json]; the port also comes from EINVOICE_STANDIN_PORT (default 8444). The seed
+        /// Usage: EInvoiceStandIn [port] [seed.json]; the port also comes from EINVOICE_STANDIN_PORT (default 8445). The seed
         /// file holds { "Devices": [...], "ClearTaxAccounts": [...], "ZalraroPartners": [...], "Participants": [...] }.
         /// </summary>
         private static async Task Main(string[] args)
         {
-            var port = int.Parse(args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("EINVOICE_STANDIN_PORT") ?? "8444");
+            var port = int.Parse(args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("EINVOICE_STANDIN_PORT") ?? "8445");
             await using var api = await EInvoiceApi.StartAsync(port);
             if (args.Length > 1)
             {

@@ -1,4 +1,3 @@
-using Dapper;
 using EInvoiceStandIn;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.CompanyRep;
@@ -15,7 +14,6 @@ using FiscalApp.Models.TransModels.SalesModels;
 using FiscalApp.Tests.Stock;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Caching.Memory;
-using MySqlConnector;
 using Xunit;
 
 namespace FiscalApp.Tests.EInvoicing
@@ -123,6 +121,28 @@ namespace FiscalApp.Tests.EInvoicing
                 c.PostalCode = "13211";
                 c.AdditionalNo = "3344";
             });
+
+        // A business customer in Dubai with its TRN, whose Peppol endpoint id is the TRN's first ten digits.
+        public const string BuyerTrn = "100987654300003", BuyerEndpoint = "1009876543";
+
+        public static Task<int> UaeBusinessAsync(TenantContext ctx) =>
+            CustomerAsync(ctx, "Emirates Build", Uae, c =>
+            {
+                c.VatRegNo = BuyerTrn;
+                c.CompanyName = "Emirates Build LLC";
+                c.StreetName = "Al Wasl Road";
+                c.BuildingNo = "Villa 12";
+            });
+
+        // UAE e-invoicing (Peppol) for the company, through the given ASP.
+        public static async Task UaeAsync(TenantContext ctx, string aspCode, string? clientId = null, string? clientSecret = null)
+        {
+            var prefs = new PreferenceRepository(ctx);
+            await prefs.EnsureRegimeFitsCountryAsync(3);
+            Assert.True(await prefs.SaveEInvoiceSettingsAsync(3, null, null, ctx.AuthenticatedUserId!.Value));
+            Assert.True(await prefs.SaveUaeAspAsync(aspCode, clientId == null ? null : 1, clientId,
+                clientSecret == null ? null : Protector.Encrypt(clientSecret), null));
+        }
 
         public static InvoiceRepository Invoices(TenantContext ctx, EInvoiceDispatchService dispatch)
         {

@@ -61,6 +61,11 @@ namespace FiscalApp.Tests.Pos
             Assert.Equal(new[] { ticket.Id, receipt.Id }, poll.Jobs.Where(j => j.PrinterId == kitchenPrinter || j.PrinterId == till.PrinterId).Select(j => j.JobId));
             Assert.Contains(poll.Printers, p => p.Id == kitchenPrinter && p.Address == "192.168.1.60");
 
+            // it fetches the receipt as ESC/POS: initialise, kick the drawer, then the template rendered (Chromium) as raster images
+            var escPos = Convert.FromBase64String((await printing.GetJobDataAsync(deviceId, branchId, receipt.Id, 240)).DataBase64);
+            Assert.Equal(new byte[] { 0x1B, 0x40, 0x1B, 0x70 }, escPos[..4]);
+            Assert.True(escPos.AsSpan().IndexOf(new byte[] { 0x1D, 0x76, 0x30, 0x00, 72, 0 }) > 0);   // GS v 0, 576 dots wide
+
             // a printer the agent cannot reach shows on the till
             await printing.ReportPrintersAsync(branchId, new List<PosAgentPrinterCheck> { new() { PrinterId = kitchenPrinter, Ok = false, Error = "Paper out" } });
             var status = await sales.GetPrintStatusAsync(till.Token, till.CashierId);

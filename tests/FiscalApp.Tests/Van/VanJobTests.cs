@@ -1,8 +1,10 @@
+using FiscalApp.Lib.Helpers;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Lib.Repositories.VanRepos;
 using FiscalApp.Models;
+using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.TransModels.SalesModels;
 using FiscalApp.Models.VanSaleModels;
 using FiscalApp.Tests.MasterData;
@@ -80,7 +82,7 @@ namespace FiscalApp.Tests.Van
             var report = (await sessions.GetDailyReportAsync(day.Id))!;
             Assert.Equal((2, 42m, 40m, -2m), (report.Session.Status, report.Session.CashExpected, report.Session.CashCollected, report.Session.CashVariance));
             Assert.Equal((1, 42m, 42m, 0m, 2m), (report.SalesCount, report.TotalSales, report.CashSales, report.CreditSales, report.TotalTax));
-            Assert.Equal("Van 1", report.VanName);
+            Assert.Contains("Van 1 (VAN-1)", VanDailyReportHtmlBuilder.Build(report));
             _t.SignIn();
             var closed = await Assert.ThrowsAnyAsync<Exception>(() => StockSetup.Invoices(ctx).CancelAsync(saleId, "Wrong customer", _t.Login.TenantAppUserId));
             Assert.Contains("closed van day", closed.Message);
@@ -100,11 +102,15 @@ namespace FiscalApp.Tests.Van
             var crew = await VanSetup.CrewAsync(ctx);
             var item = await StockSetup.NewItemAsync(ctx, "I3");
             await MasterSetup.StockInAsync(ctx, item, 1, crew.WarehouseId, 10, 12.5m);
-            var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Van credit customer");
             var undeposited = (await new PreferenceRepository(ctx).GetAsync()).AccIdUndepositedFunds!.Value;
             var day = await VanSetup.OpenDayAsync(ctx, crew);
             crew.SignIn();
             var vanSales = VanSetup.Sales(ctx);
+            var customerId = await new ClientRepository(ctx).AddFromVanAsync(new AddClientFromVanRequest
+            {
+                ClientName = "Al Ras grocery", PhoneNo = "+971 50 123 4567", BillAddress = "Al Ras, Deira", LocationLat = 25.2686m, LocationLng = 55.2962m,
+                LocationAccuracy = 10, UserIdAdd = crew.DriverId
+            });
 
             var invoiceId = await vanSales.SaveVanSaleAsync(VanSetup.Sale(crew, customerId, item, 3, 20, cash: false), false, false, crew.DriverId);
 

@@ -20,8 +20,8 @@ namespace FiscalApp.Tests.Van
     [CollectionDefinition("van")]
     public sealed class VanCollection : ICollectionFixture<TenantFixture> { }
 
-    // A van on the road as the back office sets it up: a driver whose role sells, collects and opens and closes
-    // the day, a warehouse holding the van's stock, and the van itself; the driver reaches every branch.
+    // A van on the road as the back office sets it up: a driver whose role sells, collects, adds customers and opens
+    // and closes the day, a warehouse holding the van's stock, and the van itself; the driver reaches every branch.
     public static class VanSetup
     {
         public const int CashPayMode = 1;
@@ -30,7 +30,7 @@ namespace FiscalApp.Tests.Van
 
         private static readonly AppActivity[] DriverRights =
         {
-            AppActivity.Sales, AppActivity.Invoice, AppActivity.InvoiceReceipt, AppActivity.TblVanDaySession, AppActivity.TblVanDayClose
+            AppActivity.Sales, AppActivity.Invoice, AppActivity.InvoiceReceipt, AppActivity.Customer, AppActivity.TblVanDaySession, AppActivity.TblVanDayClose
         };
 
         public static VanDaySessionRepository Sessions(TenantContext ctx) => new(ctx);

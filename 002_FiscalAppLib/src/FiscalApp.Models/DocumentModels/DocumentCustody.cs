@@ -7,7 +7,8 @@ namespace FiscalApp.Models.DocumentModels
         public string? BranchName { get; set; }
         public DateTime? ConsentDate { get; set; }
         public bool ConsentGiven { get; set; }
-        public int? DaysOverdue { get; set; }
+        public int? DaysOverdue => Status == DocumentCustodyStatus.TemporarilyOut && ExpectedReturnDate < DateTime.Today
+            ? (DateTime.Today - ExpectedReturnDate.Value.Date).Days : null;
         public string? Description { get; set; }
         public string? DocumentNo { get; set; }
         public int? DocumentRecordId { get; set; }

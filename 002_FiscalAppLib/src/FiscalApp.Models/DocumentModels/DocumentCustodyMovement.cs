@@ -4,6 +4,9 @@ namespace FiscalApp.Models.DocumentModels
     {
         public DateTime? ExpectedReturnDate { get; set; }
         public int Id { get; set; }
+        public DateTime MovementDate { get; set; }
         public DocumentCustodyMovementType MovementType { get; set; }
+        public string? PersonName { get; set; }
+        public string? Reason { get; set; }
     }
 }

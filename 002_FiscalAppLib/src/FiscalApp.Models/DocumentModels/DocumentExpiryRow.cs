@@ -9,7 +9,8 @@ namespace FiscalApp.Models.DocumentModels
         public string DocumentTypeName { get; set; }
         public string? DocumentTypeRegionalName { get; set; }
         public DateTime ExpiryDate { get; set; }
-        public bool FromHrFile { get; set; }
+        // an expiry date of the HR file (passport, ID, labour card, contract) rather than a document record
+        public bool FromHrFile => RecordId == null;
         public string? OwnerCode { get; set; }
         public int? OwnerId { get; set; }
         public string OwnerName { get; set; }

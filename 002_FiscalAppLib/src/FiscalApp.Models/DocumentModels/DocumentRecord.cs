@@ -2,8 +2,15 @@ namespace FiscalApp.Models.DocumentModels
 {
     public class DocumentRecord
     {
-        public int AlertDays { get; set; }
-        public string AttachmentRefType { get; set; }
+        public int? AlertDays { get; set; }
+        // TblTransactionDocument.RefType of the record's attached copies
+        public string AttachmentRefType => OwnerType switch
+        {
+            DocumentOwnerType.Employee => "EmployeeDocument",
+            DocumentOwnerType.FixedAsset => "AssetDocument",
+            DocumentOwnerType.Other => "OtherDocument",
+            _ => "CompanyDocument",
+        };
         public int? BranchId { get; set; }
         public string? DocumentNo { get; set; }
         public int DocumentTypeId { get; set; }

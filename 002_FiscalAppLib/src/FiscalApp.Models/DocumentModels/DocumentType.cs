@@ -8,6 +8,6 @@ namespace FiscalApp.Models.DocumentModels
         public bool IsActive { get; set; }
         public string Name { get; set; }
         public string? RegionalName { get; set; }
-        public int RenewalMonths { get; set; }
+        public int? RenewalMonths { get; set; }
     }
 }

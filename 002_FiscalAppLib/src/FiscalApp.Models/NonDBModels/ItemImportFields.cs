@@ -13,7 +13,7 @@ namespace FiscalApp.Models.NonDBModels
             ("BaseUnitCode", "Base Unit", true),
             ("BaseSellPrice", "Sell Price", true),
             ("BaseCostPrice", "Cost Price", false),
-            ("ItemCategoryName", "Category", false),
+            ("ItemCategoryName", "Category", true),
             ("ItemSubCategoryName", "Sub Category", false),
             ("Barcode", "Barcode", false),
             ("Description", "Description", false),

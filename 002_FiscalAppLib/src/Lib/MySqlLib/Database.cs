@@ -375,7 +375,7 @@ WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'TblCompanies' AND COLUMN_NAME 
   `RefTrId` INT NOT NULL,
   `DocumentNo` VARCHAR(50) NULL,
   `AspUuid` VARCHAR(50) NULL,                   -- set once the ASP accepted it = billable
-  `AspStatus` VARCHAR(20) NULL,                 -- QUEUED / SUCCESS / FAILED / REJECTED
+  `AspStatus` VARCHAR(40) NULL,                 -- QUEUED / SUCCESS / FAILED / REJECTED
   `RawResponse` MEDIUMTEXT NULL,
   `FirstSubmittedAt` DATETIME NOT NULL DEFAULT UTC_TIMESTAMP(),
   `UpdatedAt` DATETIME NULL ON UPDATE CURRENT_TIMESTAMP(),

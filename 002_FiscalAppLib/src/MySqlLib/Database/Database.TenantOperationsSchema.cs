@@ -1276,6 +1276,8 @@ public partial class Database : MySqlDb
     `LastReopenReason` VARCHAR(500) NULL,
     `LastReopenedByUserId` INT NULL,
     `LastReopenedAt` DATETIME NULL,
+    `OpenVanId` INT AS (CASE WHEN `Status` = 1 THEN `VanId` END) PERSISTENT,   -- one open day per van
+    UNIQUE KEY `UQ_TblVanDaySession_OpenVan` (`OpenVanId`),
     INDEX `IX_TblVanDaySession_Van` (`VanId`, `Status`),
     INDEX `IX_TblVanDaySession_Date` (`VanId`, `BusinessDate`),
     CONSTRAINT `FK_TblVanDaySession_Van` FOREIGN KEY (`VanId`) REFERENCES `TblVan`(`Id`) ON DELETE RESTRICT

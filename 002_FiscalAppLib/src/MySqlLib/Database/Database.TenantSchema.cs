@@ -1661,7 +1661,7 @@ public partial class Database : MySqlDb
     `SellerNameArSnapshot` VARCHAR(255) NULL,
     `SellerVatNumberSnapshot` VARCHAR(50) NULL,
     `AspCode` VARCHAR(30) NULL,
-    `AspStatus` VARCHAR(20) NULL COMMENT 'QUEUED / SUCCESS / FAILED as the ASP reports it',
+    `AspStatus` VARCHAR(40) NULL COMMENT 'QUEUED / SUCCESS / FAILED as the ASP reports it',
     `LastCheckedAt` DATETIME NULL,
     `CreatedAt` DATETIME NOT NULL DEFAULT UTC_TIMESTAMP(),
     UNIQUE KEY `UQ_TblEInvoiceRecord_Ref` (`RefType`, `RefTrId`)

@@ -259,6 +259,8 @@ public class ItemImportRepository : MasterBase, IItemImportRepository
                 bool saved;
                 bool wasUpdate = existingItemId.HasValue;
                 if (wasUpdate)
+                    item.UserIdModify = userId;
+                if (wasUpdate)
                     saved = await _itemRepo.UpdateWithAutoResolveAsync(item, categoryName, unitCode, Get("ItemSubCategoryName", r));
                 else
                     saved = await _itemRepo.AddWithAutoResolveAsync(item, categoryName, unitCode, Get("ItemSubCategoryName", r));

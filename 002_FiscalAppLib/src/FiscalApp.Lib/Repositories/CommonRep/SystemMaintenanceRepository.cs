@@ -90,7 +90,8 @@ namespace FiscalApp.Lib.Repositories.CommonRep
         // the reset otherwise, because an uncleared table would land rows on new documents.
         private static readonly HashSet<string> KeptTablesWithDocumentColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "TblAccount" // opening-balance source markers; masters and balances are kept
+            "TblAccount", // opening-balance source markers; masters and balances are kept
+            "TblBOMDetail" // SourceType says whether a BOM line takes an item or another BOM
         };
 
         // Every table holding a reference to documents is found from the schema itself — any

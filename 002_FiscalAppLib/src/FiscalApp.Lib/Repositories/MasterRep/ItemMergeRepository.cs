@@ -19,7 +19,7 @@ namespace FiscalApp.Lib.Repositories.MasterRep
         /// <summary>Tables that are handled explicitly — never repointed blindly.</summary>
         static readonly HashSet<string> SpecialTables = new(StringComparer.OrdinalIgnoreCase)
         {
-            "TblItem", "TblItemUnit", "TblPriceListDtl", "TblPackingRemainder",
+            "TblItem", "TblItemUnit", "TblPriceListDtl", "TblPackingRemainder", "TblCostAdjustmentQueue",
         };
 
         static readonly Regex SafeName = new(@"^[A-Za-z0-9_]+$");
@@ -118,6 +118,16 @@ WHERE s.`PackagingItemId` = @Source;",
                     string sql = $"UPDATE `{table.Table}` SET `{table.Column}` = @Target WHERE `{table.Column}` = @Source;";
                     await cn.ExecuteAsync(sql, p, transaction, commandTimeout: LongTimeout);
                 }
+
+                // The cost queue holds one row per item: the source's row (also the one its moved stock rows
+                // have just queued) joins the target's, from the earlier date.
+                await cn.ExecuteAsync(@"
+INSERT INTO `TblCostAdjustmentQueue` (`ItemId`, `FromDate`)
+SELECT @Target, s.`SourceDate` FROM (SELECT `FromDate` AS SourceDate FROM `TblCostAdjustmentQueue` WHERE `ItemId` = @Source) s
+ON DUPLICATE KEY UPDATE `FromDate` = LEAST(`FromDate`, s.`SourceDate`);",
+                    p, transaction);
+
+                await cn.ExecuteAsync("DELETE FROM `TblCostAdjustmentQueue` WHERE `ItemId` = @Source;", p, transaction);
 
                 // 5. The source item is deleted, or deactivated when it is kept.
                 if (request.DeleteSource)

@@ -36,14 +36,20 @@ JOIN `TblJournalEntry` je ON je.`Id` = ab.`TrId` AND je.`RefType` = 'VendorCredi
 JOIN `TmpVendorRefundFix` t ON t.`RefTrId` = je.`RefTrId`
 SET ab.`AccBalance` = -ab.`AccBalance`;
 
--- MySQL assigns left to right, so the swap goes through the sum: D' = D + C, C' = D' - C = D, D'' = D' - C' = C.
-UPDATE `TblJournalEntry` je
+-- The order a multi-table UPDATE assigns in is not fixed (MariaDB reads the old values), so the swap reads the saved amounts.
+DROP TEMPORARY TABLE IF EXISTS `TmpVendorRefundLines`;
+CREATE TEMPORARY TABLE `TmpVendorRefundLines` (`Id` INT NOT NULL PRIMARY KEY)
+SELECT je.`Id`, je.`DrAmount`, je.`CrAmount`
+FROM `TblJournalEntry` je
 JOIN `TmpVendorRefundFix` t ON t.`RefTrId` = je.`RefTrId`
-SET je.`DrAmount` = je.`DrAmount` + je.`CrAmount`,
-    je.`CrAmount` = je.`DrAmount` - je.`CrAmount`,
-    je.`DrAmount` = je.`DrAmount` - je.`CrAmount`
 WHERE je.`RefType` = 'VendorCreditRefund';
 
+UPDATE `TblJournalEntry` je
+JOIN `TmpVendorRefundLines` s ON s.`Id` = je.`Id`
+SET je.`DrAmount` = s.`CrAmount`,
+    je.`CrAmount` = s.`DrAmount`;
+
+DROP TEMPORARY TABLE `TmpVendorRefundLines`;
 DROP TEMPORARY TABLE `TmpVendorRefundFix`;";
                 await cn.ExecuteAsync(SqlQuery, null, transaction, 180);
                 transaction.Commit();

@@ -221,11 +221,13 @@ public partial class KsaPhase2Provider : IEInvoiceProvider
             if (problems.Count > 0) return Failed(string.Join(" ", problems), state.Icv);
         }
 
+        // Numbered first: a document held back keeps its place in the ICV chain.
+        int icv = await _egs.AssignIcvAsync(refType, doc.Id);
         EgsBlockingDocument? blocking = await _egs.GetBlockingDocumentAsync(refType, doc.Id);
         if (blocking != null)
-            return Hold(state, $"the pending document {blocking.FullVchNo ?? blocking.RefType + " " + blocking.RefTrId} to be accepted by ZATCA first.");
+            return Hold(new EgsSendState { Status = state.Status, Icv = icv },
+                $"the pending document {blocking.FullVchNo ?? blocking.RefType + " " + blocking.RefTrId} to be accepted by ZATCA first.");
 
-        int icv = await _egs.AssignIcvAsync(refType, doc.Id);
         EgsInvoiceRequest request = BuildRequest(doc, icv, config);
 
         using HttpClient http = CreateClient(config);
