@@ -8,17 +8,10 @@
 // endpoint and trusts its certificate only. A platform partner ASP's base URL, and the EGS gateway URL, are BaseUrl.
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
+using StandIns;
 
 namespace EInvoiceStandIn
 {
@@ -61,11 +54,8 @@ namespace EInvoiceStandIn
         /// <summary>Starts listening on 127.0.0.1 (port 0 = any free port).</summary>
         public static async Task<EInvoiceApi> StartAsync(int port = 0)
         {
-            var certificate = CreateCertificate();
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(certificate)));
-            var app = builder.Build();
+            var certificate = StandInHost.CreateCertificate("e-invoicing stand-in", HostNames.Append("localhost"), IPAddress.Loopback);
+            var app = StandInHost.Build(certificate, port);
 
             var requests = new ConcurrentQueue<string>();
             app.Use(async (context, next) =>
@@ -81,37 +71,15 @@ namespace EInvoiceStandIn
             clearTax.Map(app);
             zalraro.Map(app);
 
-            await app.StartAsync();
-            var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-            return new EInvoiceApi(app, certificate, new Uri(address).Port, egs, clearTax, zalraro, network, requests);
+            return new EInvoiceApi(app, certificate, await StandInHost.StartAsync(app), egs, clearTax, zalraro, network, requests);
         }
 
-        private SocketsHttpHandler CreateHandler() => new()
+        private SocketsHttpHandler CreateHandler() => StandInHost.CreateHandler(Certificate, Port, endpoint =>
         {
-            ConnectCallback = async (context, cancellationToken) =>
-            {
-                var host = context.DnsEndPoint.Host;
-                var ours = HostNames.Contains(host, StringComparer.OrdinalIgnoreCase)
-                           || (host is "127.0.0.1" or "localhost" && context.DnsEndPoint.Port == Port);
-                if (!ours)
-                    throw new HttpRequestException($"{host}:{context.DnsEndPoint.Port} is not served here.");
-                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-                try
-                {
-                    await socket.ConnectAsync(IPAddress.Loopback, Port, cancellationToken);
-                    return new NetworkStream(socket, ownsSocket: true);
-                }
-                catch
-                {
-                    socket.Dispose();
-                    throw;
-                }
-            },
-            SslOptions = new SslClientAuthenticationOptions
-            {
-                RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == Certificate.GetCertHashString()
-            }
-        };
+            var ours = HostNames.Contains(endpoint.Host, StringComparer.OrdinalIgnoreCase)
+                       || (endpoint.Host is "127.0.0.1" or "localhost" && endpoint.Port == Port);
+            return ours ? null : $"{endpoint.Host}:{endpoint.Port} is not served here.";
+        });
 
         private sealed class ClientFactory(HttpMessageHandler handler) : IHttpClientFactory
         {
@@ -122,20 +90,6 @@ namespace EInvoiceStandIn
         {
             await _app.StopAsync();
             await _app.DisposeAsync();
-        }
-
-        private static X509Certificate2 CreateCertificate()
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=e-invoicing stand-in", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var names = new SubjectAlternativeNameBuilder();
-            foreach (var host in HostNames)
-                names.AddDnsName(host);
-            names.AddDnsName("localhost");
-            names.AddIpAddress(IPAddress.Loopback);
-            request.CertificateExtensions.Add(names.Build());
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
         }
     }
 

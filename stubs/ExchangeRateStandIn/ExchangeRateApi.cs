@@ -5,18 +5,10 @@
 // it here through the HttpClient it hands the service: CreateClient() connects open.er-api.com to this endpoint
 // and trusts this endpoint's certificate only.
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
+using StandIns;
 
 namespace ExchangeRateStandIn
 {
@@ -48,11 +40,8 @@ namespace ExchangeRateStandIn
         /// <summary>Starts listening on 127.0.0.1 (port 0 = any free port).</summary>
         public static async Task<ExchangeRateApi> StartAsync(int port = 0)
         {
-            var certificate = CreateCertificate();
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(certificate)));
-            var app = builder.Build();
+            var certificate = StandInHost.CreateCertificate(HostName, new[] { HostName });
+            var app = StandInHost.Build(certificate, port);
             ExchangeRateApi? api = null;
 
             // the real API answers an unknown base currency with 404 and "unsupported-code"
@@ -66,52 +55,18 @@ namespace ExchangeRateStandIn
                 return Results.Json(new Dictionary<string, object> { ["result"] = "success", ["base_code"] = code, ["rates"] = rates });
             });
 
-            await app.StartAsync();
-            var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-            api = new ExchangeRateApi(app, certificate, new Uri(address).Port);
+            api = new ExchangeRateApi(app, certificate, await StandInHost.StartAsync(app));
             return api;
         }
 
         /// <summary>An HttpClient for ExchangeRateService whose connections to open.er-api.com reach this endpoint.</summary>
-        public HttpClient CreateClient() => new(new SocketsHttpHandler
-        {
-            ConnectCallback = async (context, cancellationToken) =>
-            {
-                if (!string.Equals(context.DnsEndPoint.Host, HostName, StringComparison.OrdinalIgnoreCase))
-                    throw new HttpRequestException($"Only {HostName} is served here.");
-                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-                try
-                {
-                    await socket.ConnectAsync(IPAddress.Loopback, Port, cancellationToken);
-                    return new NetworkStream(socket, ownsSocket: true);
-                }
-                catch
-                {
-                    socket.Dispose();
-                    throw;
-                }
-            },
-            SslOptions = new SslClientAuthenticationOptions
-            {
-                RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == Certificate.GetCertHashString()
-            }
-        });
+        public HttpClient CreateClient() => new(StandInHost.CreateHandler(Certificate, Port,
+            endpoint => string.Equals(endpoint.Host, HostName, StringComparison.OrdinalIgnoreCase) ? null : $"Only {HostName} is served here."));
 
         public async ValueTask DisposeAsync()
         {
             await _app.StopAsync();
             await _app.DisposeAsync();
-        }
-
-        private static X509Certificate2 CreateCertificate()
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=" + HostName, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddDnsName(HostName);
-            request.CertificateExtensions.Add(names.Build());
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
         }
     }
 

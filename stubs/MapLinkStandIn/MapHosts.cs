@@ -5,18 +5,10 @@
 // it here through the "geo-link" client its IHttpClientFactory hands out: ClientFactory() connects those host names to
 // this endpoint, trusts this endpoint's certificate only and leaves redirects to the resolver, hop by hop.
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
+using StandIns;
 
 namespace MapLinkStandIn
 {
@@ -52,11 +44,8 @@ namespace MapLinkStandIn
         /// <summary>Starts listening on 127.0.0.1 (port 0 = any free port).</summary>
         public static async Task<MapHosts> StartAsync(int port = 0)
         {
-            var certificate = CreateCertificate();
-            var builder = WebApplication.CreateSlimBuilder();
-            builder.Logging.ClearProviders();
-            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, o => o.UseHttps(certificate)));
-            var app = builder.Build();
+            var certificate = StandInHost.CreateCertificate(HostNames[0], HostNames);
+            var app = StandInHost.Build(certificate, port);
             MapHosts? hosts = null;
 
             app.MapGet("/{**path}", (HttpContext context) =>
@@ -68,37 +57,18 @@ namespace MapLinkStandIn
                 return link.Location != null ? Results.Redirect(link.Location) : Results.Content(link.Html, "text/html; charset=utf-8");
             });
 
-            await app.StartAsync();
-            var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-            hosts = new MapHosts(app, certificate, new Uri(address).Port);
+            hosts = new MapHosts(app, certificate, await StandInHost.StartAsync(app));
             return hosts;
         }
 
         /// <summary>An HttpClient whose connections to the map hosts reach this endpoint; redirects are not followed.</summary>
-        public HttpClient CreateClient() => new(new SocketsHttpHandler
+        public HttpClient CreateClient()
         {
-            AllowAutoRedirect = false,
-            ConnectCallback = async (context, cancellationToken) =>
-            {
-                if (!HostNames.Contains(context.DnsEndPoint.Host, StringComparer.OrdinalIgnoreCase))
-                    throw new HttpRequestException($"Only {string.Join(", ", HostNames)} are served here.");
-                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
-                try
-                {
-                    await socket.ConnectAsync(IPAddress.Loopback, Port, cancellationToken);
-                    return new NetworkStream(socket, ownsSocket: true);
-                }
-                catch
-                {
-                    socket.Dispose();
-                    throw;
-                }
-            },
-            SslOptions = new SslClientAuthenticationOptions
-            {
-                RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == Certificate.GetCertHashString()
-            }
-        });
+            var handler = StandInHost.CreateHandler(Certificate, Port,
+                endpoint => HostNames.Contains(endpoint.Host, StringComparer.OrdinalIgnoreCase) ? null : $"Only {string.Join(", ", HostNames)} are served here.");
+            handler.AllowAutoRedirect = false;
+            return new HttpClient(handler);
+        }
 
         /// <summary>The factory a host hands GeoLinkResolver: every named client is one of CreateClient's.</summary>
         public IHttpClientFactory ClientFactory() => new Factory(this);
@@ -107,18 +77,6 @@ namespace MapLinkStandIn
         {
             await _app.StopAsync();
             await _app.DisposeAsync();
-        }
-
-        private static X509Certificate2 CreateCertificate()
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=" + HostNames[0], key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            var names = new SubjectAlternativeNameBuilder();
-            foreach (var host in HostNames)
-                names.AddDnsName(host);
-            request.CertificateExtensions.Add(names.Build());
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
         }
 
         private sealed class Factory : IHttpClientFactory

@@ -11,9 +11,11 @@
 # (SMTP_STANDIN_USER, SMTP_STANDIN_PASSWORD). Listens on 127.0.0.1 only.
 import asyncio
 import itertools
+import logging
 import os
 import sys
 import time
+import warnings
 
 from aiosmtpd.controller import Controller
 from aiosmtpd.smtp import AuthResult, LoginPassword
@@ -26,7 +28,7 @@ PASSWORD = os.environ.get("SMTP_STANDIN_PASSWORD", "fiscal")
 
 def authenticator(server, session, envelope, mechanism, auth_data):
     ok = isinstance(auth_data, LoginPassword) and auth_data.login.decode() == USER and auth_data.password.decode() == PASSWORD
-    return AuthResult(success=ok)
+    return AuthResult(success=ok, handled=False)   # not handled: the server answers 535 and keeps the connection
 
 
 class KeepMessages:
@@ -45,6 +47,8 @@ class KeepMessages:
 
 def main():
     os.makedirs(FOLDER, exist_ok=True)
+    warnings.simplefilter("ignore")                          # AUTH without TLS is what it is here for
+    logging.getLogger("mail.log").setLevel(logging.ERROR)
     controller = Controller(KeepMessages(), hostname="127.0.0.1", port=PORT, authenticator=authenticator,
                             auth_required=True, auth_require_tls=False)
     controller.start()

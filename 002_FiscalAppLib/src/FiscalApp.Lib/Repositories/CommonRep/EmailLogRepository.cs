@@ -21,7 +21,7 @@ VALUES (@RefType, @RefTrId, @ToEmail, @CcEmail, @BccEmail, @Subject, @EmailTempl
     public async Task<IEnumerable<EmailLogEntry>> GetByRefAsync(string refType, int refTrId)
     {
         SqlQuery = @"
-SELECT el.*, u.`UserName` AS SentByUserName
+SELECT el.*, u.`Name` AS SentByUserName
 FROM `TblEmailLog` el
 LEFT JOIN `TblAppUser` u ON el.`SentByUserId` = u.`Id`
 WHERE el.`RefType` = @RefType AND el.`RefTrId` = @RefTrId
