@@ -152,23 +152,7 @@ FROM `TblPreference` WHERE `Id` = 1;", transaction: transaction);
                 : await BuildStockOutRowsAsync(cn, transaction, request, settings, allowNegativeStock);
 
             foreach (var row in rows)
-            {
-                if (row.UnitCost == null)
-                {
-                    row.UnitCost = row.Flow == StockFlow.In
-                        ? await GetAverageUnitCostAsync(cn, transaction, row.ItemId, row.WarehouseId, row.BatchNumber,
-                            row.StockStatus, row.TranDate, null, null)
-                        : await StockCosting.GetIssueUnitCostAsync(cn, transaction, ctx, row.ItemId, row.WarehouseId,
-                            row.BatchNumber, row.StockStatus, row.BaseQty, row.TranDate);
-                }
-                await cn.ExecuteAsync(InsertSql, ToParams(row), transaction);
-
-                if (row.Flow == StockFlow.In)
-                {
-                    StockCosting.NoteStockIn(ctx, row.ItemId, row.WarehouseId, row.BatchNumber, row.StockStatus,
-                        row.BaseQty, row.UnitCost.Value, FifoLayerBook.LayerKey(row.RefType, row.RefTrId, row.RefDtlId));
-                }
-            }
+                await InsertCostedRowAsync(cn, transaction, ctx, row);
         }
     }
 
@@ -185,22 +169,29 @@ FROM `TblPreference` WHERE `Id` = 1;", transaction: transaction);
 
         var ctx = new StockCosting.IssueContext();
         foreach (var entry in entries)
-        {
-            if (entry.UnitCost == null)
-            {
-                entry.UnitCost = entry.Flow == StockFlow.In
-                    ? await GetAverageUnitCostAsync(cn, transaction, entry.ItemId, entry.WarehouseId, entry.BatchNumber,
-                        entry.StockStatus, entry.TranDate, null, null)
-                    : await StockCosting.GetIssueUnitCostAsync(cn, transaction, ctx, entry.ItemId, entry.WarehouseId,
-                        entry.BatchNumber, entry.StockStatus, entry.BaseQty, entry.TranDate);
-            }
-            await cn.ExecuteAsync(InsertSql, ToParams(entry), transaction);
+            await InsertCostedRowAsync(cn, transaction, ctx, entry);
+    }
 
-            if (entry.Flow == StockFlow.In)
-            {
-                StockCosting.NoteStockIn(ctx, entry.ItemId, entry.WarehouseId, entry.BatchNumber, entry.StockStatus,
-                    entry.BaseQty, entry.UnitCost.Value, FifoLayerBook.LayerKey(entry.RefType, entry.RefTrId, entry.RefDtlId));
-            }
+    /// <summary>
+    /// Inserts one ledger row, costing it first when it has no cost (a stock-out at the issue cost, a stock-in
+    /// at the slice's average cost); a stock-in is noted so later issues in the same posting see its layer.
+    /// </summary>
+    private static async Task InsertCostedRowAsync(IDbConnection cn, IDbTransaction transaction, StockCosting.IssueContext ctx, StockLedgerEntry row)
+    {
+        if (row.UnitCost == null)
+        {
+            row.UnitCost = row.Flow == StockFlow.In
+                ? await GetAverageUnitCostAsync(cn, transaction, row.ItemId, row.WarehouseId, row.BatchNumber,
+                    row.StockStatus, row.TranDate, null, null)
+                : await StockCosting.GetIssueUnitCostAsync(cn, transaction, ctx, row.ItemId, row.WarehouseId,
+                    row.BatchNumber, row.StockStatus, row.BaseQty, row.TranDate);
+        }
+        await cn.ExecuteAsync(InsertSql, ToParams(row), transaction);
+
+        if (row.Flow == StockFlow.In)
+        {
+            StockCosting.NoteStockIn(ctx, row.ItemId, row.WarehouseId, row.BatchNumber, row.StockStatus,
+                row.BaseQty, row.UnitCost.Value, FifoLayerBook.LayerKey(row.RefType, row.RefTrId, row.RefDtlId));
         }
     }
 

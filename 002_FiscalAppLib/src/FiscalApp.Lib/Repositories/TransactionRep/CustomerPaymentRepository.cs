@@ -755,35 +755,8 @@ GROUP BY u.`UsageType`, u.`TargetTrId`, cp.`FullVchNo`, rf.`FullVchNo`;";
         }
 
         /// <summary>Recomputes the payment status of an invoice or opening balance from its live amounts.</summary>
-        protected async Task RecalculatePaymentStatusAsync(IDbConnection cn, IDbTransaction transaction, int id, bool isInvoice)
-        {
-            SqlQuery = isInvoice ? @"
-SELECT i.`TotalAmountWithTax`,
-       COALESCE((SELECT SUM(d.`PayAmount`) FROM `TblCustomerPaymentDetail` d
-                 INNER JOIN `TblCustomerPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
-                 WHERE d.`InvoiceId` = i.`Id`), 0) +
-       COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCReceiptDetail` pd INNER JOIN `TblPDCReceipt` p ON pd.`PDCReceiptId` = p.`Id`
-                 WHERE pd.`InvoiceId` = i.`Id` AND p.`Status` IN (1,2)), 0)
-FROM `TblInvoiceMaster` i WHERE i.`Id` = @Id;"
-            : @"
-SELECT ob.`Amount`,
-       COALESCE((SELECT SUM(d.`PayAmount`) FROM `TblCustomerPaymentDetail` d
-                 INNER JOIN `TblCustomerPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
-                 WHERE d.`OpeningBalanceId` = ob.`Id`), 0) +
-       COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCReceiptDetail` pd INNER JOIN `TblPDCReceipt` p ON pd.`PDCReceiptId` = p.`Id`
-                 WHERE pd.`OpeningBalanceId` = ob.`Id` AND p.`Status` IN (1,2)), 0)
-FROM `TblCustomerOpeningBalance` ob WHERE ob.`Id` = @Id;";
-
-            var (total, settled) = await cn.QuerySingleAsync<(decimal Total, decimal PayAmount)>(SqlQuery, new { Id = id, Cancelled = (int)CustomerPaymentStatus.Cancelled }, transaction);
-
-            PaymentStatus status = settled >= total - 0.005m ? PaymentStatus.Paid
-                : settled > 0 ? PaymentStatus.Partial
-                : PaymentStatus.Unpaid;
-
-            SqlQuery = isInvoice ? "UPDATE `TblInvoiceMaster` SET `PaymentStatus` = @Status WHERE `Id` = @Id;"
-                : "UPDATE `TblCustomerOpeningBalance` SET `PaymentStatus` = @Status WHERE `Id` = @Id;";
-            await cn.ExecuteAsync(SqlQuery, new { Status = (int)status, Id = id }, transaction);
-        }
+        protected Task RecalculatePaymentStatusAsync(IDbConnection cn, IDbTransaction transaction, int id, bool isInvoice)
+            => PaymentStatusHelper.RefreshCustomerDocumentAsync(cn, transaction, id, isInvoice);
 
         /// <summary>Locks the settled transaction and reports what it asks for and what has already been settled against it.</summary>
         private async Task<AllocationSource?> LoadAllocationSourceAsync(IDbConnection cn, IDbTransaction transaction, CustomerPaymentDetail alloc)

@@ -683,34 +683,8 @@ GROUP BY u.`UsageType`, u.`TargetTrId`, vp.`FullVchNo`, vr.`FullVchNo`;";
         /// Recomputes a bill's or opening balance's <c>PaymentStatus</c> from the non-cancelled
         /// payments and the open PDC payments against it.
         /// </summary>
-        private async Task RecalculatePaymentStatusAsync(IDbConnection cn, IDbTransaction transaction, int id, bool isBill)
-        {
-            SqlQuery = isBill ? @"
-SELECT b.`TotalAmountWithTax`,
-       COALESCE((SELECT SUM(d.`PayAmount`) FROM `TblVendorPaymentDetail` d
-                 INNER JOIN `TblVendorPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
-                 WHERE d.`BillId` = b.`Id`), 0) +
-       COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCPaymentDetail` pd INNER JOIN `TblPDCPayment` p ON pd.`PDCPaymentId` = p.`Id`
-                 WHERE pd.`BillId` = b.`Id` AND p.`Status` IN (1,2)), 0)
-FROM `TblBillMaster` b WHERE b.`Id` = @Id;" : @"
-SELECT ob.`Amount`,
-       COALESCE((SELECT SUM(d.`PayAmount`) FROM `TblVendorPaymentDetail` d
-                 INNER JOIN `TblVendorPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
-                 WHERE d.`OpeningBalanceId` = ob.`Id`), 0) +
-       COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCPaymentDetail` pd INNER JOIN `TblPDCPayment` p ON pd.`PDCPaymentId` = p.`Id`
-                 WHERE pd.`OpeningBalanceId` = ob.`Id` AND p.`Status` IN (1,2)), 0)
-FROM `TblVendorOpeningBalance` ob WHERE ob.`Id` = @Id;";
-            var (total, paid) = await cn.QuerySingleAsync<(decimal Total, decimal Paid)>(SqlQuery, new { Id = id, Cancelled = (int)VendorPaymentStatus.Cancelled }, transaction);
-
-            PaymentStatus newStatus = paid >= total - 0.005m ? PaymentStatus.Paid
-                : paid > 0 ? PaymentStatus.PartialPaid
-                : PaymentStatus.Unpaid;
-
-            SqlQuery = isBill
-                ? "UPDATE `TblBillMaster` SET `PaymentStatus` = @Status WHERE `Id` = @Id;"
-                : "UPDATE `TblVendorOpeningBalance` SET `PaymentStatus` = @Status WHERE `Id` = @Id;";
-            await cn.ExecuteAsync(SqlQuery, new { Status = (int)newStatus, Id = id }, transaction);
-        }
+        private Task RecalculatePaymentStatusAsync(IDbConnection cn, IDbTransaction transaction, int id, bool isBill)
+            => PaymentStatusHelper.RefreshVendorDocumentAsync(cn, transaction, id, isBill);
 
         // ==================== Loaders & validation ====================
 
