@@ -83,7 +83,7 @@ namespace EInvoiceStandIn
                         document.Status = document.Error == null ? "Delivered to Buyer Network" : "Failed";
                     }
                 }
-                var answer = new JsonObject { ["DocumentId"] = document.Id, ["Status"] = document.Status };
+                var answer = new JsonObject { ["Status"] = document.Status };
                 if (document.Error != null)
                     answer["ErrorDetails"] = new JsonArray(new JsonObject { ["ErrorCode"] = "DELIVERY_FAILED", ["ErrorMessage"] = document.Error });
                 return Results.Json(answer);
@@ -128,13 +128,13 @@ namespace EInvoiceStandIn
             if (errors.Count > 0)
                 return new JsonObject
                 {
-                    ["DocumentId"] = null, ["Success"] = false, ["WarningDetails"] = new JsonArray(),
+                    ["Success"] = false,
                     ["ErrorDetails"] = new JsonArray(errors.Select(e => (JsonNode)new JsonObject { ["ErrorCode"] = e.Code, ["ErrorMessage"] = e.Message, ["Path"] = e.Path }).ToArray())
                 };
 
             var id = Guid.NewGuid().ToString();
             _documents[id] = new Document { Id = id, Trn = trn, Number = invoice!.Number!, BuyerEndpoint = invoice.Buyer.EndpointId };
-            return new JsonObject { ["DocumentId"] = id, ["Success"] = true, ["WarningDetails"] = new JsonArray(), ["ErrorDetails"] = new JsonArray() };
+            return new JsonObject { ["DocumentId"] = id, ["Success"] = true };
         }
 
         private static UaeInvoice Read(JsonObject d)

@@ -2,13 +2,13 @@
 // ClientUID, DeviceUID and X-Device-Key): the middleman an e-invoice generation solution (EGS) unit is onboarded with,
 // which turns the request into a ZATCA invoice and clears (standard) or reports (simplified) it. It checks the device,
 // its onboarding id and VAT number (answering its own refusals with 400 text, as the gateway does), builds the UBL 2.1
-// invoice from what was sent, applies the ZATCA business rules it can check there, chains the invoice to the device's
-// previous invoice hash (PIH), hashes it and signs it with the device's own key and certificate (issued here by a CA named
-// like ZATCA's simulation or production CA), and answers 200 with ZATCA's verdict: cleared or reported with the
-// invoice's UUID, hash, PIH, QR code and signed XML, or rejected with the rules it breaks.
+// invoice from what was sent (header, parties' names, tax and monetary totals), applies the ZATCA business rules it can
+// check there, chains the invoice to the device's previous invoice hash (PIH), hashes it and names the issuer of the
+// device's certificate in its signature (issued here by a CA named like ZATCA's simulation or production CA), and answers
+// 200 with ZATCA's verdict: cleared or reported with the invoice's UUID, hash, PIH, QR code and XML, or rejected with
+// the rules it breaks.
 using System.Collections.Concurrent;
 using System.Globalization;
-using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -35,7 +35,6 @@ namespace EInvoiceStandIn
         // onboarded with ZATCA's production rather than its simulation environment
         public bool Production { get; set; }
 
-        internal ECDsa? Key { get; set; }
         internal X509Certificate2? Certificate { get; set; }
         // the hash of the last invoice ZATCA accepted from the device (the next one's PIH)
         internal string LastHash { get; set; } = EgsGateway.FirstPih;
@@ -62,8 +61,8 @@ namespace EInvoiceStandIn
         /// <summary>Onboards a device: its key pair and a certificate from the environment's CA.</summary>
         public void AddDevice(EgsDevice device)
         {
-            device.Key = NewKey();
-            var request = new CertificateRequest($"CN={device.ComputerUniqueId}, O={device.ClientName}, C=SA", device.Key, HashAlgorithmName.SHA256);
+            using var key = NewKey();
+            var request = new CertificateRequest($"CN={device.ComputerUniqueId}, O={device.ClientName}, C=SA", key, HashAlgorithmName.SHA256);
             var ca = device.Production ? ProductionCa.Value : SimulationCa.Value;
             device.Certificate = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), RandomNumberGenerator.GetBytes(8));
             _devices[(Guid.Parse(device.ClientUid), Guid.Parse(device.DeviceUid))] = device;
@@ -108,18 +107,19 @@ namespace EInvoiceStandIn
             if (errors.Count > 0)
                 return new ZatcaAnswer
                 {
-                    IsSuccess = false, StatusCode = 400, ClearanceStatus = standard ? "NOT_CLEARED" : null,
-                    ReportingStatus = standard ? null : "NOT_REPORTED", ErrorMessage = string.Join(" ", errors)
+                    IsSuccess = false, StatusCode = 400, ClearanceStatus = standard ? "NOT_CLEARED" : null, ErrorMessage = string.Join(" ", errors)
                 };
 
             lock (device)
             {
                 var uuid = Guid.NewGuid().ToString();
                 var pih = device.LastHash;
-                var invoice = Ubl(device, r, standard, currency, uuid, pih, lines);
+                var invoice = Ubl(device, r, standard, currency, uuid, lines);
                 var hash = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(invoice.ToString(SaveOptions.DisableFormatting))));
-                var signature = Convert.ToBase64String(device.Key!.SignHash(Convert.FromBase64String(hash), DSASignatureFormat.Rfc3279DerSequence));
-                Sign(invoice, device, hash, signature);
+                // the signature block's part that is read: the issuer of the device's certificate
+                invoice.AddFirst(new XElement(Ext + "UBLExtensions", new XElement(Ext + "UBLExtension", new XElement(Ext + "ExtensionContent",
+                    new XElement(Ds + "Signature", new XElement(Ds + "Object", new XElement(Ds + "X509IssuerSerial",
+                        new XElement(Ds + "X509IssuerName", device.Certificate!.Issuer))))))));
                 device.LastHash = hash;
 
                 var total = lines.Sum(l => l.Net + l.Vat);
@@ -128,12 +128,11 @@ namespace EInvoiceStandIn
                     (3, Encoding.UTF8.GetBytes(r.VchDateTime.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture))),
                     (4, Encoding.UTF8.GetBytes(total.ToString("F2", CultureInfo.InvariantCulture))),
                     (5, Encoding.UTF8.GetBytes(vatTotal.ToString("F2", CultureInfo.InvariantCulture))),
-                    (6, Encoding.UTF8.GetBytes(hash)), (7, Encoding.UTF8.GetBytes(signature)),
-                    (8, device.Certificate!.PublicKey.ExportSubjectPublicKeyInfo()));
+                    (6, Encoding.UTF8.GetBytes(hash)));
                 var xml = Convert.ToBase64String(Encoding.UTF8.GetBytes(invoice.ToString(SaveOptions.DisableFormatting)));
                 return new ZatcaAnswer
                 {
-                    IsSuccess = true, StatusCode = 200, ClearanceStatus = standard ? "CLEARED" : null, ReportingStatus = standard ? null : "REPORTED",
+                    IsSuccess = true, StatusCode = 200, ClearanceStatus = standard ? "CLEARED" : null,
                     ZatcaInvoiceUID = uuid, ZatcaInvoiceHash = hash, ZatcaPIH = pih, QRCode = qr, SingedXML = xml, ClearedInvoice = standard ? xml : null
                 };
             }
@@ -170,11 +169,11 @@ namespace EInvoiceStandIn
             return errors;
         }
 
-        private static XElement Ubl(EgsDevice device, InvoiceRequest r, bool standard, string currency, string uuid, string pih,
+        private static XElement Ubl(EgsDevice device, InvoiceRequest r, bool standard, string currency, string uuid,
             List<(InvoiceLine Line, decimal Net, decimal Vat)> lines)
         {
-            XElement Amount(string name, decimal value, string cur = "") =>
-                new(Cbc + name, new XAttribute("currencyID", cur == "" ? currency : cur), value.ToString("0.00", CultureInfo.InvariantCulture));
+            XElement Amount(string name, decimal value) =>
+                new(Cbc + name, new XAttribute("currencyID", currency), value.ToString("0.00", CultureInfo.InvariantCulture));
             var net = lines.Sum(l => l.Net);
             var vat = lines.Sum(l => l.Vat);
 
@@ -189,56 +188,20 @@ namespace EInvoiceStandIn
                 new XElement(Cbc + "InvoiceTypeCode", new XAttribute("name", standard ? "0100000" : "0200000"), r.InvoiceType),
                 new XElement(Cbc + "DocumentCurrencyCode", currency),
                 new XElement(Cbc + "TaxCurrencyCode", "SAR"));
-            if (r.InvoiceType == 381)
-                invoice.Add(new XElement(Cac + "BillingReference", new XElement(Cac + "InvoiceDocumentReference", new XElement(Cbc + "ID", r.Ref_VchNo))));
             invoice.Add(
-                new XElement(Cac + "AdditionalDocumentReference", new XElement(Cbc + "ID", "ICV"), new XElement(Cbc + "UUID", r.VchNo)),
-                new XElement(Cac + "AdditionalDocumentReference", new XElement(Cbc + "ID", "PIH"),
-                    new XElement(Cac + "Attachment", new XElement(Cbc + "EmbeddedDocumentBinaryObject", new XAttribute("mimeCode", "text/plain"), pih))),
                 new XElement(Cac + "AccountingSupplierParty", new XElement(Cac + "Party",
                     new XElement(Cac + "PartyTaxScheme", new XElement(Cbc + "CompanyID", device.SellerVat)),
                     new XElement(Cac + "PartyLegalEntity", new XElement(Cbc + "RegistrationName", device.ClientName)))),
                 new XElement(Cac + "AccountingCustomerParty", new XElement(Cac + "Party",
-                    new XElement(Cac + "PostalAddress",
-                        new XElement(Cbc + "StreetName", r.CustomerStreeName), new XElement(Cbc + "BuildingNumber", r.CustomerBuilding_Num),
-                        new XElement(Cbc + "CitySubdivisionName", r.CustomerSubDivision), new XElement(Cbc + "CityName", r.CustomerCity),
-                        new XElement(Cbc + "PostalZone", r.CustomerPostalZone), new XElement(Cac + "Country", new XElement(Cbc + "IdentificationCode", r.CustomerCountry))),
-                    new XElement(Cac + "PartyTaxScheme", new XElement(Cbc + "CompanyID", r.CustomerTaxID)),
                     new XElement(Cac + "PartyLegalEntity", new XElement(Cbc + "RegistrationName", r.CustomerRegistrationName)))),
                 new XElement(Cac + "TaxTotal", Amount("TaxAmount", vat),
                     lines.GroupBy(l => l.Line.TaxRate).Select(g => new XElement(Cac + "TaxSubtotal",
                         Amount("TaxableAmount", g.Sum(l => l.Net)), Amount("TaxAmount", g.Sum(l => l.Vat)),
                         new XElement(Cac + "TaxCategory", new XElement(Cbc + "ID", g.Key == 0 ? "Z" : "S"),
-                            new XElement(Cbc + "Percent", g.Key.ToString("0.00", CultureInfo.InvariantCulture)))))));
-            if (currency != "SAR")
-                invoice.Add(new XElement(Cac + "TaxTotal", Amount("TaxAmount", Math.Round(vat * r.ExchangeRate!.Value, 2), "SAR")));
-            invoice.Add(
+                            new XElement(Cbc + "Percent", g.Key.ToString("0.00", CultureInfo.InvariantCulture)))))),
                 new XElement(Cac + "LegalMonetaryTotal", Amount("LineExtensionAmount", net), Amount("TaxExclusiveAmount", net),
-                    Amount("TaxInclusiveAmount", net + vat), Amount("PayableAmount", net + vat)),
-                lines.Select((l, i) => new XElement(Cac + "InvoiceLine",
-                    new XElement(Cbc + "ID", i + 1),
-                    new XElement(Cbc + "InvoicedQuantity", l.Line.Qty.ToString(CultureInfo.InvariantCulture)),
-                    Amount("LineExtensionAmount", l.Net),
-                    new XElement(Cac + "TaxTotal", Amount("TaxAmount", l.Vat), Amount("RoundingAmount", l.Net + l.Vat)),
-                    new XElement(Cac + "Item", new XElement(Cbc + "Name", l.Line.ItemName)),
-                    new XElement(Cac + "Price", Amount("PriceAmount", l.Line.Price)))));
+                    Amount("TaxInclusiveAmount", net + vat), Amount("PayableAmount", net + vat)));
             return invoice;
-        }
-
-        // The enveloped signature: the invoice hash, the device's signature of it and its certificate.
-        private static void Sign(XElement invoice, EgsDevice device, string hash, string signature)
-        {
-            var certificate = device.Certificate!;
-            invoice.AddFirst(new XElement(Ext + "UBLExtensions", new XElement(Ext + "UBLExtension", new XElement(Ext + "ExtensionContent",
-                new XElement(Ds + "Signature",
-                    new XElement(Ds + "SignedInfo", new XElement(Ds + "Reference", new XAttribute("Id", "invoiceSignedData"),
-                        new XElement(Ds + "DigestMethod", new XAttribute("Algorithm", "http://www.w3.org/2001/04/xmlenc#sha256")),
-                        new XElement(Ds + "DigestValue", hash))),
-                    new XElement(Ds + "SignatureValue", signature),
-                    new XElement(Ds + "KeyInfo", new XElement(Ds + "X509Data", new XElement(Ds + "X509Certificate", Convert.ToBase64String(certificate.RawData)))),
-                    new XElement(Ds + "Object", new XElement(Ds + "X509IssuerSerial",
-                        new XElement(Ds + "X509IssuerName", certificate.Issuer),
-                        new XElement(Ds + "X509SerialNumber", new BigInteger(certificate.GetSerialNumber(), isUnsigned: true).ToString()))))))));
         }
 
         private static string Tlv(params (byte Tag, byte[] Value)[] fields)
@@ -311,9 +274,7 @@ namespace EInvoiceStandIn
             public bool IsSuccess { get; set; }
             public int StatusCode { get; set; }
             public string? ClearanceStatus { get; set; }
-            public string? ReportingStatus { get; set; }
             public string? ErrorMessage { get; set; }
-            public string? WarningMessage { get; set; }
             public string? ZatcaInvoiceUID { get; set; }
             public string? ZatcaInvoiceHash { get; set; }
             public string? ZatcaPIH { get; set; }

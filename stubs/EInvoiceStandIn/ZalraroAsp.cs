@@ -64,13 +64,13 @@ namespace EInvoiceStandIn
             {
                 var form = context.Request.HasFormContentType ? await context.Request.ReadFormAsync() : null;
                 if (form?["grant_type"].ToString() != "client_credentials")
-                    return Results.Json(new JsonObject { ["error"] = "unsupported_grant_type", ["error_description"] = "grant_type must be client_credentials." }, statusCode: 400);
+                    return Results.Json(new JsonObject { ["error_description"] = "grant_type must be client_credentials." }, statusCode: 400);
                 var (id, secret) = BasicCredentials(context.Request.Headers.Authorization.ToString());
                 if (id == null || !_clients.TryGetValue(id, out var client) || client.Secret != secret)
-                    return Results.Json(new JsonObject { ["error"] = "invalid_client", ["error_description"] = "Client authentication failed." }, statusCode: 401);
+                    return Results.Json(new JsonObject { ["error_description"] = "Client authentication failed." }, statusCode: 401);
                 var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
                 _tokens[token] = client;
-                return Results.Json(new JsonObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 3600 });
+                return Results.Json(new JsonObject { ["access_token"] = token, ["expires_in"] = 3600 });
             });
 
             app.MapPost("/api/partner/api/add-vat", async (HttpContext context) =>
@@ -144,7 +144,7 @@ namespace EInvoiceStandIn
                         document.Status = document.Error == null ? "SUCCESS" : "FAILED";
                     }
                 }
-                var data = new JsonObject { ["uuid"] = document.Uuid, ["documentStatus"] = document.Status };
+                var data = new JsonObject { ["documentStatus"] = document.Status };
                 if (document.Status == "SUCCESS")
                 {
                     data["print_url"] = $"https://{context.Request.Host}/print/{document.Uuid}";

@@ -1,9 +1,9 @@
 // Stand-in for the map hosts that FiscalApp.Lib's GeoLinkResolver follows a pasted location link on (maps.app.goo.gl,
-// goo.gl and www.google.com). No outside network can be had here, so this answers over HTTPS on 127.0.0.1 from a
-// small fixed table of shared links, the way those hosts do: a short link redirects to a maps page whose address or
-// page text carries the coordinates. The resolver only calls allow-listed hosts on the default port, so a host points
-// it here through the "geo-link" client its IHttpClientFactory hands out: ClientFactory() connects those host names to
-// this endpoint, trusts this endpoint's certificate only and leaves redirects to the resolver, hop by hop.
+// goo.gl and www.google.com), over HTTPS on 127.0.0.1 as no outside network can be had here. Its caller shares a link
+// with a PUT to the link's address (JSON target, name, latitude, longitude); the link then redirects to its target, the
+// target is a maps page whose text carries the place's coordinates, and anything else is 404. The resolver only calls
+// allow-listed hosts on the default port, so a host points its "geo-link" client here: ClientFactory() connects those
+// host names to this endpoint, trusts this endpoint's certificate only and leaves redirects to the resolver, hop by hop.
 using System.Collections.Concurrent;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Builder;
@@ -16,16 +16,8 @@ namespace MapLinkStandIn
     {
         public static readonly string[] HostNames = { "maps.app.goo.gl", "goo.gl", "www.google.com" };
 
-        // host + path and query -> a redirect (Location) or a page (html)
-        private static readonly Dictionary<string, (string? Location, string? Html)> Links = new(StringComparer.OrdinalIgnoreCase)
-        {
-            ["maps.app.goo.gl/DubaiMall"] = ("https://www.google.com/maps/place/The+Dubai+Mall/@25.1975,55.2796,17z/data=!3m1!4b1!4m6!3m5!8m2!3d25.1975!4d55.2796", null),
-            ["goo.gl/maps/GoldSouk"] = ("https://maps.app.goo.gl/GoldSouk", null),
-            ["maps.app.goo.gl/GoldSouk"] = ("https://www.google.com/maps?cid=8461263185270434816", null),
-            ["www.google.com/maps?cid=8461263185270434816"] = (null,
-                "<html><head><meta content=\"Gold Souk, Deira, Dubai\" property=\"og:title\"></head><body><script>" +
-                "window.APP_OPTIONS=[\"/maps/place/Gold+Souk/data=!4m2!3m1!1s0x3e5f5d1!8m2!3d25.2697!4d55.2973\"];</script></body></html>"),
-        };
+        // a shared link: where it redirects, and the place its target shows
+        public sealed record Link(string Target, string Name, double Latitude, double Longitude);
 
         private readonly WebApplication _app;
 
@@ -40,6 +32,8 @@ namespace MapLinkStandIn
         public int Port { get; }
         // host + path and query of each request, in order
         public ConcurrentQueue<string> Requests { get; } = new();
+        // host + path and query of each shared link -> the link
+        private readonly ConcurrentDictionary<string, Link> _links = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Starts listening on 127.0.0.1 (port 0 = any free port).</summary>
         public static async Task<MapHosts> StartAsync(int port = 0)
@@ -48,13 +42,17 @@ namespace MapLinkStandIn
             var app = StandInHost.Build(certificate, port);
             MapHosts? hosts = null;
 
+            string Key(HttpRequest r) => r.Host.Host + r.Path + r.QueryString;
+            app.MapPut("/{**path}", (HttpContext context, Link link) => hosts!._links[Key(context.Request)] = link);
             app.MapGet("/{**path}", (HttpContext context) =>
             {
-                var key = context.Request.Host.Host + context.Request.Path + context.Request.QueryString;
+                var key = Key(context.Request);
                 hosts!.Requests.Enqueue(key);
-                if (!Links.TryGetValue(key, out var link))
-                    return Results.NotFound();
-                return link.Location != null ? Results.Redirect(link.Location) : Results.Content(link.Html, "text/html; charset=utf-8");
+                if (hosts._links.TryGetValue(key, out var link))
+                    return Results.Redirect(link.Target);
+                var place = hosts._links.Values.FirstOrDefault(l => string.Equals(l.Target, "https://" + key, StringComparison.OrdinalIgnoreCase));
+                return place == null ? Results.NotFound() : Results.Content(FormattableString.Invariant(
+                    $"<script>window.APP_OPTIONS=[\"/maps/place/{Uri.EscapeDataString(place.Name)}/data=!3d{place.Latitude}!4d{place.Longitude}\"];</script>"), "text/html; charset=utf-8");
             });
 
             hosts = new MapHosts(app, certificate, await StandInHost.StartAsync(app));

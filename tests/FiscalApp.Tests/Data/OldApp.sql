@@ -47,7 +47,10 @@
 --   ItemCategory  ID 4 "Paper Products" repeats ID 1 -> "Paper Products(4)", Renamed (NameExistsSql).
 --   ClientGroup   Id 4 "Schools" repeats Id 1 -> "Schools(4)", Renamed (NameExistsSql).
 --   Clients       Id 3: ClientGroupId 5 is company 2's group -> inserted without a group (TryResolveAsync).
+--                 Id 6: CreditCustomerType NULL -> 0 (none).
 --   Items         ITEM_ID 5: TYPE_ID 3 is not in GetTypeId's map -> TrackedGood (2).
+--                 ITEM_ID 9 (asset, TYPE_ID 5) -> FixedAsset (4), its TrackingMethod NULL -> 1 (none);
+--                 ITEM_ID 10 (part, TYPE_ID 7) -> Inventory (2).
 --                 ITEM_ID 6: P_UOM 6 is company 2's unit -> BaseUnitId NULL.
 --   ItemUnits     ITEM_ID 6 / UOM_ID 6: "unit was not migrated" -> Skipped. ITEM_ID 5 / UOM_ID 1: PACK NULL -> 1.
 --   Customer and vendor balances (ClientOpeningBalanceMigrator): TrId 13 (header on C003, ledger line on
@@ -397,7 +400,7 @@ INSERT INTO TblClients (Id, CompanyId, ClientCodeId, ClientCode, Type, ClientTyp
   (3, 1, 3, 'C003', 'C', 1, 'Riyadh Print House', NULL, NULL, 'Omar', '+966 11 400 3003', NULL, NULL, NULL, NULL, NULL, 1, 3, NULL, NULL, 0, 1, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 1, 1, 0, 0, 0, 0, 5, 2),  -- CHECK Clients: ClientGroupId 5 is company 2's -> no group
   (4, 1, 4, 'C004', 'C', 5, 'Walk-in Customer', 'عميل نقدي', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 1, NULL, NULL, NULL, NULL, 1, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 0, 1, 0, 0, NULL, 0, NULL, 2),
   (5, 1, 1, 'V001', 'V', 9, 'Gulf Paper Supplies', 'الخليج للورق', 'Gulf Paper Supplies LLC', 'Rami', '+966 13 800 5005', 'sales@gulfpaper.example', NULL, 'Industrial Area 2, Al Khobar', 'Industrial Area 2, Al Khobar', '300000000500003', 2, 3, NULL, NULL, 20000, 1, NULL, 1, NULL, NULL, NULL, '8810', 'Industrial Area 2', 'Al Khobar', 1, 1, '34441', '5566', NULL, 'Nasser', NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 1, 0, 0, 0, 20000, 0, 3, 1),
-  (6, 1, 2, 'V002', 'V', 12, 'Tech Toner Trading', NULL, 'Tech Toner Trading Est.', 'Ahmed', '+966 12 700 6006', 'orders@techtoner.example', NULL, NULL, NULL, '300000000600003', 2, 3, NULL, NULL, 15000, 1, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 1, 0, 0, 0, 15000, 0, 3, 1),
+  (6, 1, 2, 'V002', 'V', 12, 'Tech Toner Trading', NULL, 'Tech Toner Trading Est.', 'Ahmed', '+966 12 700 6006', 'orders@techtoner.example', NULL, NULL, NULL, '300000000600003', 2, 3, NULL, NULL, 15000, 1, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 1, 0, NULL, 0, 15000, 0, 3, 1),  -- CreditCustomerType NULL
   (7, 1, 3, 'V003', 'V', 12, 'Al Waha Logistics', 'الواحة للخدمات اللوجستية', NULL, 'Fahad', '+966 11 500 7007', NULL, NULL, NULL, NULL, '300000000700003', 1, 3, NULL, NULL, 0, 4, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 1, 0, 0, 0, 0, 0, 3, NULL),  -- vendor that also owes money on receivables (TrId 14)
   (8, 2, 1, 'C001', 'C', 6, 'Eastern Bakery', NULL, NULL, NULL, '+966 13 811 8008', NULL, NULL, NULL, NULL, NULL, 5, 3, NULL, NULL, 2000, 5, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 1, 1, 1, 0, 2000, 0, 5, 2),
   (9, 2, 1, 'V001', 'V', 9, 'Dammam Packaging Materials', NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, 5, 3, NULL, NULL, NULL, 5, NULL, 1, NULL, NULL, NULL, NULL, NULL, NULL, 1, 1, NULL, NULL, NULL, NULL, NULL, 1, 1, 0, '2023-11-01 09:00:00', NULL, 1, 0, 0, 0, NULL, 0, 5, NULL);
@@ -410,6 +413,8 @@ INSERT INTO TblItems (ITEM_ID, CompanyId, ITEM_CODE, ITEM_PART_NUMBER, ITEM_NAME
   (5, 1, 'ITM-005', NULL, 'Stapler Heavy Duty', NULL, NULL, '6281000500015', 'Kangaro', NULL, NULL, 35, 49, 2, 3, 1, 0, 1, 1, NULL, NULL, 6, 14, 17, NULL, NULL, NULL, 1, NULL, 1, NULL, 1, 0, 'B-07', 1, NULL, NULL, NULL),  -- CHECK Items: TYPE_ID 3 is not mapped -> TrackedGood (2)
   (6, 1, 'ITM-006', NULL, 'Desk Organizer', NULL, NULL, NULL, NULL, NULL, NULL, 22, 30, 2, 2, 6, 0, 6, 6, NULL, NULL, 6, 14, 17, NULL, NULL, NULL, 1, NULL, 1, NULL, 1, 0, NULL, 1, NULL, NULL, NULL),  -- CHECK Items: P_UOM 6 is company 2's unit -> no base unit
   (7, 1, 'ITM-007', NULL, 'Whiteboard Marker Set', NULL, 'Set of 4 colours', '6281000700017', NULL, NULL, NULL, 10, 15, 2, 2, 1, 0, 1, 1, NULL, NULL, 6, 14, 17, NULL, NULL, NULL, 1, NULL, 1, NULL, 1, 20, 'B-05', 1, NULL, NULL, NULL),
+  (9, 1, 'AST-001', NULL, 'Forklift 2.5t', NULL, NULL, NULL, 'Toyota', NULL, NULL, 45000, 0, 2, 5, 1, 0, 1, 1, NULL, NULL, 6, 14, 17, NULL, NULL, NULL, 1, NULL, 1, NULL, 1, 0, NULL, NULL, NULL, NULL, NULL),  -- asset, TrackingMethod NULL
+  (10, 1, 'PRT-001', 'FZ-10A', 'Spare Fuse 10A', NULL, NULL, NULL, NULL, NULL, NULL, 2, 3, 2, 7, 1, 0, 1, 1, NULL, NULL, 6, 14, 17, NULL, NULL, NULL, 1, NULL, 1, NULL, 1, 0, NULL, 1, NULL, NULL, NULL),  -- part
   (8, 2, 'BAG-01', NULL, 'Paper Bags', NULL, NULL, NULL, NULL, NULL, NULL, 5, 8, 6, 2, 7, 0, 7, 7, NULL, 9, 108, NULL, NULL, NULL, NULL, NULL, 5, NULL, 5, NULL, 1, 0, NULL, 1, NULL, NULL, NULL);
 
 INSERT INTO TblItemUOM (ITEM_ID, UOM_ID, PACK, PRICE, BARCODE) VALUES

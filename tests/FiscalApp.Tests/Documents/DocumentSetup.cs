@@ -10,11 +10,11 @@ namespace FiscalApp.Tests.Documents
     {
         public static readonly List<int> Branches = new() { 1 };
 
-        public static async Task<InvoiceMaster> InvoiceAsync(TenantContext ctx, string code)
+        public static async Task<InvoiceMaster> InvoiceAsync(TenantContext ctx, string code, int? customerId = null)
         {
             var item = await StockSetup.NewItemAsync(ctx, code);
             await StockSetup.ReceiveAsync(ctx, item, 10, 12);
-            var invoice = await SalesSetup.InvoicedAsync(ctx, await StockSetup.CustomerAsync(ctx), item);
+            var invoice = await SalesSetup.InvoicedAsync(ctx, customerId ?? await StockSetup.CustomerAsync(ctx), item);
             return (await StockSetup.Invoices(ctx).GetByIdAsync(invoice.Id))!;
         }
     }

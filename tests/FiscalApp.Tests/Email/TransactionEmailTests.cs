@@ -4,6 +4,7 @@ using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Services;
 using FiscalApp.Models.EmailModels;
 using FiscalApp.Tests.Documents;
+using FiscalApp.Tests.Stock;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using Xunit;
@@ -22,10 +23,15 @@ namespace FiscalApp.Tests.Email
         {
             var ctx = _t.SignIn();
             await MailSetup.AccountAsync(ctx);
-            var invoice = await DocumentSetup.InvoiceAsync(ctx, "M3");
+            var buyer = "M3 buyer " + Guid.NewGuid().ToString("N")[..6];
+            var customerId = await StockSetup.NewClientAsync(ctx, 'C', buyer);
+            using var cn = new MySqlConnection(ctx.ConnectionString);
+            await cn.ExecuteAsync("UPDATE TblClient SET VatRegNo = '100987654300003' WHERE Id = @customerId", new { customerId });
+            var invoice = await DocumentSetup.InvoiceAsync(ctx, "M3", customerId);
             var to = MailSetup.NewAddress("buyer");
+            var pdfs = new PrintedHtml();
 
-            using var services = MailSetup.Services(ctx);
+            using var services = MailSetup.Services(ctx, pdfs);
             Assert.True(await services.GetRequiredService<ITransactionEmailService>().SendTransactionEmailAsync(new SendEmailRequest
             {
                 RefType = "Invoice", RefTrId = invoice.Id, ToEmail = to, AdditionalMessage = "Thank you for your order.", SendCopyToSelf = true,
@@ -43,16 +49,27 @@ namespace FiscalApp.Tests.Email
             Assert.Equal(log.Subject.Trim(), mail.Subject);
             Assert.Equal(TenantFixture.OwnerEmail, mail.Cc.ToString());
             Assert.Contains("Thank you for your order.", mail.HtmlBody);
+            // The buyer block and the currency as the invoice is read back: name, TRN and code in the print, name and code in the mail.
+            Assert.All(new[] { buyer, "100987654300003", "(AED)" }, s => Assert.Contains(s, pdfs.Html));
+            Assert.All(new[] { $"Dear {buyer},", " AED</b>" }, s => Assert.Contains(s, mail.HtmlBody));
             var pdf = (MimeKit.MimePart)mail.Attachments.Single();
             Assert.Equal((fullVchNo + ".pdf", "application/pdf"), (pdf.FileName, pdf.ContentType.MimeType));
             using var content = new MemoryStream();
             await pdf.Content.DecodeToAsync(content);
             Assert.StartsWith("%PDF-", System.Text.Encoding.ASCII.GetString(content.ToArray(), 0, 5));
 
-            using var cn = new MySqlConnection(ctx.ConnectionString);
             Assert.Equal(1, await cn.ExecuteScalarAsync<int>(
                 "SELECT COUNT(*) FROM TblActivityLog WHERE RefType = 'Invoice' AND RefTrId = @Id AND Action = 'EmailSent' AND Description LIKE @to",
                 new { invoice.Id, to = "%" + to + "%" }));
+        }
+
+        // The PDF generator, keeping the HTML it was handed.
+        private sealed class PrintedHtml : IPdfGeneratorService
+        {
+            private readonly PdfGeneratorService _pdf = new();
+            public string Html { get; private set; } = "";
+            public Task<byte[]> GeneratePdfFromHtmlAsync(string html) => _pdf.GeneratePdfFromHtmlAsync(Html = html);
+            public Task<byte[]> GeneratePngFromHtmlAsync(string html, int widthPx) => _pdf.GeneratePngFromHtmlAsync(html, widthPx);
         }
     }
 }

@@ -24,13 +24,13 @@ namespace FiscalApp.Tests.Imports
             var ctx = _t.SignIn();
             var import = new ItemImportRepository(ctx, new UnitRepository(ctx), new MemoryCache(new MemoryCacheOptions()));
             var code = "IMP-" + Guid.NewGuid().ToString("N")[..6];
-            using var file = ImportSetup.Workbook(["Code", "Name", "Unit", "Price", "Group"],
-                [code + "-1", "Imported bolt", "PCS", 2.5m, "Imported hardware"],
-                [code + "-2", "Imported oil", "LTR", 18m, "Imported hardware"]);
+            using var file = ImportSetup.Workbook(["Code", "Name", "Unit", "Price", "Group", "Cost"],
+                [code + "-1", "Imported bolt", "PCS", 2.5m, "Imported hardware", 150m],
+                [code + "-2", "Imported oil", "LTR", 18m, "Imported hardware", 60m]);
 
             var preview = await import.UploadAndPreviewAsync(file, "items.xlsx");
             Assert.Equal(2, preview.TotalRowCount);
-            Assert.Equal(new[] { "Code", "Name", "Unit", "Price", "Group" }, preview.ExcelColumns);
+            Assert.Equal(new[] { "Code", "Name", "Unit", "Price", "Group", "Cost" }, preview.ExcelColumns);
 
             var result = await import.ExecuteImportAsync(new ImportExecuteRequest
             {
@@ -39,16 +39,16 @@ namespace FiscalApp.Tests.Imports
                 {
                     new() { FieldKey = "ItemCode", ExcelColumnName = "Code" }, new() { FieldKey = "ItemName", ExcelColumnName = "Name" },
                     new() { FieldKey = "BaseUnitCode", ExcelColumnName = "Unit" }, new() { FieldKey = "BaseSellPrice", ExcelColumnName = "Price" },
-                    new() { FieldKey = "ItemCategoryName", ExcelColumnName = "Group" },
+                    new() { FieldKey = "ItemCategoryName", ExcelColumnName = "Group" }, new() { FieldKey = "BaseCostPrice", ExcelColumnName = "Cost" },
                 }
             }, _t.Login.TenantAppUserId);
 
             Assert.Equal((2, 0), (result.SuccessCount, result.FailureCount));
             using var cn = new MySqlConnection(ctx.ConnectionString);
-            var items = (await cn.QueryAsync<(string ItemName, string Unit, decimal BaseSellPrice, string Category)>(
-                @"SELECT i.ItemName, u.Code, i.BaseSellPrice, c.Name FROM TblItem i JOIN TblUnits u ON u.Id = i.BaseUnitId
+            var items = (await cn.QueryAsync<(string ItemName, string Unit, decimal BaseSellPrice, string Category, decimal ItemCost)>(
+                @"SELECT i.ItemName, u.Code, i.BaseSellPrice, c.Name, i.ItemCost FROM TblItem i JOIN TblUnits u ON u.Id = i.BaseUnitId
                   JOIN TblItemCategory c ON c.Id = i.CatId WHERE i.ItemCode LIKE @code ORDER BY i.ItemCode", new { code = code + "%" })).ToList();
-            Assert.Equal(new[] { ("Imported bolt", "PCS", 2.5m, "Imported hardware"), ("Imported oil", "LTR", 18m, "Imported hardware") }, items);
+            Assert.Equal(new[] { ("Imported bolt", "PCS", 2.5m, "Imported hardware", 150m), ("Imported oil", "LTR", 18m, "Imported hardware", 60m) }, items);
         }
 
         [Fact]

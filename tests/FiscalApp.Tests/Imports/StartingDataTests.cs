@@ -44,18 +44,18 @@ namespace FiscalApp.Tests.Imports
             var wizard = await WizardAsync(_t);
             var itemCount = (await wizard.GetInfoAsync()).Counts["items"];
 
-            using var items = ImportSetup.Workbook(["Item code", "Item name", "Unit", "Price", "Category"],
-                ["ST-1", "Starting bolt", "PCS", 3m, "Fasteners"], ["ST-2", "Starting nut", "PCS", 1m, "Fasteners"]);
+            using var items = ImportSetup.Workbook(["Item code", "Item name", "Unit", "Price", "Category", "Cost"],
+                ["ST-1", "Starting bolt", "PCS", 3m, "Fasteners", 2m], ["ST-2", "Starting nut", "PCS", 1m, "Fasteners", 0.5m]);
             var preview = await wizard.PreviewAsync("items", items, "items.xlsx");
             var imported = await wizard.ImportAsync("items", new StartingDataImportRequest
             {
                 UploadToken = preview.UploadToken,
-                Columns = Columns(("ItemCode", "Item code"), ("ItemName", "Item name"), ("BaseUnitCode", "Unit"), ("BaseSellPrice", "Price"), ("ItemCategoryName", "Category"))
+                Columns = Columns(("ItemCode", "Item code"), ("ItemName", "Item name"), ("BaseUnitCode", "Unit"), ("BaseSellPrice", "Price"), ("ItemCategoryName", "Category"), ("BaseCostPrice", "Cost"))
             });
             Assert.Equal((2, 0), (imported.SuccessCount, imported.FailureCount));
             Assert.Equal(itemCount + 2, (await wizard.GetInfoAsync()).Counts["items"]);
 
-            using var stock = ImportSetup.Workbook(["Code", "Qty", "Cost"], ["ST-1", 40, 2m], ["ST-2", 100, 0.5m]);
+            using var stock = ImportSetup.Workbook(["Code", "Qty", "Cost"], ["ST-1", 40, 2m], ["ST-2", 100, null]); // ST-2's cost left empty: the item's cost price
             preview = await wizard.PreviewAsync("opening-stock", stock, "stock.xlsx");
             var posted = await wizard.ImportAsync("opening-stock", new StartingDataImportRequest
             {

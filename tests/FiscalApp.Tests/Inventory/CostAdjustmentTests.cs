@@ -41,7 +41,8 @@ namespace FiscalApp.Tests.Inventory
             var repost = Repost(ctx);
             var status = await repost.GetAdjustmentStatusAsync();
             Assert.True(status.TriggersInstalled);
-            Assert.Equal(DateTime.Today.AddDays(-2), status.Pending.Single(p => p.ItemId == item.ItemId).FromDate);
+            var pending = status.Pending.Single(p => p.ItemId == item.ItemId);
+            Assert.Equal((DateTime.Today.AddDays(-2), item.ItemCode, item.ItemName), (pending.FromDate, pending.ItemCode, pending.ItemName));
 
             Assert.True(await repost.RunPendingAdjustmentAsync());
 

@@ -70,6 +70,13 @@ namespace FiscalApp.Tests.Inventory
             Assert.Equal(bom.Id, read.Id);
             Assert.Equal(new[] { 8m, 7m }, read.BuildLines.Select(l => l.LineCost));
             Assert.Equal(15m, read.TotalCost);
+            // A packing BOM of the same item is no recipe: the build still resolves to the production one.
+            Assert.True(await boms.AddAsync(new BOMMaster
+            {
+                Code = kit.ItemCode + "-PK", Name = "Window kit boxed", Description = "", ItemToProduceId = kit.ItemId, UnitId = kit.BaseUnitId, Qty = 1,
+                BOMType = BOMType.Packing, UserIdAdd = _t.Login.TenantAppUserId,
+                Details = new List<BOMDetail> { new() { SourceType = BOMLineSourceType.Item, RowItemId = frame.ItemId, UnitId = frame.BaseUnitId, Qty = 1 } }
+            }));
             Assert.Equal(kit.ItemId, (await Builds(ctx).GetApplicableBOMAsync(kit.ItemId))!.ItemToProduceId);
 
             var twin = await StockSetup.NewItemAsync(ctx, "KIT2", configure: i => i.TypeId = ItemType.InventoryAssembly);

@@ -66,7 +66,7 @@ namespace FiscalApp.Tests.Migration
             var p = _m.Profile();
             File.WriteAllText(Path.Combine(dir, "migration.json"), JsonSerializer.Serialize(new { Migration = new {
                 CustomerName = "Al Noor", OldAppConnectionString = p.BuildOldConnectionString(), NewAppConnectionString = p.BuildNewConnectionString(),
-                SourceCompanyId = 1, p.FiscalAppUserId, p.BaseCurrencyId, p.CountryId, DryRun = true, StagesToRun = new[] { "Units", "ItemCategory" } } }));
+                SourceCompanyId = 1, p.FiscalAppUserId, p.BaseCurrencyId, p.CountryId, DryRun = true, StagesToRun = new[] { "Units", "ItemCategory", "ClientGroup" } } }));
 
             // the tool as it is started: its own binary, a config path relative to the working directory
             var tool = Process.Start(new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardOutput = true,
@@ -76,6 +76,7 @@ namespace FiscalApp.Tests.Migration
 
             Assert.Equal(0, tool.ExitCode);
             Assert.Matches(@"=== Migration Summary ===\s+Units\s+read=5\s+inserted=4\s+skipped=0\s+errors=0\s+ItemCategory\s+read=5\s+inserted=5", output);
+            Assert.Contains("Client Groups: 4 inserted", output);   // each stage logs under its own name
             Assert.Equal(0, await _m.ScalarAsync<long>("SELECT COUNT(*) FROM MigrationIdMap"));
             Directory.Delete(dir, true);
         }
@@ -103,6 +104,16 @@ namespace FiscalApp.Tests.Migration
             Assert.True(replace[0].Removed > 50);
             Assert.NotEmpty(replace[0].KeptInUse);   // e.g. accounts the preferences point at
             Assert.Equal(21, replace[0].Reused + replace[0].Inserted);
+
+            // kept: what the preferences, payment modes and tax templates post to, and the groups above whatever is kept
+            using var cn = new MySqlConnection(TestDb.ConnectionString(_m.Tenant.TenantDb));
+            const string label = "CONCAT(a.AccNumber, ' ', a.AccName)";
+            var used = await cn.QueryAsync<string>($@"SELECT {label} FROM TblAccount a JOIN TblPreference p ON a.Id IN (p.AccIdReceivable, p.AccIdPayable, p.AccIdOpeningBalanceEquity, p.AccIdAsset)
+                UNION SELECT {label} FROM TblAccount a JOIN TblPaymentMode m ON a.Id = m.DefAccId
+                UNION SELECT {label} FROM TblAccount a JOIN TblTaxTemplate t ON a.Id IN (t.RecevableAccId, t.PayableAccId)");
+            Assert.Subset(replace[0].KeptInUse.ToHashSet(), used.ToHashSet());
+            var parents = await cn.QueryAsync<(string, string)>($"SELECT {label}, CONCAT(g.AccNumber, ' ', g.AccName) FROM TblAccount a JOIN TblAccount g ON g.Id = a.ParentId");
+            Assert.All(parents.Where(p => replace[0].KeptInUse.Contains(p.Item1)), p => Assert.Contains(p.Item2, replace[0].KeptInUse));
         }
 
         [Fact]

@@ -20,8 +20,8 @@ namespace FiscalApp.Tests.Migration
         {
             var status = (await ConsoleWizard.ReadStatusAsync(_m.Profile()))!;
 
-            Assert.Equal(new long?[] { 21, 4, 4, 5, 5, 4, 7, 7, 9 }, status.Select(s => s.InOldDb));
-            Assert.Equal(new long[] { 21, 4, 4, 5, 5, 4, 7, 7, 8 }, status.Select(s => s.AlreadyMigrated));
+            Assert.Equal(new long?[] { 21, 4, 4, 5, 5, 4, 7, 9, 9 }, status.Select(s => s.InOldDb));
+            Assert.Equal(new long[] { 21, 4, 4, 5, 5, 4, 7, 9, 8 }, status.Select(s => s.AlreadyMigrated));
             Assert.All(status, s => Assert.True(s.InNewDb >= s.AlreadyMigrated));
         }
 

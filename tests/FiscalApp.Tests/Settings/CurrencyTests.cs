@@ -21,7 +21,7 @@ namespace FiscalApp.Tests.Settings
 
             Assert.True(await tenantCurrencies.AddAsync(new TenantCurrency { CurrencyId = nzd.Id, ExchangeRate = 2.15m, IsBaseCurrency = true }));
             var added = (await tenantCurrencies.GetAllAsync()).Single(c => c.CurrencyCode == "NZD");
-            Assert.False(added.IsBaseCurrency);   // never a second base
+            Assert.Equal((false, 2.15m), (added.IsBaseCurrency, added.ExchangeRate));   // never a second base; its rate stays
             await Assert.ThrowsAsync<InvalidOperationException>(() =>
                 tenantCurrencies.AddAsync(new TenantCurrency { CurrencyId = nzd.Id, ExchangeRate = 2.2m }));
 

@@ -17,6 +17,8 @@ namespace FiscalApp.Tests.Tenancy
             var (companyId, connection) = (await _t.Master.GetActiveCompanyConnectionsAsync()).Single(c => c.CompanyId == _t.CompanyId);
             var branches = await new BranchRepository(new TenantContext { ConnectionString = connection, CompanyId = companyId }).GetAllAsync();
             Assert.Contains(branches, b => b.Code == "BR-1");
+            var notSetUp = await _t.Master.CreateCompanyAsync(new Company { CompanyName = "Not Set Up LLC", Email = "later@fiscal.test", MasterPassword = "Later#2026pass", CountryId = 784 });
+            Assert.DoesNotContain(await _t.Master.GetActiveCompanyConnectionsAsync(), c => c.CompanyId == notSetUp);
 
             Assert.Equal(15, (await _t.Master.GetBackgroundJobSettingsAsync()).IntervalMinutes);
             var region = await _t.Master.SaveRegionAsync(new AdminRegion { Name = "Jobs desk", IsActive = true });

@@ -150,8 +150,8 @@ public static partial class ConsoleWizard
                     WHERE table_schema = DATABASE()
                       AND LOWER(table_name) IN ('tblaccount', 'tblitem', 'tblclient', 'tblappuser')");
             });
-            if (probe.Error != null) { ShowError("Could not connect to MySQL", probe.Error + "\nCheck server, port, database, user and password, and that this PC's internet/IP is allowed."); if (RetryOrCancel()) continue; return false; }
-            if (probe.Value < 4) { ShowError("Not a FiscalApp company database", "Connected, but the FiscalApp tables are missing. Run Optimize Database for this company in the Admin portal, then try again."); if (RetryOrCancel()) continue; return false; }
+            if (probe.Error != null) { ShowError("Could not connect to MySQL", probe.Error + "\nCheck server, port, database, user and password, and that this PC's internet/IP is allowed."); if (RetryOrCancel()) continue; p.NewDatabase = ""; return false; }
+            if (probe.Value < 4) { ShowError("Not a FiscalApp company database", "Connected, but the FiscalApp tables are missing. Run Optimize Database for this company in the Admin portal, then try again."); if (RetryOrCancel()) continue; p.NewDatabase = ""; return false; }
             AnsiConsole.MarkupLine("[green]Connected — FiscalApp database found.[/]\n");
             return true;
         }
@@ -170,11 +170,12 @@ public static partial class ConsoleWizard
             var countries = (await cn.QueryAsync<NamedId>("SELECT Id, Name FROM TblCountries WHERE IsActive = 1 ORDER BY Name")).ToList();
             return (users, currencies, countries);
         });
-        if (defaults.Error != null) { ShowError("Could not read the new database", defaults.Error); return false; }
+        if (defaults.Error != null) { ShowError("Could not read the new database", defaults.Error); Pause(); return false; }
         var (users, currencies, countries) = defaults.Value;
         if (users.Count == 0 || currencies.Count == 0 || countries.Count == 0)
         {
             ShowError("Setup incomplete", "The new database needs at least one active user, currency and country. Finish the company setup in the Admin portal first.");
+            Pause();
             return false;
         }
 

@@ -71,7 +71,7 @@ public class ClientGroupMigrator : IMigrator
             }
         }
 
-        log.Information("Item Category: {Inserted} inserted ({Renamed} with disambiguated code), {Skipped} skipped, {Errors} errors",
+        log.Information("Client Groups: {Inserted} inserted ({Renamed} with disambiguated code), {Skipped} skipped, {Errors} errors",
             r.Inserted, r.Renamed, r.Skipped, r.Errors.Count);
 
         return r;

@@ -4,6 +4,8 @@ namespace FiscalApp.Models.InventoryModels
     {
         public DateTime FromDate { get; set; }
         public int ItemId { get; set; }
+        public string ItemCode { get; set; }
+        public string ItemName { get; set; }
         public DateTime QueuedAt { get; set; }
     }
 }

@@ -474,6 +474,7 @@ public partial class Database : MySqlDb
             @"CREATE TABLE IF NOT EXISTS `TblAccount` (
     `Id` INT AUTO_INCREMENT PRIMARY KEY,
     `ParentId` INT NOT NULL DEFAULT 0,            -- 0 = top level
+    `ParentAccId` INT AS (NULLIF(`ParentId`, 0)) PERSISTENT,  -- ParentId for the foreign key, NULL at the top level
     `AccTypeId` INT NOT NULL,
     `AccNumber` VARCHAR(50) NULL,
     `AccName` VARCHAR(150) NOT NULL,
@@ -491,7 +492,8 @@ public partial class Database : MySqlDb
     `UserIdModified` INT NULL,
     INDEX `IX_TblAccount_Parent` (`ParentId`),
     INDEX `IX_TblAccount_Number` (`AccNumber`),
-    INDEX `IX_TblAccount_Type` (`AccTypeId`)
+    INDEX `IX_TblAccount_Type` (`AccTypeId`),
+    CONSTRAINT `FK_TblAccount_Parent` FOREIGN KEY (`ParentAccId`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
             @"CREATE TABLE IF NOT EXISTS `TblJournalEntry` (
     `Id` INT AUTO_INCREMENT PRIMARY KEY,
@@ -601,7 +603,27 @@ public partial class Database : MySqlDb
     `UaeAspClientSecretEncrypted` VARCHAR(1000) NULL,
     `UaeEInvoiceStartDate` DATE NULL COMMENT 'Documents dated earlier are not sent; NULL = all',
     CONSTRAINT `FK_TblPreference_AccIdGoodsReceivedNotInvoiced` FOREIGN KEY (`AccIdGoodsReceivedNotInvoiced`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
-    CONSTRAINT `FK_TblPreference_AccIdExcessPaymentIncome` FOREIGN KEY (`AccIdExcessPaymentIncome`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT
+    CONSTRAINT `FK_TblPreference_AccIdExcessPaymentIncome` FOREIGN KEY (`AccIdExcessPaymentIncome`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdReceivable` FOREIGN KEY (`AccIdReceivable`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdPayable` FOREIGN KEY (`AccIdPayable`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdIncome` FOREIGN KEY (`AccIdIncome`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdCogs` FOREIGN KEY (`AccIdCogs`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdAsset` FOREIGN KEY (`AccIdAsset`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdRoundOff` FOREIGN KEY (`AccIdRoundOff`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdDiscountAllowed` FOREIGN KEY (`AccIdDiscountAllowed`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdDiscountReceived` FOREIGN KEY (`AccIdDiscountReceived`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdRetentionPayable` FOREIGN KEY (`AccIdRetentionPayable`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdRetentionReceivable` FOREIGN KEY (`AccIdRetentionReceivable`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdUndepositedFunds` FOREIGN KEY (`AccIdUndepositedFunds`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdRealizedExchangeGainLoss` FOREIGN KEY (`AccIdRealizedExchangeGainLoss`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdInventoryUsage` FOREIGN KEY (`AccIdInventoryUsage`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdInventoryAdjustment` FOREIGN KEY (`AccIdInventoryAdjustment`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdPDCReceivable` FOREIGN KEY (`AccIdPDCReceivable`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdPDCPayable` FOREIGN KEY (`AccIdPDCPayable`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdOpeningBalanceEquity` FOREIGN KEY (`AccIdOpeningBalanceEquity`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdUnCategorizedExpenses` FOREIGN KEY (`AccIdUnCategorizedExpenses`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdUnCategorizedIncome` FOREIGN KEY (`AccIdUnCategorizedIncome`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblPreference_AccIdInterBranchClearing` FOREIGN KEY (`AccIdInterBranchClearing`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
 
             // journal vouchers, expenses, fund transfers
@@ -836,7 +858,9 @@ public partial class Database : MySqlDb
     `IsGroup` TINYINT(1) NOT NULL DEFAULT 0,      -- members in TblTaxGroupMembers
     `ZatcaExemptionCode` VARCHAR(30) NULL,
     `ZatcaExemptionReason` VARCHAR(250) NULL,
-    `UaeTaxCategory` VARCHAR(2) NULL COMMENT 'S, Z, E, O, AE; NULL = S when rate 5, else must be set'
+    `UaeTaxCategory` VARCHAR(2) NULL COMMENT 'S, Z, E, O, AE; NULL = S when rate 5, else must be set',
+    CONSTRAINT `FK_TblTaxTemplate_RecevableAccId` FOREIGN KEY (`RecevableAccId`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT,
+    CONSTRAINT `FK_TblTaxTemplate_PayableAccId` FOREIGN KEY (`PayableAccId`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
             @"CREATE TABLE IF NOT EXISTS `TblTaxGroupMembers` (
     `ParentGroupId` INT NOT NULL,
@@ -869,7 +893,8 @@ public partial class Database : MySqlDb
     `ModeName` VARCHAR(100) NOT NULL,
     `DefAccId` INT NULL,                          -- the cash or bank account it posts to
     `IsCash` TINYINT(1) NOT NULL DEFAULT 0,
-    `Active` TINYINT(1) NOT NULL DEFAULT 1
+    `Active` TINYINT(1) NOT NULL DEFAULT 1,
+    CONSTRAINT `FK_TblPaymentMode_Account` FOREIGN KEY (`DefAccId`) REFERENCES `TblAccount`(`Id`) ON DELETE RESTRICT
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
             @"CREATE TABLE IF NOT EXISTS `TblPaymentTerm` (
     `ID` INT AUTO_INCREMENT PRIMARY KEY,
@@ -988,7 +1013,8 @@ public partial class Database : MySqlDb
     `UpdatedAt` DATETIME NULL ON UPDATE CURRENT_TIMESTAMP(),
     INDEX `IX_TblClient_Code` (`TypeCode`, `ClientCode`),
     INDEX `IX_TblClient_Name` (`ClientName`),
-    INDEX `IX_TblClient_Group` (`ClientGroupId`)
+    INDEX `IX_TblClient_Group` (`ClientGroupId`),
+    CONSTRAINT `FK_TblClient_Group` FOREIGN KEY (`ClientGroupId`) REFERENCES `TblClientGroup`(`Id`) ON DELETE RESTRICT
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
             @"CREATE TABLE IF NOT EXISTS `TblClientDocument` (
     `Id` INT AUTO_INCREMENT PRIMARY KEY,

@@ -55,6 +55,7 @@ namespace FiscalApp.Lib.Repositories.InventoryRepo
             SqlQuery = """
                        SELECT * FROM `TblBOMMaster`
                        WHERE `ItemToProduceId` = @ItemId AND `IsActive` = 1
+                         AND `BOMType` = 1 -- Production; a packing BOM is no recipe
                        ORDER BY `Name`;
                        """;
             return await GetDataListAsync<BOMMaster>(SqlQuery, new { ItemId = itemId });

@@ -117,7 +117,7 @@ public class ClientMigrator : IMigrator
                 string? shipAddress = (string?)row.ShipAddress;
                 string? vatRegNo = (string?)row.VatRegNo;
                 int currencyId = options.BaseCurrencyId;
-                int? creditCustomerType = (int?)row.CreditCustomerType;
+                int? creditCustomerType = (int?)row.CreditCustomerType ?? 0;
                 decimal creditLimit = (decimal?)row.CreditLimit ?? 0m;
                 decimal creditInvoiceLimit = (decimal?)row.CreditInvoiceLimit ?? 0m;
                 decimal maxDiscount = (decimal?)row.MaxDiscountPercentage ?? 0m;

@@ -11,7 +11,7 @@ namespace FiscalMigrationTool.Migrators.MasterData;
 ///   TblItems -> tblitem (flattened, references resolved through the id map)
 ///
 /// TypeId in the new system is a ValueList FK of type 'ItemType':
-///   Service=1, TrackedGood=2, Asset=3, PartItem=4
+///   Service=1, Inventory=2, Inventory Assembly=3, FixedAsset=4 (TblItemType's seed)
 /// The old system uses small integers — handled via a mapping below.
 ///
 /// Duplicate detection: by ItemCode against records already present
@@ -29,8 +29,8 @@ public class ItemMigrator : IMigrator
         {
             1 => 1, // Service
             2 => 2, // TrackedGood (Product)
-            5 => 3, // Asset
-            7 => 4, // PartItem
+            5 => 4, // Asset
+            7 => 2, // PartItem
             _ => 2  // TrackedGood
         };
     }
@@ -160,7 +160,7 @@ public class ItemMigrator : IMigrator
 
                     ReorderLevel        = (decimal?)row.ReorderLevel ?? 0m,
                     RackPosition        = (string?)row.RackPosition,
-                    TrackingMethod      = (int?)row.TrackingMethod,
+                    TrackingMethod      = (int?)row.TrackingMethod ?? 1,
                     DefaultExpiryDayCount      = 30,
                     DefaultBestBeforeDayCount  = 5,
                     DefaultAlertDayCount       = 7,

@@ -20,7 +20,7 @@ namespace FiscalApp.Lib.Repositories.CompanyRep
         public async Task<List<(int CompanyId, string ConnString)>> GetActiveCompanyConnectionsAsync()
         {
             SqlQuery = "SELECT `Id`, `DbConnectionString` FROM `TblCompanies` " +
-                       "WHERE `IsActive` = 1 AND `DbConnectionString` <> '' ORDER BY `Id`;";
+                       "WHERE `IsActive` = 1 AND `DbConnectionString` <> '' AND `DbConnectionString` NOT LIKE '%server_name%' ORDER BY `Id`;";
             return (await GetDataListAsync<CompanyConnection>(SqlQuery))
                 .Select(c => (c.Id, c.DbConnectionString)).ToList();
         }

@@ -51,6 +51,8 @@ WHERE tc.`Id` = @Id;";
 
         public async Task<bool> AddAsync(TenantCurrency model)
         {
+            // A currency added here is never a second base.
+            model.IsBaseCurrency = false;
             await ValidateAndOptimizeModelAsync(model);
 
             // A foreign currency is only worth tracking once a base exists to
@@ -67,9 +69,6 @@ WHERE tc.`Id` = @Id;";
             {
                 throw new Exception("Currency already added as base!!!");
             }
-
-            // A currency added here is never a second base.
-            model.IsBaseCurrency = false;
 
             SqlQuery = @"
 INSERT INTO `TblTenantCurrency` (`CurrencyId`, `ExchangeRate`, `IsBaseCurrency`)

@@ -14,6 +14,7 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public decimal DiscRate { get; set; }
         public decimal DocumentDiscountAllocated { get; set; }
         public int Id { get; set; }
+        public string ItemCode { get; set; }
         public int ItemId { get; set; }
         public string ItemName { get; set; }
         public decimal LineAmount { get; set; }
@@ -31,7 +32,9 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public TaxTemplate SelectedTax { get; set; }
         public ItemUnit SelectedUnit { get; set; }
         public int TaxId { get; set; }
+        public string TaxName { get; set; }
         public decimal TotalDiscount { get; set; }
+        public string UnitCode { get; set; }
         public int UnitId { get; set; }
     }
 }

@@ -6,9 +6,11 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
     public class PurchaseOrderMaster : ITransactionMaster<PurchaseOrderDetail>
     {
         public int BranchId { get; set; }
+        public string BranchName { get; set; }
         public string? CancelReason { get; set; }
         public DateTime CreatedAt { get; set; }
         public TenantCurrency Currency { get; set; }
+        public string CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
         public List<PurchaseOrderDetail> Details { get; set; }
@@ -39,7 +41,9 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
         public Client Vendor { get; set; }
+        public string VendorCode { get; set; }
         public int VendorId { get; set; }
+        public string VendorName { get; set; }
         public Project project { get; set; }
     }
 }

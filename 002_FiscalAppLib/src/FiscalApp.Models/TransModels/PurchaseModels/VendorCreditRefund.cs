@@ -16,5 +16,6 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
         public int VendorId { get; set; }
+        public string VendorName { get; set; }
     }
 }

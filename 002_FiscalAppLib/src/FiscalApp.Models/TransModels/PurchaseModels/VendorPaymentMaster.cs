@@ -12,6 +12,7 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public int? BankChargesAccId { get; set; }
         public int BranchId { get; set; }
         public decimal CreditApplied { get; set; }
+        public string CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
         public decimal ExcessAmount { get; set; }
         public decimal ExchangeRate { get; set; }
@@ -19,7 +20,9 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public int Id { get; set; }
         public string Note { get; set; }
         public int PaidFromAccId { get; set; }
+        public string PaidFromAccName { get; set; }
         public int PayModeId { get; set; }
+        public string PayModeName { get; set; }
         public string? PayeeBank { get; set; }
         public DateTime? RefDate { get; set; }
         public string? RefNo { get; set; }
@@ -29,7 +32,9 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public DateTime VchDateTime { get; set; }
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
+        public string VendorCode { get; set; }
         public int VendorId { get; set; }
+        public string VendorName { get; set; }
         public int? WriteOffAccId { get; set; }
         public decimal WriteOffAmount { get; set; }
     }

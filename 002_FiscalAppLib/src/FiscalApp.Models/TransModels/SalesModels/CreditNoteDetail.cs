@@ -17,6 +17,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public string? ItemCode { get; set; }
         public int ItemId { get; set; }
         public string? ItemName { get; set; }
+        public string? ItemRegionalName { get; set; }
         public decimal LineAmount { get; set; }
         public decimal LineAmountAfterDiscount { get; set; }
         public decimal LineAmountWithTax { get; set; }
@@ -32,6 +33,8 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public ItemUnit SelectedUnit { get; set; }
         public int SourceInvoiceDetailId { get; set; }
         public int TaxId { get; set; }
+        public string? TaxName { get; set; }
+        public decimal TaxRate { get; set; }
         public decimal TotalDiscount { get; set; }
         public string? UnitCode { get; set; }
         public int UnitId { get; set; }

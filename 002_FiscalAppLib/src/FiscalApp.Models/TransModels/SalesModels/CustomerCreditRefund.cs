@@ -6,6 +6,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
     {
         public int BranchId { get; set; }
         public int CustomerId { get; set; }
+        public string CustomerName { get; set; }
         public string? FullVchNo { get; set; }
         public int Id { get; set; }
         public string Note { get; set; }

@@ -10,12 +10,15 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal BankCharges { get; set; }
         public int? BankChargesAccId { get; set; }
         public int BranchId { get; set; }
+        public string BranchName { get; set; }
         public decimal CreditApplied { get; set; }
+        public string CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
         public string CustomerCode { get; set; }
         public int CustomerId { get; set; }
         public string CustomerName { get; set; }
         public int DepositAccId { get; set; }
+        public string DepositAccName { get; set; }
         public string? DrawerBank { get; set; }
         public decimal ExcessAmount { get; set; }
         public bool ExcessToIncome { get; set; }
@@ -25,6 +28,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int Id { get; set; }
         public string Note { get; set; }
         public int PayModeId { get; set; }
+        public string PayModeName { get; set; }
         public DateTime? RefDate { get; set; }
         public string? RefNo { get; set; }
         public CustomerPaymentStatus Status { get; set; }

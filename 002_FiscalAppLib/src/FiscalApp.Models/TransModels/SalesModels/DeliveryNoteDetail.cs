@@ -16,6 +16,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal DocumentDiscountAllocated { get; set; }
         public int Id { get; set; }
         public List<InvoiceDetail> Invoiced { get; set; }
+        public string ItemCode { get; set; }
         public int ItemId { get; set; }
         public string ItemName { get; set; }
         public decimal LineAmount { get; set; }
@@ -35,6 +36,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int? SourceSalesOrderDetailId { get; set; }
         public int TaxId { get; set; }
         public decimal TotalDiscount { get; set; }
+        public string UnitCode { get; set; }
         public int UnitId { get; set; }
     }
 }

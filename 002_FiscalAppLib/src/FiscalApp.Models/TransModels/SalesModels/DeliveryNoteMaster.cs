@@ -11,7 +11,9 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public TenantCurrency Currency { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
+        public string CustomerCode { get; set; }
         public int CustomerId { get; set; }
+        public string CustomerName { get; set; }
         public List<DeliveryNoteDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
         public DiscountType DocumentDiscountType { get; set; }
@@ -25,6 +27,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal RoundOffAmount { get; set; }
         public int SalesManId { get; set; }
         public Employee Salesman { get; set; }
+        public string SalesmanName { get; set; }
         public int SourceEstimateId { get; set; }
         public int? SourceInvoiceId { get; set; }
         public int SourceSalesOrderId { get; set; }
@@ -43,6 +46,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int VchNo { get; set; }
         public int VchTypeId { get; set; }
         public int WarehouseId { get; set; }
+        public string WarehouseName { get; set; }
         public Project project { get; set; }
     }
 }

@@ -13,6 +13,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal DocumentDiscountAllocated { get; set; }
         public long? EstimateId { get; set; }
         public int? Id { get; set; }
+        public string ItemCode { get; set; }
         public int ItemId { get; set; }
         public decimal LineAmount { get; set; }
         public decimal LineAmountAfterDiscount { get; set; }
@@ -27,8 +28,10 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public TaxTemplate? SelectedTax { get; set; }
         public ItemUnit? SelectedUnit { get; set; }
         public int TaxId { get; set; }
+        public string TaxName { get; set; }
         public decimal TotalDiscount { get; set; }
         public string ItemName { get; set; }
+        public string UnitCode { get; set; }
         public int UnitId { get; set; }
     }
 }

@@ -16,6 +16,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public string? ClientGroupName { get; set; }
         public string? CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
+        public int CustomerCount { get; set; }
         public int DepositAccId { get; set; }
         public string DepositAccName { get; set; }
         public List<GroupReceiptLine> Details => Lines;

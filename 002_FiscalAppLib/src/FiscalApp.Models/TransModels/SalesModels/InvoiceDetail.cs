@@ -15,8 +15,10 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal DocumentDiscountAllocated { get; set; }
         public int Id { get; set; }
         public long? InvoiceId { get; set; }
+        public string ItemCode { get; set; }
         public int ItemId { get; set; }
         public string ItemName { get; set; }
+        public string ItemRegionalName { get; set; }
         public decimal LineAmount { get; set; }
         public decimal LineAmountAfterDiscount { get; set; }
         public decimal LineAmountWithTax { get; set; }
@@ -40,7 +42,9 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public int? SourceSalesOrderDetailId { get; set; }
         public int TaxId { get; set; }
         public string TaxName { get; set; }
+        public decimal TaxRate { get; set; }
         public decimal TotalDiscount { get; set; }
+        public string UnitCode { get; set; }
         public int UnitId { get; set; }
         public decimal UnitPrice { get => Rate; set => Rate = value; }
         public int? WarehouseId { get; set; }

@@ -11,9 +11,21 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public Client Client { get; set; }
         public DateTime CreatedAt { get; set; }
         public TenantCurrency Currency { get; set; }
+        public string CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
+        public string CustomerAdditionalNo { get; set; }
+        public string CustomerBuildingNo { get; set; }
+        public string CustomerCity { get; set; }
+        public string CustomerCountry { get; set; }
+        public string CustomerCrNumber { get; set; }
+        public string CustomerDistrict { get; set; }
         public int CustomerId { get; set; }
+        public string CustomerName { get; set; }
+        public string CustomerPostalCode { get; set; }
+        public string CustomerRegionalName { get; set; }
+        public string CustomerStreetName { get; set; }
+        public string CustomerTaxNumber { get; set; }
         public List<InvoiceDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
         public DiscountType DocumentDiscountType { get; set; }
@@ -42,6 +54,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal RoundOffAmount { get; set; }
         public int SalesManId { get; set; }
         public Employee Salesman { get; set; }
+        public string SalesmanName { get; set; }
         public int? SourceDeliveryNoteId { get; set; }
         public int SourceEstimateId { get; set; }
         public long SourceSalesOrderId { get; set; }

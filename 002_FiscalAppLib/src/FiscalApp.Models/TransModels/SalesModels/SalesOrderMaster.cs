@@ -10,9 +10,12 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public Client Client { get; set; }
         public DateTime CreatedAt { get; set; }
         public TenantCurrency Currency { get; set; }
+        public string CurrencyCode { get; set; }
         public int CurrencyId { get; set; }
         public string CustomFieldData { get; set; }
+        public string CustomerCode { get; set; }
         public int CustomerId { get; set; }
+        public string CustomerName { get; set; }
         public List<SalesOrderDetail> Details { get; set; }
         public decimal DocumentDiscountAmount { get; set; }
         public DiscountType DocumentDiscountType { get; set; }
@@ -28,6 +31,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal RoundOffAmount { get; set; }
         public int SalesManId { get; set; }
         public Employee Salesman { get; set; }
+        public string SalesmanName { get; set; }
         public int? SourceEstimateId { get; set; }
         public SalesOrderStatus Status { get; set; }
         public string StatusName { get; set; }
