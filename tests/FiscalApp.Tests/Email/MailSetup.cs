@@ -7,6 +7,7 @@ using FiscalApp.Lib.Repositories.TransactionRep;
 using FiscalApp.Lib.Services;
 using FiscalApp.Models.EmailModels;
 using FiscalApp.Models.UserModels;
+using FiscalApp.Tests.Sales;
 using FiscalApp.Tests.Stock;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
@@ -77,7 +78,7 @@ namespace FiscalApp.Tests.Email
         }
 
         // The request's services as a host registers them; TransactionEmailService resolves the document repositories
-        // (here the invoice's) and the users from the container at run time.
+        // (here the invoice's and the receipt's) and the users from the container at run time.
         public static ServiceProvider Services(TenantContext ctx, IPdfGeneratorService? pdf = null) => new ServiceCollection()
             .AddSingleton<ITenantContext>(ctx)
             .AddSingleton<IEmailCredentialProtector>(Protector)
@@ -90,6 +91,7 @@ namespace FiscalApp.Tests.Email
             .AddScoped<IActivityLogRepository>(_ => new ActivityLogRepository(ctx))
             .AddScoped<IVoucherTemplateRepository>(_ => new VoucherTemplateRepository(ctx))
             .AddScoped<IInvoiceRepository>(_ => StockSetup.Invoices(ctx))
+            .AddScoped<ICustomerPaymentRepository>(_ => SalesSetup.Payments(ctx))
             .AddScoped<IMasterRepository<AppUser>>(_ => new AppUserRepository(ctx))
             .AddScoped<ITransactionEmailService, TransactionEmailService>()
             .BuildServiceProvider();

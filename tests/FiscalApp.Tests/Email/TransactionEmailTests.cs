@@ -4,6 +4,7 @@ using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Services;
 using FiscalApp.Models.EmailModels;
 using FiscalApp.Tests.Documents;
+using FiscalApp.Tests.Sales;
 using FiscalApp.Tests.Stock;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
@@ -28,6 +29,8 @@ namespace FiscalApp.Tests.Email
             using var cn = new MySqlConnection(ctx.ConnectionString);
             await cn.ExecuteAsync("UPDATE TblClient SET VatRegNo = '100987654300003' WHERE Id = @customerId", new { customerId });
             var invoice = await DocumentSetup.InvoiceAsync(ctx, "M3", customerId);
+            var issued = DateTime.Today.AddHours(9).AddMinutes(41);
+            await cn.ExecuteAsync("UPDATE TblInvoiceMaster SET VchDateTime = @issued WHERE Id = @Id", new { issued, invoice.Id });
             var to = MailSetup.NewAddress("buyer");
             var pdfs = new PrintedHtml();
 
@@ -51,6 +54,8 @@ namespace FiscalApp.Tests.Email
             Assert.Contains("Thank you for your order.", mail.HtmlBody);
             // The buyer block and the currency as the invoice is read back: name, TRN and code in the print, name and code in the mail.
             Assert.All(new[] { buyer, "100987654300003", "(AED)" }, s => Assert.Contains(s, pdfs.Html));
+            // The title by the invoice's type and its issue date and time.
+            Assert.All(new[] { "TAX INVOICE", "فاتورة ضريبية", issued.ToString("dd/MM/yyyy HH:mm") }, s => Assert.Contains(s, pdfs.Html));
             Assert.All(new[] { $"Dear {buyer},", " AED</b>" }, s => Assert.Contains(s, mail.HtmlBody));
             var pdf = (MimeKit.MimePart)mail.Attachments.Single();
             Assert.Equal((fullVchNo + ".pdf", "application/pdf"), (pdf.FileName, pdf.ContentType.MimeType));
@@ -61,6 +66,18 @@ namespace FiscalApp.Tests.Email
             Assert.Equal(1, await cn.ExecuteScalarAsync<int>(
                 "SELECT COUNT(*) FROM TblActivityLog WHERE RefType = 'Invoice' AND RefTrId = @Id AND Action = 'EmailSent' AND Description LIKE @to",
                 new { invoice.Id, to = "%" + to + "%" }));
+
+            // A receipt against the invoice prints the payer and the invoice's line with what it paid.
+            var receipt = SalesSetup.Receipt(ctx, customerId, 60, (invoice, 60));
+            Assert.True(await SalesSetup.Payments(ctx).AddAsync(receipt));
+            Assert.True(await services.GetRequiredService<ITransactionEmailService>().SendTransactionEmailAsync(new SendEmailRequest
+            {
+                RefType = "CustomerPayment", RefTrId = receipt.Id, ToEmail = MailSetup.NewAddress("payer"), UserId = _t.Login.TenantAppUserId
+            }));
+            var line = pdfs.Html[pdfs.Html.IndexOf(fullVchNo)..];
+            line = line[..line.IndexOf("</tr>")];
+            Assert.Contains($">{buyer}<", pdfs.Html);
+            Assert.All(new[] { "84.00", "60.00" }, s => Assert.Contains(s, line));
         }
 
         // The PDF generator, keeping the HTML it was handed.

@@ -3,15 +3,18 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using FiscalApp.Models;
 using FiscalApp.Models.MasterModels;
+using FiscalApp.Models.TransModels.SalesModels;
 
 namespace FiscalApp.Lib.Services;
 
 /// <summary>
 /// Fills a print or email template with a document. {{Field}} takes the document's property of that
-/// name, then the company's; {{#Details}}...{{/Details}} repeats its block once per row of the list, with
-/// {{SlNo}} the row's number; {{AmountInWords}} / {{AmountInWordsAr}} spell out the total in the
-/// document's currency ({{AmountInWords:NetPay}} another amount). A placeholder with no value is left
+/// name, else what the document holds for it under another name (DocumentValue), then the company's;
+/// {{#Details}}...{{/Details}} repeats its block once per row of the list, with {{SlNo}} the row's
+/// number; {{AmountInWords}} / {{AmountInWordsAr}} spell out the total in the document's currency
+/// ({{AmountInWords:NetPay}} another amount). A placeholder with no value is left
 /// empty. Values go in as they are: builders that pass typed text encode it first. An attachment is a
 /// file of its own, so it comes back as a whole HTML page.
 /// </summary>
@@ -27,7 +30,7 @@ public static class TemplateRenderer
 
         var html = Section.Replace(template, s =>
         {
-            if (Value(model, s.Groups[1].Value) is not IEnumerable rows || rows is string)
+            if ((Value(model, s.Groups[1].Value) ?? DocumentValue(model, s.Groups[1].Value)) is not IEnumerable rows || rows is string)
                 return "";
             var sb = new StringBuilder();
             int slNo = 0;
@@ -53,8 +56,34 @@ public static class TemplateRenderer
                 return Format(value);
             if (name is "AmountInWords" or "AmountInWordsAr")
                 return InWords(model, argument, name == "AmountInWordsAr");
-            return Format(CompanyValue(company, name));
+            return Format((row != null ? DocumentValue(row, name) : null) ?? DocumentValue(model, name) ?? CompanyValue(company, name));
         });
+
+    // The fields the default templates read that a document holds under another name, or builds from its own:
+    // the title by its type, the issue date and time, the credit note's source invoice date, the receipt's payer and lines.
+    private static object? DocumentValue(object source, string name) => name switch
+    {
+        "ZatcaTitle" => source switch
+        {
+            CreditNoteMaster => "CREDIT NOTE",
+            InvoiceMaster { EInvoiceType: eInvoiceType.Simplified } => "SIMPLIFIED TAX INVOICE",
+            InvoiceMaster => "TAX INVOICE",
+            _ => null
+        },
+        "ZatcaTitleAr" => source switch
+        {
+            CreditNoteMaster => "إشعار دائن",
+            InvoiceMaster { EInvoiceType: eInvoiceType.Simplified } => "فاتورة ضريبية مبسطة",
+            InvoiceMaster => "فاتورة ضريبية",
+            _ => null
+        },
+        "IssueDateTime" => Value(source, "VchDateTime") is DateTime issued ? issued.ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture) : null,
+        "SourceInvoiceDateText" => (source as CreditNoteMaster)?.SourceInvoiceDate,
+        "ReceivedFrom" => (source as CustomerPaymentMaster)?.CustomerName,
+        "Details" => (source as CustomerPaymentMaster)?.Allocations,
+        "PaidAmount" => (source as CustomerPaymentDetail)?.PayAmount,
+        _ => null
+    };
 
     // Spells out the named amount (by default the document's total) in the document's currency.
     private static string InWords(object model, string? amountField, bool arabic)

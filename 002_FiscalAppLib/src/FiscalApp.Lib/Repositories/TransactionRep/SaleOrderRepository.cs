@@ -95,7 +95,7 @@ SELECT
     sd.LineAmount, sd.LineDiscount, sd.LineAmountAfterDiscount, sd.DocumentDiscountAllocated,
     sd.TotalDiscount, sd.AmountAfterDiscount, sd.LineTaxableAmount, sd.LineTaxAmount, sd.LineAmountWithTax,
     sd.SourceEstimateDetailId, sd.ConvertedQtyToDN, sd.ConvertedQtyToDirectInvoice,
-    i.ItemCode, i.ItemName, t.Name AS TaxName, um.Code AS UnitCode,
+    i.ItemCode, i.ItemName, i.RegionalName AS ItemRegionalName, t.Name AS TaxName, um.Code AS UnitCode,
 
     -- 7. Item
     i.ItemId, i.ItemCode, i.ItemName, i.Description, i.TrackingMethod,

@@ -17,6 +17,7 @@ namespace FiscalApp.Models.TransModels.PurchaseModels
         public string ItemCode { get; set; }
         public int ItemId { get; set; }
         public string ItemName { get; set; }
+        public string ItemRegionalName { get; set; }
         public decimal LineAmount { get; set; }
         public decimal LineAmountAfterDiscount { get; set; }
         public decimal LineAmountWithTax { get; set; }

@@ -44,6 +44,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public decimal RemainingAmount { get; set; }
         public decimal RoundOffAmount { get; set; }
         public int? SalesManId { get; set; }
+        public DateTime? SourceInvoiceDate { get; set; }
         public string SourceInvoiceFullVchNo { get; set; }
         public int SourceInvoiceId { get; set; }
         public CreditNoteStatus Status { get; set; }

@@ -31,6 +31,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public string TaxName { get; set; }
         public decimal TotalDiscount { get; set; }
         public string ItemName { get; set; }
+        public string ItemRegionalName { get; set; }
         public string UnitCode { get; set; }
         public int UnitId { get; set; }
     }

@@ -18,6 +18,7 @@ namespace FiscalApp.Models.TransModels.SalesModels
         public string ItemCode { get; set; }
         public int ItemId { get; set; }
         public string ItemName { get; set; }
+        public string ItemRegionalName { get; set; }
         public decimal LineAmount { get; set; }
         public decimal LineAmountAfterDiscount { get; set; }
         public decimal LineAmountWithTax { get; set; }

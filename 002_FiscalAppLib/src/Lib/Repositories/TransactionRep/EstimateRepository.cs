@@ -92,7 +92,7 @@ ORDER BY m.`VchDateTime` DESC;";
             ed.DocumentDiscountAllocated, ed.TaxId, 
             ed.TotalDiscount, ed.AmountAfterDiscount, ed.LineTaxableAmount, 
             ed.LineTaxAmount,ed.LineAmountWithTax,
-            ed.ConvertedQty, i.ItemCode, i.ItemName, t.Name AS TaxName, um.Code AS UnitCode, 
+            ed.ConvertedQty, i.ItemCode, i.ItemName, i.RegionalName AS ItemRegionalName, t.Name AS TaxName, um.Code AS UnitCode, 
             
             -- 7. Item (Maps to ed.SelectedItem)
             i.ItemId, i.ItemCode, i.ItemName, i.Description,

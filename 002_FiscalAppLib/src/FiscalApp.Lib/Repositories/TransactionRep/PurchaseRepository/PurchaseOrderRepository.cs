@@ -113,7 +113,7 @@ SELECT
     pd.LineAmount, pd.LineDiscount, pd.LineAmountAfterDiscount, pd.DocumentDiscountAllocated,
     pd.TotalDiscount, pd.AmountAfterDiscount, pd.LineTaxableAmount, pd.LineTaxAmount, pd.LineAmountWithTax,
     pd.ConvertedQtyToGR, pd.ConvertedQtyToDirectBill,
-    i.ItemCode, i.ItemName, t.Name AS TaxName, um.Code UnitCode,
+    i.ItemCode, i.ItemName, i.RegionalName AS ItemRegionalName, t.Name AS TaxName, um.Code UnitCode,
 
     -- 6. Item
     i.ItemId, i.ItemCode, i.ItemName, i.Description, i.TrackingMethod,
