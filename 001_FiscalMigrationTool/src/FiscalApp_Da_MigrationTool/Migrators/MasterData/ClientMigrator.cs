@@ -132,7 +132,7 @@ public class ClientMigrator : IMigrator
                 string? poBox = (string?)row.POBox;
                 string? additionalNo = (string?)row.AdditionalNo;
                 int userIdAdd = options.FiscalAppUserId;
-                bool isActive = true;
+                bool isActive = DbValue.ToBool((object)row.Active, defaultValue: true);
                 long? eInvoiceType = (long?)row.eInvoiceType;
 
                 long newId = await newConn.ExecuteScalarAsync<long>(NewInsertSql, new
