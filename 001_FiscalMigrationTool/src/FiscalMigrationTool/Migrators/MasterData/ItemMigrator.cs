@@ -155,15 +155,15 @@ public class ItemMigrator : IMigrator
                     DefPurchaseTaxId     = ParseId(taxPurc),
                     DefPurchaseTaxIdReadonly = 0,
 
-                    IsActive            = 1,
+                    IsActive            = DbValue.ToBool((object)row.ACTIVE, true),
                     UserIdAdd           = options.FiscalAppUserId,
 
                     ReorderLevel        = (decimal?)row.ReorderLevel ?? 0m,
                     RackPosition        = (string?)row.RackPosition,
                     TrackingMethod      = (int?)row.TrackingMethod ?? 1,
-                    DefaultExpiryDayCount      = 30,
-                    DefaultBestBeforeDayCount  = 5,
-                    DefaultAlertDayCount       = 7,
+                    DefaultExpiryDayCount      = (int?)row.DefaultExpiryDayCount ?? 30,
+                    DefaultBestBeforeDayCount  = (int?)row.DefaultBestBeforeDayCount ?? 5,
+                    DefaultAlertDayCount       = (int?)row.DefaultAlertDayCount ?? 7,
                 };
 
                 var newId = await newConn.ExecuteScalarAsync<long>(NewInsertSql, newRow,
