@@ -18,6 +18,7 @@ namespace FiscalApp.Tests.Migration
             Assert.Equal(new[] { 20, 3, 4, 4, 5, 4, 7, 9, 8 }, first.Select(r => r.Inserted));
             Assert.Equal(new[] { 1, 1, 0, 1, 0, 0, 0, 0, 0 }, first.Select(r => r.Reused));
             Assert.Equal(67, await _m.ScalarAsync<long>("SELECT COUNT(*) FROM MigrationIdMap"));
+            Assert.Equal(0L, await _m.ScalarAsync<long>("SELECT IsActive FROM TblClientGroup WHERE Name = 'Schools(4)'"));   // inactive in the old database
 
             Assert.Equal("4,2", await _m.ScalarAsync<string>("SELECT GROUP_CONCAT(TypeId ORDER BY ItemCode) FROM TblItem WHERE ItemCode IN ('AST-001', 'PRT-001')"));   // asset -> FixedAsset, part -> Inventory
             var clients = await _m.ScalarAsync<long>("SELECT COUNT(*) FROM TblClient");

@@ -58,7 +58,7 @@ public class ClientGroupMigrator : IMigrator
                     new
                     {
                         Name        = name,
-                        IsActive    = true,
+                        IsActive    = (bool?)row.IsActive ?? true,
                     }, tx);
 
                 await idMap.RecordAsync(newConn, tx, "ClientGroup", row.Id, newId);
