@@ -35,5 +35,22 @@ namespace FiscalApp.Tests.Finance
             Assert.All(await FinanceSetup.JournalAsync(ctx, "Expense", expense.Id), r => Assert.Equal(0m, r.Value));
             Assert.Equal(ExpenseStatus.Cancelled, (await expenses.GetByIdAsync(expense.Id))!.Status);
         }
+
+        [Fact]
+        public async Task An_expense_with_a_tax_amount_but_no_tax_chosen_debits_it_all_to_its_account()
+        {
+            var ctx = _t.SignIn();
+            var expense = new Expense
+            {
+                VchDateTime = DateTime.Today, BranchId = 1, ExpenseAccId = FinanceSetup.Rent, PaidAccId = StockSetup.Cash, Amount = 400,
+                TaxAmount = 20, CurrencyId = 5, ExchangeRate = 1, Status = ExpenseStatus.Posted, Narration = "Rent, tax not chosen",
+                UserIdAdd = _t.Login.TenantAppUserId
+            };
+
+            Assert.True(await new ExpenseRepository(ctx).AddAsync(expense));
+
+            var je = await FinanceSetup.JournalAsync(ctx, "Expense", expense.Id);
+            Assert.Equal((420m, -420m), (je[FinanceSetup.Rent], je[StockSetup.Cash]));
+        }
     }
 }

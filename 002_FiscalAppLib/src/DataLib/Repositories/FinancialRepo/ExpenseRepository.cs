@@ -356,7 +356,11 @@ WHERE `Id` = @Id;";
                 { TranDate = model.VchDateTime, AccId = taxAcc.Value, DrAmount = model.TaxAmount, CrAmount = 0,
                   RefType = "Expense", RefTrId = model.Id, Narration = $"Expense {model.FullVchNo} - Input Tax", BranchId = model.BranchId,
                   ProjectId = model.ProjectId });
+            else
+                journalRows[0].DrAmount += model.TaxAmount;
         }
+        else if (model.TaxAmount > 0)
+            journalRows[0].DrAmount += model.TaxAmount;
 
         journalRows.Add(new JournalEntry
         { TranDate = model.VchDateTime, AccId = model.PaidAccId, DrAmount = 0, CrAmount = model.TotalAmount,
