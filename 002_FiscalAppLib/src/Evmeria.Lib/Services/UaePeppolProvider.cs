@@ -44,6 +44,7 @@ public class UaePeppolProvider : IEInvoiceProvider
     {
         var refType = document is CreditNoteMaster ? "CreditNote" : "Invoice";
         var fenrezoRouted = config.UaeAspCode == "FENREZO";
+        string? submittedId = null;
         try
         {
             var doc = document is CreditNoteMaster ? await _uae.LoadCreditNoteAsync(document.Id) : await _uae.LoadInvoiceAsync(document.Id);
@@ -65,9 +66,13 @@ public class UaePeppolProvider : IEInvoiceProvider
             var existing = await _records.GetByRefAsync(refType, doc.Id);
             if (existing != null && existing.Regime == EInvoiceRegime.UaePeppol
                 && !string.IsNullOrWhiteSpace(existing.Uuid))
+            {
+                submittedId = existing.Uuid;
                 return await StatusResultAsync(route, refType, doc.Id, doc.FullVchNo, existing.Uuid);
+            }
 
             var result = await route.Connector.SubmitAsync(route.Credentials, doc);
+            submittedId = result.DocumentId;
 
             // Recorded before the outcome is read. Fenrezo-routed documents are
             // stamped FENREZO; a partner's carry its connector's code.
@@ -87,10 +92,14 @@ public class UaePeppolProvider : IEInvoiceProvider
                 AspOutcome.Delivered => new EInvoiceResult { Success = true, Status = EInvoiceStatus.Delivered, Uuid = result.DocumentId, RawResponse = fenrezoRouted ? "Delivered and reported." : result.RawResponse },
                 AspOutcome.Accepted => new EInvoiceResult { Success = true, Status = EInvoiceStatus.Submitted, Uuid = result.DocumentId, RawResponse = fenrezoRouted ? AcceptedText : Join(AcceptedText, result.RawResponse) },
                 AspOutcome.Rejected => new EInvoiceResult { Success = false, Status = EInvoiceStatus.Error, ErrorMessage = detail, RawResponse = raw },
-                _ => new EInvoiceResult { Success = false, Status = EInvoiceStatus.Submitted, ErrorMessage = detail, RawResponse = raw },
+                _ => new EInvoiceResult { Success = false, Status = EInvoiceStatus.Submitted, Uuid = result.DocumentId, ErrorMessage = detail, RawResponse = raw },
             };
         }
-        catch (Exception ex) { return Failed(fenrezoRouted ? FenrezoMessageFilter.Filter(new[] { ex.Message }) : ex.Message); }
+        catch (Exception ex)
+        {
+            var message = fenrezoRouted ? FenrezoMessageFilter.Filter(new[] { ex.Message }) : ex.Message;
+            return new EInvoiceResult { Success = false, Status = EInvoiceStatus.Error, Uuid = submittedId, ErrorMessage = message, RawResponse = message };
+        }
     }
 
     /// <summary>
