@@ -26,6 +26,9 @@ namespace FiscalApp.Tests.Finance
             var line = Assert.Single(ledger.Lines);
             Assert.Equal(("JournalVoucher", 300m, -300m, 700m), (line.RefType, line.DrAmount, line.SignedDelta, line.RunningBalance));
             Assert.StartsWith("JV-", line.FullVchNo);
+            // asked for another branch, which had none of it, the opening balance is filtered as the lines are
+            var otherBranch = await accounts.GetAccountLedgerAsync(FinanceSetup.OwnerCurrent, new DateTime(2020, 2, 15), new DateTime(2020, 2, 29), branchId: 2);
+            Assert.Equal((0m, 0m, 0), (otherBranch!.OpeningBalance, otherBranch.ClosingBalance, otherBranch.Lines.Count));
             Assert.Equal(1000m, await accounts.GetBalanceAsOfAsync(FinanceSetup.OwnerCurrent, new DateTime(2020, 2, 15)));
             Assert.Equal(700m, await accounts.GetCurrentBalanceAsync(FinanceSetup.OwnerCurrent));
             // the same balances as every transaction repository reads them

@@ -302,7 +302,7 @@ namespace FiscalApp.Lib.Repositories.AccountRepo
             SqlQuery = @"
             SELECT 
                 a.*, 
-                t.Id AS AccountTypeId, t.TypeName, T.MasterType, T.ValueIncreaseBy,
+                t.Id AS AccountTypeId, t.TypeName, t.MasterType, t.ValueIncreaseBy,
                 c.Id, c.AccNumber, c.AccName, c.IsGroup, c.AccountLevel, c.AccTypeId
             FROM TblAccount a
             INNER JOIN TblAccountTypes t ON a.AccTypeId = t.Id
@@ -580,8 +580,10 @@ GROUP BY a.`Id`, at.`ValueIncreaseBy`;";
 SELECT COALESCE(SUM(ab.`AccBalance`), 0)
 FROM `TblAccountBalance` ab
 INNER JOIN `TblJournalEntry` je ON ab.`TrId` = je.`Id`
-WHERE ab.`AccId` {accIdsFilter} AND DATE(je.`TranDate`) < @FromDate;";
-            var openingBalance = await this.GetDataSingleAsync<decimal>(SqlQuery, new { AccId = accId, FromDate = fromDate });
+WHERE ab.`AccId` {accIdsFilter} AND DATE(je.`TranDate`) < @FromDate
+  AND (@BranchId IS NULL OR je.`BranchId` = @BranchId)
+  AND (@ProjectId IS NULL OR je.`ProjectId` = @ProjectId);";
+            var openingBalance = await this.GetDataSingleAsync<decimal>(SqlQuery, new { AccId = accId, FromDate = fromDate, BranchId = branchId, ProjectId = projectId });
 
             SqlQuery = $@"
 SELECT je.`TranDate`, je.`RefType`, je.`RefTrId`, je.`Narration`, je.`DrAmount`, je.`CrAmount`,
