@@ -80,6 +80,7 @@ namespace FiscalApp.Tests.MasterData
 
             Assert.True(await clients.ToggleStatusAsync(customer.Id, false));
             Assert.Empty(await clients.SearchClientAsync("C", "Noor", 10));
+            Assert.DoesNotContain(await clients.GetActiveAsync(), c => c.Id == customer.Id);
             Assert.True(await clients.DeleteAsync(customer.Id));
             Assert.True(await clients.DeleteAsync(vendor.Id));
         }

@@ -170,7 +170,14 @@ WHERE c.`TypeCode` = @TypeCode
         /// <returns>List of active Clients.</returns>
         public async Task<IEnumerable<Client>> GetActiveAsync()
         {
-            return await GetAllAsync();
+            SqlQuery = $@"
+SELECT {SelectColumns}
+FROM `TblClient` c
+INNER JOIN `TblCountries` co ON c.`CountryId` = co.`Id`
+INNER JOIN `TblCities` ci ON c.`CityId` = ci.`Id`
+WHERE c.`IsActive` = 1
+ORDER BY c.`ClientName` ASC;";
+            return await GetDataListAsync<Client>(SqlQuery, null);
         }
 
         /// <summary>
@@ -682,7 +689,7 @@ ORDER BY VchDateTime ASC;";
                 SqlQuery = "SELECT `Id` FROM `TblCities` LIMIT 1;";
                 int firstCityId = await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction);
 
-                SqlQuery = "SELECT COUNT(*) FROM `TblClient` WHERE `TypeCode` = 'C' AND `ClientCode` LIKE 'VAN-%';";
+                SqlQuery = "SELECT COALESCE(MAX(CAST(SUBSTRING(`ClientCode`, 5) AS UNSIGNED)), 0) FROM `TblClient` WHERE `TypeCode` = 'C' AND `ClientCode` LIKE 'VAN-%';";
                 int vanCount = await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction);
                 var clientCode = $"VAN-{vanCount + 1:D6}";
 
