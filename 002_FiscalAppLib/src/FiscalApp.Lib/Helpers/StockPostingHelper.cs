@@ -421,7 +421,21 @@ ORDER BY `IsRootBatch` DESC, `Id` ASC LIMIT 1;", new { request.ItemId, BatchNumb
         if (baseQty <= 0) return rows;
 
         if (!string.IsNullOrEmpty(request.MirrorSourceRefType) && IsBatchTracked(request.TrackingMethod))
-            return await BuildMirroredRowsAsync(cn, transaction, request, pack, baseQty, unitCost);
+        {
+            var mirrored = await BuildMirroredRowsAsync(cn, transaction, request, pack, baseQty, unitCost);
+            if (!allowNegativeStock)
+            {
+                foreach (var g in mirrored.GroupBy(m => (Batch: m.BatchNumber ?? "", Status: m.StockStatus)))
+                {
+                    decimal onHand = await GetOnHandAsync(cn, transaction, request.ItemId, request.WarehouseId, g.Key.Batch, g.Key.Status);
+                    decimal need = g.Sum(m => m.BaseQty);
+                    if (onHand < need)
+                        throw new InvalidOperationException(
+                            $"Insufficient stock in batch {g.Key.Batch} of '{await ItemNameAsync(cn, transaction, request.ItemId)}': {onHand:N2} on hand, {need:N2} required.");
+                }
+            }
+            return mirrored;
+        }
 
         if (!IsBatchTracked(request.TrackingMethod))
         {
