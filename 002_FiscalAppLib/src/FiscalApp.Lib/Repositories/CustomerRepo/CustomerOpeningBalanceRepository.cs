@@ -382,11 +382,12 @@ WHERE `Id` = @Id;";
             using var transaction = cn.BeginTransaction();
             try
             {
-                SqlQuery = "SELECT `PaymentStatus`, `Status`, `FullVchNo`, `BranchId` FROM `TblCustomerOpeningBalance` WHERE `Id` = @Id;";
+                SqlQuery = "SELECT `PaymentStatus`, `Status`, `FullVchNo`, `BranchId` FROM `TblCustomerOpeningBalance` WHERE `Id` = @Id FOR UPDATE;";
                 var row = await cn.QuerySingleOrDefaultAsync<(int PaymentStatus, int Status, string? FullVchNo, int BranchId)>(SqlQuery, new { Id = id }, transaction);
                 if (row.FullVchNo == null) throw new InvalidOperationException("Not found.");
                 if (row.Status == 2) throw new InvalidOperationException("Already cancelled.");
                 if (row.PaymentStatus != 1) throw new InvalidOperationException("This opening balance has already been settled and cannot be cancelled directly.");
+                await EnsureNoSettlementsAsync(cn, transaction, new CustomerOpeningBalanceMaster { Id = id, FullVchNo = row.FullVchNo });
 
                 await CancelJournalAsync(cn, transaction, RefTypeName, id, DateTime.Today, $"Reversal of {row.FullVchNo} - Cancelled");
 
