@@ -271,13 +271,21 @@ ORDER BY p.`PunchTime`;", new { Id = employeeId, Day = date.Date, Next = date.Da
             if (cn.State != ConnectionState.Open) cn.Open();
             var code = await cn.ExecuteScalarAsync<string?>("SELECT `AttendanceCode` FROM `TblEmployeeHr` WHERE `EmployeeId` = @Id;", new { Id = employeeId });
 
+            var oldDates = (await cn.QueryAsync<DateTime>("SELECT DISTINCT DATE(`PunchTime`) FROM `TblAttendancePunch` WHERE `EmployeeId` = @Id AND (@Code IS NULL OR `AttendanceCode` <> @Code);",
+                new { Id = employeeId, Code = code })).ToList();
             await cn.ExecuteAsync("UPDATE `TblAttendancePunch` SET `EmployeeId` = NULL WHERE `EmployeeId` = @Id AND (@Code IS NULL OR `AttendanceCode` <> @Code);",
                 new { Id = employeeId, Code = code });
-            if (code == null) return;
+            if (code == null)
+            {
+                if (oldDates.Count > 0)
+                    await cn.ExecuteAsync("DELETE FROM `TblAttendanceDay` WHERE `EmployeeId` = @Id AND `IsManual` = 0 AND `WorkDate` IN @Dates;",
+                        new { Id = employeeId, Dates = oldDates });
+                return;
+            }
 
             await cn.ExecuteAsync("UPDATE `TblAttendancePunch` SET `EmployeeId` = @Id WHERE `AttendanceCode` = @Code;", new { Id = employeeId, Code = code });
             var dates = (await cn.QueryAsync<DateTime>("SELECT DISTINCT DATE(`PunchTime`) FROM `TblAttendancePunch` WHERE `EmployeeId` = @Id;",
-                new { Id = employeeId })).Select(d => (employeeId, d)).ToList();
+                new { Id = employeeId })).Concat(oldDates).Distinct().Select(d => (employeeId, d)).ToList();
             await RecalculateTouchedAsync(cn, dates);
         }
 
