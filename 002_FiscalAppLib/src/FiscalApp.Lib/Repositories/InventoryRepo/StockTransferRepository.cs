@@ -157,6 +157,8 @@ SELECT LAST_INSERT_ID();";
         using var transaction = cn.BeginTransaction();
         try
         {
+            const string lockSql = "SELECT `Status` FROM `TblStockTransfer` WHERE `Id` = @Id FOR UPDATE;";
+            await cn.ExecuteScalarAsync<int?>(lockSql, new { Id = id }, transaction);
             var existing = await GetByIdAsync(id) ?? throw new InvalidOperationException("Stock Transfer not found.");
             if (existing.Status != StockTransferStatus.Initiated)
                 throw new InvalidOperationException("This transfer has already been accepted or cancelled.");
@@ -274,7 +276,7 @@ LIMIT 5;";
             }
         }
 
-        var totalValue = lines.Sum(l => l.Amount);
+        var totalValue = assetGroups.Values.Sum();
 
         if (isSourceSide)
         {
@@ -437,7 +439,7 @@ ORDER BY st.`VchNo` DESC";
         using var transaction = cn.BeginTransaction();
         try
         {
-            const string savedSql = "SELECT `Status` FROM `TblStockTransfer` WHERE `Id` = @Id;";
+            const string savedSql = "SELECT `Status` FROM `TblStockTransfer` WHERE `Id` = @Id FOR UPDATE;";
             var savedStatus = await cn.ExecuteScalarAsync<int?>(savedSql, new { model.Id }, transaction)
                 ?? throw new InvalidOperationException("Stock Transfer not found.");
             if (savedStatus != 1)
@@ -537,7 +539,13 @@ SELECT LAST_INSERT_ID();";
 
         try
         {
+            const string lockSql = "SELECT `Status` FROM `TblStockTransfer` WHERE `Id` = @Id FOR UPDATE;";
+            await cn.ExecuteScalarAsync<int?>(lockSql, new { Id = id }, transaction);
             var existing = await GetByIdAsync(id) ?? throw new InvalidOperationException("Stock Transfer not found.");
+
+            var hasAccess = await _userAccessRepo.ValidateAccessAsync(userId, existing.SourceBranchId, existing.SourceWarehouseId);
+            if (!hasAccess)
+                throw new InvalidOperationException("You do not have access to the source branch/warehouse.");
 
             if (existing.Status == StockTransferStatus.Cancelled)
                 throw new InvalidOperationException("Already cancelled.");
