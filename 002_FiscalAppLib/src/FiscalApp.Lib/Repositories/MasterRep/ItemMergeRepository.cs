@@ -87,6 +87,19 @@ WHERE s.`ItemId` = @Source;",
                     p, transaction);
 
                 // 3. TblPackingRemainder — keyed by (ItemId, BatchNumber, PackagingItemId).
+                await cn.ExecuteAsync(@"
+UPDATE `TblPackingRemainder` t
+INNER JOIN `TblPackingRemainder` s ON s.`ItemId` = @Source AND s.`BatchNumber` <=> t.`BatchNumber` AND s.`PackagingItemId` <=> t.`PackagingItemId`
+SET t.`RemainderQty` = t.`RemainderQty` + s.`RemainderQty`
+WHERE t.`ItemId` = @Target;",
+                    p, transaction);
+
+                await cn.ExecuteAsync(@"
+DELETE s FROM `TblPackingRemainder` s
+INNER JOIN `TblPackingRemainder` t ON t.`ItemId` = @Target AND t.`BatchNumber` <=> s.`BatchNumber` AND t.`PackagingItemId` <=> s.`PackagingItemId`
+WHERE s.`ItemId` = @Source;",
+                    p, transaction);
+
                 await cn.ExecuteAsync(
                     "UPDATE `TblPackingRemainder` SET `ItemId` = @Target WHERE `ItemId` = @Source;",
                     p, transaction);
