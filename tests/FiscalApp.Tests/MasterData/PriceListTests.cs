@@ -45,6 +45,7 @@ namespace FiscalApp.Tests.MasterData
             Assert.True(await lists.UpdateAsync(read));
             Assert.Single((await lists.GetByIdAsync(wholesale.Id))!.priceListDtls);
             Assert.True(await lists.ToggleStatusAsync(wholesale.Id, false));
+            Assert.DoesNotContain(await lists.GetActiveAsync(), l => l.Id == wholesale.Id);
             Assert.Empty((await new ItemRepository(ctx, new UnitRepository(ctx)).GetByIdAsync(paper.ItemId))!.PriceListEntries);
             Assert.True(await lists.DeleteAsync(wholesale.Id));
             Assert.Null(await lists.GetByIdAsync(wholesale.Id));

@@ -226,7 +226,13 @@ WHERE d.`PriceListId` = @PriceListId AND d.`ItemId` = @ItemId AND d.`UnitId` = @
 
         public async Task<IEnumerable<PriceListMas>> GetActiveAsync()
         {
-            return await GetAllAsync();
+            SqlQuery = @"
+SELECT `Id`, `PriceListName`, `DifferenceAsDiscount`, `IsActive`, `Note`
+FROM `TblPriceListMas`
+WHERE `IsActive` = 1
+ORDER BY `PriceListName` ASC;";
+
+            return await GetDataListAsync<PriceListMas>(SqlQuery);
         }
     }
 }
