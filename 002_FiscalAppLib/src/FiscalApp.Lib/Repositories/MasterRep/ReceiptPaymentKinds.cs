@@ -15,10 +15,10 @@ namespace FiscalApp.Lib.Repositories.MasterRep
         public const string PdcIssued = PeriodSummaryKinds.PdcIssued;
         public const string CustomerRefunds = PeriodSummaryKinds.CustomerRefunds;
 
-        // Receipts are customer receipts, cash sales and received cheques; payments are vendor and
-        // expense settlements, issued cheques and refunds.
-        public static readonly string[] Receipts = { CustomerReceipts, CashSaleReceipts, PdcReceived };
-        public static readonly string[] Payments = { VendorRefunds, VendorPayments, Expenses, PdcIssued, CustomerRefunds };
+        // Receipts are customer receipts, cash sales, received cheques and vendor refunds; payments are vendor and
+        // expense settlements, issued cheques and customer refunds.
+        public static readonly string[] Receipts = { CustomerReceipts, CashSaleReceipts, PdcReceived, VendorRefunds };
+        public static readonly string[] Payments = { VendorPayments, Expenses, PdcIssued, CustomerRefunds };
 
         public static string Label(string kind) => PeriodSummaryKinds.Labels.GetValueOrDefault(kind, kind);
     }
