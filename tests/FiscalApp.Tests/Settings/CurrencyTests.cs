@@ -28,6 +28,7 @@ namespace FiscalApp.Tests.Settings
             added.ExchangeRate = 2.2m;
             Assert.True(await tenantCurrencies.UpdateAsync(added));
             Assert.Equal(2.2m, (await tenantCurrencies.GetByIdAsync(added.Id))!.ExchangeRate);
+            Assert.Contains((await new TenantCompanyRepository(ctx).Get())!.AssignedCurrencies, c => c.Code == "NZD");
             baseRow.ExchangeRate = 3m;
             baseRow.IsBaseCurrency = false;   // the stored flag decides
             await Assert.ThrowsAsync<Exception>(() => tenantCurrencies.UpdateAsync(baseRow));

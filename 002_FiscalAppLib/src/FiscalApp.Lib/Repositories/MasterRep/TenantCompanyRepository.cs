@@ -33,8 +33,7 @@ namespace FiscalApp.Lib.Repositories.MasterRep
     LEFT JOIN `TblCities` ci ON tc.CityId = ci.Id
     LEFT JOIN `TblCurrency` bc ON tc.BaseCurrencyId = bc.Id
     LEFT JOIN `TblTenantCurrency` ttc ON 1 = 1 -- Fetches assigned currencies without condition
-    LEFT JOIN `TblCurrency` ac ON ttc.CurrencyId = ac.Id
-    LIMIT 1;";
+    LEFT JOIN `TblCurrency` ac ON ttc.CurrencyId = ac.Id;";
 
                 var tenantDictionary = new Dictionary<int, TenantCompany>();
 
