@@ -144,11 +144,12 @@ WHERE uwa.`UserId` = @UserId AND uba.`AllWarehouses` = 0;";
 
         if (branchAccess.Value)
         {
-            return true;
+            SqlQuery = "SELECT COUNT(*) FROM `TblWarehouse` WHERE `Id` = @WarehouseId AND `BranchId` = @BranchId;";
+            return await ExecuteScalarAsync<int>(SqlQuery, new { WarehouseId = warehouseId, BranchId = branchId }) > 0;
         }
 
-        SqlQuery = "SELECT COUNT(*) FROM `TblUserWarehouseAccess` WHERE `UserId` = @UserId AND `WarehouseId` = @WarehouseId;";
-        return await ExecuteScalarAsync<int>(SqlQuery, new { UserId = userId, WarehouseId = warehouseId }) > 0;
+        SqlQuery = "SELECT COUNT(*) FROM `TblUserWarehouseAccess` uwa INNER JOIN `TblWarehouse` w ON w.`Id` = uwa.`WarehouseId` WHERE uwa.`UserId` = @UserId AND uwa.`WarehouseId` = @WarehouseId AND uwa.`BranchId` = @BranchId AND w.`BranchId` = @BranchId;";
+        return await ExecuteScalarAsync<int>(SqlQuery, new { UserId = userId, WarehouseId = warehouseId, BranchId = branchId }) > 0;
     }
 
     public async Task<UserBranchAccessConfig> GetUserAccessConfigAsync(int userId)
