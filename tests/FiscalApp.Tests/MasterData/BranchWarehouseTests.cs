@@ -63,6 +63,7 @@ namespace FiscalApp.Tests.MasterData
             Assert.True((await warehouses.GetByIdAsync(store.Id)).IsVirtual);
             Assert.True(await warehouses.ToggleStatusAsync(store.Id, false));
             Assert.False((await warehouses.GetByIdAsync(store.Id)).IsActive);
+            Assert.DoesNotContain(await warehouses.GetActiveAsync(), w => w.Id == store.Id);
 
             store.BranchId = 2;
             var moved = await Assert.ThrowsAsync<InvalidOperationException>(() => warehouses.UpdateAsync(store));

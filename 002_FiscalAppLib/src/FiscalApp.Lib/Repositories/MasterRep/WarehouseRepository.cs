@@ -29,7 +29,10 @@ VALUES (@BranchId, @Code, @Name, @LocationAddress, @IsVirtual, @AllowUnpackedSto
 
     public async Task<IEnumerable<Warehouse>> GetActiveAsync()
     {
-        return await GetAllAsync();
+        SqlQuery = @"
+SELECT * FROM TblWarehouse WHERE `IsActive` = 1;";
+
+        return await GetDataListAsync<Warehouse>(SqlQuery);
     }
 
     public async Task<IEnumerable<Warehouse>> GetAllAsync()
