@@ -113,7 +113,8 @@ public async Task<PosShiftReport> CloseShiftAsync(string deviceToken, int userId
         // Each drawer account gives back what it took, and the counted
         // amount goes to the main cash / safe account.
 
-        await cn.ExecuteAsync("SELECT `Id` FROM `TblPosShift` WHERE `Id` = @Id FOR UPDATE;", new { shift.Id }, transaction);
+        var lockedStatus = await cn.ExecuteScalarAsync<int>("SELECT `Status` FROM `TblPosShift` WHERE `Id` = @Id FOR UPDATE;", new { shift.Id }, transaction);
+        if (lockedStatus == (int)PosShiftStatus.Closed) throw new InvalidOperationException("You have no open shift.");
         var report = await BuildShiftReportAsync(cn, transaction, shift);
         var setting = await LoadSettingAsync(cn, transaction);
         decimal counted = Math.Round(request.CashCounted, 4);
