@@ -176,7 +176,7 @@ WHERE t.`Id` = @Id AND a.`BranchId` = @BranchId AND t.`IsActive` = 1;",
                         throw new InvalidOperationException("Choose the table for the new order.");
 
                     PosSetting preference = await LoadSettingAsync(cn, transaction);
-                    DateTime businessDate = DateTime.Now.AddHours(-preference.BusinessDayStartHour).Date;
+                    DateTime businessDate = LocalNow.AddHours(-preference.BusinessDayStartHour).Date;
                     target.OrderNo = await NextOrderNoAsync(cn, transaction, device.BranchId, businessDate);
                     target.Id = await InsertOrderAsync(cn, transaction, device, target, businessDate, userId, PosOrderStatus.Open);
                 }

@@ -34,7 +34,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                 }
                 else
                 {
-                    var businessDate = DateTime.Now.AddHours(-settings.BusinessDayStartHour).Date;
+                    var businessDate = LocalNow.AddHours(-settings.BusinessDayStartHour).Date;
                     order.OrderNo = await NextOrderNoAsync(cn, transaction, device.BranchId, businessDate);
                     order.Id = await InsertOrderAsync(cn, transaction, device, order, businessDate, userId, PosOrderStatus.Open);
                 }
@@ -58,7 +58,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
             await EnsureUserOnTerminalAsync(cn, null, device, userId);
             return await cn.QueryAsync<PosOrder>(@"
 SELECT o.*, u.`Name` AS WaiterName, c.`ClientName` AS CustomerName,
-    (SELECT COALESCE(SUM(l.`Qty` * l.`Price`), 0) FROM `TblPosOrderLine` l WHERE l.`OrderId` = o.`Id` AND l.`ParentLineId` IS NULL) AS Total,
+    (SELECT COALESCE(SUM(l.`Qty` * (l.`Price` + COALESCE((SELECT SUM(c2.`Qty` * c2.`Price`) FROM `TblPosOrderLine` c2 WHERE c2.`ParentLineId` = l.`Id`), 0))), 0) FROM `TblPosOrderLine` l WHERE l.`OrderId` = o.`Id` AND l.`ParentLineId` IS NULL) AS Total,
     (SELECT COUNT(*) FROM `TblPosOrderLine` l WHERE l.`OrderId` = o.`Id` AND l.`ParentLineId` IS NULL) AS ItemCount
 FROM `TblPosOrder` o
 LEFT JOIN `TblAppUser` u ON u.`Id` = o.`WaiterUserId`

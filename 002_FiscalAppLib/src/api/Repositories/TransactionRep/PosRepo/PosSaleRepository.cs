@@ -143,7 +143,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
 
             // POS days follow BusinessDayStartHour, so an after-midnight sale is still
             // the day it belongs to.
-            var businessDate = DateTime.Now.AddHours(-setting.BusinessDayStartHour).Date;
+            var businessDate = LocalNow.AddHours(-setting.BusinessDayStartHour).Date;
 
             // --- the order row: new, or the open one being carried on ---
             if (payload.Id > 0)

@@ -163,7 +163,7 @@ WHERE `Id` = @Id;",
             else
             {
                 var setting = await LoadSettingAsync(cn, transaction);
-                var businessDate = DateTime.Now.AddHours(-setting.BusinessDayStartHour).Date;
+                var businessDate = LocalNow.AddHours(-setting.BusinessDayStartHour).Date;
                 order.Guests = guests;
                 order.Note = note;
                 order.OrderNo = await NextOrderNoAsync(
