@@ -362,6 +362,8 @@ GROUP BY d.`ItemId`, i.`ItemCode`, i.`ItemName`, cat.`Name`, bu.`Code`;";
 
             // Pull the comparison window (leading, when present) too, so every cell can be pivoted
             // against its same calendar month.
+            var callerFromDate = filter.FromDate;
+            var callerToDate = filter.ToDate;
             filter.FromDate = firstMonth.AddMonths(-compareOffset);
             filter.ToDate = lastMonth.AddMonths(1).AddDays(-1);
 
@@ -384,6 +386,9 @@ GROUP BY {key}, YEAR(m.`VchDateTime`), MONTH(m.`VchDateTime`);";
             IEnumerable<GroupMonthAmount> returnsRows = filter.NetOfReturns
                 ? await GetDataListAsync<GroupMonthAmount>(Grid("TblCreditNoteDetail", "TblCreditNoteMaster", "CreditNoteId", ReturnModeFilter), Params(filter, branchIds, ReturnCreditNoteStatuses))
                 : Enumerable.Empty<GroupMonthAmount>();
+
+            filter.FromDate = callerFromDate;
+            filter.ToDate = callerToDate;
 
             var slots = monthCount + compareOffset;
             var amounts = new Dictionary<int, decimal[]>();
