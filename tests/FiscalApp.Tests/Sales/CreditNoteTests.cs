@@ -69,5 +69,29 @@ namespace FiscalApp.Tests.Sales
             var used = await Assert.ThrowsAnyAsync<Exception>(() => notes.CancelAsync(again.Id, "Too late", _t.Login.TenantAppUserId));
             Assert.Contains("already been partially or fully used", used.Message);
         }
+
+        [Fact]
+        public async Task A_draft_credit_note_posted_by_an_edit_is_stored_posted_and_credits_the_customer()
+        {
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "C6D");
+            await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
+            var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Draft credit note customer");
+            var invoice = StockSetup.NewInvoice(ctx, customerId, item, qty: 4, rate: 20);
+            Assert.True(await StockSetup.Invoices(ctx).AddAsync(invoice));
+            var notes = SalesSetup.CreditNotes(ctx);
+            var note = SalesSetup.ReturnOf(ctx, invoice, 2);
+            note.Status = CreditNoteStatus.Draft;
+            Assert.True(await notes.AddAsync(note));
+
+            var draft = (await notes.GetByIdAsync(note.Id))!;
+            draft.Status = CreditNoteStatus.Posted;
+            draft.UserIdModify = _t.Login.TenantAppUserId;
+            Assert.True(await notes.UpdateAsync(draft));
+
+            Assert.Equal(CreditNoteStatus.Posted, (await notes.GetByIdAsync(note.Id))!.Status);
+            var credit = Assert.Single(await SalesSetup.Payments(ctx).GetOpenCreditsAsync(customerId));
+            Assert.Equal((42m, 42m), (credit.Amount, credit.RemainingAmount));
+        }
     }
 }

@@ -109,7 +109,7 @@ LEFT JOIN TblProject p ON m.ProjectId = p.Id
 LEFT JOIN TblCreditNoteDetail d ON m.Id = d.CreditNoteId
 LEFT JOIN TblItem i ON d.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON d.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON d.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON d.ItemId = u.ItemId AND d.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON d.TaxId = t.Id
 WHERE m.Id = @Id
 ORDER BY d.LineNo ASC;
@@ -264,7 +264,7 @@ WHERE `SourceInvoiceDetailId` = @Id
                     var alreadyCredited = await cn.ExecuteScalarAsync<decimal>(
                         creditedSql, new { Id = line.SourceInvoiceDetailId, Void = (int)CreditNoteStatus.Void }, transaction);
 
-                    if (alreadyCredited + line.Qty > invoicedQty.Value)
+                    if (alreadyCredited + model.Details.Where(d => d.SourceInvoiceDetailId == line.SourceInvoiceDetailId).Sum(d => d.Qty) > invoicedQty.Value)
                         throw new InvalidOperationException(
                             $"Cannot credit more than the invoiced quantity for '{line.ItemName}'. Already credited: {alreadyCredited}, invoiced: {invoicedQty.Value}.");
                 }
@@ -763,7 +763,7 @@ WHERE `SourceInvoiceDetailId` = @Id
                     var alreadyCredited = await cn.ExecuteScalarAsync<decimal>(
                         creditedSql, new { Id = line.SourceInvoiceDetailId, Void = (int)CreditNoteStatus.Void, SelfId = model.Id }, transaction);
 
-                    if (alreadyCredited + line.Qty > invoicedQty.Value)
+                    if (alreadyCredited + model.Details.Where(d => d.SourceInvoiceDetailId == line.SourceInvoiceDetailId).Sum(d => d.Qty) > invoicedQty.Value)
                         throw new InvalidOperationException(
                             $"Cannot credit more than the invoiced quantity for '{line.ItemName}'. Already credited (other credit notes): {alreadyCredited:N2}, invoiced: {invoicedQty.Value:N2}.");
                 }
@@ -861,7 +861,7 @@ WHERE `SourceInvoiceDetailId` = @Id
                     var alreadyCredited = await cn.ExecuteScalarAsync<decimal>(
                         creditedSql, new { Id = line.SourceInvoiceDetailId, Void = (int)CreditNoteStatus.Void, SelfId = model.Id }, transaction);
 
-                    if (alreadyCredited + line.Qty > invoicedQty.Value)
+                    if (alreadyCredited + model.Details.Where(d => d.SourceInvoiceDetailId == line.SourceInvoiceDetailId).Sum(d => d.Qty) > invoicedQty.Value)
                         throw new InvalidOperationException(
                             $"Cannot credit more than the invoiced quantity for '{line.ItemName}'. Already credited (other credit notes): {alreadyCredited:N2}, invoiced: {invoicedQty.Value:N2}.");
                 }
@@ -895,7 +895,7 @@ WHERE `SourceInvoiceDetailId` = @Id
                 const string masterSql = @"
 UPDATE `TblCreditNoteMaster` SET
     `VchDateTime` = @VchDateTime, `BranchId` = @BranchId, `WarehouseId` = @WarehouseId, `CustomerId` = @CustomerId,
-    `Reason` = @Reason, `Note` = @Note, `CustomFieldData` = @CustomFieldData, `CurrencyId` = @CurrencyId, `ExchangeRate` = @ExchangeRate,
+    `Status` = @Status, `Reason` = @Reason, `Note` = @Note, `CustomFieldData` = @CustomFieldData, `CurrencyId` = @CurrencyId, `ExchangeRate` = @ExchangeRate,
     `TotalAmount` = @TotalAmount, `TotalLineDiscount` = @TotalLineDiscount, `DocumentDiscountType` = @DocumentDiscountType,
     `DocumentDiscountValue` = @DocumentDiscountValue, `DocumentDiscountAmount` = @DocumentDiscountAmount,
     `TotalDiscountAmount` = @TotalDiscountAmount, `TotalAmountAfterDiscount` = @TotalAmountAfterDiscount,
@@ -921,6 +921,25 @@ WHERE `Id` = @Id;";
                 const string credUpdSql = "UPDATE `TblCustomerCredit` SET `Amount` = @Amount, `RemainingAmount` = @Amount WHERE `SourceType` = @SourceType AND `SourceTrId` = @Id;";
                 await cn.ExecuteAsync(credUpdSql, new { Amount = model.TotalAmountWithTax, SourceType = (int)CreditSourceType.CreditNote, Id = model.Id }, transaction);
 
+
+                if (model.Status == CreditNoteStatus.Posted)
+                {
+                    const string credExistsSql = "SELECT COUNT(*) FROM `TblCustomerCredit` WHERE `SourceType` = @SourceType AND `SourceTrId` = @Id;";
+                    var credCount = await cn.ExecuteScalarAsync<int>(credExistsSql, new { SourceType = (int)CreditSourceType.CreditNote, Id = model.Id }, transaction);
+                    if (credCount == 0)
+                    {
+                        const string creditSql = @"
+INSERT INTO `TblCustomerCredit` (`CustomerId`, `SourceType`, `SourceTrId`, `Amount`, `RemainingAmount`)
+VALUES (@CustomerId, @SourceType, @SourceTrId, @Amount, @Amount);";
+                        await cn.ExecuteAsync(creditSql, new
+                        {
+                            CustomerId = model.CustomerId,
+                            SourceType = (int)CreditSourceType.CreditNote,
+                            SourceTrId = model.Id,
+                            Amount = model.TotalAmountWithTax
+                        }, transaction);
+                    }
+                }
 
                 if (wasDraft && model.Status != CreditNoteStatus.Draft)
                     await ActivityLogHelper.LogCreatedFromDraftAsync(
@@ -1079,23 +1098,25 @@ WHERE `Id` = @Id;";
                 if (line.LineDiscount < 0) line.LineDiscount = 0;
                 if (line.LineDiscount > line.LineAmount) line.LineDiscount = line.LineAmount;
                 line.LineAmountAfterDiscount = line.LineAmount - line.LineDiscount;
+                line.TotalDiscount = line.LineDiscount + line.DocumentDiscountAllocated;
+                line.AmountAfterDiscount = line.LineAmountAfterDiscount - line.DocumentDiscountAllocated;
 
                 switch (taxType)
                 {
                     case TaxType.InclusiveTax:
-                        line.LineTaxableAmount = Math.Round(line.LineAmountAfterDiscount / (1 + (taxRate / 100)), 2, MidpointRounding.AwayFromZero);
-                        line.LineTaxAmount = Math.Round(line.LineAmountAfterDiscount - line.LineTaxableAmount, 2, MidpointRounding.AwayFromZero);
-                        line.LineAmountWithTax = line.LineAmountAfterDiscount;
+                        line.LineTaxableAmount = Math.Round(line.AmountAfterDiscount / (1 + (taxRate / 100)), 2, MidpointRounding.AwayFromZero);
+                        line.LineTaxAmount = Math.Round(line.AmountAfterDiscount - line.LineTaxableAmount, 2, MidpointRounding.AwayFromZero);
+                        line.LineAmountWithTax = line.AmountAfterDiscount;
                         break;
                     case TaxType.ExclusiveTax:
-                        line.LineTaxableAmount = line.LineAmountAfterDiscount;
+                        line.LineTaxableAmount = line.AmountAfterDiscount;
                         line.LineTaxAmount = Math.Round(line.LineTaxableAmount * (taxRate / 100), 2, MidpointRounding.AwayFromZero);
                         line.LineAmountWithTax = line.LineTaxableAmount + line.LineTaxAmount;
                         break;
                     default:
-                        line.LineTaxableAmount = line.LineAmountAfterDiscount;
+                        line.LineTaxableAmount = line.AmountAfterDiscount;
                         line.LineTaxAmount = 0;
-                        line.LineAmountWithTax = line.LineAmountAfterDiscount;
+                        line.LineAmountWithTax = line.AmountAfterDiscount;
                         break;
                 }
             }
@@ -1106,7 +1127,7 @@ WHERE `Id` = @Id;";
             model.TotalAmount = model.Details.Sum(d => d.LineAmount);
             model.TotalLineDiscount = model.Details.Sum(d => d.LineDiscount);
             model.TotalDiscountAmount = model.TotalLineDiscount + model.DocumentDiscountAmount;
-            model.TotalAmountAfterDiscount = model.Details.Sum(d => d.LineAmountAfterDiscount);
+            model.TotalAmountAfterDiscount = model.Details.Sum(d => d.AmountAfterDiscount);
         }
 
         public async Task<IEnumerable<CreditNoteMaster>> GetFiltered(TransactionListFilter filter, List<int> accessibleBranchIds)
