@@ -100,8 +100,8 @@ WHERE d.`CreditNoteId` = @Id ORDER BY d.`LineNo`;", new { Id = creditNoteId })).
                 if (existing > 0) return existing.Value;
 
                 var icv = await cn.ExecuteScalarAsync<int>(
-                    "SELECT IFNULL(MAX(`Icv`), 0) + 1 FROM `TblEInvoiceRecord` WHERE `RefType` = @RefType;",
-                    new { RefType = refType });
+                    "SELECT IFNULL(MAX(`Icv`), 0) + 1 FROM `TblEInvoiceRecord` WHERE `Regime` = @Regime;",
+                    new { Regime = (int)Regime.Phase2 });
 
                 try
                 {
