@@ -133,7 +133,7 @@ LEFT JOIN TblProject p ON pm.ProjectId = p.Id
 LEFT JOIN TblPurchaseOrderDetail pd ON pm.Id = pd.PurchaseOrderId
 LEFT JOIN TblItem i ON pd.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON pd.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON pd.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON pd.ItemId = u.ItemId AND pd.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON pd.TaxId = t.Id
 WHERE pm.Id = @Id
 ORDER BY pd.LineNo ASC;
