@@ -58,6 +58,11 @@ namespace FiscalApp.Tests.Sales
             Assert.Equal((SalesOrderStatus.Open, estimate.Id, 5m, 105m), (order.Status, order.SourceEstimateId, order.Details.Single().Qty, order.TotalAmountWithTax));
             Assert.Equal(5m, (await estimates.GetByIdAsync(estimate.Id))!.Details.Single().ConvertedQty);
             await Assert.ThrowsAnyAsync<Exception>(() => estimates.SetStatusAsync(estimate.Id, EstimateStatus.Declined, _t.Login.TenantAppUserId));
+
+            order.Details[0].Qty = 3;
+            order.UserIdModify = _t.Login.TenantAppUserId;
+            Assert.True(await orders.UpdateAsync(order));
+            Assert.Equal(3m, (await estimates.GetByIdAsync(estimate.Id))!.Details.Single().ConvertedQty);
         }
 
         [Fact]

@@ -115,7 +115,7 @@ LEFT JOIN TblEmployee sman ON sm.SalesManId = sman.Id
 LEFT JOIN TblSalesOrderDetail sd ON sm.Id = sd.SalesOrderId
 LEFT JOIN TblItem i ON sd.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON sd.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON sd.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON sd.ItemId = u.ItemId AND sd.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON sd.TaxId = t.Id
 WHERE sm.Id = @Id
 ORDER BY sd.LineNo ASC;
@@ -349,7 +349,26 @@ WHERE `Id` = @Id;";
                 var rows = await cn.ExecuteAsync(SqlQuery, BuildMasterParams(model), transaction);
 
                 // 2. Save Details
+                SqlQuery = "SELECT DISTINCT `SourceEstimateDetailId` FROM `TblSalesOrderDetail` WHERE `SalesOrderId` = @Id AND `SourceEstimateDetailId` IS NOT NULL;";
+                var priorEstimateDetailIds = (await cn.QueryAsync<int>(SqlQuery, new { model.Id }, transaction)).ToList();
                 await SaveDetailsAsync(cn, transaction, model);
+
+                // 3. Recalculate converted quantities on the source estimate lines
+                var estimateDetailIds = priorEstimateDetailIds
+                    .Union(model.Details.Where(d => d.SourceEstimateDetailId > 0).Select(d => d.SourceEstimateDetailId!.Value))
+                    .ToList();
+                if (estimateDetailIds.Any())
+                {
+                    SqlQuery = @"
+UPDATE `TblEstimateDetail` ed
+SET ed.`ConvertedQty` = (
+    SELECT COALESCE(SUM(sd.`Qty`), 0)
+    FROM `TblSalesOrderDetail` sd
+    WHERE sd.`SourceEstimateDetailId` = ed.`Id`
+)
+WHERE ed.`Id` IN @Ids;";
+                    await cn.ExecuteAsync(SqlQuery, new { Ids = estimateDetailIds }, transaction);
+                }
 
                 // 4. Recalculate SO status from current linked progress
                 foreach (var line in model.Details)
