@@ -214,7 +214,7 @@ public class VendorOpeningBalanceRepository(ITenantContext tenantContext) : Tran
 
         try
         {
-            SqlQuery = "SELECT `PaymentStatus`, `Status`, `FullVchNo`, `BranchId` FROM `TblVendorOpeningBalance` WHERE `Id` = @Id;";
+            SqlQuery = "SELECT `PaymentStatus`, `Status`, `FullVchNo`, `BranchId` FROM `TblVendorOpeningBalance` WHERE `Id` = @Id FOR UPDATE;";
             var row = await cn.QuerySingleOrDefaultAsync<(int ps, int st, string? full, int br)>(SqlQuery, new { Id = id }, transaction);
 
             if (row.full == null) throw new InvalidOperationException("Not found.");
@@ -222,6 +222,7 @@ public class VendorOpeningBalanceRepository(ITenantContext tenantContext) : Tran
                 throw new InvalidOperationException("Already cancelled.");
             if (row.ps != (int)PaymentStatus.Pending)
                 throw new InvalidOperationException("This opening balance has already been settled and cannot be cancelled directly.");
+            await EnsureNoSettlementsAsync(cn, transaction, new VendorOpeningBalanceMaster { Id = id, FullVchNo = row.full });
 
             // Mirror the invoice-cancel + customer-opening-balance-cancel pattern: the original
             // document (opening balance) is left completely untouched, an equal-and-opposite
