@@ -17,7 +17,12 @@ public class ExchangeRateService : IExchangeRateService
     {
         var cacheKey = $"{fromCurrencyCode}_{toCurrencyCode}";
 
-        if (_cache.TryGetValue(cacheKey, out var cached) && (DateTime.UtcNow - cached.CachedAt) < _cacheDuration)
+        (decimal Rate, DateTime CachedAt) cached;
+        bool found;
+        lock (_cache)
+            found = _cache.TryGetValue(cacheKey, out cached);
+
+        if (found && (DateTime.UtcNow - cached.CachedAt) < _cacheDuration)
             return cached.Rate;
 
         try
@@ -30,7 +35,8 @@ public class ExchangeRateService : IExchangeRateService
             if (data?.Rates == null || !data.Rates.TryGetValue(toCurrencyCode, out var rate))
                 return null;
 
-            _cache[cacheKey] = (rate, DateTime.UtcNow);
+            lock (_cache)
+                _cache[cacheKey] = (rate, DateTime.UtcNow);
             return rate;
         }
         catch
