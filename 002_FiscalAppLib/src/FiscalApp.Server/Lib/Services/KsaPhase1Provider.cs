@@ -56,7 +56,7 @@ public class KsaPhase1Provider : IEInvoiceProvider
         AppendTlv(stream, 2, vatNumber);
 
         // Tag 3 — Timestamp (ISO 8601 UTC)
-        AppendTlv(stream, 3, timestamp.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+        AppendTlv(stream, 3, timestamp.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
 
         // Tag 4 — Invoice Total (with VAT, 2 decimal places)
         AppendTlv(stream, 4, invoiceTotal.ToString("F2", CultureInfo.InvariantCulture));
