@@ -40,9 +40,10 @@ public partial class KsaPhase2Provider : IEInvoiceProvider
         EInvoiceResult result = await SendAsync(document, config, d => loaded = d);
 
         // Standard invoices come back cleared with a signed QR - that's the one to print.
-        // Simplified ones (and standards ZATCA only reported) print the device's QR instead:
+        // Simplified ones (and standards ZATCA only reported) print the device's signed QR the gateway returns:
         // signature, stamp, public key, no URL - what the paper asks of a simplified reading.
-        if (loaded is { IsStandard: false } && result.Status != EInvoiceStatus.Pending)
+        // Only an accepted one that came back without any QR gets a basic seller QR built here.
+        if (loaded is { IsStandard: false } && result.Success && string.IsNullOrWhiteSpace(result.QrCodeBase64))
         {
             try
             {
