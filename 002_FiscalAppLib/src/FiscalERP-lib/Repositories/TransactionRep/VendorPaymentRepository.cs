@@ -280,7 +280,7 @@ UPDATE `TblVendorPaymentMaster` SET
     `RefNo` = @RefNo, `RefDate` = @RefDate, `PayeeBank` = @PayeeBank,
     `BankCharges` = @BankCharges, `BankChargesAccId` = @BankChargesAccId,
     `WriteOffAmount` = @WriteOffAmount, `WriteOffAccId` = @WriteOffAccId,
-    `UserIdModify` = @UserIdModify
+    `Status` = @Status, `UserIdModify` = @UserIdModify
 WHERE `Id` = @Id;";
                     await cn.ExecuteAsync(SqlQuery, new
                     {
@@ -289,7 +289,7 @@ WHERE `Id` = @Id;";
                         model.RefNo, model.RefDate, model.PayeeBank,
                         model.BankCharges, model.BankChargesAccId,
                         model.WriteOffAmount, model.WriteOffAccId,
-                        model.UserIdModify, model.Id
+                        Status = (int)model.Status, model.UserIdModify, model.Id
                     }, transaction);
 
                     await PostPaymentAsync(cn, transaction, model, sources, baseCreditApplied, userId, isEdit: true);
