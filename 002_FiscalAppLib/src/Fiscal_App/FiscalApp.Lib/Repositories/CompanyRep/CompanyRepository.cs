@@ -87,7 +87,8 @@ WHERE `Id` = @Id AND `TokenHash` IS NULL AND `RevokedAt` IS NULL;",
 
             if (string.IsNullOrEmpty(device.PinHash) || !BCrypt.Net.BCrypt.Verify(request.Pin ?? "", device.PinHash))
             {
-                int failed = device.FailedCount + 1;
+                await cn.ExecuteAsync("UPDATE `TblMobileDevice` SET `FailedCount` = `FailedCount` + 1 WHERE `Id` = @Id;", new { device.Id });
+                int failed = await cn.ExecuteScalarAsync<int>("SELECT `FailedCount` FROM `TblMobileDevice` WHERE `Id` = @Id;", new { device.Id });
                 const int lockAt = 5;
                 if (failed >= lockAt)
                 {
@@ -96,7 +97,6 @@ WHERE `Id` = @Id AND `TokenHash` IS NULL AND `RevokedAt` IS NULL;",
                     await RecordTenantLoginAsync(new TenantLoginData { HashedConnectionString = company.HashedConnectionString, TenantAppUserId = user.Id }, false, request.ClientIpAddress, request.ClientUserAgent);
                     throw new MobileDeviceGoneException("Too many wrong PINs. This phone was unpaired; pair it again with a new code from Fiscal.");
                 }
-                await cn.ExecuteAsync("UPDATE `TblMobileDevice` SET `FailedCount` = @Failed WHERE `Id` = @Id;", new { Failed = failed, device.Id });
                 await RecordTenantLoginAsync(new TenantLoginData { HashedConnectionString = company.HashedConnectionString, TenantAppUserId = user.Id }, false, request.ClientIpAddress, request.ClientUserAgent);
                 throw new UnauthorizedAccessException($"Wrong PIN. {lockAt - failed} attempt(s) left.");
             }
