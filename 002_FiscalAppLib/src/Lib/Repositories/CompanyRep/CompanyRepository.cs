@@ -49,7 +49,7 @@ SELECT `CountryId`, `RegionId`, `CityId`, `BuildingNo`, `StreetName`, `District`
 FROM `TblTenantCompany` LIMIT 1;");
         data.HasLogo = profile.Item9;
         int countryId = profile.Item1 ?? (company.CountryId > 0 ? company.CountryId : 0);
-        // Template choice follows the wizard's Country → matching currency (SAR/AED/KWD/BHD/OMR/QAR/INR);
+        // Template choice follows the wizard's Country; the base currency follows its matching currency (SAR/AED/KWD/BHD/OMR/QAR/INR);
         // unknown country codes get no currency code.
         string? countryCode = data.Countries.FirstOrDefault(c => c.Id == countryId)?.Code;
         string? currencyCode = countryCode switch
@@ -58,7 +58,7 @@ FROM `TblTenantCompany` LIMIT 1;");
             "OM" => "OMR", "QA" => "QAR", "IN" => "INR", _ => null
         };
 
-        var template = data.ChartTemplates.FirstOrDefault(t => t.CountryCode == currencyCode)
+        var template = data.ChartTemplates.FirstOrDefault(t => t.CountryCode == countryCode)
             ?? data.ChartTemplates.FirstOrDefault(t => t.IsBuiltIn && t.BusinessType == "trading")
             ?? data.ChartTemplates.FirstOrDefault();
         data.Defaults = new TenantSetupOptions
