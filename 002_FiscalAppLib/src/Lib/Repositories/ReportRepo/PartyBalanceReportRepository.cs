@@ -818,7 +818,7 @@ ORDER BY c.`ClientName`;";
     {
         if (!branchIds.Any()) return new List<PartyTrialBalanceRow>();
 
-        var totals = await GetJournalTotalsAsync(filter.FromDate.Date, filter.ToDate.Date.AddDays(1), filter.PartyId, branchIds);
+        var totals = await GetJournalTotalsAsync(filter.FromDate.Date, filter.ToDate.Date.AddDays(1), filter.PartyId, branchIds, filter.ShowCancelled);
         return totals.Where(t => t.Opening != 0 || t.Debit != 0 || t.Credit != 0).Select(ToTrialBalanceRow).ToList();
     }
 
@@ -829,7 +829,7 @@ ORDER BY c.`ClientName`;";
 
         var fromDate = new DateTime(1900, 1, 1);
         var toDateExclusive = filter.AsOfDate.Date.AddDays(1);
-        var totals = await GetJournalTotalsAsync(fromDate, toDateExclusive, filter.PartyId, branchIds);
+        var totals = await GetJournalTotalsAsync(fromDate, toDateExclusive, filter.PartyId, branchIds, filter.ShowCancelled);
         return totals.Select(ToTrialBalanceRow)
                      .Where(r => r.ClosingDebit != 0 || r.ClosingCredit != 0)
                      .ToList();
