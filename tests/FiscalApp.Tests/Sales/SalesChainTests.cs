@@ -31,6 +31,7 @@ namespace FiscalApp.Tests.Sales
             var saved = (await estimates.GetByIdAsync(estimate.Id))!;
             Assert.Equal((120m, 6m, 126m, EstimateStatus.Accepted), (saved.TotalTaxableAmount, saved.TotalTaxAmount, saved.TotalAmountWithTax, saved.Status));
             Assert.EndsWith(saved.VchNo.ToString(), saved.FullVchNo);
+            Assert.Equal(item.ItemId, saved.Details.Single().SelectedUnit?.ItemId);
             Assert.Empty(await SalesSetup.JournalAsync(ctx, "Estimate", estimate.Id));
         }
 

@@ -112,7 +112,7 @@ ORDER BY m.`VchDateTime` DESC;";
         LEFT JOIN TblEstimateDetail ed ON em.Id = ed.EstimateId
         LEFT JOIN TblItem i ON ed.ItemId = i.ItemId
         LEFT JOIN TblUnits um ON ed.UnitId = um.Id
-        LEFT JOIN TblItemUnit u ON ed.UnitId = u.Id
+        LEFT JOIN TblItemUnit u ON ed.ItemId = u.ItemId AND ed.UnitId = u.UnitId
         LEFT JOIN TblTaxTemplate t ON ed.TaxId = t.Id
         WHERE em.Id = @Id
         ORDER BY ed.LineNo ASC;
