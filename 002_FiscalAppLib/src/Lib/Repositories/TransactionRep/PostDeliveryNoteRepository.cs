@@ -52,7 +52,11 @@ WHERE d.`SourceInvoiceDetailId` = @SourceInvoiceDetailId AND m.`Status` <> @Canc
                     new { SourceInvoiceDetailId = line.SourceInvoiceDetailId, Cancelled = (int)PostDeliveryNoteStatus.Cancelled, ExcludeSelfId = excludeSelfId },
                     transaction: transaction));
 
-                if (alreadyDelivered + line.Qty > invoiceQty.Value)
+                var inThisNote = model.Details
+                    .Where(d => d.Qty > 0 && d.SourceInvoiceDetailId == line.SourceInvoiceDetailId)
+                    .Sum(d => d.Qty);
+
+                if (alreadyDelivered + inThisNote > invoiceQty.Value)
                 {
                     var remaining = invoiceQty.Value - alreadyDelivered;
                     throw new InvalidOperationException(
