@@ -255,7 +255,7 @@ namespace FiscalApp.Lib.Repositories.TransactionRep
         /// </summary>
         protected async Task<IEnumerable<TaxTemplate>> GetTransactionTaxTemplateAsync()
         {
-            SqlQuery = "SELECT * FROM TblTaxtemplate";
+            SqlQuery = "SELECT * FROM TblTaxTemplate";
             return await GetDataListAsync<TaxTemplate>(SqlQuery, null);
         }
 
