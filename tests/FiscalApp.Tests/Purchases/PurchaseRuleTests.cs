@@ -119,5 +119,32 @@ namespace FiscalApp.Tests.Purchases
             Assert.Equal(BillStatus.Approved, (await bills.GetByIdAsync(paid.Id)).Status);
             Assert.Equal(GoodsReceiptStatus.Billed, (await receipts.GetByIdAsync(receipt.Id)).Status);
         }
+
+        [Fact]
+        public async Task A_vendor_credit_debits_payables_net_of_its_document_discount_and_a_draft_posted_by_an_edit_is_stored_posted()
+        {
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "D4R");
+            var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
+            var bill = PurchaseSetup.NewBill(ctx, vendorId, item, qty: 10, rate: 10);
+            Assert.True(await PurchaseSetup.Bills(ctx).AddAsync(bill));
+            var credits = PurchaseSetup.VendorCredits(ctx);
+
+            var discounted = PurchaseSetup.NewReturn(ctx, bill, qty: 4);
+            discounted.DocumentDiscountType = DiscountType.Fixed;
+            discounted.DocumentDiscountValue = 20;
+            Assert.True(await credits.AddAsync(discounted));
+            var je = await PurchaseSetup.JournalAsync(ctx, "VendorCredit", discounted.Id);
+            Assert.Equal((21m, -1m), (je[PurchaseSetup.Payable], je[PurchaseSetup.InputVat]));
+
+            var draft = PurchaseSetup.NewReturn(ctx, bill, qty: 1);
+            draft.Status = VendorCreditStatus.Draft;
+            Assert.True(await credits.AddAsync(draft));
+            var edited = await credits.GetByIdAsync(draft.Id);
+            edited.Status = VendorCreditStatus.Posted;
+            edited.UserIdModify = _t.Login.TenantAppUserId;
+            Assert.True(await credits.UpdateAsync(edited));
+            Assert.Equal(VendorCreditStatus.Posted, (await credits.GetByIdAsync(draft.Id)).Status);
+        }
     }
 }

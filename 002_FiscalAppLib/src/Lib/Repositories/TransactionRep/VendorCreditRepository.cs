@@ -101,7 +101,7 @@ LEFT JOIN TblProject p ON vm.ProjectId = p.Id
 LEFT JOIN TblVendorCreditDetail vd ON vm.Id = vd.VendorCreditId
 LEFT JOIN TblItem i ON vd.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON vd.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON vd.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON vd.ItemId = u.ItemId AND vd.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON vd.TaxId = t.Id
 WHERE vm.Id = @Id
 ORDER BY vd.LineNo ASC;
@@ -217,7 +217,7 @@ SELECT COALESCE(SUM(`Qty`), 0) FROM `TblVendorCreditDetail`
 WHERE `SourceBillDetailId` = @Id
   AND `VendorCreditId` IN (SELECT `Id` FROM `TblVendorCreditMaster` WHERE `Status` <> @Void);";
                     var alreadyCredited = await cn.ExecuteScalarAsync<decimal>(SqlQuery, new { Id = line.SourceBillDetailId, Void = (int)VendorCreditStatus.Void }, transaction);
-                    if (alreadyCredited + line.Qty > billedQty.Value)
+                    if (alreadyCredited + model.Details.Where(d => d.SourceBillDetailId == line.SourceBillDetailId).Sum(d => d.Qty) > billedQty.Value)
                         throw new InvalidOperationException($"Cannot credit more than the billed quantity for '{line.ItemName}'. Already credited: {alreadyCredited}, billed: {billedQty.Value}.");
                 }
 
@@ -653,7 +653,7 @@ SELECT COALESCE(SUM(`Qty`), 0) FROM `TblVendorCreditDetail`
 WHERE `SourceBillDetailId` = @Id
   AND `VendorCreditId` IN (SELECT `Id` FROM `TblVendorCreditMaster` WHERE `Status` <> @Void AND `Id` <> @SelfId);";
                     var alreadyCredited = await cn.ExecuteScalarAsync<decimal>(SqlQuery, new { Id = line.SourceBillDetailId, Void = (int)VendorCreditStatus.Void, SelfId = model.Id }, transaction);
-                    if (alreadyCredited + line.Qty > billedQty.Value)
+                    if (alreadyCredited + model.Details.Where(d => d.SourceBillDetailId == line.SourceBillDetailId).Sum(d => d.Qty) > billedQty.Value)
                         throw new InvalidOperationException($"Cannot credit more than the billed quantity for '{line.ItemName}'. Already credited (other credits): {alreadyCredited:N2}, billed: {billedQty.Value:N2}.");
                 }
 
@@ -663,7 +663,7 @@ WHERE `SourceBillDetailId` = @Id
                 SqlQuery = @"
 UPDATE `TblVendorCreditMaster` SET
     `VchDateTime` = @VchDateTime, `BranchId` = @BranchId, `WarehouseId` = @WarehouseId, `VendorId` = @VendorId,
-    `Reason` = @Reason, `Note` = @Note, `CustomFieldData` = @CustomFieldData, `CurrencyId` = @CurrencyId, `ExchangeRate` = @ExchangeRate,
+    `Status` = @Status, `Reason` = @Reason, `Note` = @Note, `CustomFieldData` = @CustomFieldData, `CurrencyId` = @CurrencyId, `ExchangeRate` = @ExchangeRate,
     `TotalAmount` = @TotalAmount, `TotalLineDiscount` = @TotalLineDiscount, `DocumentDiscountType` = @DocumentDiscountType,
     `DocumentDiscountValue` = @DocumentDiscountValue, `DocumentDiscountAmount` = @DocumentDiscountAmount,
     `TotalDiscountAmount` = @TotalDiscountAmount, `TotalAmountAfterDiscount` = @TotalAmountAfterDiscount,
@@ -805,23 +805,25 @@ VALUES (@VendorId, @SourceType, @SourceTrId, @Amount, @Amount);";
                 if (line.LineDiscount < 0) line.LineDiscount = 0;
                 if (line.LineDiscount > line.LineAmount) line.LineDiscount = line.LineAmount;
                 line.LineAmountAfterDiscount = line.LineAmount - line.LineDiscount;
+                line.TotalDiscount = line.LineDiscount + line.DocumentDiscountAllocated;
+                line.AmountAfterDiscount = line.LineAmountAfterDiscount - line.DocumentDiscountAllocated;
 
                 switch (tax.Type)
                 {
                     case TaxType.Inclusive:
-                        line.LineTaxableAmount = Math.Round(line.LineAmountAfterDiscount / (1 + tax.Rate / 100m), 2, MidpointRounding.AwayFromZero);
-                        line.LineTaxAmount = Math.Round(line.LineAmountAfterDiscount - line.LineTaxableAmount, 2, MidpointRounding.AwayFromZero);
-                        line.LineAmountWithTax = line.LineAmountAfterDiscount;
+                        line.LineTaxableAmount = Math.Round(line.AmountAfterDiscount / (1 + tax.Rate / 100m), 2, MidpointRounding.AwayFromZero);
+                        line.LineTaxAmount = Math.Round(line.AmountAfterDiscount - line.LineTaxableAmount, 2, MidpointRounding.AwayFromZero);
+                        line.LineAmountWithTax = line.AmountAfterDiscount;
                         break;
                     case TaxType.Exclusive:
-                        line.LineTaxableAmount = line.LineAmountAfterDiscount;
+                        line.LineTaxableAmount = line.AmountAfterDiscount;
                         line.LineTaxAmount = Math.Round(line.LineTaxableAmount * (tax.Rate / 100m), 2, MidpointRounding.AwayFromZero);
                         line.LineAmountWithTax = line.LineTaxableAmount + line.LineTaxAmount;
                         break;
                     default:
-                        line.LineTaxableAmount = line.LineAmountAfterDiscount;
+                        line.LineTaxableAmount = line.AmountAfterDiscount;
                         line.LineTaxAmount = 0;
-                        line.LineAmountWithTax = line.LineAmountAfterDiscount;
+                        line.LineAmountWithTax = line.AmountAfterDiscount;
                         break;
                 }
             }
@@ -832,7 +834,7 @@ VALUES (@VendorId, @SourceType, @SourceTrId, @Amount, @Amount);";
             model.TotalAmount = model.Details.Sum(d => d.LineAmount);
             model.TotalLineDiscount = model.Details.Sum(d => d.LineDiscount);
             model.TotalDiscountAmount = model.TotalLineDiscount + model.DocumentDiscountAmount;
-            model.TotalAmountAfterDiscount = model.Details.Sum(d => d.LineAmountAfterDiscount);
+            model.TotalAmountAfterDiscount = model.Details.Sum(d => d.AmountAfterDiscount);
         }
 
         public async Task<IEnumerable<VendorCreditMaster>> GetFiltered(TransactionListFilter filter, List<int> accessibleBranchIds)
