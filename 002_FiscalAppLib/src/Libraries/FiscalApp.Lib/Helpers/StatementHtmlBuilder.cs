@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using FiscalApp.Models.NonDBModels;
 
@@ -30,7 +31,7 @@ public static class StatementHtmlBuilder
         foreach (var r in openItems)
         {
             rows.Append("<tr>");
-            rows.Append($"<td style='padding:8px;'>{r.FullVchNo}</td>");
+            rows.Append($"<td style='padding:8px;'>{WebUtility.HtmlEncode(r.FullVchNo)}</td>");
             rows.Append($"<td style='padding:8px;'>{r.VchDateTime:dd-MMM-yyyy}</td>");
             rows.Append($"<td style='padding:8px;'>{r.DueDate?.ToString("dd-MMM-yyyy") ?? "—"}</td>");
             rows.Append($"<td style='padding:8px; text-align:right;'>{r.OriginalAmount:N2}</td>");
@@ -58,8 +59,8 @@ public static class StatementHtmlBuilder
     </div>
     <div style='margin-bottom:20px;'>
         <div style='font-size:10px; text-transform:uppercase; color:#94a3b8;'>{partyLabel}</div>
-        <div style='font-size:14px; font-weight:600;'>{partyName}</div>
-        <div style='font-size:11px; color:#64748b;'>{partyCode}</div>
+        <div style='font-size:14px; font-weight:600;'>{WebUtility.HtmlEncode(partyName)}</div>
+        <div style='font-size:11px; color:#64748b;'>{WebUtility.HtmlEncode(partyCode)}</div>
     </div>
     <table style='width:100%; border-collapse:collapse; margin-bottom:24px;'>
         <thead>
