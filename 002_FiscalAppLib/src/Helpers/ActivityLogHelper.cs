@@ -1,4 +1,5 @@
 using Dapper;
+using FiscalApp.Lib.MySqlLib;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models.CommonModels;
 using FiscalApp.Models.NonDBModels;
@@ -113,7 +114,7 @@ LIMIT 1;";
         public static async Task LogStandaloneAsync(ITenantContext tenantContext,
             string refType, int refTrId, string action, string description, int userId)
         {
-            using var cn = new MySqlConnection(tenantContext.ConnectionString);
+            using var cn = new MySqlConnection(DbConnectionSecurity.Secure(tenantContext.ConnectionString));
             await cn.OpenAsync();
 
             const string sql = @"

@@ -106,7 +106,7 @@ namespace FiscalApp.Lib.MySqlLib
                 throw new InvalidOperationException("Database configuration is missing!!!, Make sure the required variables are attached (Company Id and Secret Code)");
             }
 
-            return new MySqlConnection(joo.ConnectionString);
+            return new MySqlConnection(DbConnectionSecurity.Secure(joo.ConnectionString));
         }
 
         protected IDbConnection DapperConnection(string ConnectionString)

@@ -1,4 +1,5 @@
 using FiscalApp.Lib.Helpers;
+using FiscalApp.Lib.MySqlLib;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
@@ -81,7 +82,7 @@ namespace FiscalApp.Lib.Services
                 if (request.RefType == "Invoice" || request.RefType == "CreditNote")
                 {
                     var tenantCtx = _serviceProvider.GetRequiredService<ITenantContext>();
-                    await using var gateCn = new MySqlConnection(tenantCtx.ConnectionString);
+                    await using var gateCn = new MySqlConnection(DbConnectionSecurity.Secure(tenantCtx.ConnectionString));
                     var gateReason = await ZatcaPhase2Guard.PrintBlockReasonAsync(gateCn, request.RefType, request.RefTrId);
                     if (gateReason != null)
                         throw new InvalidOperationException(gateReason);

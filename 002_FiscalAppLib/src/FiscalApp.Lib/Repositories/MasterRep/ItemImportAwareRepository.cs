@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
+using FiscalApp.Lib.MySqlLib;
 using FiscalApp.Lib.Repositories.CommonRep;
 using FiscalApp.Lib.Repositories.MultiTenancyRep;
 using FiscalApp.Models.CommonModels;
@@ -44,7 +45,7 @@ namespace FiscalApp.Lib.Repositories.MasterRep
         /// </summary>
         private async Task<int?> ResolveOrCreateSubCategoryAsync(int catId, string subCategoryName, int? keepFromItemId = null)
         {
-            await using var cn = new MySqlConnection(_tenantContext.ConnectionString);
+            await using var cn = new MySqlConnection(DbConnectionSecurity.Secure(_tenantContext.ConnectionString));
             await cn.OpenAsync();
 
 
@@ -81,7 +82,7 @@ namespace FiscalApp.Lib.Repositories.MasterRep
             if (existingCatId.HasValue && existingCatId.Value > 0) return existingCatId;
             if (string.IsNullOrWhiteSpace(categoryName)) return null;
 
-            await using var cn = new MySqlConnection(_tenantContext.ConnectionString);
+            await using var cn = new MySqlConnection(DbConnectionSecurity.Secure(_tenantContext.ConnectionString));
             await cn.OpenAsync();
 
             const string sql = "SELECT `Id` FROM `TblItemCategory` WHERE `Name` = @Name LIMIT 1;";
@@ -125,7 +126,7 @@ namespace FiscalApp.Lib.Repositories.MasterRep
             if (string.IsNullOrWhiteSpace(unitCode))
                 throw new InvalidOperationException("Item has no unit specified.");
 
-            await using var cn = new MySqlConnection(_tenantContext.ConnectionString);
+            await using var cn = new MySqlConnection(DbConnectionSecurity.Secure(_tenantContext.ConnectionString));
             await cn.OpenAsync();
 
             const string findSql = "SELECT `Id` FROM `TblUnits` WHERE `Code` = @Code LIMIT 1;";
