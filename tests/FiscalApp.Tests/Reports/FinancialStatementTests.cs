@@ -47,6 +47,8 @@ namespace FiscalApp.Tests.Reports
 
             filter.AccountId = null;
             Assert.Equal(8, (await reports.GetJournalAsync(filter, branches)).Count);
+            filter.AccountId = 0;   // no account chosen, as a screen sends it
+            Assert.Equal(8, (await reports.GetJournalAsync(filter, branches)).Count);
         }
     }
 }

@@ -511,7 +511,7 @@ ORDER BY {orderBy};";
                 FromDate = filter.FromDate.Date,
                 ToDateExclusive = filter.ToDate.Date.AddDays(1),
                 ProjectId = filter.ProjectId,
-                AccountId = filter.AccountId
+                AccountId = filter.AccountId > 0 ? filter.AccountId : (int?)null
             };
         }
 
