@@ -311,8 +311,11 @@ WHERE `Id` = @Id AND `Status` = 1;";
 
                 AssetStatus next = lines.Count > 0 ? AssetStatus.Active : AssetStatus.FullyDepreciated;
 
-                SqlQuery = "UPDATE `TblFixedAsset` SET `Status` = @Status, `UserIdModify` = @UserId WHERE `Id` = @Id;";
-                await cn.ExecuteAsync(SqlQuery, new { Status = (int)next, UserId = userId, Id = id }, transaction);
+                SqlQuery = "UPDATE `TblFixedAsset` SET `Status` = @Status, `UserIdModify` = @UserId WHERE `Id` = @Id AND `Status` = 1;";
+                int changed = await cn.ExecuteAsync(SqlQuery, new { Status = (int)next, UserId = userId, Id = id }, transaction);
+                if (changed == 0)
+                    throw new InvalidOperationException("Only a draft " + Noun(asset.Kind)
+                                                        + " can be activated.");
 
                 await ActivityLogHelper.LogAsync(cn, transaction, "FixedAsset", id, "Activated",
                     asset.Kind == AssetKind.PrepaidExpense
@@ -436,9 +439,9 @@ WHERE `Id` = @Id AND `Status` = 1;";
                 SqlQuery = @"
 UPDATE `TblFixedAsset` SET `Status` = @Status, `DisposalDate` = @Date, `DisposalAmount` = @Amount, `DisposalAccId` = @AccId,
     `DisposalNote` = @Note, `UserIdModify` = @UserId
-WHERE `Id` = @Id;";
+WHERE `Id` = @Id AND `Status` = @Current;";
 
-                await cn.ExecuteAsync(SqlQuery, new
+                int changed = await cn.ExecuteAsync(SqlQuery, new
                 {
                     Status = request.IsSale ? (int)AssetStatus.Sold : (int)AssetStatus.WrittenOff,
                     Date = dated,
@@ -446,8 +449,13 @@ WHERE `Id` = @Id;";
                     AccId = request.IsSale && request.SaleAmount > 0 ? request.ReceivedAccId : null,
                     Note = string.IsNullOrWhiteSpace(request.Note) ? null : request.Note.Trim(),
                     request.UserId,
-                    asset.Id
+                    asset.Id,
+                    Current = (int)asset.Status
                 }, transaction);
+                if (changed == 0)
+                    throw new InvalidOperationException(isPrepaid
+                        ? "Only a running prepaid expense can be ended early."
+                        : "Only a running or fully depreciated asset can be sold or written off.");
 
                 await ActivityLogHelper.LogAsync(cn, transaction, "FixedAsset", asset.Id,
                     request.IsSale ? "Sold" : "WrittenOff", narration, request.UserId);
