@@ -191,8 +191,8 @@ public class ItemImportRepository : MasterBase, IItemImportRepository
                 var barcode = Get("Barcode", r);
                 if (!string.IsNullOrWhiteSpace(barcode))
                 {
-                    SqlQuery = "SELECT COUNT(*) FROM `TblItem` WHERE `Barcode` = @Barcode;";
-                    int barcodeConflict = await cn.ExecuteScalarAsync<int>(SqlQuery, new { Barcode = barcode });
+                    SqlQuery = "SELECT COUNT(*) FROM `TblItem` WHERE `Barcode` = @Barcode AND `ItemCode` <> @ItemCode;";
+                    int barcodeConflict = await cn.ExecuteScalarAsync<int>(SqlQuery, new { Barcode = barcode, ItemCode = Get("ItemCode", r) });
                     if (barcodeConflict > 0)
                         throw new InvalidOperationException($"Barcode '{barcode}' is already assigned to another item.");
                 }
@@ -250,7 +250,7 @@ public class ItemImportRepository : MasterBase, IItemImportRepository
                     ItemCost = costPrice,
                     BarCode = barcode,
                     TrackingMethod = isBatch ? InventoryTrackingMethod.BatchWise : InventoryTrackingMethod.Normal,
-                    IsActive = 1,
+                    IsActive = isActive ? 1 : 0,
                     UserIdAdd = userId
                 };
                 item.AccIdAsset  = pref.AccIdAsset ?? 0;
@@ -433,7 +433,7 @@ public class ItemImportRepository : MasterBase, IItemImportRepository
                     ItemCost = costPrice,
                     BarCode = barcode,
                     TrackingMethod = isBatch ? InventoryTrackingMethod.BatchWise : InventoryTrackingMethod.Normal,
-                    IsActive = 1,
+                    IsActive = isActive ? 1 : 0,
                     UserIdAdd = userId
                 };
                 item.AccIdAsset  = pref.AccIdAsset ?? 0;
@@ -619,7 +619,7 @@ public class ItemImportRepository : MasterBase, IItemImportRepository
                     ItemCost = costPrice,
                     BarCode = barcode,
                     TrackingMethod = isBatch ? InventoryTrackingMethod.BatchWise : InventoryTrackingMethod.Normal,
-                    IsActive = 1,
+                    IsActive = isActive ? 1 : 0,
                     UserIdAdd = userId
                 };
                 item.AccIdAsset  = pref.AccIdAsset ?? 0;
