@@ -97,7 +97,7 @@ LEFT JOIN TblProject p ON gm.ProjectId = p.Id
 LEFT JOIN TblGoodsReceiptDetail gd ON gm.Id = gd.GoodsReceiptId
 LEFT JOIN TblItem i ON gd.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON gd.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON gd.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON gd.ItemId = u.ItemId AND gd.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON gd.TaxId = t.Id
 WHERE gm.Id = @Id
 ORDER BY gd.LineNo ASC;
@@ -521,8 +521,16 @@ GROUP BY gd.`ItemId`, i.`AccIdAsset`;";
 
         if (idsToRemove.Any())
         {
+            SqlQuery = "SELECT DISTINCT `SourcePurchaseOrderDetailId` FROM `TblGoodsReceiptDetail` WHERE `Id` IN @Ids AND `SourcePurchaseOrderDetailId` IS NOT NULL;";
+            var removedPoDetailIds = (await cn.QueryAsync<int>(SqlQuery, new { Ids = idsToRemove }, transaction)).ToList();
             SqlQuery = @"DELETE FROM `TblGoodsReceiptDetail` WHERE `Id` IN @Ids;";
             await cn.ExecuteAsync(SqlQuery, new { Ids = idsToRemove }, transaction);
+            foreach (var poDetailId in removedPoDetailIds)
+            {
+                await SyncPoLineConvertedQtyAsync(cn, transaction, poDetailId);
+                SqlQuery = "SELECT `PurchaseOrderId` FROM `TblPurchaseOrderDetail` WHERE `Id` = @Id;";
+                await RecalculatePoStatusAsync(cn, transaction, await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = poDetailId }, transaction), model.UserIdModify ?? model.UserIdAdd);
+            }
         }
 
         int lineNo = 1;
@@ -683,7 +691,7 @@ WHERE gd.`SourcePurchaseOrderDetailId` = @PoDetailId AND gd.`GoodsReceiptId` = @
                 pooledCommitted -= alreadyOwnedBySelf;
             }
 
-            if (pooledCommitted + line.Qty > poLine.Qty)
+            if (pooledCommitted + model.Details.Where(d => d.SourcePurchaseOrderDetailId == line.SourcePurchaseOrderDetailId).Sum(d => d.Qty) > poLine.Qty)
             {
                 decimal available = poLine.Qty - pooledCommitted;
                 throw new InvalidOperationException(

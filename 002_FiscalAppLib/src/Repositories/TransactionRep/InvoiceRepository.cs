@@ -357,7 +357,7 @@ LEFT JOIN TblAppUser cu ON em.CancelledBy = cu.Id
 LEFT JOIN TblInvoiceDetail ed ON em.Id = ed.InvoiceId
 LEFT JOIN TblItem i ON ed.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON ed.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON ed.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON ed.ItemId = u.ItemId AND ed.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON ed.TaxId = t.Id
 WHERE em.Id = @Id
 ORDER BY ed.LineNo ASC;
@@ -919,8 +919,11 @@ SELECT
             var toDelete = existingIds.Except(incomingIds).ToList();
             if (toDelete.Any())
             {
+                SqlQuery = "SELECT `SourceSalesOrderDetailId`, `SourceDeliveryNoteDetailId` FROM `TblInvoiceDetail` WHERE `Id` IN @Ids;";
+                var removedSources = (await cn.QueryAsync<(int? SourceSalesOrderDetailId, int? SourceDeliveryNoteDetailId)>(SqlQuery, new { Ids = toDelete }, transaction)).ToList();
                 SqlQuery = "DELETE FROM `TblInvoiceDetail` WHERE `Id` IN @Ids;";
                 await cn.ExecuteAsync(SqlQuery, new { Ids = toDelete }, transaction);
+                await ResyncRemovedSourcesAsync(cn, transaction, removedSources, model.UserIdModify ?? model.UserIdAdd);
             }
 
             int lineNo = 1;
@@ -962,6 +965,37 @@ SELECT LAST_INSERT_ID();";
                     line.Id = newLineId;
                 }
             }
+        }
+
+        private async Task ResyncRemovedSourcesAsync(IDbConnection cn, IDbTransaction transaction, List<(int? SourceSalesOrderDetailId, int? SourceDeliveryNoteDetailId)> lines, int userId)
+        {
+            var soIds = new HashSet<int>();
+            var dnIds = new HashSet<int>();
+            foreach (var line in lines)
+            {
+                if (line.SourceSalesOrderDetailId.HasValue)
+                {
+                    await SyncSoLineConvertedQtyAsync(cn, transaction, line.SourceSalesOrderDetailId.Value);
+                    SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
+                    soIds.Add(await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = line.SourceSalesOrderDetailId }, transaction));
+                }
+                if (line.SourceDeliveryNoteDetailId.HasValue)
+                {
+                    await SyncDnLineConvertedQtyAsync(cn, transaction, line.SourceDeliveryNoteDetailId.Value);
+                    SqlQuery = "SELECT `DeliveryNoteId`, `SourceSalesOrderDetailId` FROM `TblDeliveryNoteDetail` WHERE `Id` = @Id;";
+                    var (deliveryNoteId, sourceSo) = await cn.QuerySingleAsync<(int DeliveryNoteId, int? SourceSalesOrderDetailId)>(SqlQuery, new { Id = line.SourceDeliveryNoteDetailId }, transaction);
+                    dnIds.Add(deliveryNoteId);
+                    if (sourceSo.HasValue)
+                    {
+                        SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
+                        soIds.Add(await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = sourceSo }, transaction));
+                    }
+                }
+            }
+            foreach (var dnId in dnIds)
+                await RecalculateDnStatusAsync(cn, transaction, dnId, userId);
+            foreach (var soId in soIds)
+                await RecalculateSoStatusAsync(cn, transaction, soId, userId);
         }
 
         /// <summary>Builds the master INSERT/UPDATE params.</summary>
@@ -1116,7 +1150,7 @@ ORDER BY dd.`Id` ASC;";
                     var selfCount = await cn.ExecuteScalarAsync<decimal>(SqlQuery, new { SoDetailId = line.SourceSalesOrderDetailId, SelfId = excludeSelfId }, transaction);
                     pooled -= selfCount;
                 }
-                if (pooled + line.Qty > soLine.Qty)
+                if (pooled + model.Details.Where(d => d.SourceSalesOrderDetailId == line.SourceSalesOrderDetailId).Sum(d => d.Qty) > soLine.Qty)
                 {
                     var remaining = soLine.Qty - pooled;
                     throw new InvalidOperationException($"Cannot invoice {line.Qty:N2} of '{line.ItemName}' — only {remaining:N2} remaining on the source Sales Order line.");
@@ -1138,7 +1172,7 @@ ORDER BY dd.`Id` ASC;";
                     var selfCount = await cn.ExecuteScalarAsync<decimal>(SqlQuery, new { DnDetailId = line.SourceDeliveryNoteDetailId, SelfId = excludeSelfId }, transaction);
                     alreadyInvoiced -= selfCount;
                 }
-                if (alreadyInvoiced + line.Qty > dnLine.Qty)
+                if (alreadyInvoiced + model.Details.Where(d => d.SourceDeliveryNoteDetailId == line.SourceDeliveryNoteDetailId).Sum(d => d.Qty) > dnLine.Qty)
                 {
                     var remaining = dnLine.Qty - alreadyInvoiced;
                     throw new InvalidOperationException($"Cannot invoice {line.Qty:N2} of '{line.ItemName}' — only {remaining:N2} remaining on the source Delivery Note line.");

@@ -154,7 +154,7 @@ LEFT JOIN TblProject p ON bm.ProjectId = p.Id
 LEFT JOIN TblBillDetail bd ON bm.Id = bd.BillId
 LEFT JOIN TblItem i ON bd.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON bd.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON bd.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON bd.ItemId = u.ItemId AND bd.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON bd.TaxId = t.Id
 WHERE bm.Id = @Id
 ORDER BY bd.LineNo ASC;
@@ -997,8 +997,24 @@ WHERE i.`ItemId` = @ItemId;";
             var toDelete = existingIds.Except(savedIds).ToList();
             if (toDelete.Any())
             {
+                SqlQuery = "SELECT `SourcePurchaseOrderDetailId`, `SourceGoodsReceiptDetailId` FROM `TblBillDetail` WHERE `Id` IN @Ids;";
+                var removedSources = (await cn.QueryAsync<(int? PoDetId, int? GrDetId)>(SqlQuery, new { Ids = toDelete }, transaction)).ToList();
                 SqlQuery = "DELETE FROM `TblBillDetail` WHERE `Id` IN @Ids;";
                 await cn.ExecuteAsync(SqlQuery, new { Ids = toDelete }, transaction);
+                foreach (var source in removedSources)
+                {
+                    if (source.PoDetId.HasValue)
+                    {
+                        await SyncPoLineConvertedQtyAsync(cn, transaction, source.PoDetId.Value);
+                        await RecalculatePoStatusAsync(cn, transaction, await GetPoIdForDetailAsync(cn, transaction, source.PoDetId.Value), model.UserIdModify ?? model.UserIdAdd);
+                    }
+                    if (source.GrDetId.HasValue)
+                    {
+                        await SyncGrLineConvertedQtyAsync(cn, transaction, source.GrDetId.Value);
+                        SqlQuery = "SELECT `GoodsReceiptId` FROM `TblGoodsReceiptDetail` WHERE `Id` = @Id;";
+                        await RecalculateGrStatusAsync(cn, transaction, await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = source.GrDetId }, transaction), model.UserIdModify ?? model.UserIdAdd);
+                    }
+                }
             }            
             int lineNo = 1;
             foreach (var line in model.Details)
@@ -1167,7 +1183,7 @@ WHERE bd.`SourceGoodsReceiptDetailId` = @GrDetailId AND bd.`BillId` = @SelfId;";
                     alreadyBilled -= selfCommitted;
                 }
 
-                decimal totalSourced = alreadyBilled + line.Qty;
+                decimal totalSourced = alreadyBilled + model.Details.Where(d => d.SourceGoodsReceiptDetailId == line.SourceGoodsReceiptDetailId).Sum(d => d.Qty);
                 if (totalSourced > grLine.Qty)
                 {
                     decimal available = grLine.Qty - alreadyBilled;
@@ -1202,7 +1218,7 @@ WHERE bd.`SourcePurchaseOrderDetailId` = @PoDetailId AND bd.`BillId` = @SelfId;"
                         pooledCommitted -= selfCommitted;
                     }
 
-                    decimal totalSourced = pooledCommitted + line.Qty;
+                    decimal totalSourced = pooledCommitted + model.Details.Where(d => d.SourcePurchaseOrderDetailId == line.SourcePurchaseOrderDetailId).Sum(d => d.Qty);
 
                     if (totalSourced > poLine.Qty)
                     {
