@@ -362,7 +362,7 @@ LIMIT 1;";
         private async Task PostReclassificationJournalAsync(IDbConnection cn, IDbTransaction transaction, LandedCostAllocation model)
         {
             SqlQuery = "SELECT `ExchangeRate` FROM `TblBillMaster` WHERE `Id` = @Id;";
-            var rate = (await cn.ExecuteScalarAsync<decimal?>(SqlQuery, new { Id = model.SourceExpenseBillId }, transaction)) ?? 1;
+            var rate = await GetSourceBillRateAsync(cn, transaction, model.SourceExpenseBillId);
             var journalRows = new List<JournalEntry>();
             foreach (var detail in model.Details)
             {
