@@ -100,6 +100,29 @@ namespace FiscalApp.Tests.Sales
         }
 
         [Fact]
+        public async Task A_delivery_note_for_an_invoiced_sale_keeps_its_invoice_link_and_an_edit_issues_no_second_stock()
+        {
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "C3I");
+            await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
+            var invoice = await SalesSetup.InvoicedAsync(ctx, await StockSetup.CustomerAsync(ctx), item);
+            var notes = SalesSetup.DeliveryNotes(ctx);
+            var note = new DeliveryNoteMaster
+            {
+                VchTypeId = 36, VchDateTime = DateTime.Today, BranchId = 1, WarehouseId = 1, CustomerId = invoice.CustomerId, CurrencyId = 5, ExchangeRate = 1,
+                SourceInvoiceId = invoice.Id, Status = DeliveryNoteStatus.Open, UserIdAdd = _t.Login.TenantAppUserId,
+                Details = new List<DeliveryNoteDetail> { new() { ItemId = item.ItemId, UnitId = item.BaseUnitId, TaxId = StockSetup.Vat5, Qty = 4, Rate = 20, SourceInvoiceDetailId = invoice.Details[0].Id } }
+            };
+            Assert.True(await notes.AddAsync(note));
+
+            var saved = (await notes.GetByIdAsync(note.Id))!;
+            saved.UserIdModify = _t.Login.TenantAppUserId;
+            Assert.True(await notes.UpdateAsync(saved));
+
+            Assert.Equal((invoice.Id, 6m), ((await notes.GetByIdAsync(note.Id))!.SourceInvoiceId, await SalesSetup.OnHandAsync(ctx, item.ItemId)));
+        }
+
+        [Fact]
         public async Task A_post_delivery_note_delivers_invoiced_goods_up_to_the_invoiced_quantity_until_it_is_cancelled()
         {
             var ctx = _t.SignIn();

@@ -106,7 +106,7 @@ LEFT JOIN TblEmployee sm ON em.SalesManId = sm.Id
 LEFT JOIN TblDeliveryNoteDetail ed ON em.Id = ed.DeliveryNoteId
 LEFT JOIN TblItem i ON ed.ItemId = i.ItemId
 LEFT JOIN TblUnits um ON ed.UnitId = um.Id
-LEFT JOIN TblItemUnit u ON ed.UnitId = u.Id
+LEFT JOIN TblItemUnit u ON ed.ItemId = u.ItemId AND ed.UnitId = u.UnitId
 LEFT JOIN TblTaxTemplate t ON ed.TaxId = t.Id
 WHERE em.Id = @Id
 ORDER BY ed.LineNo ASC;
@@ -253,13 +253,13 @@ ORDER BY id.`Id` ASC;";
                 SqlQuery = @"
 INSERT INTO `TblDeliveryNoteMaster`
 (`VchTypeId`, `VchNo`, `FullVchNo`, `VchDateTime`, `BranchId`, `WarehouseId`, `CustomerId`, `SalesManId`,
- `SourceEstimateId`, `SourceSalesOrderId`, `Status`, `Note`, `CustomFieldData`, `CurrencyId`, `ExchangeRate`,
+ `SourceEstimateId`, `SourceSalesOrderId`, `SourceInvoiceId`, `Status`, `Note`, `CustomFieldData`, `CurrencyId`, `ExchangeRate`,
  `TotalAmount`, `TotalLineDiscount`, `DocumentDiscountType`, `DocumentDiscountValue`, `DocumentDiscountAmount`,
  `TotalDiscountAmount`, `TotalAmountAfterDiscount`, `TotalTaxableAmount`, `TotalTaxAmount`, `RoundOffAmount`, `TotalAmountWithTax`,
  `ProjectId`, `RefNumber`, `UserIdAdd`)
 VALUES
 (@VchTypeId, @VchNo, @FullVchNo, @VchDateTime, @BranchId, @WarehouseId, @CustomerId, @SalesManId,
- @SourceEstimateId, @SourceSalesOrderId, @Status, @Note, @CustomFieldData, @CurrencyId, @ExchangeRate,
+ @SourceEstimateId, @SourceSalesOrderId, @SourceInvoiceId, @Status, @Note, @CustomFieldData, @CurrencyId, @ExchangeRate,
  @TotalAmount, @TotalLineDiscount, @DocumentDiscountType, @DocumentDiscountValue, @DocumentDiscountAmount,
  @TotalDiscountAmount, @TotalAmountAfterDiscount, @TotalTaxableAmount, @TotalTaxAmount, @RoundOffAmount, @TotalAmountWithTax,
  @ProjectId, @RefNumber, @UserIdAdd);
@@ -346,6 +346,9 @@ WHERE `Id` = @Id;";
 
                 int rows = await cn.ExecuteAsync(SqlQuery, BuildMasterParams(model), transaction);
 
+                SqlQuery = "SELECT DISTINCT `SourceSalesOrderDetailId` FROM `TblDeliveryNoteDetail` WHERE `DeliveryNoteId` = @Id AND `SourceSalesOrderDetailId` IS NOT NULL;";
+                var priorSoDetailIds = (await cn.QueryAsync<int>(SqlQuery, new { Id = model.Id }, transaction)).ToList();
+
                 await SaveDetailsAsync(cn, transaction, model);
                 await ClearJournalEntriesAsync(cn, transaction, "DeliveryNote", model.Id, action: "edited");
 
@@ -383,6 +386,13 @@ WHERE `Id` = @Id;";
                             }
                             break;
                         }
+                }
+
+                foreach (var soDetailId in priorSoDetailIds)
+                {
+                    await SyncSoLineConvertedQtyAsync(cn, transaction, soDetailId);
+                    SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
+                    await RecalculateSoStatusAsync(cn, transaction, await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = soDetailId }, transaction), model.UserIdModify ?? 0);
                 }
 
                 if (wasDraft && model.Status != DeliveryNoteStatus.Draft)
@@ -596,7 +606,7 @@ UPDATE `TblDeliveryNoteDetail` SET
     `AmountAfterDiscount` = @AmountAfterDiscount, `LineTaxableAmount` = @LineTaxableAmount,
     `LineTaxAmount` = @LineTaxAmount, `LineAmountWithTax` = @LineAmountWithTax,
     `SourceEstimateDetailId` = @SourceEstimateDetailId, `SourceSalesOrderDetailId` = @SourceSalesOrderDetailId,
-    `ConvertedQtyToInvoice` = @ConvertedQtyToInvoice
+    `SourceInvoiceDetailId` = @SourceInvoiceDetailId, `ConvertedQtyToInvoice` = @ConvertedQtyToInvoice
 WHERE `Id` = @Id;";
                     await cn.ExecuteAsync(SqlQuery, line, transaction);
                 }
@@ -607,12 +617,12 @@ INSERT INTO `TblDeliveryNoteDetail`
 (`DeliveryNoteId`, `LineNo`, `ItemId`, `Description`, `UnitId`, `TaxId`, `Qty`, `Rate`, `DiscRate`,
  `LineAmount`, `LineDiscount`, `LineAmountAfterDiscount`, `DocumentDiscountAllocated`, `TotalDiscount`,
  `AmountAfterDiscount`, `LineTaxableAmount`, `LineTaxAmount`, `LineAmountWithTax`,
- `SourceEstimateDetailId`, `SourceSalesOrderDetailId`, `ConvertedQtyToInvoice`)
+ `SourceEstimateDetailId`, `SourceSalesOrderDetailId`, `SourceInvoiceDetailId`, `ConvertedQtyToInvoice`)
 VALUES
 (@DeliveryNoteId, @LineNo, @ItemId, @Description, @UnitId, @TaxId, @Qty, @Rate, @DiscRate,
  @LineAmount, @LineDiscount, @LineAmountAfterDiscount, @DocumentDiscountAllocated, @TotalDiscount,
  @AmountAfterDiscount, @LineTaxableAmount, @LineTaxAmount, @LineAmountWithTax,
- @SourceEstimateDetailId, @SourceSalesOrderDetailId, @ConvertedQtyToInvoice);
+ @SourceEstimateDetailId, @SourceSalesOrderDetailId, @SourceInvoiceDetailId, @ConvertedQtyToInvoice);
 SELECT LAST_INSERT_ID();";
                     var newLineId = await cn.ExecuteScalarAsync<int>(SqlQuery, line, transaction);
                     line.Id = newLineId;
@@ -633,6 +643,7 @@ SELECT LAST_INSERT_ID();";
             m.SalesManId,
             m.SourceEstimateId,
             m.SourceSalesOrderId,
+            m.SourceInvoiceId,
             Status = (int)m.Status,
             m.Note,
             m.CustomFieldData,
@@ -671,7 +682,7 @@ SELECT LAST_INSERT_ID();";
                     pooled -= selfConverted;
                 }
 
-                if (pooled + line.Qty > soLine.Qty)
+                if (pooled + model.Details.Where(d => d.SourceSalesOrderDetailId == line.SourceSalesOrderDetailId).Sum(d => d.Qty) > soLine.Qty)
                 {
                     var remaining = soLine.Qty - pooled;
                     throw new InvalidOperationException($"Cannot deliver {line.Qty:N2} of '{line.ItemName}' — only {remaining:N2} remaining on the source Sales Order line.");
