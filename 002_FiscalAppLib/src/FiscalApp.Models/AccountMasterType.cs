@@ -1,6 +1,6 @@
 namespace FiscalApp.Models
 {
-    // TblAccountTypes.MasterType, as seeded in Lib/CentralDb/Database.cs.
+    // TblAccountTypes.MasterType, as seeded in FiscalApp.Lib/MySqlLib/Database.TenantDefaultData.cs.
     public enum AccountMasterType
     {
         Equity = 1,
