@@ -163,7 +163,7 @@ namespace FiscalApp.Lib.Repositories.PosRepo
                     new { Ids = refunds.Select(p => p.TenderId).ToArray() }, transaction) > 0;
 
                 await ZatcaPhase2Guard.EnsureReadyAsync(cn, transaction,
-                    "CreditNote", (int)note.CustomerId, note.Details.Select(d => d.TaxId),
+                    "CreditNote", note.CustomerId, note.Details.Select(d => d.TaxId),
                     true, note.RoundOffAmount, 0, note.CurrencyId, note.ExchangeRate,
                     invoice.Id, null, note.VchDateTime);
 

@@ -196,7 +196,7 @@ VALUES (@OrderId, @DiscountId, @Sequence, @Amount, @ApprovedBy, @UserId);",
             // --- post the invoice and its payments against the shift, so the calling
             // cashier sees the sale in their shift report. ---
             await ZatcaPhase2Guard.EnsureReadyAsync(cn, transaction, "Invoice",
-                (int)invoice.CustomerId, invoice.Details.Select(d => d.TaxId), true,
+                invoice.CustomerId, invoice.Details.Select(d => d.TaxId), true,
                 invoice.RoundOffAmount, invoice.TotalAdjustmentWithTax, invoice.CurrencyId,
                 invoice.ExchangeRate, vchDate: invoice.VchDateTime);
             await PostSettlementAsync(cn, transaction, device, invoice, mains, items, payments,

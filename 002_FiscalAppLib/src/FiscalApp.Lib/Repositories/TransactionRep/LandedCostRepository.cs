@@ -361,7 +361,6 @@ LIMIT 1;";
         /// </summary>
         private async Task PostReclassificationJournalAsync(IDbConnection cn, IDbTransaction transaction, LandedCostAllocation model)
         {
-            SqlQuery = "SELECT `ExchangeRate` FROM `TblBillMaster` WHERE `Id` = @Id;";
             var rate = await GetSourceBillRateAsync(cn, transaction, model.SourceExpenseBillId);
             var journalRows = new List<JournalEntry>();
             foreach (var detail in model.Details)
