@@ -6,6 +6,7 @@ using FiscalApp.Lib.Repositories.ReportRepo.FinancialReportRepo;
 using FiscalApp.Models;
 using FiscalApp.Models.CompanyModels;
 using FiscalApp.Models.TransModels.FinancialModels;
+using FiscalApp.Models.UserModels;
 using MySqlConnector;
 
 namespace FiscalApp.Example
@@ -51,22 +52,22 @@ namespace FiscalApp.Example
                 });
                 company = (await companies.GetByIdAsync(id))!;
             }
-            if (company.SetupStep < 1)
+            if (company.SetupStep < (int)CompanySetupSteps.TablesCreated)
             {
                 await companies.SetupDatabaseAsync(company.Id, new DatabaseConnectionInfo
                 {
                     Server = master.Server, Port = (int)master.Port, Database = tenantDb, User = master.UserID, Password = master.Password
                 });
             }
-            if (company.SetupStep < 2)
+            if (company.SetupStep < (int)SetupStep.MasterData)
             {
                 var options = (await companies.GetCompanySetupDataAsync(company.Id)).Defaults;
                 options.BranchCode = "DXB";
                 options.BranchName = "Dubai Branch";
                 options.WarehouseCode = "DXB-W";
                 options.WarehouseName = "Dubai Warehouse";
-                options.Preferences = new SetupPreferences { AmountDecimalPlaces = 2, QtyDecimalPlaces = 2, RateDecimalPlaces = 2, CostingMethod = 1, AllowBackdatedEntry = true };
-                options.EInvoice = new SetupEInvoice { Regime = 0 };
+                options.Preferences = new SetupPreferences { AmountDecimalPlaces = 2, QtyDecimalPlaces = 2, RateDecimalPlaces = 2, CostingMethod = (int)CostingMethod.Fifo, AllowBackdatedEntry = true };
+                options.EInvoice = new SetupEInvoice { Regime = (int)EInvoiceRegime.None };
                 await companies.FinishSetupAsync(company.Id, options, 0);
             }
             Console.WriteLine($"Company {company.Id}: {company.CompanyName}, tenant database {tenantDb}");

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using FiscalApp.Models;
 using FiscalApp.Models.AssetModels;
+using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.TransModels.PurchaseModels;
 
 namespace FiscalApp.Lib.Helpers;
@@ -138,10 +139,10 @@ SELECT bd.`Id` AS DetailId, bd.`ItemId`, i.`ItemName`, bd.`Qty`,
        ac.`ResidualPercent`, ac.`FirstMonthRule`, ac.`OnePerUnit`
 FROM `TblBillDetail` bd
 INNER JOIN `TblBillMaster` bm ON bm.`Id` = bd.`BillId`
-INNER JOIN `TblItem` i ON i.`ItemId` = bd.`ItemId` AND i.`TypeId` = 4
+INNER JOIN `TblItem` i ON i.`ItemId` = bd.`ItemId` AND i.`TypeId` = @FixedAsset
 INNER JOIN `TblAssetCategory` ac ON ac.`Id` = i.`AssetCategoryId`
 WHERE bd.`BillId` = @BillId
-ORDER BY bd.`LineNo`, bd.`Id`;", new { BillId = billId }, transaction)).ToList();
+ORDER BY bd.`LineNo`, bd.`Id`;", new { BillId = billId, FixedAsset = ItemTypeValues.FixedAsset }, transaction)).ToList();
 
         // Drafts of lines that are gone, or no longer buy a fixed asset.
         await cn.ExecuteAsync(@"

@@ -8,24 +8,24 @@ namespace FiscalApp.Lib.Repositories.HrRepo;
 public static class HrNames
 {
     // TblEmployeeHr.PaymentMethod: 1 bank transfer, 2 cash, 3 salary card.
-    public static string PaymentMethodName(SalaryPaymentMethod method) => (int)method switch
+    public static string PaymentMethodName(SalaryPaymentMethod method) => method switch
     {
-        1 => "Bank transfer",
-        2 => "Cash",
-        3 => "Salary card",
+        SalaryPaymentMethod.BankTransfer => "Bank transfer",
+        SalaryPaymentMethod.Cash => "Cash",
+        SalaryPaymentMethod.SalaryCard => "Salary card",
         _ => ""
     };
 
     // TblEmployeeHr.SocialInsuranceScheme: 0 none, 1 GOSI Saudi (before Jul 2024), 2 GOSI Saudi (from Jul 2024),
     // 3 GOSI non-Saudi, 4 GPSSA (from Nov 2023), 5 GPSSA (before Nov 2023), 6 GCC national.
-    public static string SchemeName(SocialInsuranceScheme scheme) => (int)scheme switch
+    public static string SchemeName(SocialInsuranceScheme scheme) => scheme switch
     {
-        1 => "GOSI Saudi (before Jul 2024)",
-        2 => "GOSI Saudi (from Jul 2024)",
-        3 => "GOSI non-Saudi",
-        4 => "GPSSA (from Nov 2023)",
-        5 => "GPSSA (before Nov 2023)",
-        6 => "GCC national",
+        SocialInsuranceScheme.GosiSaudi => "GOSI Saudi (before Jul 2024)",
+        SocialInsuranceScheme.GosiSaudiFromJul2024 => "GOSI Saudi (from Jul 2024)",
+        SocialInsuranceScheme.GosiNonSaudi => "GOSI non-Saudi",
+        SocialInsuranceScheme.Gpssa => "GPSSA (from Nov 2023)",
+        SocialInsuranceScheme.GpssaManager => "GPSSA (before Nov 2023)",
+        SocialInsuranceScheme.GccNational => "GCC national",
         _ => "None"
     };
 }

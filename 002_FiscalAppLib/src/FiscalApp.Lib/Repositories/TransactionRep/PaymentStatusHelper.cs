@@ -28,7 +28,7 @@ SELECT i.`TotalAmountWithTax`,
                  INNER JOIN `TblCustomerPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
                  WHERE d.`InvoiceId` = i.`Id`), 0) +
        COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCReceiptDetail` pd INNER JOIN `TblPDCReceipt` p ON pd.`PDCReceiptId` = p.`Id`
-                 WHERE pd.`InvoiceId` = i.`Id` AND p.`Status` IN (1,2)), 0)
+                 WHERE pd.`InvoiceId` = i.`Id` AND p.`Status` IN (@Pending, @Cleared)), 0)
 FROM `TblInvoiceMaster` i WHERE i.`Id` = @Id;"
             : @"
 SELECT ob.`Amount`,
@@ -36,10 +36,10 @@ SELECT ob.`Amount`,
                  INNER JOIN `TblCustomerPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
                  WHERE d.`OpeningBalanceId` = ob.`Id`), 0) +
        COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCReceiptDetail` pd INNER JOIN `TblPDCReceipt` p ON pd.`PDCReceiptId` = p.`Id`
-                 WHERE pd.`OpeningBalanceId` = ob.`Id` AND p.`Status` IN (1,2)), 0)
+                 WHERE pd.`OpeningBalanceId` = ob.`Id` AND p.`Status` IN (@Pending, @Cleared)), 0)
 FROM `TblCustomerOpeningBalance` ob WHERE ob.`Id` = @Id;";
 
-            var (total, settled) = await cn.QuerySingleAsync<(decimal Total, decimal PayAmount)>(SqlQuery, new { Id = id, Cancelled = (int)CustomerPaymentStatus.Cancelled }, transaction);
+            var (total, settled) = await cn.QuerySingleAsync<(decimal Total, decimal PayAmount)>(SqlQuery, new { Id = id, Cancelled = (int)CustomerPaymentStatus.Cancelled, Pending = (int)PDCReceiptStatus.Pending, Cleared = (int)PDCReceiptStatus.Cleared }, transaction);
 
             PaymentStatus status = settled >= total - 0.005m ? PaymentStatus.Paid
                 : settled > 0 ? PaymentStatus.Partial
@@ -62,16 +62,16 @@ SELECT b.`TotalAmountWithTax`,
                  INNER JOIN `TblVendorPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
                  WHERE d.`BillId` = b.`Id`), 0) +
        COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCPaymentDetail` pd INNER JOIN `TblPDCPayment` p ON pd.`PDCPaymentId` = p.`Id`
-                 WHERE pd.`BillId` = b.`Id` AND p.`Status` IN (1,2)), 0)
+                 WHERE pd.`BillId` = b.`Id` AND p.`Status` IN (@Pending, @Cleared)), 0)
 FROM `TblBillMaster` b WHERE b.`Id` = @Id;" : @"
 SELECT ob.`Amount`,
        COALESCE((SELECT SUM(d.`PayAmount`) FROM `TblVendorPaymentDetail` d
                  INNER JOIN `TblVendorPaymentMaster` pm ON d.`PaymentId` = pm.`Id` AND pm.`Status` <> @Cancelled
                  WHERE d.`OpeningBalanceId` = ob.`Id`), 0) +
        COALESCE((SELECT SUM(pd.`PayAmount`) FROM `TblPDCPaymentDetail` pd INNER JOIN `TblPDCPayment` p ON pd.`PDCPaymentId` = p.`Id`
-                 WHERE pd.`OpeningBalanceId` = ob.`Id` AND p.`Status` IN (1,2)), 0)
+                 WHERE pd.`OpeningBalanceId` = ob.`Id` AND p.`Status` IN (@Pending, @Cleared)), 0)
 FROM `TblVendorOpeningBalance` ob WHERE ob.`Id` = @Id;";
-            var (total, paid) = await cn.QuerySingleAsync<(decimal Total, decimal Paid)>(SqlQuery, new { Id = id, Cancelled = (int)VendorPaymentStatus.Cancelled }, transaction);
+            var (total, paid) = await cn.QuerySingleAsync<(decimal Total, decimal Paid)>(SqlQuery, new { Id = id, Cancelled = (int)VendorPaymentStatus.Cancelled, Pending = (int)PDCPaymentStatus.Pending, Cleared = (int)PDCPaymentStatus.Cleared }, transaction);
 
             PaymentStatus newStatus = paid >= total - 0.005m ? PaymentStatus.Paid
                 : paid > 0 ? PaymentStatus.PartialPaid
