@@ -117,7 +117,7 @@ public partial class PosSaleRepository : ItemTransactionRepoBase, IPosSaleReposi
 
             // A componentised parent carries no TblInvoiceStock row of its own, and its return
             // credits its components instead: against a recipe the sale explodes, off the named
-            // parent instead (CN-11 - the same follow-through the repricing above makes).
+            // parent instead (the same follow-through the repricing above makes).
             var row = rowOf[i];
             var source = row.LineKind == 3 && row.ParentDetailId is { } parentId
                 ? items[invoiceDetails.First(x => x.Id == parentId).ItemId]

@@ -17,7 +17,7 @@ namespace FiscalApp.Lib.Repositories.TransactionRep
 
         /// <summary>
         /// Saves a record, stamping egs_unit_id with the active EGS unit when the
-        /// caller didn't already set it. Non-destructive on Uuid and IcvSeaneCounter.
+        /// caller didn't already set it. Non-destructive on Uuid and Icv.
         /// </summary>
         Task<bool> UpsertAsync(FiscalApp.Models.EInvoicingModels.EInvoiceRecord record);
     }
