@@ -28,11 +28,11 @@ namespace FiscalApp.Lib.MySqlLib
                     cn.Open();
                 }
 
-                using IDbTransaction aget = cn.BeginTransaction();
+                using IDbTransaction transaction = cn.BeginTransaction();
                 try
                 {
                     SqlQuery = "SELECT * FROM `TblTenantCompany`;";
-                    TenantCompany? companies = await cn.QueryFirstOrDefaultAsync<TenantCompany>(SqlQuery, transaction: aget, commandTimeout: 180, commandType: CommandType.Text); 
+                    TenantCompany? companies = await cn.QueryFirstOrDefaultAsync<TenantCompany>(SqlQuery, transaction: transaction, commandTimeout: 180, commandType: CommandType.Text); 
                     if (companies == null)
                     {
                             // map company data from business setup
@@ -60,7 +60,7 @@ namespace FiscalApp.Lib.MySqlLib
                                  (@Name, @CompanyRegName, @CompanyRegRegionalName, @CompanyRegNumber, @CompanyVatRegNumber
                                 , @BuildingNo, @StreetName, @District , @PostalCode, @AdditionalNo
                                 ,@SecretCode,@MaxBranchLimit,@MaxUserLimit) ;";
-                            await cn.ExecuteAsync(SqlQuery,companies, aget);
+                            await cn.ExecuteAsync(SqlQuery,companies, transaction);
                     }
                     else
                     {
@@ -83,11 +83,11 @@ namespace FiscalApp.Lib.MySqlLib
                                                             CompanyVatRegNumber = company.CompanyVatRegNumber,
                                                             MaxBranchLimit = company.MaxBranchLimit,
                                                             MaxUserLimit = company.MaxUserLimit,
-                                                            id = companies.Id }, aget);
+                                                            id = companies.Id }, transaction);
                     }
 
                     SqlQuery = "SELECT COUNT(*) FROM `TblCurrency`;";
-                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                     {
                         // ISO codes and common symbols; Arab currencies also carry their Arabic regional names.
                         SqlQuery = @"
@@ -145,11 +145,11 @@ VALUES
 ('BRL', 'Brazilian Real', NULL, 'R$', 2, 1),
 ('MXN', 'Mexican Peso', NULL, 'Mex$', 2, 1),
 ('ARS', 'Argentine Peso', NULL, '$', 2, 1);";
-                        await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                        await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                     }
 
                     SqlQuery = "SELECT COUNT(*) FROM `TblBranch`;";
-                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0 && !deferChoices)
+                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0 && !deferChoices)
                     {
                         SqlQuery = @"INSERT INTO TblBranch
                                  (Code,Name,Address,ShipToAddress,RegionId,CityId)
@@ -162,11 +162,11 @@ VALUES
                             Address= setup?.BranchAddress ?? company.Address
                                      ,ShipToAddress=""
                                      ,RegionId= setup?.BranchRegionId, CityId= setup?.BranchCityId
-                        },transaction: aget);
+                        },transaction: transaction);
                     }
 
                     SqlQuery = "SELECT COUNT(*) FROM `TblWarehouse`;";
-                    if (!deferChoices && await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                    if (!deferChoices && await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                     {
                         SqlQuery = @"
 INSERT INTO `TblWarehouse` (`BranchId`, `Code`, `Name`, `LocationAddress`)
@@ -178,11 +178,11 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
                                 Name   = string.IsNullOrWhiteSpace(setup?.WarehouseName)    ? "Main Warehouse": setup.WarehouseName.Trim(),
                                 Address= string.IsNullOrWhiteSpace(setup?.WarehouseAddress)? null             : setup.WarehouseAddress
                             },
-                            transaction: aget);
+                            transaction: transaction);
                     }
 
                     SqlQuery = "SELECT COUNT(*) FROM `TblAccountTypes`;";
-                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                     {
                         SqlQuery = @"
                                     INSERT INTO `TblAccountTypes` (`Id`, `TypeName`, `MasterType`, `ValueIncreaseBy`, `SortOrder`) VALUES
@@ -206,22 +206,22 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
                                     (17, 'Bank Loan', 3, 'Credit', 10)
                                     
                                     ;";
-                        await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                        await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                     }
 
                     SqlQuery = "SELECT COUNT(*) FROM `TblRole`;";
-                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget, commandTimeout: 180) == 0)
+                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction, commandTimeout: 180) == 0)
                     {
                         // Step 1: Create the "Admin" role
                         SqlQuery = @"
                                     INSERT INTO `TblRole` (`RoleName`, `Description`, `CreatedAt`) 
                                     VALUES ('Admin', 'System Administrator with full master access privileges', UTC_TIMESTAMP());
                                     SELECT LAST_INSERT_ID();";
-                        int adminRoleId = await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget);
+                        int adminRoleId = await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction);
 
                         // Step 2: Clean up any existing permissions for this RoleId to avoid PK collision
                         SqlQuery = "DELETE FROM `TblRoleRight` WHERE RoleId=@RoleId";
-                        await cn.ExecuteAsync(SqlQuery, new { RoleId = adminRoleId }, aget, commandTimeout: 180);
+                        await cn.ExecuteAsync(SqlQuery, new { RoleId = adminRoleId }, transaction, commandTimeout: 180);
 
                         // Step 3: Insert full permissions for every activity
                         var activityIds = Enum.GetValues(typeof(AppActivity)).Cast<int>();
@@ -235,7 +235,7 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
                         
                         foreach (int activityId in activityIds)
                         {
-                            await cn.ExecuteAsync(SqlQuery, new { RoleId = adminRoleId, ActivityId = activityId, Cancel = ActivityRegistry.IsCancellable((AppActivity)activityId) }, aget, commandTimeout: 180);
+                            await cn.ExecuteAsync(SqlQuery, new { RoleId = adminRoleId, ActivityId = activityId, Cancel = ActivityRegistry.IsCancellable((AppActivity)activityId) }, transaction, commandTimeout: 180);
                         }
                     }
 
@@ -248,7 +248,7 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
                                   AND NOT EXISTS (SELECT 1 FROM `TblRoleRight` x WHERE x.`RoleId` = r.`Id` AND x.`Activity` = @ActivityId);";
                     foreach (int activityId in Enum.GetValues(typeof(AppActivity)).Cast<int>())
                     {
-                        await cn.ExecuteAsync(SqlQuery, new { ActivityId = activityId, Cancel = ActivityRegistry.IsCancellable((AppActivity)activityId) }, aget, commandTimeout: 180);
+                        await cn.ExecuteAsync(SqlQuery, new { ActivityId = activityId, Cancel = ActivityRegistry.IsCancellable((AppActivity)activityId) }, transaction, commandTimeout: 180);
                     }
 
                     // Master user: created once per company database, updated on later runs
@@ -264,13 +264,13 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
 
                     // Resolve the Admin role's current id by name so the master user's RoleId always matches TblRole.
                     SqlQuery = "SELECT `Id` FROM `TblRole` WHERE `RoleName` = 'Admin' LIMIT 1;";
-                    int resolvedRoleId = await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget);
+                    int resolvedRoleId = await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction);
                     if (resolvedRoleId == 0)
                     { throw new Exception("Failed to update Master user!!!, User role with Admin name not found..."); }
 
                     // check for user setup for the master user
                     SqlQuery = "SELECT COUNT(*) FROM `TblAppUser` WHERE IsMaster=1;";
-                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget, commandTimeout: 180) == 0)
+                    if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction, commandTimeout: 180) == 0)
                     {
                         SqlQuery = @"
                                 INSERT INTO `TblAppUser` 
@@ -284,7 +284,7 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
                                   RoleId = resolvedRoleId,
                                   IsMaster = (int)1,
                                   IsActive = masterUser.IsActive}
-                            , transaction: aget, commandTimeout: 180);
+                            , transaction: transaction, commandTimeout: 180);
                     }
                     else
                     {
@@ -296,11 +296,11 @@ SELECT `Id`, @Code, @Name, COALESCE(@Address, `Address`) FROM `TblBranch` ORDER 
                                   Email = masterUser.Email,
                                   Password = masterUser.Password,
                                   IsActive = masterUser.IsActive}
-                            , transaction: aget, commandTimeout: 180);
+                            , transaction: transaction, commandTimeout: 180);
                     }
 
                 SqlQuery = "SELECT COUNT(*) FROM `TblCountries`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget, commandTimeout: 180) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction, commandTimeout: 180) == 0)
                 {
                     // ISO 3166-1 countries with Arabic names; all are seeded inactive.
                     SqlQuery = @"
@@ -544,18 +544,18 @@ INSERT IGNORE INTO `TblCountries` (`Id`, `Code`, `Name`, `RegionalName`) VALUES
 (858, 'UY', 'Uruguay', 'أوروغواي'),
 (860, 'UZ', 'Uzbekistan', 'أوزبكستان'),
 (548, 'VU', 'Vanuatu', 'فانواتو'),(862, 'VE', 'Venezuela (Bolivarian Republic of)', 'فنزويلا'),(704, 'VN', 'Viet Nam', 'فيتنام'),(92, 'VG', 'Virgin Islands (British)', 'جزر العذراء البريطانية'),(850, 'VI', 'Virgin Islands (U.S.)', 'جزر العذراء الأمريكية'),(876, 'WF', 'Wallis and Futuna', 'واليس وفوتونا'),(732, 'EH', 'Western Sahara', 'الصحراء الغربية'),(887, 'YE', 'Yemen', 'اليمن'),(894, 'ZM', 'Zambia', 'زامبيا'),(716, 'ZW', 'Zimbabwe', 'زيمبابوي');";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                     SqlQuery = "UPDATE `TblCountries` SET `IsActive`=0";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 // master config data added from the application not in SQL                   
-                if (setup != null) { await ApplySetupProfileAsync(cn, aget, setup); }
+                if (setup != null) { await ApplySetupProfileAsync(cn, transaction, setup); }
 
                 // chart of accounts - skipped when the choice is deferred to the Settings wizard
                 SqlQuery = "SELECT COUNT(*) FROM `TblAccount`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0 && !deferChoices)
-                    await SeedChartOfAccountsAsync(cn, aget, chart ?? StandardChart());
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0 && !deferChoices)
+                    await SeedChartOfAccountsAsync(cn, transaction, chart ?? StandardChart());
 
                 // Goods received not invoiced: account 220001 when present, otherwise the 1130005 inventory account.
                 SqlQuery = @"
@@ -564,11 +564,11 @@ SET `AccIdGoodsReceivedNotInvoiced` = (SELECT `Id` FROM `TblAccount`
     WHERE (`AccNumber` = '220001' AND `AccName` = 'Goods Received Not Invoiced') OR `AccNumber` = '1130005'
     ORDER BY `AccNumber` = '220001' DESC LIMIT 1)
 WHERE `Id` = 1 AND `AccIdGoodsReceivedNotInvoiced` IS NULL;";
-                await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
 
                 // Voucher types
                 SqlQuery = "SELECT COUNT(*) FROM `TblVoucherType`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"
         INSERT INTO `TblVoucherType` 
@@ -622,12 +622,12 @@ WHERE `Id` = 1 AND `AccIdGoodsReceivedNotInvoiced` IS NULL;";
         (50, 'Group Receipt', 'GRCPT', 'Group Receipt print templates (numbered with Invoice Pmt)', 0, 'GRCPT-', 5, 2),
         (98, 'Ticket Sale', 'Tkt', 'Ticket Sale', 0, 'TKT-', 5, 2),
         (99, 'Ticket Void', 'Void', 'Ticket Void', 0, 'VOID-', 5, 2);";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 // Payment terms
                 SqlQuery = "SELECT COUNT(*) FROM `TblPaymentTerm`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget, commandTimeout: 180) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction, commandTimeout: 180) == 0)
                 {
                     SqlQuery = @"INSERT INTO `TblPaymentTerm` 
         (`ID`, `NAME`, `DESCR`, `DAYS`, `EOM`, `EOM_PLUS_EOM`, `EOM_PLUS_DAYS`) 
@@ -641,12 +641,12 @@ WHERE `Id` = 1 AND `AccIdGoodsReceivedNotInvoiced` IS NULL;";
         (7, 'Due on Receipt', 'Due at the time of receiving the invoice', 0, 'N', 'N', 0),
         (8, 'COD', 'Cash on Delivery', 0, 'N', 'N', 0),
         (9, 'CUSTOM', 'User can decide', 0, 'N', 'N', 0);";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 // Payment modes, linked to the seeded cash / bank accounts
                 SqlQuery = "SELECT COUNT(*) FROM `TblPaymentMode`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0 && !deferChoices)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0 && !deferChoices)
                 {
                     SqlQuery = @"
 INSERT INTO `TblPaymentMode` (`ModeName`, `DefAccId`, `IsCash`, `Active`)
@@ -660,20 +660,20 @@ FROM (
           UNION ALL SELECT 'Bank Transfer', '110003', 0) m
 ) x
 WHERE x.`DefAccId` IS NOT NULL;";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 if (!deferChoices && (setup?.SeedTaxes ?? true))
-                    await SeedDefaultTaxesAsync(cn, aget, company);
+                    await SeedDefaultTaxesAsync(cn, transaction, company);
 
                 if (!deferChoices)
-                    await SeedHrDefaultsAsync(cn, aget, company);
+                    await SeedHrDefaultsAsync(cn, transaction, company);
 
-                await SeedDocumentDefaultsAsync(cn, aget);
+                await SeedDocumentDefaultsAsync(cn, transaction);
 
                 // Client types
                 SqlQuery = "SELECT COUNT(*) FROM `TblClientType`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"INSERT INTO `TblClientType` (`Id`, `TypeCode`, `TypeName`, `SortOrder`) VALUES
         (1, 'C', 'Commercial', 1),
@@ -691,12 +691,12 @@ WHERE x.`DefAccId` IS NOT NULL;";
         (13, 'V', 'Tax agency', 13),
         (14, 'V', 'Utility', 14),
         (15, 'C', 'Social Media', 15);";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 // Units
                 SqlQuery = "SELECT COUNT(*) FROM `TblUnits`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"
         INSERT INTO `TblUnits` (`Code`, `Name`) VALUES
@@ -706,12 +706,12 @@ WHERE x.`DefAccId` IS NOT NULL;";
         ('LTR', 'Liters'),
         ('MTR', 'Meters'),
         ('HRS', 'Hours');";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 // Item types
                 SqlQuery = "SELECT COUNT(*) FROM `TblItemType`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"
         INSERT INTO `TblItemType` (`Id`, `TypeName`, `SortOrder`) VALUES
@@ -719,30 +719,30 @@ WHERE x.`DefAccId` IS NOT NULL;";
         (2, 'Inventory', 2),    
         (3, 'Inventory Assembly', 3),       
         (4, 'FixedAsset', 4);";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 SqlQuery = "INSERT IGNORE INTO `TblItemType` (`Id`, `TypeName`, `SortOrder`) VALUES (5, 'Menu Item', 5), (6, 'Combo', 6);";
-                await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
 
                 // Pos Setting — ALWAYS create if it doesn't exist
                 SqlQuery = "INSERT IGNORE INTO `TblPosSetting` (`Id`) VALUES (1);";
-                await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
 
                 // Pos Tender — create if missing
                 SqlQuery = "SELECT COUNT(*) FROM `TblPosTender`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"
 INSERT INTO `TblPosTender` (`Name`, `RegionalName`, `TenderType`, `OpensDrawer`, `SortOrder`) VALUES
 ('Cash', 'نقدي', 1, 1, 1),
 ('Card', 'بطاقة', 2, 0, 2);";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 // Pos Reason — create if missing
                 SqlQuery = "SELECT COUNT(*) FROM `TblPosReason`;";
-                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"
 INSERT INTO `TblPosReason` (`ReasonType`, `Text`, `RegionalText`) VALUES
@@ -753,7 +753,7 @@ INSERT INTO `TblPosReason` (`ReasonType`, `Text`, `RegionalText`) VALUES
 (3, 'Bought supplies', 'شراء مستلزمات'),
 (4, 'Give change', 'صرف فكة'),
 (5, 'Customer complaint', 'شكوى عميل');";
-                    await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                    await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
                 }
 
                 // Group Receipt voucher type (Id=50) for tenants whose voucher types were seeded before it existed.
@@ -761,66 +761,66 @@ INSERT INTO `TblPosReason` (`ReasonType`, `Text`, `RegionalText`) VALUES
 INSERT INTO `TblVoucherType` (`Id`, `Name`, `Code`, `Description`, `IsUserDefined`, `PrefixString`, `SufixLength`, `AccountPostingMethod`)
 SELECT 50, 'Group Receipt', 'GRCPT', 'Group Receipt print templates (numbered with Invoice Pmt)', 0, 'GRCPT-', 5, 2
 WHERE NOT EXISTS (SELECT 1 FROM `TblVoucherType` WHERE `Id` = 50 OR `Code` = 'GRCPT');";
-                await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
 
                 // Assembly Request voucher type, added by code when missing.
                 SqlQuery = @"
 INSERT INTO `TblVoucherType` (`Name`, `Code`, `Description`, `IsUserDefined`, `PrefixString`, `SufixLength`, `AccountPostingMethod`)
 SELECT 'Assembly Request', 'ASMREQ', 'Assembly Request', 0, 'ASMREQ-', 5, 2
 WHERE NOT EXISTS (SELECT 1 FROM `TblVoucherType` WHERE `Code` = 'ASMREQ');";
-                await cn.ExecuteAsync(SqlQuery, transaction: aget, commandTimeout: 180);
+                await cn.ExecuteAsync(SqlQuery, transaction: transaction, commandTimeout: 180);
 
                 if (setup != null)
-                    await ApplySetupSettingsAsync(cn, aget, setup);
+                    await ApplySetupSettingsAsync(cn, transaction, setup);
 
                 // Receipt templates chosen in the wizard - before the template seeds below.
                 if (setup != null)
-                    await ApplySetupTemplatesAsync(cn, aget, setup);
+                    await ApplySetupTemplatesAsync(cn, transaction, setup);
 
                 // Invoice print format: seed the default bilingual Tax Invoice template when the tenant
                 // has none for the Invoice voucher type (id 12). A tenant's own templates are never replaced.
                 SqlQuery = "SELECT COUNT(*) FROM `TblVoucherTemplate` WHERE `VchTypeId` = 12;";
-                if (!deferChoices && await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (!deferChoices && await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"
 INSERT INTO `TblVoucherTemplate` (`VchTypeId`, `Name`, `IsDefault`, `HtmlContent`, `PageSize`, `Orientation`, `UserIdAdd`)
 SELECT 12, 'Tax Invoice (bilingual)', 1, @HtmlContent, 'A4', 'Portrait', COALESCE(MIN(`Id`), 1)
 FROM `TblAppUser` WHERE `IsMaster` = 1;";
                     await cn.ExecuteAsync(SqlQuery, new { HtmlContent = DefaultTaxInvoiceTemplate },
-                        transaction: aget, commandTimeout: 180);
+                        transaction: transaction, commandTimeout: 180);
                 }
 
                 // Same guard for the Customer Payment Receipt (voucher type 14).
                 SqlQuery = "SELECT COUNT(*) FROM `TblVoucherTemplate` WHERE `VchTypeId` = 14;";
-                if (!deferChoices && await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: aget) == 0)
+                if (!deferChoices && await cn.ExecuteScalarAsync<int>(SqlQuery, transaction: transaction) == 0)
                 {
                     SqlQuery = @"
 INSERT INTO `TblVoucherTemplate` (`VchTypeId`, `Name`, `IsDefault`, `HtmlContent`, `PageSize`, `Orientation`, `UserIdAdd`)
 SELECT 14, 'Customer Payment Receipt', 1, @HtmlContent, 'A4', 'Portrait', COALESCE(MIN(`Id`), 1)
 FROM `TblAppUser` WHERE `IsMaster` = 1;";
                     await cn.ExecuteAsync(SqlQuery, new { HtmlContent = DefaultCustomerPaymentTemplate },
-                        transaction: aget, commandTimeout: 180);
+                        transaction: transaction, commandTimeout: 180);
                 }
 
                 // Group receipt starter template, only when the Group Receipt voucher type exists and has no template yet.
                 SqlQuery = @"
 SELECT (SELECT COUNT(*) FROM `TblVoucherType` WHERE `Id` = 50 AND `Code` = 'GRCPT') = 1
    AND (SELECT COUNT(*) FROM `TblVoucherTemplate` WHERE `VchTypeId` = 50) = 0;";
-                if (!deferChoices && await cn.ExecuteScalarAsync<bool>(SqlQuery, transaction: aget))
+                if (!deferChoices && await cn.ExecuteScalarAsync<bool>(SqlQuery, transaction: transaction))
                 {
                     SqlQuery = @"
 INSERT INTO `TblVoucherTemplate` (`VchTypeId`, `Name`, `IsDefault`, `HtmlContent`, `PageSize`, `Orientation`, `UserIdAdd`)
 SELECT 50, 'Group Receipt', 1, @HtmlContent, 'A4', 'Portrait', COALESCE(MIN(`Id`), 1)
 FROM `TblAppUser` WHERE `IsMaster` = 1;";
                     await cn.ExecuteAsync(SqlQuery, new { HtmlContent = DefaultGroupReceiptTemplate },
-                        transaction: aget, commandTimeout: 180);
+                        transaction: transaction, commandTimeout: 180);
                 }
 
-                aget.Commit();
+                transaction.Commit();
                 }
                 catch (Exception ex)
                 {
-                    aget.Rollback();
+                    transaction.Rollback();
                     throw new Exception(ex.Message);
                 }
             }

@@ -86,12 +86,12 @@ namespace FiscalApp.Lib.MySqlLib
         * So, this is a good simple pattern for unit of work.
         */
 
-        protected readonly ITenantContext joo;
+        protected readonly ITenantContext tenantContext;
         protected string SqlQuery = "";
 
         public MySqlDb(ITenantContext tenantContext)
         {
-            joo = tenantContext;
+            this.tenantContext = tenantContext;
         }
 
 
@@ -101,12 +101,12 @@ namespace FiscalApp.Lib.MySqlLib
         /// <returns></returns>
         protected IDbConnection DapperConnection()
         {
-            if (string.IsNullOrWhiteSpace(joo.ConnectionString))
+            if (string.IsNullOrWhiteSpace(tenantContext.ConnectionString))
             {
                 throw new InvalidOperationException("Database configuration is missing!!!, Make sure the required variables are attached (Company Id and Secret Code)");
             }
 
-            return new MySqlConnection(DbConnectionSecurity.Secure(joo.ConnectionString));
+            return new MySqlConnection(DbConnectionSecurity.Secure(tenantContext.ConnectionString));
         }
 
         protected IDbConnection DapperConnection(string ConnectionString)

@@ -32,7 +32,7 @@ public class BooksClosingRepository : RepoBase, IBooksClosingRepository
             info.Unlocked = (await cn.QueryAsync<BooksUnlockRange>(@"
 SELECT `FromDate`, `ToDate` FROM `TblBooksUnlock`
 WHERE `ClosedAt` IS NULL AND `ExpiresAt` > UTC_TIMESTAMP() AND (`UserId` IS NULL OR `UserId` = @UserId);",
-                new { UserId = joo.AuthenticatedUserId })).ToList();
+                new { UserId = tenantContext.AuthenticatedUserId })).ToList();
         }
         return info;
     }

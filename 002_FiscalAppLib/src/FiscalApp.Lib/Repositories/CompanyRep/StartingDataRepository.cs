@@ -131,7 +131,7 @@ public class StartingDataRepository : MasterBase, IStartingDataRepository
         string TenantKey,
         DateTime CreatedUtc);
 
-    private string TenantKey => joo.ConnectionString ?? "";
+    private string TenantKey => tenantContext.ConnectionString ?? "";
 
     /// <summary>Reads the header row and the rows below it.</summary>
     public async Task<StartingDataPreview> PreviewAsync(string kind, Stream file, string fileName)

@@ -60,7 +60,7 @@ namespace FiscalApp.Lib.Repositories.CustomerRepo
 
         // Who the upload belongs to must match who executes it (connection string is the
         // per-company database key in this multi-tenant app).
-        private string TenantKey => joo.ConnectionString ?? "";
+        private string TenantKey => tenantContext.ConnectionString ?? "";
 
         private UploadEntry GetUpload(string uploadToken)
         {

@@ -94,13 +94,13 @@ public class DocumentRecordRepository : MasterBase, IDocumentRecordRepository
 
     /// <summary>Whether the user may do something in that owner's activity.</summary>
     private async Task<bool> CanAsync(int userId, DocumentOwnerType owner, RightType right) =>
-        owner == DocumentOwnerType.FixedAsset && !joo.FixedAssetsEnabled
+        owner == DocumentOwnerType.FixedAsset && !tenantContext.FixedAssetsEnabled
             ? false
             : await IsUserAuthorizeAsync(userId, DocumentExpiry.ActivityOf(owner), right);
 
     private async Task EnsureAsync(int userId, DocumentOwnerType owner, RightType right, string action)
     {
-        if (owner == DocumentOwnerType.FixedAsset && !joo.FixedAssetsEnabled)
+        if (owner == DocumentOwnerType.FixedAsset && !tenantContext.FixedAssetsEnabled)
         {
             throw new UnauthorizedAccessException($"Fixed Assets is not included in your subscription plan.");
         }
@@ -505,7 +505,7 @@ public class DocumentRecordRepository : MasterBase, IDocumentRecordRepository
                 owners.Add((int)owner);
             }
         }
-        return (owners, joo.PayrollEnabled && owners.Contains((int)DocumentOwnerType.Employee));
+        return (owners, tenantContext.PayrollEnabled && owners.Contains((int)DocumentOwnerType.Employee));
     }
 
     /// <summary>
@@ -614,7 +614,7 @@ public class DocumentRecordRepository : MasterBase, IDocumentRecordRepository
     public async Task<List<DocumentExpiryRow>> GetAlertsForMonitorAsync(List<int> branchIds)
     {
         var owners = Enum.GetValues<DocumentOwnerType>()
-            .Where(o => o != DocumentOwnerType.FixedAsset || joo.FixedAssetsEnabled)
+            .Where(o => o != DocumentOwnerType.FixedAsset || tenantContext.FixedAssetsEnabled)
             .Select(o => (int)o).ToList();
         return await QueryExpiryAsync(owners, hrFile: true, branchIds, (await GetAlertSettingAsync()).HrAlertDays, new DocumentExpiryFilter());
     }

@@ -139,7 +139,7 @@ ORDER BY p.`EffectiveFrom` DESC, c.`SortOrder`;", new { Id = employeeId })).ToLi
                 throw new InvalidOperationException("An employee in payroll needs a basic salary.");
 
             // Enforce the subscription's employee-count cap when this save would leave the employee active.
-            await SubscriptionLimitGuard.EnsureEmployeeSlotAsync(cn, null, joo.MaxEmployeeLimit, file.EmployeeId,
+            await SubscriptionLimitGuard.EnsureEmployeeSlotAsync(cn, null, tenantContext.MaxEmployeeLimit, file.EmployeeId,
                 willCount: file.IsActive && (hr.LeftDate == null || hr.LeftDate.Value.Date >= DateTime.Today));
 
             using var transaction = cn.BeginTransaction();

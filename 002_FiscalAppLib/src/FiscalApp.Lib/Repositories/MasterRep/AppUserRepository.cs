@@ -66,7 +66,7 @@ WHERE `Email` = @Email;";
         // ── License limits ───────────────────────────────────────────────────
 
         /// <summary>Max licensed users allowed (0 = unlimited).</summary>
-        public int UserLimit => joo.MaxUserLimit;
+        public int UserLimit => tenantContext.MaxUserLimit;
 
         /// <summary>Counts all active users that are not POS-only, including masters.</summary>
         public async Task<int> CountLicensedUsersAsync(int? exceptUserId = null)

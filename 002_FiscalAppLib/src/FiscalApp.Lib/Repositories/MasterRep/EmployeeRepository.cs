@@ -80,7 +80,7 @@ VALUES (@Name, @Code, @Email, @PhoneNo, @EmployeeType, @IsSalesMan, @IsActive, @
         {
             using var cnSlot = DapperConnection();
             await FiscalApp.Lib.Helpers.SubscriptionLimitGuard
-                .EnsureEmployeeSlotAsync(cnSlot, null, joo.MaxEmployeeLimit, model.Id);
+                .EnsureEmployeeSlotAsync(cnSlot, null, tenantContext.MaxEmployeeLimit, model.Id);
         }
 
         SqlQuery = @"
@@ -117,7 +117,7 @@ WHERE `Id` = @Id;";
         {
             using var cnSlot = DapperConnection();
             await FiscalApp.Lib.Helpers.SubscriptionLimitGuard
-                .EnsureEmployeeSlotAsync(cnSlot, null, joo.MaxEmployeeLimit, id);
+                .EnsureEmployeeSlotAsync(cnSlot, null, tenantContext.MaxEmployeeLimit, id);
         }
 
         SqlQuery = @"UPDATE `TblEmployee` SET `IsActive` = @IsActive WHERE `Id` = @Id;";

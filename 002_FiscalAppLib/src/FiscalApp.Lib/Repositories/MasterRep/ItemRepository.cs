@@ -830,7 +830,7 @@ ORDER BY pm.`PriceListName`, pd.`UnitId`;";
                     break;
 
                 case ItemTypeValues.FixedAsset: // Fixed Assets
-                    if (!joo.FixedAssetsEnabled)
+                    if (!tenantContext.FixedAssetsEnabled)
                     {
                         throw new InvalidOperationException("Fixed Assets is not included in your subscription plan.");
                     }

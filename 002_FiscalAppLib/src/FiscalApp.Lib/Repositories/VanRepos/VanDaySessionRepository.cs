@@ -128,7 +128,7 @@ UPDATE `TblVanDaySession` SET
 WHERE `Id` = @Id;";
             var rows = await ExecuteAsync(SqlQuery, new { Reason = reason, UserId = userId, Id = sessionId });
             // explicit standalone audit row
-            await Helpers.ActivityLogHelper.LogStandaloneAsync(joo, "VanDaySession", sessionId, "Reopened",
+            await Helpers.ActivityLogHelper.LogStandaloneAsync(tenantContext, "VanDaySession", sessionId, "Reopened",
                 "Day reopened. Reason: " + reason, userId);
             return rows > 0;
         }

@@ -44,7 +44,7 @@ ORDER BY v.`VanName` ASC;";
             if (model.IsActive)
             {
                 using var cn = DapperConnection();
-                await Helpers.SubscriptionLimitGuard.EnsureVanSlotAsync(cn, null, joo.MaxVanLimit, 0);
+                await Helpers.SubscriptionLimitGuard.EnsureVanSlotAsync(cn, null, tenantContext.MaxVanLimit, 0);
             }
 
             SqlQuery = @"
@@ -69,7 +69,7 @@ VALUES (@VanCode, @VanName, @VehiclePlateNo, @DriverUserId, @WarehouseId, @Route
             if (model.IsActive)
             {
                 using var cn = DapperConnection();
-                await Helpers.SubscriptionLimitGuard.EnsureVanSlotAsync(cn, null, joo.MaxVanLimit, model.Id);
+                await Helpers.SubscriptionLimitGuard.EnsureVanSlotAsync(cn, null, tenantContext.MaxVanLimit, model.Id);
             }
 
             SqlQuery = @"
