@@ -52,7 +52,7 @@ namespace FiscalApp.Tests
             options.BranchName = "Dubai Branch";
             options.WarehouseCode = "WH-1";
             options.WarehouseName = "Dubai Warehouse";
-            options.Preferences = new SetupPreferences { AmountDecimalPlaces = 2, QtyDecimalPlaces = 2, RateDecimalPlaces = 2, CostingMethod = 1, AllowBackdatedEntry = true };
+            options.Preferences = new SetupPreferences { AmountDecimalPlaces = 2, QtyDecimalPlaces = 2, RateDecimalPlaces = 2, CostingMethod = (int)FiscalApp.Models.CostingMethod.Fifo, AllowBackdatedEntry = true };
             options.EInvoice = new SetupEInvoice { Regime = 0 };
             await CompleteSetupAsync(options);
             SetupWarnings = await Master.FinishSetupAsync(CompanyId, options, 0);

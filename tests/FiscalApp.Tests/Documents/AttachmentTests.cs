@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Documents
 {
-    // N1: files attached to a document; N2: a customer's or vendor's own documents.
+    // Files attached to a document, and a customer's or vendor's own documents.
     [Collection("tenant")]
     public class AttachmentTests
     {
@@ -18,7 +18,7 @@ namespace FiscalApp.Tests.Documents
         {
             var ctx = _t.SignIn();
             int user = _t.Login.TenantAppUserId;
-            var invoice = await DocumentSetup.InvoiceAsync(ctx, "N1");
+            var invoice = await DocumentSetup.InvoiceAsync(ctx, "ATTACH");
             var documents = new TransactionDocumentRepository(ctx);
             var bytes = Encoding.UTF8.GetBytes("%PDF-1.4 signed delivery copy");
 

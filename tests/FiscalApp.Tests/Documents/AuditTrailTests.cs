@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Documents
 {
-    // N6: what happened to a document, by whom: the log its save wrote, entries the host adds, and its audit line.
+    // What happened to a document, by whom: the log its save wrote, entries the host adds, and its audit line.
     [Collection("tenant")]
     public class AuditTrailTests
     {
@@ -18,7 +18,7 @@ namespace FiscalApp.Tests.Documents
         {
             var ctx = _t.SignIn();
             int user = _t.Login.TenantAppUserId;
-            var invoice = await DocumentSetup.InvoiceAsync(ctx, "N6");
+            var invoice = await DocumentSetup.InvoiceAsync(ctx, "AUDIT");
             await new ActivityLogRepository(ctx).LogAsync("Invoice", invoice.Id, "Modified", $"Invoice {invoice.FullVchNo} was modified.", user);
             await ActivityLogHelper.LogStandaloneAsync(ctx, "Invoice", invoice.Id, "Printed", $"Invoice {invoice.FullVchNo} printed.", user);
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Documents
 {
-    // N4: an employee's passport kept by HR, handed out and back, and the custody list exported.
+    // An employee's passport kept by HR, handed out and back, and the custody list exported.
     [Collection("tenant")]
     public class DocumentCustodyTests
     {
@@ -21,7 +21,7 @@ namespace FiscalApp.Tests.Documents
         {
             var ctx = _t.SignIn();
             int user = _t.Login.TenantAppUserId;
-            var code = "N4-" + Guid.NewGuid().ToString("N")[..6];
+            var code = "CUSTODY-" + Guid.NewGuid().ToString("N")[..6];
             var employees = new EmployeeRepository(ctx);
             Assert.True(await employees.AddAsync(new Employee { Code = code, Name = "Custody " + code, EmployeeType = EmployeeType.General, IsActive = true, UserIdAdd = user }));
             var employeeId = (await employees.GetAllAsync()).Single(e => e.Code == code).Id;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Documents
 {
-    // N5: a document found by its type and id, within the branches the user may open.
+    // A document found by its type and id, within the branches the user may open.
     [Collection("tenant")]
     public class DocumentLocatorTests
     {
@@ -16,7 +16,7 @@ namespace FiscalApp.Tests.Documents
         {
             var ctx = _t.SignIn();
             int user = _t.Login.TenantAppUserId;
-            var invoice = await DocumentSetup.InvoiceAsync(ctx, "N5");
+            var invoice = await DocumentSetup.InvoiceAsync(ctx, "LOCATE");
             var locator = new DocumentLocatorRepository(ctx, new UserBranchAccessRepository(ctx));
 
             var found = (await locator.LocateAsync("invoice", invoice.Id, user))!;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Documents
 {
-    // N3: the company's documents with an expiry, the expiring list, renewal, and the scheduled alert email.
+    // The company's documents with an expiry, the expiring list, renewal, and the scheduled alert email.
     [Collection("tenant")]
     public class DocumentRecordTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Documents
 {
-    // M6: a report snapshot exported as a real workbook.
+    // A report snapshot exported as a real workbook.
     public class ExcelExportTests
     {
         [Fact]

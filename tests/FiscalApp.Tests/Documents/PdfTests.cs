@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Documents
 {
-    // M5: HTML to PDF and PNG through PuppeteerSharp on the installed Chromium (PUPPETEER_EXECUTABLE_PATH).
+    // HTML to PDF and PNG through PuppeteerSharp on the installed Chromium (PUPPETEER_EXECUTABLE_PATH).
     public class PdfTests
     {
         private const string Html = """

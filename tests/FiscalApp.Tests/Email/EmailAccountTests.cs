@@ -5,7 +5,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Email
 {
-    // M1: the tenant's own SMTP account, its password kept encrypted, and a mail sent through it.
+    // The tenant's own SMTP account, its password kept encrypted, and a mail sent through it.
     [Collection("tenant")]
     public class EmailAccountTests
     {

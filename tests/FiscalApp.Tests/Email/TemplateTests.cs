@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Email
 {
-    // M2: a company's own print and email templates per voucher type; M4: the platform's template library and the
+    // A company's own print and email templates per voucher type, and the platform's template library and the
     // administrator's copy of a library template into a company.
     [Collection("tenant")]
     public class TemplateTests

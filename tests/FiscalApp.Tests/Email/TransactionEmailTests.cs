@@ -12,7 +12,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Email
 {
-    // M3: a document emailed with its print template as a PDF, through the tenant's SMTP account, and logged.
+    // A document emailed with its print template as a PDF, through the tenant's SMTP account, and logged.
     [Collection("tenant")]
     public class TransactionEmailTests
     {
@@ -24,11 +24,11 @@ namespace FiscalApp.Tests.Email
         {
             var ctx = _t.SignIn();
             await MailSetup.AccountAsync(ctx);
-            var buyer = "M3 buyer " + Guid.NewGuid().ToString("N")[..6];
+            var buyer = "Mail buyer " + Guid.NewGuid().ToString("N")[..6];
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', buyer);
             using var cn = new MySqlConnection(ctx.ConnectionString);
             await cn.ExecuteAsync("UPDATE TblClient SET VatRegNo = '100987654300003' WHERE Id = @customerId", new { customerId });
-            var invoice = await DocumentSetup.InvoiceAsync(ctx, "M3", customerId);
+            var invoice = await DocumentSetup.InvoiceAsync(ctx, "MAIL", customerId);
             var issued = DateTime.Today.AddHours(9).AddMinutes(41);
             await cn.ExecuteAsync("UPDATE TblInvoiceMaster SET VchDateTime = @issued WHERE Id = @Id", new { issued, invoice.Id });
             var to = MailSetup.NewAddress("buyer");

@@ -22,7 +22,7 @@ namespace FiscalApp.Tests.Hr
             return day;
         }
 
-        private static string Code() => "K3" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        private static string Code() => "ATT" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
 
         private static async Task<AttendanceDay> DayAsync(AttendanceRepository attendance, int employeeId, DateTime day) =>
             (await attendance.GetSheetAsync(new AttendanceSheetFilter { From = day, To = day, EmployeeId = employeeId }, Branches)).Days.Single();

@@ -33,7 +33,7 @@ namespace FiscalApp.Tests.Hr
             await setup.SaveSettingAsync(setting);
 
             var month = MonthStart(1);
-            var code = "K4" + Guid.NewGuid().ToString("N")[..6];
+            var code = "PAYROLL" + Guid.NewGuid().ToString("N")[..6];
             var employeeId = await EmployeeHrTests.NewEmployeeAsync(ctx, user, "Karim Payroll", month, attendanceCode: code);
             // one long day on the clock: 08:00 to 19:00 less the break is two hours over the 8-hour day
             var day = month;

@@ -28,7 +28,7 @@ namespace FiscalApp.Tests.Inventory
         public async Task Batches_take_their_dates_from_the_item_or_the_receipt_and_a_date_edit_moves_the_whole_batch()
         {
             var ctx = _t.SignIn();
-            var item = await InventorySetup.BatchItemAsync(ctx, "E13");
+            var item = await InventorySetup.BatchItemAsync(ctx, "BATCH");
             var lot = "L" + Guid.NewGuid().ToString("N")[..6];
             await StockSetup.ReceiveAsync(ctx, item, 10, 5, batches: new List<BatchAllocation>
             {

@@ -30,7 +30,7 @@ namespace FiscalApp.Tests.Inventory
         public async Task A_back_dated_receipt_queues_its_item_and_the_pending_adjustment_restates_the_later_sales_cost_and_journal()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "E8", (int)CostingMethod.MovingAverage);
+            var item = await StockSetup.NewItemAsync(ctx, "COSTADJ", (int)CostingMethod.MovingAverage);
             await StockSetup.ReceiveAsync(ctx, item, 10, 10, DateTime.Today.AddDays(-3));
             var invoice = StockSetup.NewInvoice(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 5, rate: 20);
             Assert.True(await StockSetup.Invoices(ctx).AddAsync(invoice));
@@ -59,7 +59,7 @@ namespace FiscalApp.Tests.Inventory
         public async Task A_full_re_post_shows_its_corrections_in_a_dry_run_and_applies_them_when_committed()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "E8F", (int)CostingMethod.MovingAverage);
+            var item = await StockSetup.NewItemAsync(ctx, "REPOST", (int)CostingMethod.MovingAverage);
             await StockSetup.ReceiveAsync(ctx, item, 4, 10, DateTime.Today.AddDays(-3));
             var invoice = StockSetup.NewInvoice(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 2, rate: 20);
             Assert.True(await StockSetup.Invoices(ctx).AddAsync(invoice));

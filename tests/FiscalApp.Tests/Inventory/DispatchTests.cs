@@ -26,7 +26,7 @@ namespace FiscalApp.Tests.Inventory
             (p.EnableDispatchCenter, p.DispatchStartDate, p.DispatchForInvoice) = (true, DateTime.Today, true);
             Assert.True(await preferences.UpdateAsync(p));
 
-            var item = await StockSetup.NewItemAsync(ctx, "E6");
+            var item = await StockSetup.NewItemAsync(ctx, "DISPATCH");
             await StockSetup.ReceiveAsync(ctx, item, 10, 5);
             var invoice = StockSetup.NewInvoice(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 4, rate: 20);
             Assert.True(await StockSetup.Invoices(ctx).AddAsync(invoice));

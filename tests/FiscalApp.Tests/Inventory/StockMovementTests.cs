@@ -20,7 +20,7 @@ namespace FiscalApp.Tests.Inventory
         public async Task A_count_sheet_lists_the_warehouses_stock_with_its_system_quantity_and_renders_to_html()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "E2");
+            var item = await StockSetup.NewItemAsync(ctx, "COUNT");
             await StockSetup.ReceiveAsync(ctx, item, 7, 4);
 
             var sheet = await new StockCountSheetRepository(ctx, new UserBranchAccessRepository(ctx)).GetAsync(new StockCountSheetRequest
@@ -40,7 +40,7 @@ namespace FiscalApp.Tests.Inventory
         {
             var ctx = _t.SignIn();
             var user = _t.Login.TenantAppUserId;
-            var item = await StockSetup.NewItemAsync(ctx, "E4");
+            var item = await StockSetup.NewItemAsync(ctx, "TRANSFER");
             await StockSetup.ReceiveAsync(ctx, item, 10, 6);
             var shop = await InventorySetup.NewWarehouseAsync(ctx, "Shop");
 
@@ -86,7 +86,7 @@ namespace FiscalApp.Tests.Inventory
         {
             var ctx = _t.SignIn();
             var user = _t.Login.TenantAppUserId;
-            var item = await StockSetup.NewItemAsync(ctx, "E5");
+            var item = await StockSetup.NewItemAsync(ctx, "USAGE");
             await StockSetup.ReceiveAsync(ctx, item, 10, 3);
             var units = new UnitRepository(ctx);
             var usages = new InventoryUsageRepository(ctx, new ItemRepository(ctx, units), units);

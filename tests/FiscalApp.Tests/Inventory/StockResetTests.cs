@@ -21,8 +21,8 @@ namespace FiscalApp.Tests.Inventory
         {
             var ctx = _t.SignIn();
             var user = _t.Login.TenantAppUserId;
-            var kept = await StockSetup.NewItemAsync(ctx, "E7A");
-            var sent = await StockSetup.NewItemAsync(ctx, "E7B");
+            var kept = await StockSetup.NewItemAsync(ctx, "KEPT");
+            var sent = await StockSetup.NewItemAsync(ctx, "SENT");
             await StockSetup.ReceiveAsync(ctx, kept, 10, 3);
             await StockSetup.ReceiveAsync(ctx, sent, 5, 8);
             var yard = await InventorySetup.NewWarehouseAsync(ctx, "Yard");

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Maintenance
 {
-    // Schema upgrade and optimise (Q2) with the repairs it runs on live data, and the credit leftover repair (Q4):
+    // Schema upgrade and optimise with the repairs it runs on live data, and the credit leftover repair:
     // they change the company's schema and old rows, so the class has a company of its own.
     public class DatabaseRepairTests : IClassFixture<TenantFixture>
     {
@@ -21,7 +21,7 @@ namespace FiscalApp.Tests.Maintenance
         public async Task Optimize_brings_an_older_tenant_schema_up_to_date_and_keeps_its_data()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "Q2");
+            var item = await StockSetup.NewItemAsync(ctx, "UPGRADE");
             await StockSetup.ReceiveAsync(ctx, item, 7, 10);
             using var cn = new MySqlConnection(ctx.ConnectionString);
             // what a tenant made before these parts of the schema were added lacks
@@ -49,7 +49,7 @@ namespace FiscalApp.Tests.Maintenance
         public async Task Optimize_turns_a_vendor_refund_journal_posted_the_wrong_way_round_and_leaves_it_once_right()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "Q2R");
+            var item = await StockSetup.NewItemAsync(ctx, "REFUND");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             var bill = PurchaseSetup.NewBill(ctx, vendorId, item, qty: 10, rate: 10);
             Assert.True(await PurchaseSetup.Bills(ctx).AddAsync(bill));
@@ -87,7 +87,7 @@ namespace FiscalApp.Tests.Maintenance
         public async Task Repair_detaches_a_credit_left_behind_by_a_deleted_receipt_and_keeps_a_live_one()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "Q4");
+            var item = await StockSetup.NewItemAsync(ctx, "CREDIT");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var payments = SalesSetup.Payments(ctx);
             var (gone, kept) = (await StockSetup.NewClientAsync(ctx, 'C', "Leftover customer"), await StockSetup.NewClientAsync(ctx, 'C', "Live credit customer"));

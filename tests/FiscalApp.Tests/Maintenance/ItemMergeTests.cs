@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Maintenance
 {
-    // Merge duplicate items (Q3) rewrites every table that names an item, so the class has a company of its own.
+    // Merge duplicate items rewrites every table that names an item, so the class has a company of its own.
     public class ItemMergeTests : IClassFixture<TenantFixture>
     {
         private readonly TenantFixture _t;
@@ -18,7 +18,7 @@ namespace FiscalApp.Tests.Maintenance
         public async Task Merging_a_duplicate_item_moves_its_stock_and_documents_onto_the_kept_item_and_deletes_it()
         {
             var ctx = _t.SignIn();
-            var (duplicate, kept) = (await StockSetup.NewItemAsync(ctx, "Q3D"), await StockSetup.NewItemAsync(ctx, "Q3K"));
+            var (duplicate, kept) = (await StockSetup.NewItemAsync(ctx, "DUP"), await StockSetup.NewItemAsync(ctx, "KEEP"));
             await StockSetup.ReceiveAsync(ctx, duplicate, 4, 10);
             await StockSetup.ReceiveAsync(ctx, kept, 6, 10);
             var invoice = await SalesSetup.InvoicedAsync(ctx, await StockSetup.CustomerAsync(ctx), duplicate, qty: 1);
@@ -50,7 +50,7 @@ namespace FiscalApp.Tests.Maintenance
         public async Task An_item_cannot_be_merged_into_itself()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "Q3S");
+            var item = await StockSetup.NewItemAsync(ctx, "SELF");
             var merges = new ItemMergeRepository(ctx);
 
             Assert.Equal("Choose two different items.", Assert.Single((await merges.PreviewAsync(item.ItemId, item.ItemId, _t.Login.TenantAppUserId)).Blockers));

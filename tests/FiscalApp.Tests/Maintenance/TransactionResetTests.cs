@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Maintenance
 {
-    // Reset all transactions (Q1) wipes every document of the company, so the class has a company of its own.
+    // Reset all transactions wipes every document of the company, so the class has a company of its own.
     public class TransactionResetTests : IClassFixture<TenantFixture>
     {
         private readonly TenantFixture _t;
@@ -19,7 +19,7 @@ namespace FiscalApp.Tests.Maintenance
         public async Task Reset_clears_every_document_and_ledger_row_keeps_the_masters_and_numbers_start_again()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "Q1");
+            var item = await StockSetup.NewItemAsync(ctx, "RESET");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Reset customer");
             var invoice = await SalesSetup.InvoicedAsync(ctx, customerId, item);
@@ -44,7 +44,7 @@ namespace FiscalApp.Tests.Maintenance
         public async Task Reset_stops_before_clearing_anything_when_a_table_refers_to_documents_but_is_not_in_its_list()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "Q1X");
+            var item = await StockSetup.NewItemAsync(ctx, "BLOCKED");
             await StockSetup.ReceiveAsync(ctx, item, 3, 10);
             using var cn = new MySqlConnection(ctx.ConnectionString);
             // a table an add-on made, linking rows to documents, that the reset list doesn't know

@@ -9,7 +9,7 @@ namespace FiscalApp.Tests.Migration
         public MigrationCommitTests(MigrationFixture m) => _m = m;
 
         [Fact]
-        public async Task T6_a_real_run_commits_all_nine_stages_and_a_second_run_skips_what_is_mapped()
+        public async Task A_real_run_commits_all_nine_stages_and_a_second_run_skips_what_is_mapped()
         {
             var (outcome, first) = await _m.RunAsync(dryRun: false);
 

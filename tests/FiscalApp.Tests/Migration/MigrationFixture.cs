@@ -27,7 +27,7 @@ namespace FiscalApp.Tests.Migration
             await new MySqlCommand(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "OldApp.sql")), cn).ExecuteNonQueryAsync();
         }
 
-        // A profile as the wizard leaves it after T2 and T3: old company, new database and the defaults.
+        // A profile as the wizard leaves it after the old and new database set-up: old company, new database and the defaults.
         public MigrationProfile Profile(int companyId = 1) => new()
         {
             CustomerName = "Al Noor " + OldDb,

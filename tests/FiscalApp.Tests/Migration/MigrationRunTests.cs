@@ -17,7 +17,7 @@ namespace FiscalApp.Tests.Migration
         public MigrationRunTests(MigrationFixture m) => _m = m;
 
         [Fact]
-        public async Task T2_old_database_set_up_lists_the_source_databases_and_companies()
+        public async Task Old_database_set_up_lists_the_source_databases_and_companies()
         {
             var p = _m.Profile();
             Assert.Contains(_m.OldDb, await OldDb.ListUserDatabasesAsync(p));
@@ -26,7 +26,7 @@ namespace FiscalApp.Tests.Migration
         }
 
         [Fact]
-        public async Task T3_new_database_set_up_finds_the_fiscalapp_tables_and_the_default_user_currency_and_country()
+        public async Task New_database_set_up_finds_the_fiscalapp_tables_and_the_default_user_currency_and_country()
         {
             var p = _m.Profile();
             Assert.True(p.IsNewDbSet && p.AreDefaultsSet);
@@ -40,7 +40,7 @@ namespace FiscalApp.Tests.Migration
         }
 
         [Fact]
-        public async Task T5_a_test_run_runs_every_stage_rolls_everything_back_and_writes_the_report()
+        public async Task A_test_run_runs_every_stage_rolls_everything_back_and_writes_the_report()
         {
             var clients = await _m.ScalarAsync<long>("SELECT COUNT(*) FROM TblClient");
             var (outcome, results) = await _m.RunAsync(dryRun: true);
@@ -60,7 +60,7 @@ namespace FiscalApp.Tests.Migration
         }
 
         [Fact]
-        public async Task T10_a_headless_run_takes_its_stages_from_the_config_file_and_prints_the_summary()
+        public async Task A_headless_run_takes_its_stages_from_the_config_file_and_prints_the_summary()
         {
             var dir = Directory.CreateTempSubdirectory("fa_headless").FullName;
             var p = _m.Profile();

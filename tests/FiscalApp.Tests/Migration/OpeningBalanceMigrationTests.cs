@@ -16,7 +16,7 @@ namespace FiscalApp.Tests.Migration
         private string Preview(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "reports")).FullName, _m.OldDb + name);
 
         [Fact]
-        public async Task T4_status_counts_each_stage_in_the_old_and_new_database_and_what_is_migrated()
+        public async Task Status_counts_each_stage_in_the_old_and_new_database_and_what_is_migrated()
         {
             var status = (await ConsoleWizard.ReadStatusAsync(_m.Profile()))!;
 
@@ -26,7 +26,7 @@ namespace FiscalApp.Tests.Migration
         }
 
         [Fact]
-        public async Task T7_customer_and_vendor_balances_are_read_from_the_old_ledger_previewed_and_posted()
+        public async Task Customer_and_vendor_balances_are_read_from_the_old_ledger_previewed_and_posted()
         {
             var migrator = new ClientOpeningBalanceMigrator(_m.Profile());
             Assert.Null(await migrator.CheckNewCompanyAsync(true, true));
@@ -47,7 +47,7 @@ namespace FiscalApp.Tests.Migration
         }
 
         [Fact]
-        public async Task T8_account_balances_post_one_journal_voucher_and_posting_again_replaces_it()
+        public async Task Account_balances_post_one_journal_voucher_and_posting_again_replaces_it()
         {
             var migrator = new AccountOpeningBalanceMigrator(_m.Profile());
             Assert.Null(await migrator.CheckNewCompanyAsync());
@@ -67,7 +67,7 @@ namespace FiscalApp.Tests.Migration
         }
 
         [Fact]
-        public async Task T9_opening_stock_maps_old_branches_to_a_warehouse_posts_adjustments_and_replaces_them()
+        public async Task Opening_stock_maps_old_branches_to_a_warehouse_posts_adjustments_and_replaces_them()
         {
             var migrator = new OpeningStockMigrator(_m.Profile());
             Assert.Null(await migrator.CheckNewCompanyAsync());

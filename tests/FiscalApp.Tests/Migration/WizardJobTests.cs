@@ -9,7 +9,7 @@ namespace FiscalApp.Tests.Migration
     public class WizardJobTests
     {
         [Fact]
-        public void T1_a_profile_is_saved_beside_the_binary_with_protected_passwords_listed_and_removed()
+        public void A_profile_is_saved_beside_the_binary_with_protected_passwords_listed_and_removed()
         {
             var p = new MigrationProfile { CustomerName = "Harbor Supplies " + Guid.NewGuid().ToString("N")[..8], OldServer = "127.0.0.1,14330" };
             p.OldPassword = "Old#Secret1";
@@ -28,7 +28,7 @@ namespace FiscalApp.Tests.Migration
         }
 
         [Fact]
-        public void T11_opening_the_reports_folder_without_a_desktop_shows_the_tools_error_panel()
+        public void Opening_the_reports_folder_without_a_desktop_shows_the_tools_error_panel()
         {
             var output = new StringWriter();
             AnsiConsole.Console = AnsiConsole.Create(new AnsiConsoleSettings { Out = new AnsiConsoleOutput(output), Ansi = AnsiSupport.No });

@@ -61,7 +61,7 @@ namespace FiscalApp.Tests.Mobile
             var warehouses = new WarehouseRepository(ctx);
             Assert.True(await warehouses.AddAsync(new Warehouse { BranchId = branch, Code = "WH-SHJ", Name = "Sharjah Store" }));
             var store = (await warehouses.GetAllAsync()).Single(w => w.Code == "WH-SHJ").Id;
-            var item = await StockSetup.NewItemAsync(ctx, "O2");
+            var item = await StockSetup.NewItemAsync(ctx, "OWNER");
             await MasterSetup.StockInAsync(ctx, item, branch, store, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Sharjah customer");
             var invoice = StockSetup.NewInvoice(ctx, customerId, item, 4, 20);
@@ -116,7 +116,7 @@ namespace FiscalApp.Tests.Mobile
         {
             var ctx = _t.SignIn();
             var owner = _t.Login.TenantAppUserId;
-            var item = await StockSetup.NewItemAsync(ctx, "O4");
+            var item = await StockSetup.NewItemAsync(ctx, "COUNTER");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Counter customer");
             var counters = new CounterRepository(ctx);

@@ -21,7 +21,7 @@ namespace FiscalApp.Tests.Pos
         public async Task A_table_order_sent_in_two_rounds_shows_on_the_floor_and_its_settle_frees_the_table()
         {
             var owner = _t.SignIn();
-            var item = await PosSetup.NewItemAsync(owner, "H8", 20);
+            var item = await PosSetup.NewItemAsync(owner, "TABLE", 20);
             await StockSetup.ReceiveAsync(owner, item, 10, 12.5m);
             var areaId = await new PosSetupRepository(owner).SaveDiningAreaAsync(new PosDiningArea
             {
@@ -60,7 +60,7 @@ namespace FiscalApp.Tests.Pos
         public async Task A_delivery_goes_through_the_queue_is_paid_and_leaves_it_once_delivered()
         {
             var owner = _t.SignIn();
-            var item = await PosSetup.NewItemAsync(owner, "H9", 20);
+            var item = await PosSetup.NewItemAsync(owner, "DELIVERY", 20);
             await StockSetup.ReceiveAsync(owner, item, 10, 12.5m);
             var customer = await StockSetup.NewClientAsync(owner, 'C', "Delivery customer " + item.ItemCode);
             var till = await PosSetup.NewTillAsync(_t, item);
@@ -92,7 +92,7 @@ namespace FiscalApp.Tests.Pos
         public async Task A_manager_approved_refund_credits_the_receipt_returns_the_stock_at_its_cost_and_reverses_the_sale()
         {
             var owner = _t.SignIn();
-            var item = await PosSetup.NewItemAsync(owner, "H10", 20);
+            var item = await PosSetup.NewItemAsync(owner, "REFUND", 20);
             await StockSetup.ReceiveAsync(owner, item, 10, 12.5m);
             var till = await PosSetup.NewTillAsync(_t, item);
             var (cash, _) = await PosSetup.TendersAsync(owner);
@@ -126,7 +126,7 @@ namespace FiscalApp.Tests.Pos
         public async Task The_pos_report_sums_a_terminals_bills_and_payments()
         {
             var owner = _t.SignIn();
-            var item = await PosSetup.NewItemAsync(owner, "H11", 20);
+            var item = await PosSetup.NewItemAsync(owner, "REPORT", 20);
             await StockSetup.ReceiveAsync(owner, item, 10, 12.5m);
             var till = await PosSetup.NewTillAsync(_t, item);
             var (cash, card) = await PosSetup.TendersAsync(owner);

@@ -17,7 +17,7 @@ namespace FiscalApp.Tests.Pos
         public async Task A_sale_queues_its_kitchen_ticket_at_the_station_and_its_receipt_on_the_template_and_the_agent_polls_them()
         {
             var owner = _t.SignIn();
-            var item = await PosSetup.NewItemAsync(owner, "H4", 20);
+            var item = await PosSetup.NewItemAsync(owner, "PRINT", 20);
             await StockSetup.ReceiveAsync(owner, item, 10, 12.5m);
             var till = await PosSetup.NewTillAsync(_t, item);
             var printing = PosSetup.Printing(owner);

@@ -20,7 +20,7 @@ namespace FiscalApp.Tests.Pos
         public async Task A_settled_sale_issues_stock_at_cost_and_posts_cash_sales_vat_and_cogs()
         {
             var owner = _t.SignIn();
-            var item = await PosSetup.NewItemAsync(owner, "H7", 20);
+            var item = await PosSetup.NewItemAsync(owner, "SALE", 20);
             await StockSetup.ReceiveAsync(owner, item, 10, 12.5m);
             var till = await PosSetup.NewTillAsync(_t, item);
 

@@ -17,7 +17,7 @@ namespace FiscalApp.Tests.Pos
         public async Task A_shift_float_cash_moves_and_sales_give_its_x_figures_and_its_close_returns_the_count_to_the_safe()
         {
             var owner = _t.SignIn();
-            var item = await PosSetup.NewItemAsync(owner, "H6", 20);
+            var item = await PosSetup.NewItemAsync(owner, "SHIFT", 20);
             await StockSetup.ReceiveAsync(owner, item, 10, 12.5m);
             var till = await PosSetup.NewTillAsync(_t, item);
             var (cash, card) = await PosSetup.TendersAsync(owner);

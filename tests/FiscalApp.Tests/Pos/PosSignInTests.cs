@@ -14,7 +14,7 @@ namespace FiscalApp.Tests.Pos
         public async Task A_paired_device_shows_its_staff_and_signs_them_in_by_pin_to_the_till_screen()
         {
             var owner = _t.SignIn();
-            var till = await PosSetup.NewTillAsync(_t, await PosSetup.NewItemAsync(owner, "H5", 20));
+            var till = await PosSetup.NewTillAsync(_t, await PosSetup.NewItemAsync(owner, "PAIR", 20));
             var stranger = await new PosTerminalRepository(owner).SaveStaffAsync(new PosStaff
             {
                 Name = "Stranger " + till.TerminalId, Pin = "5555", RoleId = (await new PosTerminalRepository(owner).GetStaffAsync()).Single(s => s.UserId == till.CashierId).RoleId,

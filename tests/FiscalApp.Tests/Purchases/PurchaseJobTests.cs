@@ -7,7 +7,7 @@ using Xunit;
 
 namespace FiscalApp.Tests.Purchases
 {
-    // Each purchase job (D1-D6, D8) through its repository as a host calls it, with its stock and ledger effect.
+    // Each purchase job through its repository as a host calls it, with its stock and ledger effect.
     [Collection("tenant")]
     public class PurchaseJobTests
     {
@@ -18,7 +18,7 @@ namespace FiscalApp.Tests.Purchases
         public async Task A_purchase_order_is_numbered_and_totalled_can_be_edited_and_cancelled_and_moves_no_stock_or_ledger()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "D1");
+            var item = await StockSetup.NewItemAsync(ctx, "PO");
             var orders = PurchaseSetup.Orders(ctx);
 
             var order = PurchaseSetup.NewOrder(ctx, await PurchaseSetup.NewVendorAsync(ctx), item, qty: 10, rate: 8);
@@ -43,7 +43,7 @@ namespace FiscalApp.Tests.Purchases
         {
             var ctx = _t.SignIn();
             var user = _t.Login.TenantAppUserId;
-            var item = await StockSetup.NewItemAsync(ctx, "D2");
+            var item = await StockSetup.NewItemAsync(ctx, "GRN");
             var (orders, receipts, bills) = (PurchaseSetup.Orders(ctx), PurchaseSetup.Receipts(ctx), PurchaseSetup.Bills(ctx));
             var order = PurchaseSetup.NewOrder(ctx, await PurchaseSetup.NewVendorAsync(ctx), item, qty: 10, rate: 8);
             Assert.True(await orders.AddAsync(order));
@@ -79,7 +79,7 @@ namespace FiscalApp.Tests.Purchases
         public async Task A_bill_stocks_in_at_cost_credits_payables_with_input_VAT_and_its_cancel_reverses_both()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "D3");
+            var item = await StockSetup.NewItemAsync(ctx, "BILL");
             var bills = PurchaseSetup.Bills(ctx);
 
             var bill = PurchaseSetup.NewBill(ctx, await PurchaseSetup.NewVendorAsync(ctx), item, qty: 10, rate: 10);
@@ -101,7 +101,7 @@ namespace FiscalApp.Tests.Purchases
         public async Task A_vendor_credit_returns_stock_debits_payables_reverses_input_VAT_and_leaves_a_credit_until_cancelled()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "D4");
+            var item = await StockSetup.NewItemAsync(ctx, "VCREDIT");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             var bill = PurchaseSetup.NewBill(ctx, vendorId, item, qty: 10, rate: 10);
             Assert.True(await PurchaseSetup.Bills(ctx).AddAsync(bill));
@@ -126,7 +126,7 @@ namespace FiscalApp.Tests.Purchases
         public async Task Vendor_payments_settle_a_bill_set_its_payment_status_and_keep_an_overpayment_as_credit()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "D5");
+            var item = await StockSetup.NewItemAsync(ctx, "VPAYMENT");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             var bills = PurchaseSetup.Bills(ctx);
             var bill = PurchaseSetup.NewBill(ctx, vendorId, item, qty: 10, rate: 10);
@@ -155,7 +155,7 @@ namespace FiscalApp.Tests.Purchases
         public async Task A_vendor_credit_refund_uses_up_the_credit_debits_cash_and_its_cancel_gives_the_credit_back()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "D6");
+            var item = await StockSetup.NewItemAsync(ctx, "VREFUND");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             var bill = PurchaseSetup.NewBill(ctx, vendorId, item, qty: 10, rate: 10);
             Assert.True(await PurchaseSetup.Bills(ctx).AddAsync(bill));
@@ -184,7 +184,7 @@ namespace FiscalApp.Tests.Purchases
         {
             var ctx = _t.SignIn();
             var user = _t.Login.TenantAppUserId;
-            var item = await StockSetup.NewItemAsync(ctx, "D8");
+            var item = await StockSetup.NewItemAsync(ctx, "LANDED");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             var bills = PurchaseSetup.Bills(ctx);
             var goods = PurchaseSetup.NewBill(ctx, vendorId, item, qty: 10, rate: 10);

@@ -124,7 +124,7 @@ namespace FiscalApp.Tests.Purchases
         public async Task A_vendor_credit_debits_payables_net_of_its_document_discount_and_a_draft_posted_by_an_edit_is_stored_posted()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "D4R");
+            var item = await StockSetup.NewItemAsync(ctx, "VCDRAFT");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             var bill = PurchaseSetup.NewBill(ctx, vendorId, item, qty: 10, rate: 10);
             Assert.True(await PurchaseSetup.Bills(ctx).AddAsync(bill));

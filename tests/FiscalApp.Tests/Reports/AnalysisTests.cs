@@ -21,7 +21,7 @@ namespace FiscalApp.Tests.Reports
             var user = _t.Login.TenantAppUserId;
             // March 2015, a month only this test sells in: 4 sold at 20 (cost 10), 1 returned
             var (from, to) = (new DateTime(2015, 3, 1), new DateTime(2015, 3, 31));
-            var item = await StockSetup.NewItemAsync(ctx, "G14");
+            var item = await StockSetup.NewItemAsync(ctx, "ANALYSIS");
             await StockSetup.ReceiveAsync(ctx, item, 10, 10, new DateTime(2015, 2, 1));
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Analysis customer");
             var invoice = StockSetup.NewInvoice(ctx, customerId, item, 4, 20);

@@ -18,7 +18,7 @@ namespace FiscalApp.Tests.Reports
         public async Task The_dashboard_shows_what_is_owed_both_ways_the_cash_this_months_trade_and_the_overdue_and_low_stock_lists()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "G13", configure: i => i.ReorderLevel = 50);
+            var item = await StockSetup.NewItemAsync(ctx, "DASHBOARD", configure: i => i.ReorderLevel = 50);
             await StockSetup.ReceiveAsync(ctx, item, 20, 10, DateTime.Today.AddDays(-60));
             var customerId = await StockSetup.CustomerAsync(ctx);
             // 42.00 from 40 days ago, due 10 days ago; 84.00 today, 30.00 of it received in cash

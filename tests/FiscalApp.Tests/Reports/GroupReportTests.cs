@@ -28,7 +28,7 @@ namespace FiscalApp.Tests.Reports
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Group customer");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             Assert.True(await groups.AssignClientsAsync(groupId, new List<int> { customerId, vendorId }, _t.Login.TenantAppUserId));
-            var item = await StockSetup.NewItemAsync(ctx, "G6");
+            var item = await StockSetup.NewItemAsync(ctx, "GROUP");
             var bill = PurchaseSetup.NewBill(ctx, vendorId, item, 10, 10);
             Assert.True(await PurchaseSetup.Bills(ctx).AddAsync(bill));
             var invoice = await SalesSetup.InvoicedAsync(ctx, customerId, item);

@@ -19,7 +19,7 @@ namespace FiscalApp.Tests.Reports
         {
             var ctx = _t.SignIn();
             // the company costs FIFO: 10 at 10, then 5 at 16; selling 8 leaves 2 at 10 and 5 at 16
-            var item = await StockSetup.NewItemAsync(ctx, "G9", configure: i => i.ReorderLevel = 10);
+            var item = await StockSetup.NewItemAsync(ctx, "INVENTORY", configure: i => i.ReorderLevel = 10);
             await StockSetup.ReceiveAsync(ctx, item, 10, 10, DateTime.Today.AddDays(-20));
             var bill = PurchaseSetup.NewBill(ctx, await PurchaseSetup.NewVendorAsync(ctx), item, 5, 16);
             bill.VchDateTime = DateTime.Today.AddDays(-10);

@@ -22,7 +22,7 @@ namespace FiscalApp.Tests.Reports
             var filter = new MasterReportFilter();
             var branches = new List<int> { 1 };
             // an assembly item with no sell price, no cost and no BOM, and two customers of one VAT number with no contact details
-            var kit = await StockSetup.NewItemAsync(ctx, "G12", configure: i => (i.TypeId, i.BaseSellPrice) = (ItemType.InventoryAssembly, 0));
+            var kit = await StockSetup.NewItemAsync(ctx, "ASSEMBLY", configure: i => (i.TypeId, i.BaseSellPrice) = (ItemType.InventoryAssembly, 0));
             var tag = Guid.NewGuid().ToString("N")[..6];
             var first = await StockSetup.NewClientAsync(ctx, 'C', "Master list " + tag);
             var second = await StockSetup.NewClientAsync(ctx, 'C', "Master list twin " + tag);

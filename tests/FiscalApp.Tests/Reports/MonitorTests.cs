@@ -16,7 +16,7 @@ namespace FiscalApp.Tests.Reports
         public async Task The_monitor_feeds_todays_activity_and_raises_overdue_low_stock_back_dated_and_failed_sign_in_alerts()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "G15", configure: i => i.ReorderLevel = 50);
+            var item = await StockSetup.NewItemAsync(ctx, "MONITOR", configure: i => i.ReorderLevel = 50);
             await StockSetup.ReceiveAsync(ctx, item, 20, 10, DateTime.Today.AddDays(-30));
             var customerId = await StockSetup.CustomerAsync(ctx);
             // entered today, dated 15 days ago and due 5 days ago; 30.00 of its 84.00 received today

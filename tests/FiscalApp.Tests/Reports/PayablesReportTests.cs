@@ -18,7 +18,7 @@ namespace FiscalApp.Tests.Reports
         public async Task Payables_age_what_is_owed_to_a_vendor_and_list_its_purchases_payment_return_and_ledger()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "G5");
+            var item = await StockSetup.NewItemAsync(ctx, "PAYABLE");
             var vendorId = await PurchaseSetup.NewVendorAsync(ctx);
             // 105.00 dated 40 days ago, due 10 days ago
             var bill = PurchaseSetup.NewBill(ctx, vendorId, item, 10, 10);

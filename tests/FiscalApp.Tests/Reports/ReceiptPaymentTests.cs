@@ -20,7 +20,7 @@ namespace FiscalApp.Tests.Reports
         {
             var ctx = _t.SignIn();
             var tag = "RP" + Guid.NewGuid().ToString("N")[..6];
-            var item = await StockSetup.NewItemAsync(ctx, "G11");
+            var item = await StockSetup.NewItemAsync(ctx, "RECPAY");
             await StockSetup.ReceiveAsync(ctx, item, 20, 10);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Receipts " + tag);
             // a cash sale of 42.00 and a draft one that has taken no money yet

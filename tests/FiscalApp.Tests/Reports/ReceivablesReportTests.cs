@@ -16,7 +16,7 @@ namespace FiscalApp.Tests.Reports
         public async Task Receivables_age_what_a_customer_still_owes_and_list_its_receipt_credit_and_ledger()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "G4");
+            var item = await StockSetup.NewItemAsync(ctx, "RECEIVABLE");
             await StockSetup.ReceiveAsync(ctx, item, 10, 10, DateTime.Today.AddDays(-60));
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Receivables customer");
             // 84.00 on 30 days' terms, dated 50 days ago: 20 days overdue

@@ -16,7 +16,7 @@ namespace FiscalApp.Tests.Reports
         public async Task Sales_reports_net_a_customers_invoice_of_its_return_and_list_its_receipt_and_cancelled_invoice()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "G7");
+            var item = await StockSetup.NewItemAsync(ctx, "SALES");
             await StockSetup.ReceiveAsync(ctx, item, 20, 10);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Sales report customer");
             var invoice = await SalesSetup.InvoicedAsync(ctx, customerId, item);

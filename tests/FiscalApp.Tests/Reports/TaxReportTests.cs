@@ -22,7 +22,7 @@ namespace FiscalApp.Tests.Reports
             var ctx = _t.SignIn();
             // May 2016, a month only this test posts to
             var day = new DateTime(2016, 5, 10);
-            var item = await StockSetup.NewItemAsync(ctx, "G8");
+            var item = await StockSetup.NewItemAsync(ctx, "VAT");
             await StockSetup.ReceiveAsync(ctx, item, 10, 10, new DateTime(2016, 4, 1));
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "VAT customer");
             var invoice = StockSetup.NewInvoice(ctx, customerId, item, 4, 20);

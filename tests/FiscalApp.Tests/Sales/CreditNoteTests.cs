@@ -18,7 +18,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_credit_note_restocks_at_the_sold_cost_reverses_revenue_vat_and_cogs_and_credits_the_customer()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C6");
+            var item = await StockSetup.NewItemAsync(ctx, "RETURN");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Credit note customer");
             var invoice = StockSetup.NewInvoice(ctx, customerId, item, qty: 4, rate: 20);
@@ -41,7 +41,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_credit_note_returns_no_more_than_was_invoiced_its_cancel_reverses_it_and_a_used_one_cannot_be_cancelled()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C6X");
+            var item = await StockSetup.NewItemAsync(ctx, "RETLIMIT");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Credit note cancel customer");
             var invoice = StockSetup.NewInvoice(ctx, customerId, item, qty: 4, rate: 20);
@@ -74,7 +74,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_draft_credit_note_posted_by_an_edit_is_stored_posted_and_credits_the_customer()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C6D");
+            var item = await StockSetup.NewItemAsync(ctx, "RETDRAFT");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Draft credit note customer");
             var invoice = StockSetup.NewInvoice(ctx, customerId, item, qty: 4, rate: 20);

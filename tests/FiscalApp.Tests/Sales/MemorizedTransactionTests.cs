@@ -17,7 +17,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_monthly_invoice_falls_due_is_recorded_as_posted_moves_to_its_next_date_and_runs_out()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C11");
+            var item = await StockSetup.NewItemAsync(ctx, "MONTHLY");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.CustomerAsync(ctx);
             var repo = new MemorizedTransactionRepository(ctx);

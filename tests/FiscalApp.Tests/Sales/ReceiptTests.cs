@@ -21,7 +21,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_receipt_settles_an_invoice_in_part_then_in_full_debiting_cash_against_receivables()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C7");
+            var item = await StockSetup.NewItemAsync(ctx, "RECEIPT");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Receipt customer");
             var invoice = await SalesSetup.InvoicedAsync(ctx, customerId, item);
@@ -45,7 +45,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_group_receipt_pays_the_invoices_of_a_client_groups_members_in_one_journal_and_its_cancel_reopens_them()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C8");
+            var item = await StockSetup.NewItemAsync(ctx, "GROUPRCPT");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var groups = new ClientGroupRepository(ctx);
             var groupName = "Group receipt " + Guid.NewGuid().ToString("N")[..6];
@@ -88,7 +88,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_credit_refund_pays_out_part_of_a_customers_credit_and_its_cancel_gives_the_credit_back()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C9");
+            var item = await StockSetup.NewItemAsync(ctx, "REFUND");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Refund customer");
             var invoice = await SalesSetup.InvoicedAsync(ctx, customerId, item);
@@ -119,7 +119,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_receipt_cannot_settle_more_than_is_due_and_its_excess_is_held_as_credit_that_pays_the_next_invoice()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C7X");
+            var item = await StockSetup.NewItemAsync(ctx, "EXCESS");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Over-receipt customer");
             var (first, second) = (await SalesSetup.InvoicedAsync(ctx, customerId, item), await SalesSetup.InvoicedAsync(ctx, customerId, item));
@@ -150,7 +150,7 @@ namespace FiscalApp.Tests.Sales
         public async Task Cancelling_a_receipt_reverses_its_journal_and_makes_the_invoice_due_again()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C7C");
+            var item = await StockSetup.NewItemAsync(ctx, "RCPTCANCEL");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Receipt cancel customer");
             var invoice = await SalesSetup.InvoicedAsync(ctx, customerId, item);
@@ -170,7 +170,7 @@ namespace FiscalApp.Tests.Sales
         public async Task An_invoice_over_the_customers_credit_limit_is_refused_until_a_receipt_brings_the_balance_down()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C4L");
+            var item = await StockSetup.NewItemAsync(ctx, "CREDLIMIT");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var client = new Client
             {

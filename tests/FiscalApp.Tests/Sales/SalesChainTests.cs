@@ -16,7 +16,7 @@ namespace FiscalApp.Tests.Sales
         public async Task An_estimate_totals_its_lines_with_tax_and_can_be_marked_accepted()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C1");
+            var item = await StockSetup.NewItemAsync(ctx, "ESTIMATE");
             var estimates = SalesSetup.Estimates(ctx);
             var estimate = new EstimateMaster
             {
@@ -39,7 +39,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_sales_order_converted_from_an_estimate_takes_its_open_quantity_and_locks_the_estimate_status()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C2");
+            var item = await StockSetup.NewItemAsync(ctx, "ORDER");
             var estimates = SalesSetup.Estimates(ctx);
             var estimate = new EstimateMaster
             {
@@ -70,7 +70,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_delivery_note_issues_stock_at_cost_moves_the_order_status_and_an_invoice_from_it_posts_no_second_issue()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C3");
+            var item = await StockSetup.NewItemAsync(ctx, "DELIVERY");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var orders = SalesSetup.Orders(ctx);
             var order = SalesSetup.NewOrder(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 6, rate: 20);
@@ -103,7 +103,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_delivery_note_for_an_invoiced_sale_keeps_its_invoice_link_and_an_edit_issues_no_second_stock()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C3I");
+            var item = await StockSetup.NewItemAsync(ctx, "INVOICED");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var invoice = await SalesSetup.InvoicedAsync(ctx, await StockSetup.CustomerAsync(ctx), item);
             var notes = SalesSetup.DeliveryNotes(ctx);
@@ -126,7 +126,7 @@ namespace FiscalApp.Tests.Sales
         public async Task A_post_delivery_note_delivers_invoiced_goods_up_to_the_invoiced_quantity_until_it_is_cancelled()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C5");
+            var item = await StockSetup.NewItemAsync(ctx, "POSTDN");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var invoice = StockSetup.NewInvoice(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 4, rate: 20);
             Assert.True(await StockSetup.Invoices(ctx).AddAsync(invoice));
@@ -156,7 +156,7 @@ namespace FiscalApp.Tests.Sales
         public async Task Each_step_of_the_chain_takes_no_more_than_its_source_has_left()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C3Q");
+            var item = await StockSetup.NewItemAsync(ctx, "OVERQTY");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var orders = SalesSetup.Orders(ctx);
             var order = SalesSetup.NewOrder(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 5, rate: 20);
@@ -186,7 +186,7 @@ namespace FiscalApp.Tests.Sales
         public async Task Cancelling_a_delivery_note_puts_its_stock_back_reverses_its_journal_and_reopens_the_order()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C3X");
+            var item = await StockSetup.NewItemAsync(ctx, "DNCANCEL");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var orders = SalesSetup.Orders(ctx);
             var order = SalesSetup.NewOrder(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 4, rate: 20);

@@ -19,7 +19,7 @@ namespace FiscalApp.Tests.Stock
         public async Task An_inventory_adjustment_raises_stock_and_debits_inventory_and_its_cancel_reverses_both()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "E1");
+            var item = await StockSetup.NewItemAsync(ctx, "ADJUST");
             var units = new UnitRepository(ctx);
             var items = new ItemRepository(ctx, units);
             var adjustments = new InventoryAdjustmentRepository(ctx, items, units);
@@ -60,7 +60,7 @@ namespace FiscalApp.Tests.Stock
         public async Task A_credit_invoice_issues_stock_at_cost_posts_revenue_vat_receivable_and_cogs_keeps_the_trial_balance_and_its_cancel_reverses_it()
         {
             var ctx = _t.SignIn();
-            var item = await StockSetup.NewItemAsync(ctx, "C4");
+            var item = await StockSetup.NewItemAsync(ctx, "INVOICE");
             await StockSetup.ReceiveAsync(ctx, item, 10, 12.5m);
             var invoices = StockSetup.Invoices(ctx);
 

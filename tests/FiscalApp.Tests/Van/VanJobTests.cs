@@ -67,7 +67,7 @@ namespace FiscalApp.Tests.Van
         {
             var ctx = _t.SignIn();
             var crew = await VanSetup.CrewAsync(ctx);
-            var item = await StockSetup.NewItemAsync(ctx, "I2");
+            var item = await StockSetup.NewItemAsync(ctx, "VANDAY");
             await MasterSetup.StockInAsync(ctx, item, 1, crew.WarehouseId, 10, 12.5m);
             var customerId = await StockSetup.NewClientAsync(ctx, 'C', "Van cash customer");
             var sessions = VanSetup.Sessions(ctx);
@@ -100,7 +100,7 @@ namespace FiscalApp.Tests.Van
         {
             var ctx = _t.SignIn();
             var crew = await VanSetup.CrewAsync(ctx);
-            var item = await StockSetup.NewItemAsync(ctx, "I3");
+            var item = await StockSetup.NewItemAsync(ctx, "VANSALE");
             await MasterSetup.StockInAsync(ctx, item, 1, crew.WarehouseId, 10, 12.5m);
             var undeposited = (await new PreferenceRepository(ctx).GetAsync()).AccIdUndepositedFunds!.Value;
             var day = await VanSetup.OpenDayAsync(ctx, crew);
