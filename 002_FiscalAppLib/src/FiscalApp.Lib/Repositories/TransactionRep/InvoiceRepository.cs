@@ -969,33 +969,47 @@ SELECT LAST_INSERT_ID();";
 
         private async Task ResyncRemovedSourcesAsync(IDbConnection cn, IDbTransaction transaction, List<(int? SourceSalesOrderDetailId, int? SourceDeliveryNoteDetailId)> lines, int userId)
         {
-            var soIds = new HashSet<int>();
-            var dnIds = new HashSet<int>();
+            var (soIds, dnIds) = await SyncSourceLinesAsync(cn, transaction, lines);
+            foreach (var dnId in dnIds)
+                await RecalculateDnStatusAsync(cn, transaction, dnId, userId);
+            foreach (var soId in soIds)
+                await RecalculateSoStatusAsync(cn, transaction, soId, userId);
+        }
+
+        /// <summary>Rebuilds the converted quantities of the given source lines; returns their sales orders and delivery notes.</summary>
+        private async Task<(HashSet<int> SoIds, HashSet<int> DnIds)> SyncSourceLinesAsync(IDbConnection cn, IDbTransaction transaction, IEnumerable<(int? SourceSalesOrderDetailId, int? SourceDeliveryNoteDetailId)> lines)
+        {
+            var sourceSoIds = new HashSet<int>();
+            var sourceDnIds = new HashSet<int>();
+
             foreach (var line in lines)
             {
                 if (line.SourceSalesOrderDetailId.HasValue)
                 {
                     await SyncSoLineConvertedQtyAsync(cn, transaction, line.SourceSalesOrderDetailId.Value);
+
                     SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
-                    soIds.Add(await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = line.SourceSalesOrderDetailId }, transaction));
+                    var soId = await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = line.SourceSalesOrderDetailId }, transaction);
+                    sourceSoIds.Add(soId);
                 }
+
                 if (line.SourceDeliveryNoteDetailId.HasValue)
                 {
                     await SyncDnLineConvertedQtyAsync(cn, transaction, line.SourceDeliveryNoteDetailId.Value);
+
                     SqlQuery = "SELECT `DeliveryNoteId`, `SourceSalesOrderDetailId` FROM `TblDeliveryNoteDetail` WHERE `Id` = @Id;";
-                    var (deliveryNoteId, sourceSo) = await cn.QuerySingleAsync<(int DeliveryNoteId, int? SourceSalesOrderDetailId)>(SqlQuery, new { Id = line.SourceDeliveryNoteDetailId }, transaction);
-                    dnIds.Add(deliveryNoteId);
-                    if (sourceSo.HasValue)
+                    var dnLine = await cn.QuerySingleAsync<(int DeliveryNoteId, int? SourceSalesOrderDetailId)>(SqlQuery, new { Id = line.SourceDeliveryNoteDetailId }, transaction);
+                    sourceDnIds.Add(dnLine.DeliveryNoteId);
+
+                    if (dnLine.SourceSalesOrderDetailId.HasValue)
                     {
                         SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
-                        soIds.Add(await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = sourceSo }, transaction));
+                        var soId = await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = dnLine.SourceSalesOrderDetailId }, transaction);
+                        sourceSoIds.Add(soId);
                     }
                 }
             }
-            foreach (var dnId in dnIds)
-                await RecalculateDnStatusAsync(cn, transaction, dnId, userId);
-            foreach (var soId in soIds)
-                await RecalculateSoStatusAsync(cn, transaction, soId, userId);
+            return (sourceSoIds, sourceDnIds);
         }
 
         /// <summary>Builds the master INSERT/UPDATE params.</summary>
@@ -1183,36 +1197,8 @@ ORDER BY dd.`Id` ASC;";
         private async Task UpdateSourceDocumentsAndRecalculateAsync(IDbConnection cn, IDbTransaction transaction, InvoiceMaster model)
         {
             // Group source docs to recalculate
-            var sourceSoIds = new HashSet<int>();
-            var sourceDnIds = new HashSet<int>();
-
-            foreach (var line in model.Details)
-            {
-                if (line.SourceSalesOrderDetailId.HasValue)
-                {
-                    await SyncSoLineConvertedQtyAsync(cn, transaction, line.SourceSalesOrderDetailId.Value);
-
-                    SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
-                    var soId = await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = line.SourceSalesOrderDetailId }, transaction);
-                    sourceSoIds.Add(soId);
-                }
-
-                if (line.SourceDeliveryNoteDetailId.HasValue)
-                {
-                    await SyncDnLineConvertedQtyAsync(cn, transaction, line.SourceDeliveryNoteDetailId.Value);
-
-                    SqlQuery = "SELECT `DeliveryNoteId`, `SourceSalesOrderDetailId` FROM `TblDeliveryNoteDetail` WHERE `Id` = @Id;";
-                    var dnLine = await cn.QuerySingleAsync<(int DeliveryNoteId, int? SourceSalesOrderDetailId)>(SqlQuery, new { Id = line.SourceDeliveryNoteDetailId }, transaction);
-                    sourceDnIds.Add(dnLine.DeliveryNoteId);
-
-                    if (dnLine.SourceSalesOrderDetailId.HasValue)
-                    {
-                        SqlQuery = "SELECT `SalesOrderId` FROM `TblSalesOrderDetail` WHERE `Id` = @Id;";
-                        var soId = await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = dnLine.SourceSalesOrderDetailId }, transaction);
-                        sourceSoIds.Add(soId);
-                    }
-                }
-            }
+            var (sourceSoIds, sourceDnIds) = await SyncSourceLinesAsync(cn, transaction,
+                model.Details.Select(l => (l.SourceSalesOrderDetailId, l.SourceDeliveryNoteDetailId)));
 
             // Recalculate DN statuses
             foreach (var dnId in sourceDnIds)
