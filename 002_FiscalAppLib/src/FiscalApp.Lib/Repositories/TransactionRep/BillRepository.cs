@@ -979,15 +979,6 @@ WHERE i.`ItemId` = @ItemId;";
             }
         }
 
-        private async Task<int> GetPoIdForDetailAsync(
-            IDbConnection cn,
-            IDbTransaction transaction,
-            int poDetailId)
-        {
-            string sql = @"SELECT `PurchaseOrderId` FROM `TblPurchaseOrderDetail` WHERE `Id` = @Id;";
-            return await cn.ExecuteScalarAsync<int>(sql, new { Id = poDetailId }, transaction);
-        }
-
         private async Task SaveDetailsAsync(IDbConnection cn, IDbTransaction transaction, BillMaster model)
         {
             // Delete rows no longer on the bill, update the kept ones and insert the new ones

@@ -528,8 +528,7 @@ GROUP BY gd.`ItemId`, i.`AccIdAsset`;";
             foreach (var poDetailId in removedPoDetailIds)
             {
                 await SyncPoLineConvertedQtyAsync(cn, transaction, poDetailId);
-                SqlQuery = "SELECT `PurchaseOrderId` FROM `TblPurchaseOrderDetail` WHERE `Id` = @Id;";
-                await RecalculatePoStatusAsync(cn, transaction, await cn.ExecuteScalarAsync<int>(SqlQuery, new { Id = poDetailId }, transaction), model.UserIdModify ?? model.UserIdAdd);
+                await RecalculatePoStatusAsync(cn, transaction, await GetPoIdForDetailAsync(cn, transaction, poDetailId), model.UserIdModify ?? model.UserIdAdd);
             }
         }
 

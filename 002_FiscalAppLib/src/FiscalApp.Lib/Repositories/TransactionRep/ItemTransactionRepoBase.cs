@@ -550,6 +550,15 @@ WHERE `Id` = @Id;";
             await cn.ExecuteAsync(SqlQuery, new { Id = poDetailId, GrExcluded = LiveGoodsReceiptExcluded, BillExcluded = LiveBillExcluded }, transaction);
         }
 
+        protected async Task<int> GetPoIdForDetailAsync(
+            IDbConnection cn,
+            IDbTransaction? transaction,
+            int poDetailId)
+        {
+            string sql = @"SELECT `PurchaseOrderId` FROM `TblPurchaseOrderDetail` WHERE `Id` = @Id;";
+            return await cn.ExecuteScalarAsync<int>(sql, new { Id = poDetailId }, transaction);
+        }
+
         /// <summary>Rebuilds a Goods Receipt line's billed quantity from the live Bills taken from it.</summary>
         protected async Task SyncGrLineConvertedQtyAsync(IDbConnection cn, IDbTransaction? transaction, int grDetailId)
         {
