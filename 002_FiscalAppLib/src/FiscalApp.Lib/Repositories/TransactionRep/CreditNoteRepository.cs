@@ -301,16 +301,7 @@ SELECT LAST_INSERT_ID();";
                     await PostStockInAsync(cn, transaction, model);
                     await PostAccountingAsync(cn, transaction, model);
 
-                    const string creditSql = @"
-INSERT INTO `TblCustomerCredit` (`CustomerId`, `SourceType`, `SourceTrId`, `Amount`, `RemainingAmount`)
-VALUES (@CustomerId, @SourceType, @SourceTrId, @Amount, @Amount);";
-                    await cn.ExecuteAsync(creditSql, new
-                    {
-                        CustomerId = model.CustomerId,
-                        SourceType = (int)CreditSourceType.CreditNote,
-                        SourceTrId = newId,
-                        Amount = model.TotalAmountWithTax
-                    }, transaction);
+                    await InsertCustomerCreditAsync(cn, transaction, model);
                 }
 
                 // Audit trail: this credit note and the invoice it is issued against.
@@ -927,18 +918,7 @@ WHERE `Id` = @Id;";
                     const string credExistsSql = "SELECT COUNT(*) FROM `TblCustomerCredit` WHERE `SourceType` = @SourceType AND `SourceTrId` = @Id;";
                     var credCount = await cn.ExecuteScalarAsync<int>(credExistsSql, new { SourceType = (int)CreditSourceType.CreditNote, Id = model.Id }, transaction);
                     if (credCount == 0)
-                    {
-                        const string creditSql = @"
-INSERT INTO `TblCustomerCredit` (`CustomerId`, `SourceType`, `SourceTrId`, `Amount`, `RemainingAmount`)
-VALUES (@CustomerId, @SourceType, @SourceTrId, @Amount, @Amount);";
-                        await cn.ExecuteAsync(creditSql, new
-                        {
-                            CustomerId = model.CustomerId,
-                            SourceType = (int)CreditSourceType.CreditNote,
-                            SourceTrId = model.Id,
-                            Amount = model.TotalAmountWithTax
-                        }, transaction);
-                    }
+                        await InsertCustomerCreditAsync(cn, transaction, model);
                 }
 
                 if (wasDraft && model.Status != CreditNoteStatus.Draft)
@@ -1010,6 +990,21 @@ VALUES (@CustomerId, @SourceType, @SourceTrId, @Amount, @Amount);";
         }
 
 
+
+        /// <summary>The customer credit a posted credit note leaves, for its full amount.</summary>
+        private static Task InsertCustomerCreditAsync(IDbConnection cn, IDbTransaction transaction, CreditNoteMaster model)
+        {
+            const string creditSql = @"
+INSERT INTO `TblCustomerCredit` (`CustomerId`, `SourceType`, `SourceTrId`, `Amount`, `RemainingAmount`)
+VALUES (@CustomerId, @SourceType, @SourceTrId, @Amount, @Amount);";
+            return cn.ExecuteAsync(creditSql, new
+            {
+                CustomerId = model.CustomerId,
+                SourceType = (int)CreditSourceType.CreditNote,
+                SourceTrId = model.Id,
+                Amount = model.TotalAmountWithTax
+            }, transaction);
+        }
 
         public async Task<bool> ValidateAndOptimizeModelAsync(CreditNoteMaster model)
         {
