@@ -97,8 +97,9 @@ public class UaePeppolProvider : IEInvoiceProvider
         }
         catch (Exception ex)
         {
-            var message = fenrezoRouted ? FenrezoMessageFilter.Filter(new[] { ex.Message }) : ex.Message;
-            return new EInvoiceResult { Success = false, Status = EInvoiceStatus.Error, Uuid = submittedId, ErrorMessage = message, RawResponse = message };
+            var failed = Failed(fenrezoRouted ? FenrezoMessageFilter.Filter(new[] { ex.Message }) : ex.Message);
+            failed.Uuid = submittedId;
+            return failed;
         }
     }
 
