@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Json;
 
 namespace FiscalApp.Lib.Services;
@@ -5,7 +6,7 @@ namespace FiscalApp.Lib.Services;
 public class ExchangeRateService : IExchangeRateService
 {
     private readonly HttpClient _http;
-    private static readonly Dictionary<string, (decimal Rate, DateTime CachedAt)> _cache = new();
+    private static readonly ConcurrentDictionary<string, (decimal Rate, DateTime CachedAt)> _cache = new();
     private static readonly TimeSpan _cacheDuration = TimeSpan.FromHours(1);
 
     public ExchangeRateService(HttpClient http)
@@ -17,12 +18,7 @@ public class ExchangeRateService : IExchangeRateService
     {
         var cacheKey = $"{fromCurrencyCode}_{toCurrencyCode}";
 
-        (decimal Rate, DateTime CachedAt) cached;
-        bool found;
-        lock (_cache)
-            found = _cache.TryGetValue(cacheKey, out cached);
-
-        if (found && (DateTime.UtcNow - cached.CachedAt) < _cacheDuration)
+        if (_cache.TryGetValue(cacheKey, out var cached) && (DateTime.UtcNow - cached.CachedAt) < _cacheDuration)
             return cached.Rate;
 
         try
@@ -35,8 +31,7 @@ public class ExchangeRateService : IExchangeRateService
             if (data?.Rates == null || !data.Rates.TryGetValue(toCurrencyCode, out var rate))
                 return null;
 
-            lock (_cache)
-                _cache[cacheKey] = (rate, DateTime.UtcNow);
+            _cache[cacheKey] = (rate, DateTime.UtcNow);
             return rate;
         }
         catch
