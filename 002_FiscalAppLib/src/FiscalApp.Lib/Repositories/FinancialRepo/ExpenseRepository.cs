@@ -347,20 +347,19 @@ WHERE `Id` = @Id;";
               ProjectId = model.ProjectId }
         };
 
+        int? taxAcc = null;
         if (model.TaxAmount > 0 && model.TaxId.HasValue)
         {
             SqlQuery = "SELECT `RecevableAccId` FROM `TblTaxTemplate` WHERE `Id` = @TaxId;";
-            var taxAcc = await cn.ExecuteScalarAsync<int?>(SqlQuery, new { TaxId = model.TaxId }, transaction);
-            if (taxAcc.HasValue)
-                journalRows.Add(new JournalEntry
-                { TranDate = model.VchDateTime, AccId = taxAcc.Value, DrAmount = model.TaxAmount, CrAmount = 0,
-                  RefType = "Expense", RefTrId = model.Id, Narration = $"Expense {model.FullVchNo} - Input Tax", BranchId = model.BranchId,
-                  ProjectId = model.ProjectId });
-            else
-                journalRows[0].DrAmount += model.TaxAmount;
+            taxAcc = await cn.ExecuteScalarAsync<int?>(SqlQuery, new { TaxId = model.TaxId }, transaction);
         }
+        if (taxAcc.HasValue)
+            journalRows.Add(new JournalEntry
+            { TranDate = model.VchDateTime, AccId = taxAcc.Value, DrAmount = model.TaxAmount, CrAmount = 0,
+              RefType = "Expense", RefTrId = model.Id, Narration = $"Expense {model.FullVchNo} - Input Tax", BranchId = model.BranchId,
+              ProjectId = model.ProjectId });
         else if (model.TaxAmount > 0)
-            journalRows[0].DrAmount += model.TaxAmount;
+            journalRows[0].DrAmount += model.TaxAmount;   // no input tax account: the tax is part of the expense
 
         journalRows.Add(new JournalEntry
         { TranDate = model.VchDateTime, AccId = model.PaidAccId, DrAmount = 0, CrAmount = model.TotalAmount,
