@@ -40,5 +40,22 @@ namespace FiscalApp.Tests.EInvoicing
             Assert.Equal(("CLEARTAX", "Delivered to Buyer Network"), await cn.QuerySingleAsync<(string, string)>(
                 "SELECT AspCode, AspStatus FROM TblEInvoiceRecord WHERE RefType = 'Invoice' AND RefTrId = @Id", new { invoice.Id }));
         }
+
+        [Fact]
+        public async Task With_a_Client_ID_that_holds_no_TRN_the_status_is_asked_for_the_seller_s_TRN()
+        {
+            var ctx = _t.SignIn();
+            await using var api = await EInvoiceApi.StartAsync();
+            var secret = Guid.NewGuid().ToString("N");
+            api.ClearTax.AddAccount(secret, UaeCompanyFixture.Trn);
+            api.Network.Register(EInvoiceSetup.BuyerEndpoint);
+            await EInvoiceSetup.UaeAsync(ctx, "CLEARTAX", "gulf-trading", secret);
+            var dispatch = EInvoiceSetup.Dispatch(ctx, api, _t.Master);
+            var invoice = await EInvoiceSetup.InvoiceAsync(ctx, dispatch, await EInvoiceSetup.UaeBusinessAsync(ctx), EInvoiceSetup.Aed);
+
+            var status = await dispatch.RefreshUaeStatusAsync("Invoice", invoice.Id);
+
+            Assert.Equal((true, EInvoiceStatus.Delivered), (status.Success, (await EInvoiceSetup.RecordAsync(ctx, "Invoice", invoice.Id)).Status));
+        }
     }
 }

@@ -193,6 +193,7 @@ public class UaePeppolProvider : IEInvoiceProvider
                 BaseUrl = connector.DefaultBaseUrl(config.UaeAspEnvironment ?? 1),
                 ClientId = config.UaeAspClientId ?? "",
                 ClientSecret = config.UaeAspClientSecret ?? "",
+                Trn = config.SellerVatNumber,
             }, null);
         }
 
@@ -216,7 +217,7 @@ public class UaePeppolProvider : IEInvoiceProvider
         return new Route(fenrezoConnector, new AspCredentials
         {
             BaseUrl = string.IsNullOrWhiteSpace(fenrezo.BaseUrl) ? fenrezoConnector.DefaultBaseUrl(fenrezo.Environment) : fenrezo.BaseUrl,
-            SubmitPath = fenrezo.SubmitPath, ClientId = fenrezo.ClientId, ClientSecret = fenrezo.ClientSecret,
+            SubmitPath = fenrezo.SubmitPath, ClientId = fenrezo.ClientId, ClientSecret = fenrezo.ClientSecret, Trn = fenrezo.Trn,
         }, fenrezo);
     }
 

@@ -85,7 +85,7 @@ public class ClearTaxConnector(IHttpClientFactory httpClientFactory) : IUaeAspCo
 		try
 		{
 			var path = string.Format(CultureInfo.InvariantCulture, StatusPath, Uri.EscapeDataString(documentId));
-			(response, text) = await SendAsync(credentials, TrnOf(credentials, null), HttpMethod.Get, path, null);
+			(response, text) = await SendAsync(credentials, TrnOf(credentials, credentials.Trn), HttpMethod.Get, path, null);
 		}
 		catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
 		{
@@ -122,7 +122,7 @@ public class ClearTaxConnector(IHttpClientFactory httpClientFactory) : IUaeAspCo
 
 	public async Task TestAsync(AspCredentials credentials)
 	{
-		TrnOf(credentials, null);
+		TrnOf(credentials, credentials.Trn);
 		Tokens.TryRemove(TokenKey(credentials), out _);
 		await GetTokenAsync(credentials);
 	}
@@ -132,7 +132,8 @@ public class ClearTaxConnector(IHttpClientFactory httpClientFactory) : IUaeAspCo
 	{
 		var digits = new string((credentials.ClientId ?? "").Where(char.IsDigit).ToArray());
 		if (digits.Length == 15) return digits;
-		if (sellerTrn?.Length == 15) return sellerTrn;
+		var seller = new string((sellerTrn ?? "").Where(char.IsDigit).ToArray());
+		if (seller.Length == 15) return seller;
 		throw new InvalidOperationException("For ClearTax, enter the company's 15-digit TRN (as registered at ClearTax) as the Client ID.");
 	}
 

@@ -9,6 +9,9 @@ public class AspCredentials
 
     /// <summary>Submit path override for the document-submission endpoint.</summary>
     public string? SubmitPath { get; set; }
+
+    /// <summary>The company's TRN, for services that want it with each call.</summary>
+    public string? Trn { get; set; }
 }
 
 /// <summary>Result of one submit (or retry) call.</summary>
