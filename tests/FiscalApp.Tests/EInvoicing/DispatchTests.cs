@@ -25,6 +25,8 @@ namespace FiscalApp.Tests.EInvoicing
 
             await EInvoiceSetup.Phase2Async(ctx, api, DateTime.Today.AddDays(1));
             Assert.True(await EInvoiceSetup.Invoices(ctx, EInvoiceSetup.Dispatch(ctx, api)).ResubmitEInvoiceAsync(invoice.Id, _t.Login.TenantAppUserId));
+            // a resend loads the stored date and totals, so it takes the same path
+            Assert.True((await EInvoiceSetup.Dispatch(ctx, api).ResendAndRecordAsync("Invoice", invoice.Id)).Success);
 
             var record = await EInvoiceSetup.RecordAsync(ctx, "Invoice", invoice.Id);
             Assert.Equal((EInvoiceStatus.Generated, EInvoiceRegime.KsaPhase1), (record.Status, record.Regime));

@@ -51,6 +51,10 @@ public class EInvoiceDispatchService : IEInvoiceDispatchService
     {
         var config = await GetTenantConfigAsync();
         ITransactionMasterBase doc = refType == "CreditNote" ? new CreditNoteMaster { Id = id } : new InvoiceMaster { Id = id };
+        // The date and totals decide the Phase 1 path and go into its QR.
+        var egs = new KsaEgsRepository(_tenantContext);
+        if (await (refType == "CreditNote" ? egs.LoadCreditNoteAsync(id) : egs.LoadInvoiceAsync(id)) is { } stored)
+            (doc.VchDateTime, doc.TotalAmountWithTax, doc.TotalTaxAmount) = (stored.VchDateTime, stored.TotalAmountWithTax, stored.TotalTaxAmount);
         var result = await ProcessDocumentAsync(doc);
 
         await _records.UpsertAsync(new EInvoiceRecord
