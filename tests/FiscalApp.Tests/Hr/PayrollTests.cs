@@ -35,6 +35,7 @@ namespace FiscalApp.Tests.Hr
             var month = MonthStart(1);
             var code = "PAYROLL" + Guid.NewGuid().ToString("N")[..6];
             var employeeId = await EmployeeHrTests.NewEmployeeAsync(ctx, user, "Karim Payroll", month, attendanceCode: code);
+            var removed = await EmployeeHrTests.NewEmployeeAsync(ctx, user, "Omar Removed", month);
             // one long day on the clock: 08:00 to 19:00 less the break is two hours over the 8-hour day
             var day = month;
             while (day.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday) day = day.AddDays(1);
@@ -47,6 +48,8 @@ namespace FiscalApp.Tests.Hr
             var mine = (await payroll.GetRunAsync(runId, Branches))!.Employees.Single(e => e.EmployeeId == employeeId);
             // basic 6000 and housing 1500; overtime 2 h at 6000 / 30 days / 8 h × 1.25
             Assert.Equal((2m, 7562.50m), (mine.OvertimeHours, mine.Earnings));
+            // taken out of this month's run, and left out when it is worked out again
+            await payroll.RemoveEmployeeAsync(runId, (await payroll.GetRunAsync(runId, Branches))!.Employees.Single(e => e.EmployeeId == removed).Id, user, Branches);
 
             // one unpaid day (7500 / 30) and a bonus entered for the month
             await payroll.UpdateEmployeeAsync(runId, mine.Id, new PayrollEmployeeUpdate
@@ -56,6 +59,7 @@ namespace FiscalApp.Tests.Hr
             mine = (await payroll.GetRunAsync(runId, Branches))!.Employees.Single(e => e.EmployeeId == employeeId);
             Assert.Equal((29m, 7862.50m, 250m, 7612.50m), (mine.PaidDays, mine.Earnings, mine.Deductions, mine.Net));
             Assert.Contains(mine.Lines, l => l.Description == "Overtime" && l.Amount == 62.50m);
+            Assert.DoesNotContain((await payroll.GetRunAsync(runId, Branches))!.Employees, e => e.EmployeeId == removed);
 
             await payroll.ApproveAsync(runId, true, user, Branches);
             await payroll.PostAsync(runId, user, Branches);

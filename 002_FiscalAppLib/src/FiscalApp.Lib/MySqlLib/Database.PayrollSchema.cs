@@ -288,6 +288,14 @@ namespace FiscalApp.Lib.MySqlLib
                 "    CONSTRAINT `FK_TblPayrollEmployee_Employee` FOREIGN KEY (`EmployeeId`) REFERENCES `TblEmployee`(`Id`) ON DELETE RESTRICT\n" +
                 ") ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
 
+                // employees taken out of a draft run, so working it out again leaves them out
+                "CREATE TABLE IF NOT EXISTS `TblPayrollRemovedEmployee` (\n" +
+                "    `RunId` INT NOT NULL,\n" +
+                "    `EmployeeId` INT NOT NULL,\n" +
+                "    PRIMARY KEY (`RunId`, `EmployeeId`),\n" +
+                "    CONSTRAINT `FK_TblPayrollRemovedEmployee_Run` FOREIGN KEY (`RunId`) REFERENCES `TblPayrollRun`(`Id`) ON DELETE CASCADE\n" +
+                ") ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
+
                 // the working: component lines and contributions underneath the employee
                 // total
                 "CREATE TABLE IF NOT EXISTS `TblPayrollLine` (\n" +

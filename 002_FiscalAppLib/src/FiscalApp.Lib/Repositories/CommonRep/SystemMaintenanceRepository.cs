@@ -75,7 +75,7 @@ namespace FiscalApp.Lib.Repositories.CommonRep
             "TblPosOrder", "TblPosCashMovement", "TblPosShift", "TblPosPrintJob",
             // field sales / attendance / payroll
             "TblVanLocation", "TblVanDaySession", "TblAttendancePunch", "TblAttendanceDay",
-            "TblPayrollLine", "TblPayrollEmployee", "TblPayrollRun",
+            "TblPayrollLine", "TblPayrollEmployee", "TblPayrollRemovedEmployee", "TblPayrollRun",
             "TblSalaryPaymentDetail", "TblSalaryPayment",
             // memorized runs, attachments and logs
             "TblMemorizedTransactionRun",

@@ -157,8 +157,9 @@ public class PayrollRepository : TransactionRepoBase, IPayrollRepository
                    h.`SocialInsuranceScheme`, h.`ShiftStart`, h.`ShiftEnd`, h.`AttendanceCode` IS NOT NULL AS HasAttendanceCode
             FROM `TblEmployeeHr` h INNER JOIN `TblEmployee` e ON e.`Id` = h.`EmployeeId`
             WHERE h.`InPayroll` = 1 AND h.`BranchId` = @BranchId AND h.`JoinDate` <= @End
-              AND (h.`LeftDate` IS NULL OR h.`LeftDate` >= @Start) AND (e.`IsActive` = 1 OR h.`LeftDate` IS NOT NULL);
-            """, new { BranchId = run.BranchId, Start = run.PeriodStart, End = run.PeriodEnd })).ToList();
+              AND (h.`LeftDate` IS NULL OR h.`LeftDate` >= @Start) AND (e.`IsActive` = 1 OR h.`LeftDate` IS NOT NULL)
+              AND h.`EmployeeId` NOT IN (SELECT `EmployeeId` FROM `TblPayrollRemovedEmployee` WHERE `RunId` = @Id);
+            """, new { Id = id, BranchId = run.BranchId, Start = run.PeriodStart, End = run.PeriodEnd })).ToList();
 
         var components = (await cn.QueryAsync<PayComponent>("SELECT * FROM `TblPayComponent`;"))
             .ToDictionary(c => c.Id);
@@ -465,6 +466,10 @@ public class PayrollRepository : TransactionRepoBase, IPayrollRepository
         if (cn.State != ConnectionState.Open) cn.Open();
         await LoadForChangeAsync(cn, null, runId, branchIds, PayrollRunStatus.Draft);
         using var transaction = cn.BeginTransaction();
+        await cn.ExecuteAsync("""
+            INSERT IGNORE INTO `TblPayrollRemovedEmployee` (`RunId`, `EmployeeId`)
+            SELECT `RunId`, `EmployeeId` FROM `TblPayrollEmployee` WHERE `Id` = @Id AND `RunId` = @RunId;
+            """, new { Id = payrollEmployeeId, RunId = runId }, transaction);
         await cn.ExecuteAsync("DELETE FROM `TblPayrollEmployee` WHERE `Id` = @Id AND `RunId` = @RunId;", new { Id = payrollEmployeeId, RunId = runId }, transaction);
         await UpdateTotalsAsync(cn, transaction, runId, userId);
         transaction.Commit();
