@@ -291,7 +291,7 @@ VALUES
                     // Fold the base-currency cost of the stock still on hand into the receipt
                     // TblStockLedger row already posted for this item.
                     if (detail.AmountToAsset > 0)
-                        await AdjustReceiptRowCostAsync(cn, transaction, detail, Math.Round(detail.AmountToAsset * rate, 4));
+                        await AdjustReceiptRowCostAsync(cn, transaction, detail, Math.Round(detail.AmountToAsset * rate, 4), model.Details);
                 }
                 await PostReclassificationJournalAsync(cn, transaction, model);
                 await ActivityLogHelper.LogAsync(cn, transaction, "Bill", model.SourceExpenseBillId, "UsedAsLandedCostSource", $"{model.AllocatedAmount:N2} used as landed cost source in allocation {model.FullVchNo}.", model.UserIdAdd);
@@ -322,9 +322,10 @@ VALUES
         /// Resolves the specific TblStockLedger row (Flow = 1) that represents the target bill line's
         /// original receipt into stock — a Trading-item line's row lives under RefType = 'Bill', a
         /// Raw-Material line's row lives under RefType = 'GoodsReceipt' against the upstream GR detail
-        /// instead. Batch-specific when available.
+        /// instead. Batch-specific when available. A line received in several rows has a detail for each,
+        /// in the same order, so the detail's place among the line's details picks its row.
         /// </summary>
-        private async Task<(long Id, decimal BaseQty)?> FindReceiptRowAsync(IDbConnection cn, IDbTransaction transaction, LandedCostAllocationDetail detail)
+        private async Task<(long Id, decimal BaseQty)?> FindReceiptRowAsync(IDbConnection cn, IDbTransaction transaction, LandedCostAllocationDetail detail, int index)
         {
             const string sql = @"
 SELECT sl.`Id`, sl.`BaseQty`
@@ -335,9 +336,9 @@ WHERE sl.`Flow` = 1
        OR (sl.`RefType` = 'GoodsReceipt' AND sl.`RefDtlId` = bd.`SourceGoodsReceiptDetailId`))
   AND ((@BatchNumber IS NULL AND sl.`BatchNumber` IS NULL) OR sl.`BatchNumber` = @BatchNumber)
 ORDER BY sl.`Id`
-LIMIT 1;";
+LIMIT 1 OFFSET @Index;";
             return await cn.QuerySingleOrDefaultAsync<(long Id, decimal BaseQty)?>(sql,
-                new { detail.TargetBillDetailId, BatchNumber = string.IsNullOrEmpty(detail.BatchNumber) ? null : detail.BatchNumber }, transaction);
+                new { detail.TargetBillDetailId, BatchNumber = string.IsNullOrEmpty(detail.BatchNumber) ? null : detail.BatchNumber, Index = index }, transaction);
         }
 
         /// <summary>
@@ -345,9 +346,12 @@ LIMIT 1;";
         /// TblStockLedger row. Throws when the receipt row can't be found; does nothing when
         /// the row has no quantity.
         /// </summary>
-        private async Task AdjustReceiptRowCostAsync(IDbConnection cn, IDbTransaction transaction, LandedCostAllocationDetail detail, decimal baseAmount)
+        private async Task AdjustReceiptRowCostAsync(IDbConnection cn, IDbTransaction transaction, LandedCostAllocationDetail detail, decimal baseAmount,
+            List<LandedCostAllocationDetail> details)
         {
-            var receipt = await FindReceiptRowAsync(cn, transaction, detail);
+            var index = details.TakeWhile(d => d != detail)
+                .Count(d => d.TargetBillDetailId == detail.TargetBillDetailId && (d.BatchNumber ?? "") == (detail.BatchNumber ?? ""));
+            var receipt = await FindReceiptRowAsync(cn, transaction, detail, index);
             if (receipt == null) throw new InvalidOperationException($"The received stock for '{detail.ItemName}' could not be found.");
             if (receipt.Value.BaseQty <= 0) return;
             SqlQuery = "UPDATE `TblStockLedger` SET `UnitCost` = COALESCE(`UnitCost`, 0) + @Delta WHERE `Id` = @Id;";
@@ -597,11 +601,11 @@ ORDER BY lca.`VchDateTime` DESC;";
                 if (existing == null) throw new InvalidOperationException("Landed Cost Allocation not found.");
                 if (existing.Status == LandedCostAllocationStatus.Cancelled) throw new InvalidOperationException("This allocation is already cancelled.");
 
-                SqlQuery = "SELECT * FROM `TblLandedCostAllocationDetail` WHERE `AllocationId` = @Id;";
+                SqlQuery = "SELECT * FROM `TblLandedCostAllocationDetail` WHERE `AllocationId` = @Id ORDER BY `Id`;";
                 var details = (await cn.QueryAsync<LandedCostAllocationDetail>(SqlQuery, new { Id = id }, transaction)).ToList();
                 var rate = await GetSourceBillRateAsync(cn, transaction, existing.SourceExpenseBillId);
                 foreach (var detail in details.Where(d => d.AmountToAsset > 0))
-                    await AdjustReceiptRowCostAsync(cn, transaction, detail, -Math.Round(detail.AmountToAsset * rate, 4));
+                    await AdjustReceiptRowCostAsync(cn, transaction, detail, -Math.Round(detail.AmountToAsset * rate, 4), details);
 
                 await CancelJournalAsync(cn, transaction, "LandedCostAllocation", id, DateTime.Today, "Reversal of " + existing.FullVchNo + " - Cancelled");
                 SqlQuery = @"
