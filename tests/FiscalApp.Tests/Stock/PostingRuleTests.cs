@@ -4,7 +4,9 @@ using FiscalApp.Lib.Repositories.InventoryRepo;
 using FiscalApp.Lib.Repositories.MasterRep;
 using FiscalApp.Lib.Repositories.ReportRepo.StockReportRepo;
 using FiscalApp.Models;
+using FiscalApp.Models.MasterModels;
 using FiscalApp.Models.TransModels.FinancialModels;
+using FiscalApp.Models.TransModels.SalesModels;
 using MySqlConnector;
 using Xunit;
 
@@ -57,6 +59,21 @@ namespace FiscalApp.Tests.Stock
             Assert.Equal(cogs, await cn.ExecuteScalarAsync<decimal>(
                 "SELECT SUM(DrAmount) FROM TblJournalEntry WHERE RefType = 'Invoice' AND RefTrId = @Id AND AccId = @Cogs", new { invoice.Id, Cogs = StockSetup.Cogs }));
             Assert.Equal(130m - cogs, (await new StockReportRepository(ctx).GetStockSummaryAsync(item.ItemId, 1, null)).Single().StockValue);
+        }
+
+        [Fact]
+        public async Task With_multi_warehouse_transactions_off_an_invoice_line_from_another_warehouse_is_refused()
+        {
+            var ctx = _t.SignIn();
+            var item = await StockSetup.NewItemAsync(ctx, "WHS");
+            var warehouses = new WarehouseRepository(ctx);
+            Assert.True(await warehouses.AddAsync(new Warehouse { BranchId = 1, Code = "WH-SIDE", Name = "Side Store" }));
+            var invoice = StockSetup.NewInvoice(ctx, await StockSetup.CustomerAsync(ctx), item, qty: 1, rate: 20);
+            invoice.Details.Add(new InvoiceDetail { ItemId = item.ItemId, UnitId = item.BaseUnitId, TaxId = StockSetup.Vat5, Qty = 1, Rate = 20,
+                WarehouseId = (await warehouses.GetAllAsync()).Single(w => w.Name == "Side Store").Id });
+
+            var mixed = await Assert.ThrowsAnyAsync<Exception>(() => StockSetup.Invoices(ctx).AddAsync(invoice));
+            Assert.Contains("All lines must use the same warehouse", mixed.Message);
         }
 
         [Fact]

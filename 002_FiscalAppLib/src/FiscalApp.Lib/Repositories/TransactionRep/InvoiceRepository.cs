@@ -1321,7 +1321,7 @@ ORDER BY dd.`Id` ASC;";
             if (_preferences == null)
                 throw new InvalidOperationException("Fiscal preferences are not configured!, Go to settings and configure first.");
 
-            await ApplyLineWarehouseRulesAsync(model.Details, model.BranchId, model.Id <= 0 ? model.UserIdAdd : (model.UserIdModify ?? default), _preferences, _userAccessRepo, line => !line.SourceDeliveryNoteDetailId.HasValue);
+            await ApplyLineWarehouseRulesAsync(model.Details, model.BranchId, model.WarehouseId, model.Id <= 0 ? model.UserIdAdd : (model.UserIdModify ?? default), _preferences, _userAccessRepo, line => !line.SourceDeliveryNoteDetailId.HasValue);
             // Calculate totals
             CalculateTotals(model, _preferences);
 

@@ -137,7 +137,7 @@ namespace FiscalApp.Lib.Repositories.TransactionRep
         /// warehouse of the document's branch that the user may use; with multi-warehouse transactions off
         /// they all use one warehouse. Other lines, and lines of non-stock items, carry no warehouse.
         /// </summary>
-        protected async Task ApplyLineWarehouseRulesAsync<TLine>(List<TLine> lines, int branchId, int userId, Preference preferences,
+        protected async Task ApplyLineWarehouseRulesAsync<TLine>(List<TLine> lines, int branchId, int? warehouseId, int userId, Preference preferences,
             IUserBranchAccessRepository userAccessRepo, Func<TLine, bool> appliesTo)
             where TLine : IStockPostingLine, IWarehouseLine
         {
@@ -154,6 +154,7 @@ namespace FiscalApp.Lib.Repositories.TransactionRep
                 if (line.WarehouseId is not > 0)
                 {
                     line.WarehouseId = null;
+                    if (warehouseId is > 0) used.Add(warehouseId.Value);
                     continue;
                 }
 
