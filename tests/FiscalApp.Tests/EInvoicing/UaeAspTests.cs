@@ -15,15 +15,18 @@ namespace FiscalApp.Tests.EInvoicing
         private readonly UaeCompanyFixture _t;
         public UaeAspTests(UaeCompanyFixture t) => _t = t;
 
-        [Fact]
-        public async Task A_B2B_invoice_is_accepted_by_the_ASP_and_its_status_then_reads_delivered_to_the_buyer()
+        // The Client ID holds the TRN, or it doesn't and the seller's TRN is used for the submission and the status.
+        [Theory]
+        [InlineData(UaeCompanyFixture.Trn)]
+        [InlineData("gulf-trading")]
+        public async Task A_B2B_invoice_is_accepted_by_the_ASP_and_its_status_then_reads_delivered_to_the_buyer(string clientId)
         {
             var ctx = _t.SignIn();
             await using var api = await EInvoiceApi.StartAsync();
             var secret = Guid.NewGuid().ToString("N");
             api.ClearTax.AddAccount(secret, UaeCompanyFixture.Trn);
             api.Network.Register(EInvoiceSetup.BuyerEndpoint);
-            await EInvoiceSetup.UaeAsync(ctx, "CLEARTAX", UaeCompanyFixture.Trn, secret);
+            await EInvoiceSetup.UaeAsync(ctx, "CLEARTAX", clientId, secret);
             var dispatch = EInvoiceSetup.Dispatch(ctx, api, _t.Master);
 
             var invoice = await EInvoiceSetup.InvoiceAsync(ctx, dispatch, await EInvoiceSetup.UaeBusinessAsync(ctx), EInvoiceSetup.Aed);
@@ -39,23 +42,6 @@ namespace FiscalApp.Tests.EInvoicing
             using var cn = new MySqlConnection(ctx.ConnectionString);
             Assert.Equal(("CLEARTAX", "Delivered to Buyer Network"), await cn.QuerySingleAsync<(string, string)>(
                 "SELECT AspCode, AspStatus FROM TblEInvoiceRecord WHERE RefType = 'Invoice' AND RefTrId = @Id", new { invoice.Id }));
-        }
-
-        [Fact]
-        public async Task With_a_Client_ID_that_holds_no_TRN_the_status_is_asked_for_the_seller_s_TRN()
-        {
-            var ctx = _t.SignIn();
-            await using var api = await EInvoiceApi.StartAsync();
-            var secret = Guid.NewGuid().ToString("N");
-            api.ClearTax.AddAccount(secret, UaeCompanyFixture.Trn);
-            api.Network.Register(EInvoiceSetup.BuyerEndpoint);
-            await EInvoiceSetup.UaeAsync(ctx, "CLEARTAX", "gulf-trading", secret);
-            var dispatch = EInvoiceSetup.Dispatch(ctx, api, _t.Master);
-            var invoice = await EInvoiceSetup.InvoiceAsync(ctx, dispatch, await EInvoiceSetup.UaeBusinessAsync(ctx), EInvoiceSetup.Aed);
-
-            var status = await dispatch.RefreshUaeStatusAsync("Invoice", invoice.Id);
-
-            Assert.Equal((true, EInvoiceStatus.Delivered), (status.Success, (await EInvoiceSetup.RecordAsync(ctx, "Invoice", invoice.Id)).Status));
         }
     }
 }
